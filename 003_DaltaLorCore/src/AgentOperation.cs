@@ -44,3 +44,47 @@ public sealed record AgentCaptureViewportOperation(
     [property: JsonPropertyName("autoOpenResult")] bool AutoOpenResult,
     [property: JsonPropertyName("openCaptureFolder")] bool OpenCaptureFolder,
     [property: JsonPropertyName("openCapturedImage")] bool OpenCapturedImage) : AgentOperation("capture_viewport");
+
+/// <summary>
+/// Slot is a plain int with no range check here; save and restore must use the same slot value to
+/// pair up.
+/// </summary>
+public sealed record AgentSaveCameraOperation(int Slot) : AgentOperation("save_camera");
+
+public sealed record AgentRestoreCameraOperation(int Slot) : AgentOperation("restore_camera");
+
+/// <summary>
+/// The graph hashes record the scene graph before and after the plan, so a receipt can be matched
+/// to the graph it produced.
+/// </summary>
+public sealed record AgentOperationReceipt(
+    string Schema,
+    Guid PlanId,
+    string PlanSha256,
+    string SourceGraphSha256,
+    string ResultGraphSha256,
+    string Status,
+    string Message,
+    string CompletedAtUtc,
+    IReadOnlyList<AgentOperationResult> Results);
+
+/// <summary>
+/// Kind repeats the operation's discriminator so each per-step result can be tied back to its
+/// operation.
+/// </summary>
+public sealed record AgentOperationResult(
+    string Kind,
+    string Status,
+    string Message,
+    IReadOnlyList<string> ArtifactPaths,
+    IReadOnlyList<string> ObjectIds);
+
+/// <summary>
+/// Raised for a bad plan, as opposed to a failure while an operation runs.
+/// </summary>
+public sealed class AgentOperationPlanException : Exception
+{
+    public AgentOperationPlanException(string message) : base(message)
+    {
+    }
+}

@@ -151,11 +151,11 @@ public static class FullStationHostTransactionTestExecutor
         IFullStationHostTransactionAdapter adapter,
         CancellationToken cancellationToken)
     {
-        // UpdateInPlace and ReorderPreservingInstance both get their definition applied here
+        // PreserveExisting and ReorderPreservingInstance both get their definition applied here
         // first; reorders are moved only after every replace, remove and add has settled the
         // indices.
         foreach (var action in plan.Actions.Where(action =>
-                     action.Kind is StationHostParameterActionKind.UpdateInPlace or
+                     action.Kind is StationHostParameterActionKind.PreserveExisting or
                          StationHostParameterActionKind.ReorderPreservingInstance))
         {
             cancellationToken.ThrowIfCancellationRequested();
@@ -475,7 +475,7 @@ public static class FullStationHostTransactionTestExecutor
         new(
             "daltalor-full-station-host-test-executor/v1",
             state,
-            IsProductionHostMutation: false,
+            ProductionStructuralApplyEnabled: false,
             mutationAttempted,
             rollbackVerified,
             preflight,

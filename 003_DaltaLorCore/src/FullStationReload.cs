@@ -16,24 +16,6 @@ public enum DirectStationReloadDisposition
     Rejected
 }
 
-public enum FullStationCandidateDisposition
-{
-    NoChanges,
-    StandardExplicitConfirmation,
-    SeparateDestructiveConfirmation,
-    Blocked
-}
-
-/// <summary>
-/// None goes with no changes, and Destructive needs a separate confirmation from Standard.
-/// </summary>
-public enum FullStationConfirmationKind
-{
-    None,
-    Standard,
-    Destructive
-}
-
 /// <summary>
 /// Only ConfirmedForFreshHostPreflight moves on to host execution. Cancelled and Expired are
 /// terminal.

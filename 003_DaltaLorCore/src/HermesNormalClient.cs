@@ -194,6 +194,18 @@ public sealed partial class HermesNormalClient : IHermesProjectModelClient
         }
     }
 
+    public async Task<HermesProjectModelOutcome> AskAsync(IReadOnlyList<OllamaChatMessage> messages, bool expectsAction, CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            return new HermesProjectModelOutcome(true, (await ChatAsync(messages, cancellationToken).ConfigureAwait(false)).Content);
+        }
+        catch (HermesNormalException exception)
+        {
+            return new HermesProjectModelOutcome(false, exception.Message);
+        }
+    }
+
     /// <summary>
     /// Produces blocks such as "### USER\nhello", separated by a blank line. Roles are
     /// case-insensitive and trimmed, and content is trimmed. The length limit is checked after each

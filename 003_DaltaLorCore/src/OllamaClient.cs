@@ -150,6 +150,7 @@ public sealed class OllamaClient
                     ["temperature"] = generationOptions.Temperature,
                     ["top_p"] = generationOptions.TopP,
                     ["repeat_penalty"] = generationOptions.RepeatPenalty,
+                    ["num_predict"] = generationOptions.NumPredict,
                 };
 
             using var response = await _httpClient.PostAsJsonAsync(
@@ -159,6 +160,7 @@ public sealed class OllamaClient
                         model = model.Trim(),
                         messages = payloadMessages,
                         stream = false,
+                        think = generationOptions?.Think,
                         options,
                     },
                     JsonOptions,

@@ -8,6 +8,11 @@ public interface IHermesProjectModelClient
     Task<HermesNormalResult> ChatAsync(
         IReadOnlyList<OllamaChatMessage> messages,
         CancellationToken cancellationToken = default);
+
+    Task<HermesProjectModelOutcome> AskAsync(
+        IReadOnlyList<OllamaChatMessage> messages,
+        bool expectsAction,
+        CancellationToken cancellationToken = default);
 }
 
 public enum HermesJobMode

@@ -347,7 +347,7 @@ public static class ProjectVisionStore
 
         try
         {
-            StationPackage package = StationParser.Parse(
+            ParsedStation package = StationParser.Parse(
                 ReadBounded(stationFilePath, MaxSourceFileBytes));
             StationDefinition definition = package.Definition;
             return new ProjectVisionStationDigest(

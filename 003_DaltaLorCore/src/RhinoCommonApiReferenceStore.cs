@@ -293,3 +293,12 @@ public static class RhinoCommonApiReferenceStore
     private sealed record ChunkRecord(string FileName, string Group, string First, string Last, int Count);
     private sealed record SourceMetadata(string Version, string SourceSha256, int MemberCount);
 }
+
+public sealed record RhinoCommonApiReference(
+    string Version,
+    string SourceSha256,
+    string VersionDirectory,
+    string IndexPath,
+    string CurrentPath,
+    int MemberCount,
+    IReadOnlyList<string> ChunkPaths);

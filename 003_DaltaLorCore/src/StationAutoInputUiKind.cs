@@ -11,5 +11,12 @@ public enum StationAutoInputUiKind
     Panel,
     Button,
     ValueList,
-    GeometryInput
+    GeometryInput,
+    Geometry = GeometryInput,
+    Action = Button,
+    Text = Panel,
+    Dropdown = ValueList,
+    Number = Slider,
+    Boolean = Toggle,
+    Enumeration = ValueList
 }

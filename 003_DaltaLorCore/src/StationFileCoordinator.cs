@@ -57,7 +57,9 @@ public enum ProjectParameterSetRefreshState
     Added,
     Missing,
     Unsupported,
-    Conflict
+    Conflict,
+    BaseValueAdded,
+    StatusUpdated
 }
 
 public enum ProjectParameterSetApplyState

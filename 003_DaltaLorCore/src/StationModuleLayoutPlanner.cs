@@ -15,7 +15,7 @@ public static StationModulePlacement Plan(PointF center,SizeF station,SizeF rail
  // Example: rail height 400, controls above at 120, title 50 gives 200+184+82=466, so the centre
  // sits at least at Y 566. A straight flow with a title also reserves the full shared header
  // height.
- bool above=StationControlLayoutPolicy.Above(options.Controls)&&controls.Height>0;float titleGap=options.StationTitle?title.Height:0;float verticalReserve=rail.Height/2+(above?controls.Height+Gap:0)+(titleGap>0?titleGap+32:0);if(options.Flow==StationFlowDirection.Straight&&titleGap>0)verticalReserve=Math.Max(verticalReserve,Math.Max(HeaderReserve(options.Controls),sharedHeaderHeight));if(!preserveRow)center.Y=Math.Max(center.Y,MinimumTop+verticalReserve);
+ bool above=StationControlLayoutPolicy.Above(options.Controls)&&controls.Height>0;float titleGap=options.StationTitle?title.Height:0;float verticalReserve=rail.Height/2+(above?controls.Height+Gap:0)+(titleGap>0?titleGap+32:0);if(options.Flow==StationFlowLayout.Straight&&titleGap>0)verticalReserve=Math.Max(verticalReserve,Math.Max(HeaderReserve(options.Controls),sharedHeaderHeight));if(!preserveRow)center.Y=Math.Max(center.Y,MinimumTop+verticalReserve);
  var stationRect=new RectangleF(center.X-station.Width/2,center.Y-station.Height/2,station.Width,station.Height);
  var railRect=new RectangleF(center.X-rail.Width/2,center.Y-rail.Height/2,rail.Width,rail.Height);
  // FileStart mode never places a controls rectangle, even when the controls were measured.
@@ -31,7 +31,7 @@ public static StationModulePlacement Plan(PointF center,SizeF station,SizeF rail
   float titleBottom=railTop-32;
   // Straight flow pins the title to the reserved header top, so siblings with different rail
   // heights share one title line.
-  if(options.Flow==StationFlowDirection.Straight)titleBottom=center.Y-verticalReserve+titleGap;
+  if(options.Flow==StationFlowLayout.Straight)titleBottom=center.Y-verticalReserve+titleGap;
   titleRect=new RectangleF(center.X-width/2,titleBottom-titleGap,width,titleGap);
  }
  // Guide and Code are deliberately different widths.  Give both a budget first;
@@ -39,7 +39,7 @@ public static StationModulePlacement Plan(PointF center,SizeF station,SizeF rail
  // instead of snapping from two arbitrary defaults to one shared width.
  float guideWidth=Math.Clamp(rail.Width*0.55f,340,480),codeWidth=Math.Clamp(rail.Width*1.2f,680,1000);_=options.Guide;_=options.Code;
  RectangleF? guide=null,code=null,stateRect=null;
- if(options.Panels==StationPanelLayout.Column)
+ if(options.Panels==StationPanelPosition.Below)
  {
   // With both panels, the column starts to the left of centre by the Guide width plus
   // BodyRightShift. With one panel, that panel is centred.

@@ -22,6 +22,6 @@ public sealed record VariantPairComparisonResult(
     /// whichever side lacks it.
     /// </summary>
     public int MissingCount => Entries.Count(entry =>
-        entry.State is VariantPairComparisonState.MissingFromBaseline or VariantPairComparisonState.MissingFromSelected
+        entry.State is VariantPairComparisonState.MissingInBaseline or VariantPairComparisonState.MissingInSelected
     );
 }
