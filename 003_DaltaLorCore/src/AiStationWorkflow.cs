@@ -342,10 +342,10 @@ public static partial class AiStationWorkflow
         // check.
         MatchCollection reads = ContextReadRegex().Matches(code);
         MatchCollection writes = ContextWriteRegex().Matches(code);
-        HashSet<string> referencedInputs = reads
+        HashSet<string> referencedInputs = reads.Cast<Match>()
             .Select(match => match.Groups["id"].Value)
             .ToHashSet(StringComparer.Ordinal);
-        HashSet<string> writtenOutputs = writes
+        HashSet<string> writtenOutputs = writes.Cast<Match>()
             .Select(match => match.Groups["id"].Value)
             .ToHashSet(StringComparer.Ordinal);
         string[] missingInputs = referencedInputs
@@ -674,25 +674,25 @@ public static partial class AiStationWorkflow
             .Replace("\r\n", "\n", StringComparison.Ordinal)
             .Replace('\r', '\n');
 
-    [GeneratedRegex(@"^```(?:csharp|cs)?[ \t]*\n([\s\S]*?)\n```[ \t]*$", RegexOptions.IgnoreCase)]
-    private static partial Regex WholeCodeFenceRegex();
+    private static readonly Regex WholeCodeFenceRegexInstance = new(@"^```(?:csharp|cs)?[ \t]*\n([\s\S]*?)\n```[ \t]*$", RegexOptions.IgnoreCase);
+    private static Regex WholeCodeFenceRegex() => WholeCodeFenceRegexInstance;
 
-    [GeneratedRegex(@"```csharp[ \t]*\r?\n([\s\S]*?)\r?\n```", RegexOptions.IgnoreCase)]
-    private static partial Regex CSharpFenceRegex();
+    private static readonly Regex CSharpFenceRegexInstance = new(@"```csharp[ \t]*\r?\n([\s\S]*?)\r?\n```", RegexOptions.IgnoreCase);
+    private static Regex CSharpFenceRegex() => CSharpFenceRegexInstance;
 
-    [GeneratedRegex(
-        @"\bcontext\s*\.\s*(?<method>Get|GetList|GetTree)\s*<[^;\r\n(]+>\s*\(\s*""(?<id>[^""\\]+)""")]
-    private static partial Regex ContextReadRegex();
+    private static readonly Regex ContextReadRegexInstance = new(
+        @"\bcontext\s*\.\s*(?<method>Get|GetList|GetTree)\s*<[^;\r\n(]+>\s*\(\s*""(?<id>[^""\\]+)""");
+    private static Regex ContextReadRegex() => ContextReadRegexInstance;
 
-    [GeneratedRegex(@"\bcontext\s*\.\s*(?:Get|GetList|GetTree)\s*<[^;\r\n(]+>\s*\(")]
-    private static partial Regex ContextReadCallRegex();
+    private static readonly Regex ContextReadCallRegexInstance = new(@"\bcontext\s*\.\s*(?:Get|GetList|GetTree)\s*<[^;\r\n(]+>\s*\(");
+    private static Regex ContextReadCallRegex() => ContextReadCallRegexInstance;
 
-    [GeneratedRegex(
-        @"\bcontext\s*\.\s*(?<method>Set|SetList|SetTree)\s*\(\s*""(?<id>[^""\\]+)""")]
-    private static partial Regex ContextWriteRegex();
+    private static readonly Regex ContextWriteRegexInstance = new(
+        @"\bcontext\s*\.\s*(?<method>Set|SetList|SetTree)\s*\(\s*""(?<id>[^""\\]+)""");
+    private static Regex ContextWriteRegex() => ContextWriteRegexInstance;
 
-    [GeneratedRegex(@"\bcontext\s*\.\s*(?:Set|SetList|SetTree)\s*\(")]
-    private static partial Regex ContextWriteCallRegex();
+    private static readonly Regex ContextWriteCallRegexInstance = new(@"\bcontext\s*\.\s*(?:Set|SetList|SetTree)\s*\(");
+    private static Regex ContextWriteCallRegex() => ContextWriteCallRegexInstance;
 }
 
 /// <summary>A Station workflow step failed.</summary>

@@ -162,7 +162,7 @@ The matching result is written under
 
     public static int CountContainerDependencies(
         CanvasGraphSnapshot graph,
-        IReadOnlySet<string> stationIds)
+        ISet<string> stationIds)
     {
         // Only parameter objects with a managed role act as pass-through containers; any other
         // intermediate node ends the walk.

@@ -253,7 +253,9 @@ public sealed class DaltaLorAcpClient : IDaltaLorAcpTurnClient
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
+#if NET
             StandardInputEncoding = Encoding.UTF8,
+#endif
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8
         };

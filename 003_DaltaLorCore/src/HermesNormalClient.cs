@@ -136,7 +136,9 @@ public sealed partial class HermesNormalClient : IHermesProjectModelClient
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
+#if NET
             StandardInputEncoding = Encoding.UTF8,
+#endif
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8
         }};
@@ -399,6 +401,6 @@ public sealed partial class HermesNormalClient : IHermesProjectModelClient
         }
     }
 
-    [GeneratedRegex(@"\x1B(?:[@-Z\\-_]|\[[0-?]*[ -/]*[@-~])")]
-    private static partial Regex AnsiEscapeRegex();
+    private static readonly Regex AnsiEscapeRegexInstance = new(@"\x1B(?:[@-Z\\-_]|\[[0-?]*[ -/]*[@-~])");
+    private static Regex AnsiEscapeRegex() => AnsiEscapeRegexInstance;
 }

@@ -39,7 +39,7 @@ public sealed class OllamaClient
 
             await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
 
-            await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken)
+            using var stream = await response.Content.ReadAsStreamAsync(cancellationToken)
                 .ConfigureAwait(false);
             using var document = await JsonDocument.ParseAsync(
                     stream,
@@ -169,7 +169,7 @@ public sealed class OllamaClient
 
             await EnsureSuccessAsync(response, cancellationToken).ConfigureAwait(false);
 
-            await using var stream = await response.Content.ReadAsStreamAsync(cancellationToken)
+            using var stream = await response.Content.ReadAsStreamAsync(cancellationToken)
                 .ConfigureAwait(false);
             using var document = await JsonDocument.ParseAsync(
                     stream,

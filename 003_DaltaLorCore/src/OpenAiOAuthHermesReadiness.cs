@@ -97,7 +97,7 @@ public static class OpenAiOAuthHermesReadiness
     /// Returns a fresh copy so callers cannot mutate the internal table.
     /// </summary>
     public static IReadOnlyDictionary<string,string> RequiredGateAuthorities()=>
-        new Dictionary<string,string>(RequiredAuthorities,StringComparer.Ordinal);
+        RequiredAuthorities.ToDictionary(pair=>pair.Key,pair=>pair.Value,StringComparer.Ordinal);
 
     private static string? NormalizeOneLine(string? value,string label,int maximum,ICollection<string> invalid)
     {

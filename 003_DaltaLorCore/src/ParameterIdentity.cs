@@ -46,9 +46,9 @@ public static partial class ParameterIdentity
             runtimeId.ToString("D").Equals(requestedId,StringComparison.OrdinalIgnoreCase);
     }
 
-    [GeneratedRegex(@"\[DaltaLor:id=([A-Za-z0-9_-]+)\]",RegexOptions.CultureInvariant)]
-    private static partial Regex MarkerRegex();
+    private static readonly Regex MarkerRegexInstance = new(@"\[DaltaLor:id=([A-Za-z0-9_-]+)\]",RegexOptions.CultureInvariant);
+    private static Regex MarkerRegex() => MarkerRegexInstance;
 
-    [GeneratedRegex("^[A-Za-z0-9_-]+$",RegexOptions.CultureInvariant)]
-    private static partial Regex ValidIdRegex();
+    private static readonly Regex ValidIdRegexInstance = new("^[A-Za-z0-9_-]+$",RegexOptions.CultureInvariant);
+    private static Regex ValidIdRegex() => ValidIdRegexInstance;
 }

@@ -70,7 +70,7 @@ public static class ProjectParameterSearch
         var normalizedQuery = Normalize(query);
         // Terms are runs of letters, digits, underscore, colon and hyphen, so "st1::speed" stays
         // one term; duplicates are dropped so a repeated word never scores twice.
-        var terms = Regex.Matches(normalizedQuery, @"[\p{L}\p{N}_:-]+")
+        var terms = Regex.Matches(normalizedQuery, @"[\p{L}\p{N}_:-]+").Cast<Match>()
             .Select(match => match.Value)
             .Where(term => term.Length > 0)
             .Distinct(StringComparer.Ordinal)

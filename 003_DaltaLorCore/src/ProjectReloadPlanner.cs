@@ -189,7 +189,7 @@ public static class ProjectReloadPlanner
     }
 
     private static IReadOnlyList<string> TopologicalOrder(
-        IReadOnlySet<string> included,
+        ISet<string> included,
         IReadOnlyDictionary<string, HashSet<string>> upstreamByDependent,
         IReadOnlyDictionary<string, ProjectStationManifestEntry> stations,
         ICollection<string> issues)

@@ -775,7 +775,7 @@ public static class ProjectVisionStore
         return string.Join(
             " ",
             Normalize(value)
-                .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                .Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0))
             .Replace("|", "\\|", StringComparison.Ordinal);
     }
 

@@ -37,7 +37,7 @@ public static class RenderReturnContract
     {
         // A path starting with two backslashes is a UNC or device path, so it is refused even when
         // fully qualified.
-        if (!Path.IsPathFullyQualified(directory) || directory.StartsWith("\\\\", StringComparison.Ordinal))
+        if (!Path.IsPathRooted(directory) || Path.GetPathRoot(directory) is "\\" or [_, ':'] || directory.StartsWith("\\\\", StringComparison.Ordinal))
             throw new InvalidDataException("Choose a local absolute image-output folder, not a network location.");
         // The trailing separator is trimmed so the name check and the broad-folder equality
         // compare "X" and "X\" alike.

@@ -56,7 +56,7 @@ public sealed class RhinoComputeClient
             .ConfigureAwait(false);
         versionResponse.EnsureSuccessStatusCode();
 
-        await using var versionStream = await versionResponse.Content
+        using var versionStream = await versionResponse.Content
             .ReadAsStreamAsync(cancellationToken)
             .ConfigureAwait(false);
         using var document = await JsonDocument

@@ -438,8 +438,8 @@ public static partial class StationParser
     /// The fence needs a newline right after "csharp" and before the closing backticks, so inline
     /// or same-line fences do not match.
     /// </summary>
-    [GeneratedRegex("```csharp[ \\t]*\\n([\\s\\S]*?)\\n```", RegexOptions.CultureInvariant)]
-    private static partial Regex CSharpFenceRegex();
+    private static readonly Regex CSharpFenceRegexInstance = new("```csharp[ \\t]*\\n([\\s\\S]*?)\\n```", RegexOptions.CultureInvariant);
+    private static Regex CSharpFenceRegex() => CSharpFenceRegexInstance;
 }
 
 public sealed class StationFormatException : Exception
