@@ -925,6 +925,37 @@ public sealed partial class DaltaLorAiStationComponent : DaltaLorStationComponen
     }
 
     /// <summary>
+    /// Same start as the Whisper component: locate Python, write the script, start one worker
+    /// whose events are tied to this instance; a failure only sets the AI status.
+    /// </summary>
+    private void StartWhisperWorker(GH_Document? document)
+    {
+        var runtime = WhisperRuntimeLocator.Locate();
+        var worker = new WhisperWorkerProcess();
+        worker.MessageReceived += message => HandleWhisperMessage(worker, message, document);
+        worker.DiagnosticReceived += diagnostic => HandleWhisperDiagnostic(worker, diagnostic);
+        lock (_aiSync)
+        {
+            _whisperRuntime = runtime;
+            _whisperWorker = worker;
+        }
+
+        try
+        {
+            worker.Start(runtime, WhisperWorkerScript.Materialize());
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        {
+            lock (_aiSync)
+            {
+                if (ReferenceEquals(_whisperWorker, worker)) _whisperWorker = null;
+                _aiStatus = "Local Whisper unavailable: " + exception.Message;
+            }
+            worker.Dispose();
+        }
+    }
+
+    /// <summary>
     /// The field is cleared inside the lock, but Dispose runs outside it, because the worker's exit
     /// callbacks take the same lock.
     /// </summary>

@@ -69,7 +69,7 @@ internal static class DaltaLorLocalComputeRuntime
         // Unknown future states fall back to the enum name instead of throwing.
         return status.State switch
         {
-            LocalComputeServiceState.Uninstalled => "not installed",
+            LocalComputeServiceState.NotInstalled => "not installed",
             LocalComputeServiceState.Stopped => "stopped",
             LocalComputeServiceState.Starting => "starting",
             LocalComputeServiceState.HealthyOwned => $"healthy · plugin-owned PID {status.OwnedProcessId}",

@@ -194,6 +194,12 @@ namespace DaltaLor
         }
 
         /// <summary>
+        /// Local Compute needs a loaded station with a valid compute block.
+        /// </summary>
+        private bool CanUseLocalCompute()
+            => _station?.Definition.Compute != null && StationComputeContract.IsSupported(_station.Definition);
+
+        /// <summary>
         /// Menu handlers call this without awaiting it, so every failure must be caught here; an
         /// exception escaping would be lost on an unobserved task.
         /// </summary>

@@ -566,6 +566,20 @@ namespace DaltaLor
             monitor?.Dispose();
         }
 
+        /// <summary>
+        /// Replaces any earlier monitor; the fingerprint is the content already loaded, so only a
+        /// later change raises a notice.
+        /// </summary>
+        private void BindStationFileMonitor(ProjectLayout layout, string fingerprint)
+        {
+            DisposeStationFileMonitor();
+            StationFileChangeMonitor monitor = new StationFileChangeMonitor(layout.StationFilePath, fingerprint, HandleStationFileChangeNotice);
+            lock (_stationFileMonitorSync)
+            {
+                _stationFileMonitor = monitor;
+            }
+        }
+
         private void HandleStationFileChangeNotice(StationFileChangeNotice notice)
         {
             GH_Document document;

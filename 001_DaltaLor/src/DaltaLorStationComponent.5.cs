@@ -244,7 +244,7 @@ namespace DaltaLor
                             ? "Renamed station folder to '" + Path.GetFileName(candidateLayout.StationDirectory) + "' and reloaded"
                             : bootstrapResult.Action switch
                             {
-                                StationFileBootstrapAction.Adopted => "Adopted '" + bootstrapResult.AdoptedFileName + "' as station.md and reloaded",
+                                StationFileBootstrapAction.AdoptedAlternative => "Adopted '" + bootstrapResult.AdoptedFileName + "' as station.md and reloaded",
                                 StationFileBootstrapAction.CreatedDefault => "Created default station.md and reloaded",
                                 _ => "Reloaded"
                             };

@@ -235,6 +235,38 @@ public sealed partial class DaltaLorWhisperTranscriptionComponent : GH_Component
         ScheduleCanvasRefresh(document);
     }
 
+    /// <summary>
+    /// Locates Python, writes the worker script and starts one worker whose events are tied to
+    /// this instance. A failure leaves the component in Error with the reason as status.
+    /// </summary>
+    private void StartWorker(GH_Document document)
+    {
+        var runtime = WhisperRuntimeLocator.Locate();
+        var worker = new WhisperWorkerProcess();
+        worker.MessageReceived += message => HandleWorkerMessage(worker, message, document);
+        worker.DiagnosticReceived += diagnostic => HandleWorkerDiagnostic(worker, diagnostic);
+        lock (_stateSync)
+        {
+            _runtime = runtime;
+            _worker = worker;
+        }
+
+        try
+        {
+            worker.Start(runtime, WhisperWorkerScript.Materialize());
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or IOException or UnauthorizedAccessException or System.ComponentModel.Win32Exception)
+        {
+            lock (_stateSync)
+            {
+                if (ReferenceEquals(_worker, worker)) _worker = null;
+                _phase = WhisperPhase.Error;
+                _status = exception.Message;
+            }
+            worker.Dispose();
+        }
+    }
+
     private void HandleWorkerMessage(
         WhisperWorkerProcess source,
         WhisperWorkerMessage message,

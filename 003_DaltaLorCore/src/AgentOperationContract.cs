@@ -91,6 +91,33 @@ public static class AgentOperationContract
     }
 
     /// <summary>
+    /// Reads one strict plan: exactly schema, planId, sourceGraphSha256 and 1..16 operations.
+    /// Every failure, including malformed JSON, is an AgentOperationPlanException.
+    /// </summary>
+    public static AgentOperationPlan Parse(string json)
+    {
+        ArgumentNullException.ThrowIfNull(json);
+        JsonDocument document;
+        try { document = JsonDocument.Parse(json); }
+        catch (JsonException exception) { throw new AgentOperationPlanException("Plan is not valid JSON: " + exception.Message); }
+        using (document)
+        {
+            var root = RequireObject(document.RootElement, "plan");
+            RequireOnly(root, "schema", "planId", "sourceGraphSha256", "operations");
+            if (RequireString(root, "schema", 80) != PlanSchema)
+                throw new AgentOperationPlanException($"schema must be '{PlanSchema}'.");
+            var planId = RequireGuid(root, "planId");
+            var sourceGraphSha256 = RequireString(root, "sourceGraphSha256", 64);
+            if (!StationFileFingerprint.IsValidSha256(sourceGraphSha256))
+                throw new AgentOperationPlanException("sourceGraphSha256 must be 64 hexadecimal characters.");
+            var operations = RequireProperty(root, "operations");
+            if (operations.ValueKind != JsonValueKind.Array || operations.GetArrayLength() is < 1 or > 16)
+                throw new AgentOperationPlanException("operations must be an array of 1 to 16 operations.");
+            return new AgentOperationPlan(PlanSchema, planId, sourceGraphSha256, operations.EnumerateArray().Select(ParseOperation).ToArray());
+        }
+    }
+
+    /// <summary>
     /// Any kind outside the four listed is rejected, so adding an operation needs both a parser and
     /// a new switch arm.
     /// </summary>

@@ -13,7 +13,11 @@ public enum DirectStationReloadDisposition
     NoChange,
     CodeOnlyCandidate,
     StructuralReviewRequired,
-    Rejected
+    Rejected,
+    // Names the plug-in's automatic reload uses for the same outcomes.
+    IdenticalFingerprint = NoChange,
+    StructuralPreflight = StructuralReviewRequired,
+    InvalidParse = Rejected
 }
 
 /// <summary>

@@ -28,9 +28,9 @@ public enum ProjectVisionSummaryState
 public enum StationFileChangeState
 {
     Changed,
-    Missing,
-    Unreadable,
-    WatcherWarning
+    Pending,
+    Unstable,
+    Unavailable
 }
 
 /// <summary>

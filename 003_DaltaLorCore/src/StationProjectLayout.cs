@@ -12,8 +12,9 @@ public enum StationParameterDirection
 
 public enum StationReadableNameSource
 {
+    None,
     Baseline,
-    Grasshopper,
-    StationFile,
-    Folder
+    ComponentNickname,
+    StationDefinition,
+    FolderName
 }
