@@ -22,6 +22,142 @@ public static class CanvasPlanParser
     public const string WorkflowBundleSchema = "daltalor-workflow-bundle/v1";
     public const string BindCurrentFullGraph = "current";
     public const int MaximumOperations = 100;
+    private static readonly JsonSerializerOptions ParseOptions = new() { PropertyNameCaseInsensitive = true };
+
+    /// <summary>Parses one canvas plan or workflow bundle and rejects it before any Canvas mutation when a
+    /// field its operations need is missing, ambiguous or not authorized by humanTask.</summary>
+    public static CanvasPlan Parse(string json)
+    {
+        CanvasPlan? plan;
+        try { plan = JsonSerializer.Deserialize<CanvasPlan>(json, ParseOptions); }
+        catch (JsonException exception) { throw new CanvasPlanException("Canvas plan is not valid JSON: " + exception.Message); }
+        if (plan is null) throw new CanvasPlanException("Canvas plan is empty.");
+        var bundle = plan.Schema == WorkflowBundleSchema;
+        if (!bundle && plan.Schema != Schema) throw new CanvasPlanException($"Canvas plan schema must be {Schema} or {WorkflowBundleSchema}.");
+        if (!Guid.TryParse(plan.PlanId, out var planId) || planId == Guid.Empty) throw new CanvasPlanException("Canvas plan needs a new non-empty GUID planId.");
+        if (string.IsNullOrWhiteSpace(plan.HumanTask)) throw new CanvasPlanException("Canvas plan needs the exact current human request in humanTask.");
+        if (plan.Operations is null || plan.Operations.Count is < 1 or > MaximumOperations)
+            throw new CanvasPlanException($"Canvas plan needs 1 to {MaximumOperations} operations.");
+        if (plan.WorkflowStep is not null && !bundle) throw new CanvasPlanException("workflowStep requires " + WorkflowBundleSchema + ".");
+        var operations = new List<CanvasPlanOperation>();
+        var refs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var needsConfirmation = plan.SaveDocument;
+        foreach (var raw in plan.Operations)
+        {
+            if (raw is null || string.IsNullOrWhiteSpace(raw.Op)) throw new CanvasPlanException("Every operation needs op.");
+            // The executor switches on the exact lower-case name, so the name is normalized once here.
+            var operation = ExpandStationDocument(raw with { Op = raw.Op.Trim().ToLowerInvariant() });
+            if (!bundle && operation.Op is "create_native" or "create_station" or "set_script_code" or "create_control_group")
+                throw new CanvasPlanException(operation.Op + " is a workflow-only operation; use " + WorkflowBundleSchema + ".");
+            switch (operation.Op)
+            {
+                case "create":
+                case "create_native":
+                    RequireUniqueRef(operation, refs);
+                    RequirePoint(operation);
+                    if (!Guid.TryParse(operation.ComponentGuid, out var componentGuid) || componentGuid == Guid.Empty)
+                        throw new CanvasPlanException(operation.Op + " operation needs an exact installed componentGuid.");
+                    break;
+                case "create_station":
+                    RequireUniqueRef(operation, refs);
+                    RequirePoint(operation);
+                    if (!Guid.TryParse(operation.InstanceGuid, out var instanceGuid) || instanceGuid == Guid.Empty)
+                        throw new CanvasPlanException("create_station operation needs an exact new instanceGuid.");
+                    if (string.IsNullOrWhiteSpace(operation.StationMarkdown))
+                        throw new CanvasPlanException("create_station operation needs complete stationMarkdown.");
+                    break;
+                case "create_group":
+                case "create_control_group":
+                    RequireUniqueRef(operation, refs);
+                    RequireMembers(operation);
+                    break;
+                case "create_scribble":
+                    RequireUniqueRef(operation, refs);
+                    RequirePoint(operation);
+                    if (string.IsNullOrWhiteSpace(operation.Text)) throw new CanvasPlanException("create_scribble operation needs text.");
+                    if (operation.FontSize is { } fontSize && (!double.IsFinite(fontSize) || fontSize <= 0 || fontSize > 400))
+                        throw new CanvasPlanException("create_scribble fontSize must be a finite size above 0 and at most 400.");
+                    break;
+                case "move":
+                    RequireTarget(operation);
+                    RequirePoint(operation);
+                    break;
+                case "nickname":
+                    RequireTarget(operation);
+                    if (string.IsNullOrWhiteSpace(operation.NickName)) throw new CanvasPlanException("nickname operation needs nickName.");
+                    break;
+                case "set_control_value":
+                    RequireTarget(operation);
+                    if (operation.Value is not { ValueKind: JsonValueKind.String or JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False })
+                        throw new CanvasPlanException("set_control_value operation needs a scalar value.");
+                    if (new[] { operation.Minimum, operation.Maximum }.Any(bound => bound is { } number && !double.IsFinite(number))
+                        || operation.Minimum > operation.Maximum || operation.DecimalPlaces is < 0 or > 12)
+                        throw new CanvasPlanException("set_control_value needs finite minimum <= maximum and decimalPlaces 0..12.");
+                    break;
+                case "set_script_code":
+                    RequireTarget(operation);
+                    var script = ScriptNodeLabPolicy.Validate(operation.ScriptLanguage, operation.ScriptCode);
+                    if (!script.IsAllowed) throw new CanvasPlanException(script.Message);
+                    needsConfirmation = true;
+                    break;
+                case "configure_scene_layers":
+                    RequireTarget(operation);
+                    if (operation.ChannelNames is not { Count: >= 1 and <= 32 } channels || channels.Any(string.IsNullOrWhiteSpace)
+                        || channels.Distinct(StringComparer.OrdinalIgnoreCase).Count() != channels.Count)
+                        throw new CanvasPlanException("configure_scene_layers needs 1..32 unique channelNames.");
+                    break;
+                case "connect":
+                    RequireConnection(operation);
+                    needsConfirmation |= operation.ReplaceExisting;
+                    break;
+                case "disconnect":
+                    RequireConnection(operation);
+                    needsConfirmation = true;
+                    break;
+                case "delete":
+                    RequireTarget(operation);
+                    needsConfirmation = true;
+                    break;
+                case "set_station_layout":
+                    RequireTarget(operation);
+                    (operation.Presentation ?? throw new CanvasPlanException("set_station_layout operation needs presentation.")).Validate();
+                    break;
+                case "layout_stations":
+                    RequireMembers(operation);
+                    operation.Presentation?.Validate();
+                    break;
+                case "set_preview":
+                    RequireTarget(operation);
+                    if (operation.PreviewHidden is null) throw new CanvasPlanException("set_preview operation needs previewHidden.");
+                    break;
+                default:
+                    throw new CanvasPlanException($"Unsupported Canvas operation '{operation.Op}'.");
+            }
+            operations.Add(operation);
+        }
+        if (needsConfirmation && (string.IsNullOrWhiteSpace(plan.ConfirmationExcerpt) || !plan.HumanTask.Contains(plan.ConfirmationExcerpt, StringComparison.Ordinal)))
+            throw new CanvasPlanException("Delete, disconnect, replaceExisting, set_script_code and saveDocument need confirmationExcerpt: an exact short quote contained in humanTask.");
+        var parsed = plan with { Operations = operations };
+        if (string.Equals(plan.SourceGraphSha256, BindCurrentFullGraph, StringComparison.OrdinalIgnoreCase))
+        {
+            // Only a pure additive bundle may let the host bind its receive time and current full graph.
+            if (!bundle || !IsPureAdditiveWorkflowBundle(parsed, refs))
+                throw new CanvasPlanException("sourceGraphSha256 'current' is only for pure additive workflow bundles; any operation touching an existing Canvas object needs the exact current full-graph SHA.");
+            parsed = parsed with { SourceGraphSha256 = BindCurrentFullGraph, CreatedAtUtc = string.IsNullOrWhiteSpace(plan.CreatedAtUtc) ? DateTimeOffset.UtcNow.ToString("O") : plan.CreatedAtUtc };
+        }
+        else if (!StationFileFingerprint.IsValidSha256(plan.SourceGraphSha256))
+            throw new CanvasPlanException("Canvas plan needs sourceGraphSha256 bound to the current full-graph SHA-256.");
+        if (!DateTimeOffset.TryParse(parsed.CreatedAtUtc, System.Globalization.CultureInfo.InvariantCulture, System.Globalization.DateTimeStyles.AssumeUniversal, out _))
+            throw new CanvasPlanException("Canvas plan needs an ISO-8601 createdAtUtc.");
+        if (bundle) ValidateAllWorkflowStationDocuments(operations);
+        return parsed;
+    }
+
+    private static void RequireMembers(CanvasPlanOperation operation)
+    {
+        if (operation.Members is not { Count: > 0 } members || members.Any(string.IsNullOrWhiteSpace))
+            throw new CanvasPlanException(operation.Op + " operation needs members.");
+    }
 
     private static CanvasPlanOperation ExpandStationDocument(CanvasPlanOperation operation)
     {

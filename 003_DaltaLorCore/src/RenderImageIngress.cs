@@ -102,7 +102,7 @@ public static class RenderImageIngress
         {
             schema = "daltalor-render-result-import/v1",
             sourceImagePath = imagePath,
-            fileName,
+            resultFileName = fileName,
         });
         // The import request is only compared here, never written; an identical existing request
         // lets the call proceed.
