@@ -9,7 +9,11 @@ public enum ProjectStationFileState
     Changed,
     Missing,
     Untracked,
-    Unreadable
+    Unreadable,
+    NeedsAmendment,
+    Ok = Current,
+    ReloadPending = Changed,
+    Unavailable = Untracked
 }
 
 /// <summary>
