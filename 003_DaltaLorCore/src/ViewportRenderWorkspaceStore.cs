@@ -91,9 +91,9 @@ This file is not upload authority. Import JSON, with sourceImagePath replaced by
         string? Text(string name) => root.ValueKind == JsonValueKind.Object && root.TryGetProperty(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
         var source = Text("sourceImagePath");
         var result = Text("resultFileName");
-        if (Text("schema") != ImportSchema || string.IsNullOrWhiteSpace(source) || string.IsNullOrWhiteSpace(result) || result.IndexOfAny(['/', '\\', ':']) >= 0)
+        if (Text("schema") != ImportSchema || string.IsNullOrWhiteSpace(source) || string.IsNullOrWhiteSpace(result) || result!.IndexOfAny(['/', '\\', ':']) >= 0)
             throw new InvalidDataException("The import request needs schema " + ImportSchema + ", sourceImagePath and a bare resultFileName.");
-        return new ViewportRenderImportRequest(ImportSchema, source, result);
+        return new ViewportRenderImportRequest(ImportSchema, source!, result);
     }
 
     /// <summary>Copies the requested image into <c>results/</c> once, only from an approved source folder
@@ -104,7 +104,7 @@ This file is not upload authority. Import JSON, with sourceImagePath replaced by
         var source = Path.GetFullPath(request.SourceImagePath);
         var roots = BuildDefaultImageOutputDirectories().Concat(approvedSourceDirectories ?? Array.Empty<string>())
             .Append(RenderImageIngress.DirectoryPath(Path.GetDirectoryName(workspace.RootDirectory)!));
-        if (!Path.IsPathFullyQualified(request.SourceImagePath) || source.StartsWith(@"\\", StringComparison.Ordinal)
+        if (!Path.IsPathRooted(request.SourceImagePath) || source.StartsWith(@"\\", StringComparison.Ordinal)
             || !roots.Any(root => source.StartsWith(Path.GetFullPath(root).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
             throw new InvalidDataException("SOURCE_NOT_AUTHORIZED: the image is outside the built-in and human-approved image-output folders.");
         var info = new FileInfo(source);
