@@ -66,7 +66,6 @@ public static partial class AgentProjectWorkspaceStore
         // matter between "---json" and "---" in the candidate text.
         string wrapper = JsonSerializer.Serialize(new
         {
-            schema = "daltalor-station/v1",
             stationId = "30000000-0000-4000-8000-000000000001",
             name = "Parametric Cube",
             nickname = "Cube",
@@ -77,18 +76,19 @@ public static partial class AgentProjectWorkspaceStore
                     // This input name must match the keys used by context.Get and context.Set in
                     // the code below ("size", "geometry"). Otherwise the sample reads its default
                     // value and writes to an output that does not exist.
-                    name = "size",
+                    id = "size",
+                    name = "Size",
                     nickname = "Size",
                     description = "Size",
-                    typeName = "number",
-                    accessName = "item",
-                    defaultValue = 20.0,
+                    type = "number",
+                    access = "item",
+                    @default = 20.0,
                     projectSource = new
                     {
-                        schema = "slider_family",
-                        kind = "all_sliders",
+                        kind = "slider_family",
+                        scope = "all_sliders",
                         controlId = "20000000-0000-4000-8000-000000000001",
-                        path = "Size"
+                        controlName = "Size"
                     }
                 }
             },
@@ -96,8 +96,8 @@ public static partial class AgentProjectWorkspaceStore
             {
                 new
                 {
-                    name = "geometry", nickname = "Geometry", description = "Geo",
-                    typeName = "brep", accessName = "item"
+                    id = "geometry", name = "Geometry", nickname = "Geometry", description = "Geo",
+                    type = "brep", access = "item"
                 }
             }
         });
@@ -120,34 +120,34 @@ context.Report("Cube generated from the current shared Size control.");
         return JsonSerializer.Serialize(new
         {
             schema = "daltalor-workflow-bundle/v1",
-            bundleId = "10000000-0000-4000-8000-000000000001",
-            baseSha256 = "current",
-            taskGoal = "REPLACE WITH THE EXACT CURRENT HUMAN REQUEST",
-            note = (string?)null,
-            dryRun = true,
-            allowDestructive = false,
+            planId = "10000000-0000-4000-8000-000000000001",
+            sourceGraphSha256 = "current",
+            humanTask = "REPLACE WITH THE EXACT CURRENT HUMAN REQUEST",
+            confirmationExcerpt = (string?)null,
+            recompute = true,
+            saveDocument = false,
             operations = new object[]
             {
                 new
                 {
                     // The slider is placed at x 0 and the station at x 650, so the producer sits
                     // left of its consumer in one left-to-right row, as the instructions require.
-                    type = "create_native",
-                    controlId = "20000000-0000-4000-8000-000000000001",
-                    catalogComponentId = "57da07bd-ecab-415d-9d86-af36d7073abc",
+                    op = "create_native",
+                    @ref = "20000000-0000-4000-8000-000000000001",
+                    componentGuid = "57da07bd-ecab-415d-9d86-af36d7073abc",
                     x = 0,
                     y = 0
                 },
                 new
                 {
-                    type = "nickname",
-                    controlId = "20000000-0000-4000-8000-000000000001",
-                    value = "Size"
+                    op = "nickname",
+                    target = "20000000-0000-4000-8000-000000000001",
+                    nickName = "Size"
                 },
                 new
                 {
-                    type = "set_control_value",
-                    controlId = "20000000-0000-4000-8000-000000000001",
+                    op = "set_control_value",
+                    target = "20000000-0000-4000-8000-000000000001",
                     value = 20.0,
                     minimum = 1.0,
                     maximum = 100.0,
@@ -155,12 +155,12 @@ context.Report("Cube generated from the current shared Size control.");
                 },
                 new
                 {
-                    type = "create_station",
-                    stationKey = "cube",
-                    stationId = "30000000-0000-4000-8000-000000000001",
+                    op = "create_station",
+                    @ref = "cube",
+                    instanceGuid = "30000000-0000-4000-8000-000000000001",
                     x = 650,
                     y = 0,
-                    candidate
+                    stationMarkdown = candidate
                 }
             }
         }, new JsonSerializerOptions { WriteIndented = true });
