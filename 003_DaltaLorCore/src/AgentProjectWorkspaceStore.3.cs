@@ -55,9 +55,9 @@ public static partial class AgentProjectWorkspaceStore
 
     /// <summary>
     /// Builds the sample first-build request. The same IDs are reused across its parts on purpose.
-    /// The slider controlId in create_native, nickname and set_control_value equals the station
+    /// The slider GUID (create_native ref, nickname and set_control_value target) equals the station
     /// input's projectSource.controlId, and the wrapper stationId equals create_station's
-    /// stationId. Changing one ID without the others would break the binding the sample is meant to
+    /// instanceGuid. Changing one ID without the others would break the binding the sample is meant to
     /// show.
     /// </summary>
     private static string BuildWorkflowBundleTemplate()
@@ -111,7 +111,7 @@ context.Set("geometry", cube);
 context.Report("Cube generated from the current shared Size control.");
 """;
         // The candidate is a single string: JSON front matter, a title, then the C# in a fenced
-        // csharp block. It is embedded as the create_station candidate property, so JSON escaping
+        // csharp block. It is embedded as the create_station stationMarkdown property, so JSON escaping
         // of its newlines and quotes is left to the serializer.
         string candidate = "---json\n" + wrapper + "\n---\n# Parametric Cube\n```csharp\n" + code + "\n```";
         // The outer request is indented for readability, because it is written as a template file
