@@ -136,7 +136,9 @@ public sealed partial class HermesNormalClient : IHermesProjectModelClient
             RedirectStandardInput = true,
             RedirectStandardOutput = true,
             RedirectStandardError = true,
+#if NET
             StandardInputEncoding = Encoding.UTF8,
+#endif
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8
         }};
@@ -191,6 +193,18 @@ public sealed partial class HermesNormalClient : IHermesProjectModelClient
         {
             TryKill(process);
             throw new HermesNormalException("Hermes Local request failed: " + exception.Message, exception);
+        }
+    }
+
+    public async Task<HermesProjectModelOutcome> AskAsync(IReadOnlyList<OllamaChatMessage> messages, bool expectsAction, CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            return new HermesProjectModelOutcome(true, (await ChatAsync(messages, cancellationToken).ConfigureAwait(false)).Content);
+        }
+        catch (HermesNormalException exception)
+        {
+            return new HermesProjectModelOutcome(false, exception.Message);
         }
     }
 
@@ -387,6 +401,6 @@ public sealed partial class HermesNormalClient : IHermesProjectModelClient
         }
     }
 
-    [GeneratedRegex(@"\x1B(?:[@-Z\\-_]|\[[0-?]*[ -/]*[@-~])")]
-    private static partial Regex AnsiEscapeRegex();
+    private static readonly Regex AnsiEscapeRegexInstance = new(@"\x1B(?:[@-Z\\-_]|\[[0-?]*[ -/]*[@-~])");
+    private static Regex AnsiEscapeRegex() => AnsiEscapeRegexInstance;
 }

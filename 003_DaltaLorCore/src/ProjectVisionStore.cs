@@ -347,7 +347,7 @@ public static class ProjectVisionStore
 
         try
         {
-            StationPackage package = StationParser.Parse(
+            ParsedStation package = StationParser.Parse(
                 ReadBounded(stationFilePath, MaxSourceFileBytes));
             StationDefinition definition = package.Definition;
             return new ProjectVisionStationDigest(
@@ -775,7 +775,7 @@ public static class ProjectVisionStore
         return string.Join(
             " ",
             Normalize(value)
-                .Split('\n', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+                .Split('\n').Select(line => line.Trim()).Where(line => line.Length > 0))
             .Replace("|", "\\|", StringComparison.Ordinal);
     }
 
