@@ -134,7 +134,7 @@ public sealed class HermesProjectFileAccess
         Audit(full, "read", sha);
         if (!string.IsNullOrWhiteSpace(recordKey))
         {
-            try { return new HermesProjectReadResult(shown, CanvasRecordQuery.Select(Path.GetFileName(full), text, recordKey), sha, false); }
+            try { return new HermesProjectReadResult(shown, CanvasRecordQuery.Select(Path.GetFileName(full), text, recordKey!), sha, false); }
             catch (Exception exception) when (exception is JsonException or KeyNotFoundException or InvalidOperationException)
             { throw new HermesProjectFileAccessException("RECORD_QUERY_FORMAT: the published record file is not in the expected shape."); }
         }
@@ -148,7 +148,7 @@ public sealed class HermesProjectFileAccess
         {
             if (!_approvedFolder) throw new HermesProjectFileAccessException("STATION_CAPSULE: stationEditTask is not available in restricted project mode.");
             if (truncated || project is null || !IsStationFile(full)) throw new HermesProjectFileAccessException("STATION_CAPSULE: stationEditTask applies only to one complete active station.md.");
-            stationCapsule = CreateStationCapsule(project, full, text, sha, stationEditTask.Trim());
+            stationCapsule = CreateStationCapsule(project, full, text, sha, stationEditTask!.Trim());
         }
         var taskCapsule = _approvedFolder && project is not null && projectRelative is "AGENTS.md" or "project/project_manifest.json" or "canvas/OVERVIEW.md"
             ? TryBuildTaskCapsule(project!) : null;
