@@ -159,13 +159,13 @@ public sealed class HermesProjectFileAccess
     public HermesProjectWriteResult Write(string relativePath, string content, string? expectedSha256)
     {
         PrecheckWrite(relativePath, content, expectedSha256);
-        var (full, shown, _) = ResolveWrite(relativePath);
+        var (full, shown, absolute) = ResolveWrite(relativePath);
         var project = ProjectRootOf(full);
         var projectRelative = project is null ? "" : Path.GetRelativePath(project, full).Replace('\\', '/');
         string? planId = null;
         try { if (project is not null && projectRelative.StartsWith("canvas/requests/pending/", StringComparison.OrdinalIgnoreCase)) planId = CanvasPlanParser.Parse(content).PlanId; }
         catch (CanvasPlanException exception) { throw new HermesProjectFileAccessException(exception.Message); }
-        var (sha, backup) = WriteText(full, content);
+        var (sha, backup) = WriteText(full, content, absolute);
         var receipt = planId is null ? null : CanvasPlanReceiptWaiter.Wait(project!, planId, CanvasPlanParser.ComputeSha256(content), StationReloadProofWaiter.DefaultTimeout);
         return new HermesProjectWriteResult(shown, sha, backup!, null!, receipt!, ProjectProofHints.ForWrite(projectRelative, content)!);
     }
@@ -173,7 +173,7 @@ public sealed class HermesProjectFileAccess
     public HermesProjectWriteResult WriteStationCandidate(string relativePath, string candidate, string? expectedSha256, string stationEditCapsuleId)
     {
         if (!_approvedFolder) throw new HermesProjectFileAccessException("STATION_CAPSULE: Station candidates are not available in restricted project mode; use mailbox candidates.");
-        var (full, shown, _) = ResolveWrite(relativePath);
+        var (full, shown, absolute) = ResolveWrite(relativePath);
         if (!_capsules.TryGetValue(stationEditCapsuleId?.Trim() ?? "", out var capsule))
             throw new HermesProjectFileAccessException("STATION_CAPSULE: unknown or already used capsule; read station.md once with the exact stationEditTask.");
         if (DateTimeOffset.UtcNow > capsule.ExpiresUtc || !Path.GetFullPath(capsule.StationFilePath).Equals(full, StringComparison.OrdinalIgnoreCase))
@@ -188,7 +188,7 @@ public sealed class HermesProjectFileAccess
         if (next.Definition.StationId != active.Definition.StationId || next.Definition.Name != active.Definition.Name || next.Definition.Nickname != active.Definition.Nickname)
             throw new HermesProjectFileAccessException("STATION_IDENTITY: keep the stable Station ID, name and nickname unchanged.");
         _capsules.Remove(capsule.CapsuleId);
-        var (sha, backup) = WriteText(full, candidate!);
+        var (sha, backup) = WriteText(full, candidate!, absolute);
         var reload = StationReloadProofWaiter.Wait(full, active.Definition.StationId, sha, shown, StationReloadProofWaiter.DefaultTimeout);
         return new HermesProjectWriteResult(shown, sha, backup!, reload);
     }
@@ -262,16 +262,17 @@ public sealed class HermesProjectFileAccess
         return full;
     }
 
-    private (string Sha, string? Backup) WriteText(string full, string content)
+    private (string Sha, string? Backup) WriteText(string full, string content, bool absolute)
     {
         var owner = ProjectRootOf(full) ?? _root;
-        string? backup = null;
+        string? backup = null, audited = null;
         if (File.Exists(full))
         {
             var target = Path.Combine(owner, "agent", "backups", Path.GetRelativePath(owner, full) + "." + DateTime.UtcNow.ToString("yyyyMMdd'T'HHmmssfff'Z'") + ".bak");
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
             File.Copy(full, target, false);
-            backup = Relative(target);
+            backup = Show(target, absolute);
+            audited = Relative(target);
         }
         Directory.CreateDirectory(Path.GetDirectoryName(full)!);
         var temporary = full + ".tmp-" + Guid.NewGuid().ToString("N");
@@ -285,7 +286,7 @@ public sealed class HermesProjectFileAccess
             if (File.Exists(temporary)) File.Delete(temporary);
         }
         var sha = StationFileFingerprint.ComputeSha256(full);
-        Audit(full, "write", sha, backup);
+        Audit(full, "write", sha, audited);
         return (sha, backup);
     }
 
