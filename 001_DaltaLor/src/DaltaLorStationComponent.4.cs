@@ -5,7 +5,7 @@ using DaltaLor.Runtime;
 
 namespace DaltaLor;
 
-public sealed partial class DaltaLorStationComponent
+public partial class DaltaLorStationComponent
 {
     private bool TryActivateConfirmedStructuralCandidate(StationFileChangeNotice notice, ParsedStation loadedStation, string loadedFingerprint, ParsedStation candidate, FullStationCandidateDiffResult? diff, ref bool interfacePassed, ref bool compilerPassed)
     {
@@ -346,13 +346,6 @@ public sealed partial class DaltaLorStationComponent
         }
         lines.Add("- This is first-execution output evidence, not proof that the Rhino viewport is framed, visible or visually correct.");
         return string.Join("\n", lines);
-    }
-    private static IEnumerable<object?> FlattenOutputValues(object? value)
-    {
-        // Strings are enumerable but are treated as single values, not split into characters.
-        if (value is System.Collections.IEnumerable enumerable and not string)
-            foreach (object? item in enumerable) foreach (object? nested in FlattenOutputValues(item)) yield return nested;
-        else yield return value;
     }
     private static bool TryBuildOutputBoundingBox(IReadOnlyList<Rhino.Geometry.GeometryBase> geometry, IReadOnlyList<Rhino.Geometry.Point3d> points, out string summary)
     {

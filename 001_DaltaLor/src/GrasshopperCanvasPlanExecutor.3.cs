@@ -15,7 +15,7 @@ internal static partial class GrasshopperCanvasPlanExecutor
         CanvasPlanOperation operation,
         Dictionary<string, IGH_DocumentObject> aliases,
         List<CanvasObjectReservation> reservations,
-        IReadOnlySet<string> groupedCreationRefs,
+        ISet<string> groupedCreationRefs,
         HashSet<IGH_DocumentObject> deferredPlacement,
         CanvasExecutionEffects effects,
         Func<IGH_DocumentObject, JsonElement, double?, double?, int?, bool>? setControlValue)

@@ -11,7 +11,6 @@ using DaltaLor.Runtime;
 using GH_IO.Serialization;
 using Rhino;
 using Rhino.Geometry;
-using DaltaLor.Widgets;
 
 namespace DaltaLor;
 
