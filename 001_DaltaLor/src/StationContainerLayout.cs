@@ -241,7 +241,7 @@ namespace DaltaLor
             (station as DaltaLorStationComponent)?.Presentation ??
             StationPresentationOptions.Legacy(
                 true,
-                StationControlLayoutMode.DuplexSpatial);
+                StationControlLayoutMode.MainAndStation);
 
         /// <summary>
         /// Only the listed geometry parameter types can be mirrored; any other source type throws.

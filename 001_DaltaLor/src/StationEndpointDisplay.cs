@@ -68,6 +68,30 @@ namespace DaltaLor
             options.HideLocalValueWires ? CrossWire(type) : GH_ParamWireDisplay.faint;
 
         /// <summary>
+        /// Re-applies the wire display of a Station's endpoint containers: input containers take
+        /// the cross wire, the Station inputs they feed and the output containers the local wire.
+        /// </summary>
+        internal static void Apply(
+            IReadOnlyList<IGH_Param> parameters,
+            GH_Component station,
+            StationDefinition definition,
+            StationPresentationOptions options)
+        {
+            foreach (var (port, side) in definition.Inputs.Select(p => (p, "input"))
+                .Concat(definition.Outputs.Select(p => (p, "output"))))
+            {
+                var marker = StationContainerPolicy.Description(station.InstanceGuid, side, port.Id);
+                foreach (var container in parameters.Where(p => p.Description == marker))
+                {
+                    if (side == "output") { container.WireDisplay = LocalWire(port.Type, options); continue; }
+                    container.WireDisplay = CrossWire(port.Type);
+                    foreach (var input in station.Params.Input.Where(i => i.Sources.Contains(container)))
+                        input.WireDisplay = LocalWire(port.Type, options);
+                }
+            }
+        }
+
+        /// <summary>
         /// Throws for parameter types missing from the label table.
         /// </summary>
         internal static string TypedName(IGH_Param parameter, string name)

@@ -36,7 +36,7 @@ internal static class StationModuleLayout
     }
 
     private static GH_Group[] OverflowGroups(IReadOnlyList<GH_Group> groups, StationPresentationOptions options)
-        => options.Controls != StationControlLayoutMode.FinalVertical || groups.Sum(g => Bounds(g).Height + 36) <= 420
+        => options.Controls != StationControlLayoutMode.MainAndStation || groups.Sum(g => Bounds(g).Height + 36) <= 420
             ? Array.Empty<GH_Group>()
             : groups.Where(g => g.Description.Contains(":tier:secondary:", StringComparison.Ordinal)).ToArray();
 
@@ -50,7 +50,7 @@ internal static class StationModuleLayout
     internal static StationPresentationOptions DocumentOptions(GH_Document document)
         => document.Objects.OfType<DaltaLorAgentStartV3Component>()
             .Select(start => start.Presentation)
-            .DefaultIfEmpty(StationPresentationOptions.Legacy(false, StationControlLayoutMode.Auto))
+            .DefaultIfEmpty(StationPresentationOptions.Legacy(false, StationControlLayoutMode.FileStart))
             .Single();
 
     /// <summary>
@@ -253,7 +253,7 @@ internal static class StationModuleLayout
             if (title is not null) titleHeight += Bounds(title).Height + 32;
             // Only half the topology height lies above the midline.
             var reserve = topologyHeight / 2 + titleHeight;
-            if (station.Presentation.Flow == StationFlowLayout.Vertical && title is not null)
+            if (station.Presentation.Flow == StationFlowLayout.Straight && title is not null)
                 reserve = Math.Max(reserve, StationModuleLayoutPlanner.HeaderReserve(station.Presentation.Controls));
             // Each module needs its header reserve above the midline, and nothing may rise above y
             // = 100. Example: a reserve of 300 forces the row to at least 400.
@@ -267,7 +267,7 @@ internal static class StationModuleLayout
                 if (sourceTitle is not null) sharedHeaderHeight = Math.Max(sharedHeaderHeight, Bounds(source).Top + Bounds(source).Height / 2 - Bounds(sourceTitle).Top);
             }
             // In vertical flow a Station never sits above an unmoved source's midline.
-            if (station.Presentation.Flow == StationFlowLayout.Vertical)
+            if (station.Presentation.Flow == StationFlowLayout.Straight)
                 row = Math.Max(row, SourceStations(station).Where(source => !stations.Contains(source))
                     .Select(source => Bounds(source).Top + Bounds(source).Height / 2).DefaultIfEmpty(row).Max());
         }
@@ -275,7 +275,7 @@ internal static class StationModuleLayout
         var clusterOrigin = FileStartOrigin(document);
         // Moving the row down by one OffsetSpan keeps a lane at -OffsetSpan at least as low as the
         // row computed before.
-        if (stationOrder.Any(station => station.Presentation.Flow == StationFlowLayout.Waypoint)) row += OffsetSpan;
+        if (stationOrder.Any(station => station.Presentation.Flow == StationFlowLayout.Offset)) row += OffsetSpan;
         var vertical = 0;
         foreach (var station in stationOrder)
         {
@@ -314,19 +314,19 @@ internal static class StationModuleLayout
             // On a fresh layout, a Station belonging to a workflow aligns to the base row of the
             // earliest earlier step that is not moving.
             float? alignedRow = fresh ? WorkflowRow(document, station, stations) : null;
-            if (options.Flow == StationFlowLayout.Vertical && sources.Length != 0 && alignedRow is null)
+            if (options.Flow == StationFlowLayout.Straight && sources.Length != 0 && alignedRow is null)
                 row = Math.Max(row, sources.Max(source => Bounds(source).Top + Bounds(source).Height / 2));
             var targetRow = alignedRow ?? row;
             // Cascade flow ignores the aligned row and steps 180 px below the lowest source
             // midline (or stays on the row when there are no sources).
-            center.Y = options.Flow == StationFlowLayout.Cascade
+            center.Y = options.Flow == StationFlowLayout.Stepped
                 ? Math.Max(row, sources.Select(source => Bounds(source).Top + Bounds(source).Height / 2 + 180).DefaultIfEmpty(row).Max())
                 : targetRow;
             // fixedRow tells the planner that the vertical position is pinned to the workflow row.
-            var fixedRow = alignedRow is not null && options.Flow != StationFlowLayout.Cascade;
+            var fixedRow = alignedRow is not null && options.Flow != StationFlowLayout.Stepped;
             StationModulePlacement Plan() => StationModuleLayoutPlanner.Plan(center, stationBox.Size, railSize, controlSize, options, stateSize, titleSize, sharedHeaderHeight, extraSize, fixedRow);
             var plan = Plan();
-            if (options.Controls is StationControlLayoutMode.Auto or StationControlLayoutMode.FinalVertical)
+            if (options.Controls is StationControlLayoutMode.FileStart or StationControlLayoutMode.MainAndStation)
             {
                 // In Auto and FinalVertical modes the module must start right of the control
                 // column: the start origin X plus the widest control group (360 when none exist)
@@ -359,7 +359,7 @@ internal static class StationModuleLayout
             // Waypoint flow puts each Station on a lane above, on or below the shared row. The
             // lane offset is stored so that later calls can recover the base row (see WorkflowRow
             // and PlaceFrontControlViews).
-            if (options.Flow == StationFlowLayout.Waypoint)
+            if (options.Flow == StationFlowLayout.Offset)
             {
                 // LayoutStep is 1-based, so step 1 maps to ordinal 0 (lane 0). Stations without a
                 // step use their position in this call instead.
@@ -401,7 +401,7 @@ internal static class StationModuleLayout
             foreach (var group in groupList)
             {
                 PointF target;
-                if (options.Controls == StationControlLayoutMode.Auto)
+                if (options.Controls == StationControlLayoutMode.FileStart)
                 {
                     // Auto mode stacks groups in one column at the start origin with a 40 px gap,
                     // skipping reserved space. Each placed group is reserved so the next one does
@@ -416,7 +416,7 @@ internal static class StationModuleLayout
                         controlTop + block.Top);
                 }
                 MoveGroup(document, group, target);
-                if (options.Controls == StationControlLayoutMode.Auto) reserved.Add(Bounds(group));
+                if (options.Controls == StationControlLayoutMode.FileStart) reserved.Add(Bounds(group));
             }
             if (state is not null && plan.StateControls is RectangleF stateControls) MoveGroup(document, state, stateControls.Location);
             if (plan.ExtraControls is RectangleF extra)
@@ -440,7 +440,7 @@ internal static class StationModuleLayout
             // In Auto mode the control groups live in the shared column and are already reserved,
             // so they are left out of this module's measured extent.
             var members = Members(document, station, groups[station]).Where(item =>
-                options.Controls != StationControlLayoutMode.Auto
+                options.Controls != StationControlLayoutMode.FileStart
                 || (!(item is GH_Group candidate && groups[station].Contains(candidate))
                     && !groups[station].SelectMany(owned => GroupObjects(document, owned)).Contains(item))).ToArray();
             var actual = Union(members.Select(Bounds));
@@ -542,7 +542,7 @@ internal static class StationModuleLayout
         if (!options.StationTitle)
         {
             foreach (var group in groups) document.RemoveObject(group, false);
-            foreach (var title in titles) document.RemoveObject(title, false);
+            foreach (var managed in titles) document.RemoveObject(managed, false);
             return;
         }
         var text = StationModuleLayoutPlanner.DisplayTitle(station.NickName);
@@ -589,7 +589,7 @@ internal static class StationModuleLayout
             // Secondary titles keep their text; other groups are titled by mode.
             title.Text = title.NickName = group.Description.Contains(":tier:secondary:", StringComparison.Ordinal)
                 ? title.Text
-                : station.Presentation.Controls == StationControlLayoutMode.FinalVertical
+                : station.Presentation.Controls == StationControlLayoutMode.MainAndStation
                     ? StationModuleLayoutPlanner.DisplayTitle(station.NickName) + " Hauptparameter" : visible;
             title.Font = new Font(FontFamily.GenericSansSerif, 25);
             title.Attributes.ExpireLayout(); title.Attributes.PerformLayout();
@@ -943,7 +943,7 @@ internal static class StationModuleLayout
 
     private static void PrepareControlViews(GH_Document document, DaltaLorStationComponent station, List<GH_Group> groups)
     {
-        var final = station.Presentation.Controls == StationControlLayoutMode.FinalVertical;
+        var final = station.Presentation.Controls == StationControlLayoutMode.MainAndStation;
         var front = FrontObjects(document, station).ToArray();
         var navigation = LocalNavigation(document, station).ToArray();
         // Return navigation must be either absent or exactly one jump plus one label.
@@ -1126,7 +1126,7 @@ internal static class StationModuleLayout
                 var top = title is null ? Bounds(station).Top : Bounds(title).Top;
                 // Subtracting the lane offset aligns front groups with the base row, not with the
                 // lane.
-                if (station.Presentation?.Flow == StationFlowLayout.Waypoint) top -= station.LayoutLaneOffset;
+                if (station.Presentation?.Flow == StationFlowLayout.Offset) top -= station.LayoutLaneOffset;
                 origin.Y = Math.Max(origin.Y, top);
                 var target = StationControlLayoutPolicy.PlaceColumn(origin, Bounds(group).Size, reserved);
                 MoveGroup(document, group, target.Location); reserved.Add(Bounds(group)); origin.Y = target.Bottom + 40;
