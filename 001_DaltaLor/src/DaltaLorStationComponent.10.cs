@@ -263,7 +263,7 @@ namespace DaltaLor { public partial class DaltaLorStationComponent : GH_Componen
             }
             // The retained source is used only when the last receipt failed for exactly the file
             // now on disk. A newer edit is loaded normally instead.
-            if (proof.Status != StationReloadReceiptStatus.Failed ||
+            if (proof.Status != StationReloadReceiptStatus.RolledBack ||
                 !proof.CandidateSha256.Equals(fileSha, StringComparison.OrdinalIgnoreCase)) return false;
             // The manifest must record the same content hash the receipt says was restored. Single
             // throws if this instance is missing from the manifest or listed twice.
@@ -325,7 +325,7 @@ namespace DaltaLor { public partial class DaltaLorStationComponent : GH_Componen
                 _pendingExternalReloadExecution = new PendingExternalReloadExecution(fingerprint, oldSha, changes, null, null, trigger);
                 // The receipt is written as Prepared. Activation waits for the full solution,
                 // which finishes the reload once it ends.
-                WriteReloadReceipt(StationReloadReceiptStatus.Prepared, fingerprint, true, true, true, false, changes,
+                WriteReloadReceipt(StationReloadReceiptStatus.PendingExecution, fingerprint, true, true, true, false, changes,
                     "Compiled candidate staged; activation awaits the complete Grasshopper solution.", trigger, oldSha, "");
                 BindStationFileMonitor(_layout, fingerprint); SetCanvasStatus("Validating reload");
             }

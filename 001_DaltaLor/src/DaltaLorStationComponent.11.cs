@@ -78,13 +78,13 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
             {
                 // The manifest and the active-state record are written before the host commit. An
                 // exception here still falls through to the full rollback below.
-                ProjectManifestStore.UpsertStation(_layout!, _station!.Definition, InstanceGuid, sourceContentSha256: verified.CandidateSha);
+                ProjectManifestStore.UpsertStation(_layout!, _station!.Definition, InstanceGuid, stationContentSha256: verified.CandidateSha);
                 StationActiveStateStore.Save(_layout!.StationFilePath, verified.CandidateSha, _station);
                 verified.Adapter.CommitTransaction();
                 hostCommitEntered = true;
                 if (verified.Grant is not null)
                     StationStructuralEditGrantStore.CompleteSuccess(_layout!.StationFilePath, verified.Grant);
-                WriteReloadReceipt(StationReloadReceiptStatus.Accepted, verified.CandidateSha,
+                WriteReloadReceipt(StationReloadReceiptStatus.Activated, verified.CandidateSha,
                     true, true, true, true, verified.Changes,
                     $"Complete first solution passed ({verified.Executions} execution(s)); Station activation committed.",
                     verified.Trigger, verified.SourceSha, AggregateReloadOutputs());
@@ -103,7 +103,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
                     // Further recovery is blocked because the host state is committed but the
                     // receipts and grant may not match it.
                     _reloadRecoveryBlocked = true; verified.PreviousCompiled.Dispose();
-                    WriteReloadReceipt(StationReloadReceiptStatus.Unknown, verified.CandidateSha,
+                    WriteReloadReceipt(StationReloadReceiptStatus.OutcomeUnknown, verified.CandidateSha,
                         true, true, true, false, verified.Changes,
                         failure + " Host commit finished but its final bookkeeping did not; do not retry.",
                         verified.Trigger, verified.SourceSha, "");
@@ -137,7 +137,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
                 FullStationCandidate.ComputeSourceSha256(verified.Previous.Markdown)));
             var beforeJson = JsonSerializer.Serialize(verified.Snapshot.Snapshot);
             if (restoredJson != beforeJson) throw new InvalidOperationException("Restored Station parameters or wires differ from the captured source.");
-            ProjectManifestStore.UpsertStation(_layout!, verified.Previous.Definition, InstanceGuid, sourceContentSha256: verified.SourceSha);
+            ProjectManifestStore.UpsertStation(_layout!, verified.Previous.Definition, InstanceGuid, stationContentSha256: verified.SourceSha);
             StationActiveStateStore.Save(_layout!.StationFilePath, verified.SourceSha, verified.Previous);
             restored = true;
         }
@@ -146,7 +146,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
         // evidence is inspected.
         _reloadRecoveryBlocked = !restored;
         _loadError = restored ? "Reload rejected; previous Station and connections restored." : "Reload outcome unknown; stop and inspect the saved evidence.";
-        WriteReloadReceipt(restored ? StationReloadReceiptStatus.RolledBack : StationReloadReceiptStatus.Unknown,
+        WriteReloadReceipt(restored ? StationReloadReceiptStatus.RolledBack : StationReloadReceiptStatus.OutcomeUnknown,
             verified.CandidateSha, true, true, true, false, verified.Changes, failure,
             verified.Trigger, verified.SourceSha, "");
         SetCanvasStatus(restored ? "Reload rolled back" : "Reload outcome unknown");
@@ -182,7 +182,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
         _compiledStation?.Dispose();
         _compiledStation = compiled; _station = parsed; _loadedStationContentSha256 = fingerprint;
         _loadError = null; _lastRuntimeError = null; _structuralReloadPending = null;
-        ProjectManifestStore.UpsertStation(_layout, parsed.Definition, InstanceGuid, sourceContentSha256: fingerprint);
+        ProjectManifestStore.UpsertStation(_layout, parsed.Definition, InstanceGuid, stationContentSha256: fingerprint);
         StationActiveStateStore.Save(path, fingerprint, parsed);
         BindStationFileMonitor(_layout, fingerprint);
         ExpireSolution(false);

@@ -33,7 +33,7 @@ namespace DaltaLor
             });
             global::Grasshopper.Kernel.GH_DocumentObject.Menu_AppendItem(menu, "Sync current serializable inputs to station.md", delegate
             {
-                SyncCurrentInputDefaultsToStationFile(showSuccessMessage: true);
+                SyncCurrentInputDefaultsToStationFile(reportToCanvas: true);
             }, _layout != null && _station != null);
             global::Grasshopper.Kernel.GH_DocumentObject.Menu_AppendItem(menu, "Save station state", delegate
             {
@@ -88,29 +88,29 @@ namespace DaltaLor
                 // Switching to synchronous keeps Local Compute as the target if it was chosen; any
                 // other target falls back to the current Rhino, since the local worker only runs
                 // asynchronously.
-                WriteExecutionProfile(new StationExecutionProfile("sync", executionProfile.Target.Equals("local_compute", StringComparison.Ordinal) ? "local_compute" : "current_rhino", executionProfile.TimeoutSeconds, isDefault: false));
+                WriteExecutionProfile(new StationExecutionProfile("sync", executionProfile.Target.Equals("local_compute", StringComparison.Ordinal) ? "local_compute" : "current_rhino", executionProfile.TimeoutSeconds, MigratedFromLegacy: false));
             });
             AppendExecutionChoice(schedulingMenu, "Asynchronous", executionProfile.Scheduling.Equals("async", StringComparison.Ordinal), enabled: true, delegate
             {
                 // Switching to asynchronous keeps Local Compute if chosen; otherwise the run moves
                 // to the local worker, since the current Rhino target only runs synchronously.
-                WriteExecutionProfile(new StationExecutionProfile("async", executionProfile.Target.Equals("local_compute", StringComparison.Ordinal) ? "local_compute" : "local_worker", executionProfile.TimeoutSeconds, isDefault: false));
+                WriteExecutionProfile(new StationExecutionProfile("async", executionProfile.Target.Equals("local_compute", StringComparison.Ordinal) ? "local_compute" : "local_worker", executionProfile.TimeoutSeconds, MigratedFromLegacy: false));
             });
             ToolStripMenuItem targetMenu = new ToolStripMenuItem("Execution target");
             executionMenu.DropDownItems.Add(targetMenu);
             AppendExecutionChoice(targetMenu, "Current Rhino", executionProfile.Target.Equals("current_rhino", StringComparison.Ordinal), enabled: true, delegate
             {
-                WriteExecutionProfile(new StationExecutionProfile("sync", "current_rhino", executionProfile.TimeoutSeconds, isDefault: false));
+                WriteExecutionProfile(new StationExecutionProfile("sync", "current_rhino", executionProfile.TimeoutSeconds, MigratedFromLegacy: false));
             });
             AppendExecutionChoice(targetMenu, "Local Rhino worker", executionProfile.Target.Equals("local_worker", StringComparison.Ordinal), enabled: true, delegate
             {
-                WriteExecutionProfile(new StationExecutionProfile("async", "local_worker", executionProfile.TimeoutSeconds, isDefault: false));
+                WriteExecutionProfile(new StationExecutionProfile("async", "local_worker", executionProfile.TimeoutSeconds, MigratedFromLegacy: false));
             });
             AppendExecutionChoice(targetMenu, "Local Rhino Compute", executionProfile.Target.Equals("local_compute", StringComparison.Ordinal), CanUseLocalCompute(), delegate
             {
                 // Local Compute keeps whichever scheduling is active, because it supports both
                 // modes.
-                WriteExecutionProfile(new StationExecutionProfile(executionProfile.Scheduling, "local_compute", executionProfile.TimeoutSeconds, isDefault: false));
+                WriteExecutionProfile(new StationExecutionProfile(executionProfile.Scheduling, "local_compute", executionProfile.TimeoutSeconds, MigratedFromLegacy: false));
             });
             AppendExecutionChoice(targetMenu, "Remote Rhino Compute (planned)", executionProfile.Target.Equals("remote_compute", StringComparison.Ordinal), enabled: false, delegate
             {
@@ -266,7 +266,7 @@ namespace DaltaLor
                 // Without a loaded station this default is shown: synchronous in the current Rhino
                 // with a 120-second timeout, marked as default so it is not treated as an explicit
                 // setting.
-                return new StationExecutionProfile("sync", "current_rhino", 120, isDefault: true);
+                return new StationExecutionProfile("sync", "current_rhino", 120, MigratedFromLegacy: true);
             }
             return ExecutionContract.Resolve(_station.Definition.ExecutionMode, _station.Definition.Execution);
         }
@@ -316,7 +316,7 @@ namespace DaltaLor
                 // Clearing the last error after a success lets the next identical failure be
                 // logged again.
                 _lastRuntimeError = null;
-                CompletePendingExternalReloadExecution(passed: true, "Station candidate activated and completed one synchronous Station execution with a valid output contract and no runtime exception. A visual geometry check is still required.", context.Outputs);
+                CompletePendingExternalReloadExecution(success: true, "Station candidate activated and completed one synchronous Station execution with a valid output contract and no runtime exception. A visual geometry check is still required.", context.Outputs);
                 SetCanvasStatus(ResolveSolveStatus(projectStatus, "Ready"));
             }
             catch (Exception ex)
@@ -331,7 +331,7 @@ namespace DaltaLor
                     WriteStationLog(StationLogLevel.Error, text);
                     _lastRuntimeError = text;
                 }
-                CompletePendingExternalReloadExecution(passed: false, text, null);
+                CompletePendingExternalReloadExecution(success: false, text, null);
                 SetCanvasStatus("Runtime error");
             }
         }
@@ -355,7 +355,7 @@ namespace DaltaLor
                 }
                 WriteStationLog(StationLogLevel.Information, "Synchronous Local Compute job " + job.JobId + " completed successfully.");
                 _lastRuntimeError = null;
-                CompletePendingExternalReloadExecution(passed: true, "Station candidate activated and completed one synchronous Local Compute execution with a valid output contract and no runtime exception. A visual geometry check is still required.", result.Outputs);
+                CompletePendingExternalReloadExecution(success: true, "Station candidate activated and completed one synchronous Local Compute execution with a valid output contract and no runtime exception. A visual geometry check is still required.", result.Outputs);
                 SetCanvasStatus(ResolveSolveStatus(projectStatus, "Compute ready"));
             }
             catch (OperationCanceledException) when (job != null)
@@ -364,7 +364,7 @@ namespace DaltaLor
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, timedOutJob.ErrorMessage);
                 WriteStationLog(StationLogLevel.Warning, "Synchronous Local Compute job " + job.JobId + " timed out.");
                 _lastRuntimeError = timedOutJob.ErrorMessage;
-                CompletePendingExternalReloadExecution(passed: false, timedOutJob.ErrorMessage, null);
+                CompletePendingExternalReloadExecution(success: false, timedOutJob.ErrorMessage, null);
                 SetCanvasStatus("Compute timed out");
             }
             catch (Exception ex)
@@ -376,7 +376,7 @@ namespace DaltaLor
                     WriteStationLog(StationLogLevel.Error, text);
                     _lastRuntimeError = text;
                 }
-                CompletePendingExternalReloadExecution(passed: false, text, null);
+                CompletePendingExternalReloadExecution(success: false, text, null);
                 SetCanvasStatus("Compute error");
             }
         }

@@ -658,7 +658,7 @@ namespace DaltaLor
             {
                 WriteStationLog(StationLogLevel.Warning, notice.Message);
                 WriteReloadReceipt(
-                    StationReloadReceiptStatus.Inconclusive,
+                    StationReloadReceiptStatus.WatcherWarning,
                     notice.Fingerprint,
                     false,
                     false,
@@ -794,7 +794,7 @@ namespace DaltaLor
                         "The new station.md parsed and compiled successfully, but changes connectors, frontmatter or other structure. The last working Station remains active. Review wires, then use the component menu command 'Review & Reload station.md' to apply explicitly.";
                     WriteStationLog(StationLogLevel.Warning, _structuralReloadPending);
                     WriteReloadReceipt(
-                        StationReloadReceiptStatus.PendingReview,
+                        StationReloadReceiptStatus.StructuralReviewRequired,
                         currentFingerprint,
                         true,
                         true,
@@ -837,7 +837,7 @@ namespace DaltaLor
                         currentFingerprint,
                         null);
                     WriteReloadReceipt(
-                        StationReloadReceiptStatus.Accepted,
+                        StationReloadReceiptStatus.Activated,
                         currentFingerprint,
                         true,
                         true,
@@ -979,7 +979,7 @@ namespace DaltaLor
                 // longer needed and is disposed here.
                 previousCompiledStation?.Dispose();
                 WriteReloadReceipt(
-                    StationReloadReceiptStatus.Accepted,
+                    StationReloadReceiptStatus.Activated,
                     notice.Fingerprint,
                     true,
                     true,

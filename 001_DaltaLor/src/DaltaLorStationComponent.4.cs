@@ -14,8 +14,8 @@ public partial class DaltaLorStationComponent
             _layout.StationFilePath, loadedFingerprint, candidate, notice.Fingerprint);
         // A missing grant is tolerated only while the component still shows the pristine template,
         // in which case the candidate activates as the first definition without confirmation.
-        bool firstExecution = acquired.State == StationStructuralEditGrantAcquireState.NoGrant && CanInitializeFirstDefinition(loadedStation);
-        if (acquired.State == StationStructuralEditGrantAcquireState.NoGrant && !firstExecution) return false;
+        bool firstExecution = acquired.State == StationStructuralEditGrantAcquireState.Missing && CanInitializeFirstDefinition(loadedStation);
+        if (acquired.State == StationStructuralEditGrantAcquireState.Missing && !firstExecution) return false;
         // Any grant state other than NoGrant must be an acquired grant; a rejected or stale grant
         // is an error, not a silent skip.
         if (!firstExecution && (!acquired.IsAcquired || acquired.Grant is null))
@@ -56,7 +56,7 @@ public partial class DaltaLorStationComponent
                 redo ? "Redo structural Station edit" : "Undo structural Station edit"));
         FullStationHostExecutionResult execution = FullStationHostTransactionExecutor.Execute(
             loadedStation, transactionCandidate, receipt, sourceSha, adapter,
-            preCommit: () =>
+            beforeCommit: () =>
             {
                 // The fingerprint is checked once more inside the transaction, just before commit,
                 // to close the window between compile and commit.
@@ -64,7 +64,7 @@ public partial class DaltaLorStationComponent
                     throw new IOException("station.md changed before the confirmed host transaction could commit.");
                 EnsureAutoInputUi(document, candidate.Definition);
                 ProjectManifestStore.UpsertStation(_layout, candidate.Definition, InstanceGuid,
-                    updatedUtc: null, notice.Fingerprint);
+                    clock: null, notice.Fingerprint);
             },
             rollbackCommit: () => StationDocumentStore.WriteAtomically(manifestPath, manifestBefore));
         if (execution.State != FullStationHostExecutionState.Committed)
@@ -92,7 +92,7 @@ public partial class DaltaLorStationComponent
         else
         {
             _pendingExternalReloadExecution = null;
-            WriteReloadReceipt(StationReloadReceiptStatus.Succeeded, notice.Fingerprint,
+            WriteReloadReceipt(StationReloadReceiptStatus.Activated, notice.Fingerprint,
                 true, true, true, true, summary,
                 "Confirmed structural candidate activated transactionally. Its asynchronous execution still requires a later runtime and visual check.",
                 sourceFingerprint: loadedFingerprint);
@@ -195,7 +195,7 @@ public partial class DaltaLorStationComponent
                     if (_layout is null || _station is null)
                         throw new InvalidOperationException("The Station layout disappeared before activation commit.");
                     ProjectManifestStore.UpsertStation(_layout, _station.Definition, InstanceGuid,
-                        sourceFingerprint: pending.CandidateFingerprint);
+                        stationContentSha256: pending.CandidateFingerprint);
                     // The previous build is disposed only after the manifest commit succeeds, so a
                     // failed commit can still roll back to it.
                     pending.PreviousCompiledStation.Dispose();
@@ -217,7 +217,7 @@ public partial class DaltaLorStationComponent
             }
         }
         WriteReloadReceipt(
-            success ? StationReloadReceiptStatus.Succeeded : StationReloadReceiptStatus.ActivationFailed,
+            success ? StationReloadReceiptStatus.Activated : StationReloadReceiptStatus.RolledBack,
             pending.CandidateFingerprint, true, true, true, success,
             pending.ChangeSummary, diagnostic, pending.Trigger,
             pending.SourceFingerprint, success ? BuildOutputSummary(outputs) : string.Empty);
@@ -249,7 +249,7 @@ public partial class DaltaLorStationComponent
         if (pending.PreviousStation is not null && pending.PreviousCompiledStation is not null)
             RollBackPendingCandidate(pending);
         WriteReloadReceipt(
-            StationReloadReceiptStatus.ActivationFailed, pending.CandidateFingerprint,
+            StationReloadReceiptStatus.RuntimeError, pending.CandidateFingerprint,
             true, true, true, false, pending.ChangeSummary,
             "The candidate was superseded before its first execution could commit. Consult the active source; this receipt alone does not prove a full rollback.",
             pending.Trigger, pending.SourceFingerprint);
@@ -283,10 +283,10 @@ public partial class DaltaLorStationComponent
             StationReloadReceiptStore.Save(_layout, new StationReloadReceipt(
                 status, DateTimeOffset.UtcNow, trigger, _station?.Definition.StationId ?? InstanceGuid.ToString("D"), _layout.StationFilePath,
                 sourceFingerprint ?? _loadedStationContentSha256 ?? string.Empty, candidateFingerprint, parserPassed, interfacePassed, compilerPassed,
-                reloadActivated, changeSummary, diagnostic, ActiveExecutionActionPaths: true, OutputSummary: outputSummary));
+                reloadActivated, changeSummary, diagnostic, VisualCheckRequired: true, OutputSummary: outputSummary));
             // Active state is not saved during a verified reload or a blocked verification,
             // because the active station is not yet confirmed.
-            if (_station is not null && _verifiedReload is null && status != StationReloadReceiptStatus.VerificationBlocked)
+            if (_station is not null && _verifiedReload is null && status != StationReloadReceiptStatus.OutcomeUnknown)
                 StationActiveStateStore.Save(_layout.StationFilePath, _loadedStationContentSha256 ?? "", _station);
             // Any activated non-template station ends first-definition mode; an activated template
             // keeps it open.

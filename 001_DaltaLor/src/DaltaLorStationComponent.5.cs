@@ -40,7 +40,7 @@ namespace DaltaLor
                     // area has a destination even if the project folders were deleted meanwhile.
                     DaltaLorProjectBootstrap.Ensure(removedLayout);
                     _layout = removedLayout;
-                    WriteStationLog(StationLogLevel.Info, "Component removed from canvas; moving its station folder from active to removed.");
+                    WriteStationLog(StationLogLevel.Information, "Component removed from canvas; moving its station folder from active to removed.");
                     StationFolderLifecycle.Archive(removedLayout);
                     ProjectManifestStore.RemoveStation(removedLayout, InstanceGuid);
                 }
@@ -188,7 +188,7 @@ namespace DaltaLor
                     nextFingerprint = StationFileFingerprint.ComputeSha256(candidateLayout.StationFilePath);
                     if (!string.Equals(stationFingerprint0, nextFingerprint, StringComparison.OrdinalIgnoreCase))
                         throw new IOException("station.md changed while it was being reloaded; retry the reload.");
-                    ProjectManifestStore.UpsertStation(candidateLayout, parsed.Definition, InstanceGuid, stationFileFingerprint: stationFingerprint0);
+                    ProjectManifestStore.UpsertStation(candidateLayout, parsed.Definition, InstanceGuid, stationContentSha256: stationFingerprint0);
                 }
                 catch
                 {
@@ -248,12 +248,12 @@ namespace DaltaLor
                                 StationFileBootstrapAction.CreatedDefault => "Created default station.md and reloaded",
                                 _ => "Reloaded"
                             };
-                WriteStationLog(StationLogLevel.Info, $"{result} '{parsed.Definition.Name}' with {parsed.Definition.Inputs.Count} input(s) and {parsed.Definition.Outputs.Count} output(s).");
+                WriteStationLog(StationLogLevel.Information, $"{result} '{parsed.Definition.Name}' with {parsed.Definition.Inputs.Count} input(s) and {parsed.Definition.Outputs.Count} output(s).");
                 // Any accepted content change on a station that was already working is recorded as
                 // pending human review, and its first solution is tracked for that receipt.
                 if (hadWorkingStation && !stationFingerprint0.Equals(oldWorkingFingerprint, StringComparison.OrdinalIgnoreCase))
                 {
-                    WriteReloadReceipt(StationReloadReceiptStatus.AppliedPendingHuman, stationFingerprint0, true, workDiff?.IsComparable == true, true, true, FormatReloadDiff(workDiff),
+                    WriteReloadReceipt(StationReloadReceiptStatus.PendingExecution, stationFingerprint0, true, workDiff?.IsComparable == true, true, true, FormatReloadDiff(workDiff),
                         "The user explicitly invoked Review & Reload station.md. Compilation completed before any Station name or folder mutation. Visual output and wires still require human verification.", "explicit manual Reload", oldWorkingFingerprint, string.Empty);
                     _pendingExternalReloadExecution = new PendingExternalReloadExecution(stationFingerprint0, oldWorkingFingerprint, FormatReloadDiff(workDiff), null, null, "explicit manual Reload: first solution");
                 }
@@ -266,7 +266,7 @@ namespace DaltaLor
                 WriteStationLog(StationLogLevel.Error, "Reload failed: " + ex.GetType().Name + ": " + ex.Message);
                 // A rejection receipt is written only when a working station exists to be
                 // preserved; the candidate flags show how far the candidate got.
-                if (hadWorkingStation) WriteReloadReceipt(StationReloadReceiptStatus.RejectedPreservingWorkingStation, stationFingerprint ?? string.Empty, candidateParsed, workDiff?.IsComparable == true, candidateCompiled, false, FormatReloadDiff(workDiff), _loadError, "explicit manual Reload");
+                if (hadWorkingStation) WriteReloadReceipt(StationReloadReceiptStatus.Rejected, stationFingerprint ?? string.Empty, candidateParsed, workDiff?.IsComparable == true, candidateCompiled, false, FormatReloadDiff(workDiff), _loadError, "explicit manual Reload");
                 SetCanvasStatus("Reload failed");
             }
             finally

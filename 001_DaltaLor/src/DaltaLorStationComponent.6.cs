@@ -310,7 +310,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
     /// filter is normalized.
     /// </summary>
     internal DaltaLorStationInputSyncSummary SyncCurrentInputDefaultsForProject()
-        => SyncCurrentInputDefaultsToStationFile(commitToCanvas: false, normalizeFilter: true);
+        => SyncCurrentInputDefaultsToStationFile(reportToCanvas: false, throwOnFailure: true);
 
     private string BuildVariantName()
     {
@@ -381,7 +381,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
         if (result.ArchivedDirectoryNames.Count > 0)
         {
             WriteStationLog(
-                StationLogLevel.Info,
+                StationLogLevel.Information,
                 $"Moved {result.ArchivedDirectoryNames.Count} orphaned station folder(s) from active to removed: " +
                 string.Join(", ", result.ArchivedDirectoryNames));
         }

@@ -79,7 +79,7 @@ namespace DaltaLor
 
             var resolution = StationProjectInputResolver.Resolve(_layout, _station.Definition.Inputs);
             // Builds a copy, so the caller's dictionary is never changed.
-            var inputs = new Dictionary<string, object>(canvasInputs, StringComparer.OrdinalIgnoreCase);
+            var inputs = canvasInputs.ToDictionary(entry => entry.Key, entry => entry.Value, StringComparer.OrdinalIgnoreCase);
             foreach (var entry in resolution.Values)
             {
                 inputs[entry.Key] = entry.Value;
