@@ -63,7 +63,7 @@ namespace DaltaLor
             state.Owner = new WeakReference<DaltaLorSettingsComponent>(owner);
             foreach (var component in document.Objects.OfType<DaltaLorAgentStartV3Component>())
             {
-                component.ApplySettings(settings, restoreLookFallbacks: false);
+                component.ApplySettings(settings, forceRefresh: false);
             }
         }
 
@@ -85,7 +85,7 @@ namespace DaltaLor
             state.Owner = null;
             foreach (var component in document.Objects.OfType<DaltaLorAgentStartV3Component>())
             {
-                component.ApplySettings(state.Settings, restoreLookFallbacks: true);
+                component.ApplySettings(state.Settings, forceRefresh: true);
             }
         }
 

@@ -267,7 +267,7 @@ public partial class DaltaLorStationComponent
     private void EnsureCanonicalRegisteredStationPath(ProjectLayout layout)
     {
         ProjectManifest manifest = ProjectManifestStore.Load(layout.ProjectManifestFilePath);
-        ProjectStationManifestEntry[] matches = manifest.Stations.Where(IsThisStationEntry).ToArray();
+        ProjectStationManifestEntry[] matches = manifest.Stations.Where(IsOwnStationEntry).ToArray();
         // Zero or several matches both fail, because an ambiguous entry cannot be reconciled
         // automatically.
         if (matches.Length != 1) throw new InvalidOperationException($"Expected exactly one manifest entry for this Station, found {matches.Length}.");

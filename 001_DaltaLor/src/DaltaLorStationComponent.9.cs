@@ -266,7 +266,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
         // Only manifest entries owned by this component instance are compared. ToDictionary throws
         // if two entries share a parameter id that differs only by case.
         var existing = manifest.Parameters
-            .Where(parameter => string.Equals(parameter.OwnerComponentId, InstanceGuid.ToString("D"), StringComparison.OrdinalIgnoreCase))
+            .Where(parameter => string.Equals(parameter.InstanceId, InstanceGuid.ToString("D"), StringComparison.OrdinalIgnoreCase))
             .ToDictionary(parameter => parameter.ParameterId, StringComparer.OrdinalIgnoreCase);
 
         foreach (var input in _station.Definition.Inputs)
@@ -390,7 +390,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
                     return values.Length == 1
                         && values[0] is not null
                         && values[0].IsValid
-                        && StationScalarValueSerializer.TrySerialize(input.Type, values[0].ScriptVariable(), ref value);
+                        && StationScalarValueSerializer.TrySerialize(input.Type, values[0].ScriptVariable(), out value);
                 }
                 case "list":
                 {
@@ -403,7 +403,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
                     return StationScalarValueSerializer.TrySerializeList(
                         input.Type,
                         values.Select(item => item.ScriptVariable()).ToArray(),
-                        ref value);
+                        out value);
                 }
                 case "tree":
                 {
@@ -429,7 +429,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
                         branches.Add(new StationTreeBranchValue(path.ToArray(), mappedItems));
                     }
 
-                    return StationScalarValueSerializer.TrySerializeTree(input.Type, branches, ref value);
+                    return StationScalarValueSerializer.TrySerializeTree(input.Type, branches, out value);
                 }
                 default:
                     return false;

@@ -108,7 +108,7 @@ namespace DaltaLor
             _createGlobalPreview = false;
             // The filtered preview is switched on in a later scheduled solution, after the current
             // canvas solution has finished.
-            document.ScheduleSolution(1, ActivateFilteredPreviewAfterCanvasSolution);
+            document.ScheduleSolution(1, EnsurePreviewOpacityForDocument);
         }
 
         float IDaltaLorAttachedLayoutProfile.AttachedDefaultsHorizontalGap { get { return 70f; } }
