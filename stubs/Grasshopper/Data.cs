@@ -116,7 +116,7 @@ namespace Grasshopper.Kernel.Types
     public interface IGH_GeometricGoo : IGH_Goo
     {
         BoundingBox Boundingbox { get; }
-        GeometryBase DuplicateGeometry();
+        IGH_GeometricGoo DuplicateGeometry();
         bool LoadGeometry(RhinoDoc doc);
         IGH_GeometricGoo DuplicateGeometricGoo();
     }
@@ -194,9 +194,9 @@ namespace Grasshopper.Kernel.Types
         protected GH_GeometricGoo() { }
         protected GH_GeometricGoo(T value) : base(value) { }
         public abstract BoundingBox Boundingbox { get; }
-        public abstract GeometryBase DuplicateGeometry();
+        public IGH_GeometricGoo DuplicateGeometry() => (IGH_GeometricGoo)Duplicate();
         public bool LoadGeometry(RhinoDoc doc) => true;
-        public IGH_GeometricGoo DuplicateGeometricGoo() => (IGH_GeometricGoo)Duplicate();
+        public IGH_GeometricGoo DuplicateGeometricGoo() => DuplicateGeometry();
         public override bool IsValid => Boundingbox.IsValid;
     }
 
@@ -206,7 +206,6 @@ namespace Grasshopper.Kernel.Types
         public GH_Point(Point3d value) : base(value) { }
         public override string TypeName => "Point";
         public override BoundingBox Boundingbox => new BoundingBox(Value, Value);
-        public override GeometryBase DuplicateGeometry() => new Point(Value);
     }
 
     public sealed class GH_Vector : GH_Goo<Vector3d>
@@ -230,7 +229,6 @@ namespace Grasshopper.Kernel.Types
         public GH_GeometryGoo() { }
         public GH_GeometryGoo(T value) : base(value) { }
         public override BoundingBox Boundingbox => Value?.GetBoundingBox(true) ?? BoundingBox.Empty;
-        public override GeometryBase DuplicateGeometry() => Value?.Duplicate();
         public override IGH_Goo Duplicate() { var copy = (GH_GeometryGoo<T>)MemberwiseClone(); copy.m_value = (T)Value?.Duplicate(); return copy; }
     }
 

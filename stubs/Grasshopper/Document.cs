@@ -22,8 +22,10 @@ namespace Grasshopper.Kernel
     public sealed class GH_DocUndoEventArgs : EventArgs { public GH_DocUndoEventArgs(GH_Document d) { Document = d; } public GH_Document Document { get; } }
 
     /// <summary>A canvas document: objects, wires (through the params), solutions, undo, file path.</summary>
-    public sealed class GH_Document
+    public sealed class GH_Document : IDisposable
     {
+        public static bool EnableSolutions { get; set; } = true;
+        public void Dispose() { foreach (var o in _objects.ToList()) RemoveObject(o, false); }
         private readonly List<IGH_DocumentObject> _objects = new List<IGH_DocumentObject>();
         private readonly List<ScheduleCallback> _scheduled = new List<ScheduleCallback>();
         private readonly HashSet<IGH_ActiveObject> _expired = new HashSet<IGH_ActiveObject>();
@@ -86,8 +88,8 @@ namespace Grasshopper.Kernel
 
         internal void RaiseUndoStateChanged() => UndoStateChanged?.Invoke(this, new GH_DocUndoEventArgs(this));
 
-        public bool AddObject(IGH_DocumentObject obj, bool update) => AddObject(obj, update, _objects.Count);
-        public bool AddObject(IGH_DocumentObject obj, bool update, int index)
+        public bool AddObject(IGH_DocumentObject obj, bool redraw) => AddObject(obj, redraw, _objects.Count);
+        public bool AddObject(IGH_DocumentObject obj, bool redraw, int index)
         {
             if (obj == null || _objects.Contains(obj)) return false;
             if (FindObject(obj.InstanceGuid, true) != null) obj.NewInstanceGuid();
@@ -102,7 +104,7 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public bool RemoveObject(IGH_DocumentObject obj, bool update) => RemoveObjects(new[] { obj }, update) > 0;
+        public bool RemoveObject(IGH_DocumentObject obj, bool redraw) => RemoveObjects(new[] { obj }, redraw) > 0;
         public bool RemoveObject(IGH_Attributes attributes, bool update) => RemoveObject(attributes.GetTopLevel.DocObject, update);
         public int RemoveObjects(IEnumerable<IGH_DocumentObject> objects, bool update)
         {
@@ -169,7 +171,7 @@ namespace Grasshopper.Kernel
         public void NewSolution(bool expireAllObjects)
         {
             if (SolutionState == GH_ProcessStep.Process) { _pending = true; return; }
-            if (!Enabled) return;
+            if (!Enabled || !EnableSolutions) return;
             if (expireAllObjects) ExpireSolution();
             var watch = System.Diagnostics.Stopwatch.StartNew();
             SolutionState = GH_ProcessStep.Process;
@@ -346,6 +348,7 @@ namespace Grasshopper.Kernel
         public Guid LibraryGuid { get; }
         public bool Obsolete { get; }
         public Bitmap Icon { get; }
+        public string Location => Type.Assembly.Location;
         public IGH_DocumentObject CreateInstance() => _create();
     }
 

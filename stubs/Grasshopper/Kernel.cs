@@ -52,6 +52,7 @@ namespace Grasshopper.Kernel
         void DocumentContextChanged(GH_Document document, GH_DocumentContext context);
         bool AppendMenuItems(ToolStripDropDown menu);
         void RecordUndoEvent(string name);
+        void OnObjectChanged(GH_ObjectEventType type);
         event Action<IGH_DocumentObject, GH_ObjectChangedEventArgs> ObjectChanged;
         event Action<IGH_DocumentObject, GH_SolutionExpiredEventArgs> SolutionExpired;
     }
@@ -87,6 +88,7 @@ namespace Grasshopper.Kernel
         void RemoveSource(IGH_Param source);
         void RemoveSource(Guid sourceId);
         void RemoveAllSources();
+        void ClearProxySources();
         GH_ParamAccess Access { get; set; }
         bool Optional { get; set; }
         GH_ParamKind Kind { get; }
@@ -128,6 +130,7 @@ namespace Grasshopper.Kernel
         Guid LibraryGuid { get; }
         bool Obsolete { get; }
         Bitmap Icon { get; }
+        string Location { get; }
         IGH_DocumentObject CreateInstance();
     }
 

@@ -52,6 +52,7 @@ namespace Grasshopper.Kernel
             OnObjectChanged(GH_ObjectEventType.Sources);
         }
         public void RemoveSource(Guid sourceId) { foreach (var s in _sources.Where(s => s.InstanceGuid == sourceId).ToList()) RemoveSource(s); }
+        public void ClearProxySources() { }
         public void RemoveAllSources() { foreach (var s in _sources.ToList()) RemoveSource(s); }
 
         public override void ClearData() { base.ClearData(); m_data.Clear(); }

@@ -234,7 +234,7 @@ namespace Grasshopper.Kernel.Special
     {
         public GH_JumpObject() : base("Jump", "Jump", "Jump to another place on the canvas", "Params", "Util") { }
         public override Guid ComponentGuid => new Guid("e2a1a2b3-6d1c-4a7e-9f3c-7f0b5c2d8e41");
-        public Guid Target { get; set; }
+        public Guid JumpGroup { get; set; }
         public override void CreateAttributes() => m_attributes = new GH_NoteAttributes<GH_JumpObject>(this);
     }
 }
