@@ -88,7 +88,7 @@ namespace Grasshopper.Kernel
 
         internal void RaiseUndoStateChanged() => UndoStateChanged?.Invoke(this, new GH_DocUndoEventArgs(this));
 
-        public bool AddObject(IGH_DocumentObject obj, bool redraw) => AddObject(obj, redraw, _objects.Count);
+        public bool AddObject(IGH_DocumentObject obj, bool update) => AddObject(obj, update, _objects.Count);
         public bool AddObject(IGH_DocumentObject obj, bool redraw, int index)
         {
             if (obj == null || _objects.Contains(obj)) return false;
@@ -104,7 +104,8 @@ namespace Grasshopper.Kernel
             return true;
         }
 
-        public bool RemoveObject(IGH_DocumentObject obj, bool redraw) => RemoveObjects(new[] { obj }, redraw) > 0;
+        public bool RemoveObject(IGH_DocumentObject obj, bool update) => RemoveObjects(new[] { obj }, update) > 0;
+        public bool RemoveObject(IGH_DocumentObject obj, bool redraw, bool isolate = true) => RemoveObject(obj, redraw);
         public bool RemoveObject(IGH_Attributes attributes, bool update) => RemoveObject(attributes.GetTopLevel.DocObject, update);
         public int RemoveObjects(IEnumerable<IGH_DocumentObject> objects, bool update)
         {

@@ -22,7 +22,7 @@ namespace Grasshopper.Kernel.Special
         private decimal Round(decimal v)
         {
             v = Math.Min(Math.Max(v, Math.Min(Minimum, Maximum)), Math.Max(Minimum, Maximum));
-            return Type == GH_SliderAccuracy.Float ? Math.Round(v, DecimalPlaces) : Math.Round(v, 0);
+            return Math.Round(v, Type == GH_SliderAccuracy.Float ? DecimalPlaces : 0, MidpointRounding.AwayFromZero);
         }
         public void FixDomain() { if (Minimum > Maximum) (Minimum, Maximum) = (Maximum, Minimum); if (Type != GH_SliderAccuracy.Float) { Minimum = Math.Round(Minimum); Maximum = Math.Round(Maximum); } }
         public void FixValue() => _value = Round(_value);

@@ -357,7 +357,7 @@ namespace Rhino.Display
             {
                 var layer = o.Attributes.LayerIndex >= 0 && o.Attributes.LayerIndex < _doc.Layers.Count ? _doc.Layers[o.Attributes.LayerIndex] : null;
                 var color = o.Attributes.ColorSource == ObjectColorSource.ColorFromObject || layer == null ? o.Attributes.ObjectColor : layer.Color;
-                var rect = new RectangleF((float)(size.Width * 0.1 + (box.Min.X - all.Min.X) * scale), (float)(size.Height * 0.9 - (box.Max.Y - all.Min.Y) * scale),
+                var rect = new RectangleF((float)((size.Width - all.Diagonal.X * scale) / 2 + (box.Min.X - all.Min.X) * scale), (float)((size.Height + all.Diagonal.Y * scale) / 2 - (box.Max.Y - all.Min.Y) * scale),
                     (float)Math.Max(2, box.Diagonal.X * scale), (float)Math.Max(2, box.Diagonal.Y * scale));
                 using var brush = new SolidBrush(Color.FromArgb(255, color));
                 g.FillEllipse(brush, rect);
