@@ -66,7 +66,7 @@ internal static class PdfReferenceWorker
                 child.Refresh();
                 // Time and memory are checked every 100 ms; breaking either limit throws, and the
                 // finally block then kills the process tree.
-                if (sw.Elapsed.TotalSeconds > 25 || child.WorkingSet64 > 768L << 20)
+                if (sw.Elapsed.TotalSeconds > 25 || WorkingSet(child) > 768L << 20)
                     throw new InvalidDataException("PDF_BUDGET: reader exceeded 25 seconds or 768 MiB; choose a smaller PDF.");
             }
             pump.GetAwaiter().GetResult();
@@ -86,6 +86,13 @@ internal static class PdfReferenceWorker
                 child.WaitForExit();
             }
         }
+    }
+
+    // On Linux the working set of a child that has just exited can't be read any more; it counts as none.
+    private static long WorkingSet(Process child)
+    {
+        try { return child.WorkingSet64; }
+        catch (InvalidOperationException) { return 0; }
     }
 
     internal static int Run(string pageText)
