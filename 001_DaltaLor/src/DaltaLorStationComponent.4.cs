@@ -66,7 +66,7 @@ public partial class DaltaLorStationComponent
                 ProjectManifestStore.UpsertStation(_layout, candidate.Definition, InstanceGuid,
                     clock: null, notice.Fingerprint);
             },
-            rollbackCommit: () => StationDocumentStore.WriteAtomically(manifestPath, manifestBefore));
+            rollbackExternalState: () => StationDocumentStore.WriteAtomically(manifestPath, manifestBefore));
         if (execution.State != FullStationHostExecutionState.Committed)
         { nextCompiled.Dispose(); throw new InvalidOperationException("Confirmed structural host transaction did not commit: " + string.Join(" ", execution.Messages)); }
 
