@@ -103,7 +103,7 @@ namespace Grasshopper.Kernel
         int VolatileDataCount { get; }
         bool AddVolatileData(GH_Path path, int index, object data);
         void AddVolatileDataList(GH_Path path, IEnumerable<object> list);
-        void AddVolatileDataTree(IGH_Structure tree);
+        bool AddVolatileDataTree(IGH_Structure tree);
     }
 
     public interface IGH_Component : IGH_ActiveObject

@@ -105,9 +105,10 @@ namespace Grasshopper.Kernel
             return true;
         }
         public void AddVolatileDataList(GH_Path path, IEnumerable<object> list) { var branch = m_data.EnsurePath(path); foreach (var item in list) branch.Add(Convert(item)); }
-        public void AddVolatileDataTree(IGH_Structure tree)
+        public bool AddVolatileDataTree(IGH_Structure tree)
         {
             for (var i = 0; i < tree.PathCount; i++) AddVolatileDataList(tree.get_Path(i), tree.get_Branch(i).Cast<object>());
+            return true;
         }
 
         public override void CreateAttributes() => m_attributes = new GH_FloatingParamAttributes(this);
