@@ -108,7 +108,33 @@ namespace Rhino.Commands
 
 namespace Rhino.Runtime
 {
-    public abstract class CommonObject { }
+    /// <summary>JSON form {"version","archive3dm","data"}; data is base64 of the stand-in's own archive: type name, then the object's fields.</summary>
+    public abstract class CommonObject
+    {
+        public string ToJSON()
+        {
+            var stream = new MemoryStream();
+            using (var writer = new BinaryWriter(stream)) { writer.Write(GetType().FullName); Write(writer); }
+            return "{\"version\":10000,\"archive3dm\":80,\"data\":\"" + Convert.ToBase64String(stream.ToArray()) + "\"}";
+        }
+
+        public static CommonObject FromJSON(string json)
+        {
+            var data = System.Text.RegularExpressions.Regex.Match(json ?? string.Empty, "\"data\"\\s*:\\s*\"([^\"]+)\"");
+            if (!data.Success) return null;
+            using (var reader = new BinaryReader(new MemoryStream(Convert.FromBase64String(data.Groups[1].Value))))
+            {
+                var type = typeof(CommonObject).Assembly.GetType(reader.ReadString());
+                if (type == null || !typeof(CommonObject).IsAssignableFrom(type)) return null;
+                var obj = (CommonObject)Activator.CreateInstance(type);
+                obj.Read(reader);
+                return obj;
+            }
+        }
+
+        internal virtual void Write(BinaryWriter writer) => throw new NotSupportedException(GetType().Name + " has no archive form in the stand-in.");
+        internal virtual void Read(BinaryReader reader) => throw new NotSupportedException(GetType().Name + " has no archive form in the stand-in.");
+    }
 }
 
 namespace Rhino.DocObjects
