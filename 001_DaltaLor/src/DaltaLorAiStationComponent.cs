@@ -1974,7 +1974,7 @@ public sealed partial class DaltaLorAiStationComponent : DaltaLorStationComponen
                                 policy,
                                 hostPlan,
                                 capture.Snapshot,
-                                receipt: null,
+                                confirmation: null,
                                 expectedFingerprint,
                                 candidateSourceSha256);
                             // Every preview block is appended to the trace only. Nothing in this
@@ -1988,7 +1988,7 @@ public sealed partial class DaltaLorAiStationComponent : DaltaLorStationComponen
                             // The status text is only replaced when at least one change is not
                             // Unchanged. An identical candidate keeps the "candidate received"
                             // status set above.
-                            if (diff.Changes.Any(change => change.Kind != StationCandidateChangeKind.Unchanged))
+                            if (diff.HasChanges)
                             {
                                 _aiStatus = hostPlan.IsMechanicallyComplete
                                     ? "Full Station candidate received. Its live read-only host snapshot, confirmation tier and transaction preflight are visible in LLM Trace. Structural Accept remains disabled."

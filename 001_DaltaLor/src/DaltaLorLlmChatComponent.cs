@@ -148,7 +148,7 @@ public sealed class DaltaLorLlmChatComponent : DaltaLorOllamaComponentBase
         {
             // The conversation is cleared here under the lock rather than through the base call,
             // so it is emptied only while holding _conversationSync.
-            CancelActiveRequest("Conversation cleared; any active request was cancelled.", clearConversation: false);
+            CancelActiveRequest("Conversation cleared; any active request was cancelled.", expireSolution: false);
             lock (_conversationSync)
             {
                 _conversation.Clear();

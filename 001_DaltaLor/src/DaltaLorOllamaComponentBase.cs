@@ -63,10 +63,10 @@ public abstract class DaltaLorOllamaComponentBase : GH_Component
                 scheduledDocument,
                 GuideOutputIndex,
                 "DaltaLor Erklärung & Status",
-                columnOffset: 1,
-                rowOffset: 2,
-                width: 360f,
-                height: 160f);
+                laneIndex: 1,
+                laneCount: 2,
+                panelWidth: 360f,
+                panelHeight: 160f);
             EnsureAnswerPanel(scheduledDocument);
             BeginModelRefresh(scheduledDocument);
             // Expiring afterwards re-solves the component so it picks up the newly wired panels

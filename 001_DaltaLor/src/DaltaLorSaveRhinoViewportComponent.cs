@@ -279,99 +279,44 @@ public sealed class DaltaLorSaveRhinoViewportComponent : GH_Component, IDaltaLor
             await Task.Delay(250).ConfigureAwait(false);
             Rhino.RhinoApp.InvokeOnUiThread(() =>
             {
-                // Process runs outside the try, so an exception from it skips the finally and
-                // leaves the version key in the set, blocking that exact file version until the
-                // key set is cleared.
-                ViewportImportCoordinatorOutcome outcome = workspace.ImportCoordinator.Process(requestPath);
+                bool retryLater = false;
                 try
                 {
-                    switch (outcome)
+                    // The same local, path- and magic-byte-checked import the Agent Start operation
+                    // coordinator uses; importing the same bytes again reports AlreadyImported.
+                    var result = ViewportRenderWorkspaceStore.ImportResult(workspace, requestPath, RenderReturnSourceRegistry.Get(OnPingDocument()));
+                    _resultPath = result.ResultPath;
+                    RenderReturnSourceRegistry.RefreshPublished(OnPingDocument());
+                    _status = result.AlreadyImported ? "The returned rendering result was already imported." : "Imported the returned rendering result.";
+                    bool? opened = null;
+                    string? openError = null;
+                    if (!result.AlreadyImported)
                     {
-                        case ViewportImportCoordinatorOutcome.Finished finished:
-                            // On failure the result path is still exposed so the output shows
-                            // which result was affected.
-                            if (finished.Outcome.IsFailure) _resultPath = finished.ResultPath;
-                            RenderReturnSourceRegistry.RefreshPublished(OnPingDocument());
-                            // A failed outcome with successful finalization disables auto-open and
-                            // stops here; a contradictory finalization also stops before
-                            // promotion, so only consistent successes reach the promotion switch.
-                            if (finished.Outcome.IsFailure && finished.Finalization.Succeeded)
-                            {
-                                _autoOpenResult = false;
-                                _status = finished.Outcome.Status == ViewportRenderImportStatus.Incompatible ? "Rendering result is incompatible with the current Rhino revision and Grasshopper binding." : $"Rendering finished with {finished.Outcome.Status}; affected downstream values remain cleared.";
-                                ExpireSolution(false);
-                                break;
-                            }
-                            if (finished.Finalization.IsContradictory)
-                            {
-                                _autoOpenResult = false;
-                                _status = "Rendering outcome contract is contradictory; downstream values remain cleared.";
-                                AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, _status);
-                                ExpireSolution(false);
-                                break;
-                            }
-                            // Only a Promoted result sets the latest result and opens it; the
-                            // other promotion outcomes turn auto-open off so later results are not
-                            // opened automatically until the next solve restores the input value.
-                            switch (finished.Promotion)
-                            {
-                                case ViewportResultPromotionOutcome.Promoted promoted:
-                                    _resultPath = promoted.Result.FilePath;
-                                    _status = $"Imported {promoted.Result.Provider} result for Rhino revision {finished.Outcome.RhinoDocumentRevision}.";
-                                    // No ExpireSolution here: OpenResultOnce only updates status,
-                                    // so outputs refresh on the next solve.
-                                    OpenResultOnce(promoted.Result.FilePath);
-                                    break;
-
-                                case ViewportResultPromotionOutcome.NoValidResults:
-                                    _autoOpenResult = false;
-                                    _status = "Rendering succeeded but no bound valid result exists; downstream values remain cleared.";
-                                    ExpireSolution(false);
-                                    break;
-
-                                case ViewportResultPromotionOutcome.Blocked promotionBlocked:
-                                    _autoOpenResult = false;
-                                    _status = $"Result promotion blocked: {promotionBlocked.Code}";
-                                    ExpireSolution(false);
-                                    break;
-                            }
-                            break;
-
-                        case ViewportImportCoordinatorOutcome.Blocked blocked:
-                            _status = $"Import blocked by {blocked.Outcome}: {blocked.Message}";
-                            ExpireSolution(false);
-                            break;
-
-                        case ViewportImportCoordinatorOutcome.Retryable retryable:
-                            _status = $"Import waiting: {retryable.Code}";
-                            ReportImportFailure(workspace, requestPath, retryable.Code, retryable.Message, true);
-                            break;
-
-                        case ViewportImportCoordinatorOutcome.Rejected rejected:
-                            _status = $"Import rejected: {rejected.Code}";
-                            ReportImportFailure(workspace, requestPath, rejected.Code, rejected.Message, false);
-                            break;
-
-                        case ViewportImportCoordinatorOutcome.ArtifactOperationFailed operation:
-                            _status = $"Import paused locally: {operation.Code}";
-                            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, operation.Message);
-                            break;
-
-                        case ViewportImportCoordinatorOutcome.InvalidRequest invalid:
-                            _status = $"Import request path rejected: {invalid.Code}";
-                            AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, invalid.Message);
-                            break;
+                        try { opened = OpenResultOnce(result.ResultPath); }
+                        catch (Exception error) when (error is IOException or InvalidDataException or UnauthorizedAccessException or InvalidOperationException or System.ComponentModel.Win32Exception) { opened = false; openError = error.Message; _status += " Opening failed: " + error.Message; }
                     }
+                    RenderReturnContract.WriteStatus(workspace, requestPath, "Imported", openError is null ? "RESULT_IMPORTED" : "RESULT_OPEN_FAILED", false, openError is null ? "The project result and receipt exist." : "The result is safely imported; local opening failed: " + openError, result, opened);
+                }
+                catch (IOException error)
+                {
+                    // A busy writer or a not-yet-written image is retried only within the 30 s
+                    // window RenderReturnContract allows after the request's last write.
+                    retryLater = RenderReturnContract.IoRetryAllowed(File.GetLastWriteTimeUtc(requestPath), DateTimeOffset.UtcNow);
+                    string code = retryLater ? "IO_NOT_READY" : "IO_RETRY_WINDOW_EXPIRED";
+                    _status = (retryLater ? "Import waiting: " : "Import rejected: ") + code;
+                    ReportImportFailure(workspace, requestPath, code, error.Message, retryLater);
+                }
+                catch (Exception error) when (error is InvalidDataException or UnauthorizedAccessException or System.Text.Json.JsonException)
+                {
+                    _status = "Import rejected: " + error.Message;
+                    ReportImportFailure(workspace, requestPath, error.GetType().Name, error.Message, false);
                 }
                 finally
                 {
                     // The version key is released whether processing succeeded or threw, so a
                     // later event or reconciliation pass can queue the same version again.
                     lock (_importGate) { _scheduledImportVersions.Remove(versionKey); }
-                    // Only ArtifactOperationFailed and InvalidRequest are requeued after 500 ms;
-                    // the retry count is passed along but nothing here caps it, so these two
-                    // outcomes keep retrying as long as the file exists.
-                    if (outcome is ViewportImportCoordinatorOutcome.ArtifactOperationFailed or ViewportImportCoordinatorOutcome.InvalidRequest)
+                    if (retryLater)
                     {
                         _ = Task.Run(async () =>
                         {

@@ -587,9 +587,9 @@ public sealed partial class DaltaLorWhisperTranscriptionComponent : GH_Component
         panel.Attributes.Pivot = DaltaLorCanvasLayout.BuildOutputPivot(
             this,
             0,
-            columns: 2,
-            fallbackPaletteOffsetX: 90f,
-            fallbackOrbitRadiusX: 200f);
+            laneCount: 2,
+            horizontalGap: 90f,
+            verticalSpacing: 200f);
         panel.Attributes.Bounds = new System.Drawing.RectangleF(
             panel.Attributes.Pivot.X,
             panel.Attributes.Pivot.Y,
@@ -713,7 +713,7 @@ public sealed partial class DaltaLorWhisperTranscriptionComponent : GH_Component
 
             NEXT: Select microphone, model and language if needed. Then hold, speak and release.
             """,
-            alemannic: $"""
+            swissGerman: $"""
             HALLO DU! Ich bi dis lokale Ohr uf em Canvas. De Button drückt halte, rede, loslah – denn macht dis lokale Whisper Text drus. Ich lade nüt usem Internet und e normali Grasshopper-Solution nimmt nie vo sälber uf.
 
             JETZT: {german}

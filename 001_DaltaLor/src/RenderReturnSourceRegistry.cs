@@ -30,6 +30,12 @@ internal static class RenderReturnSourceRegistry
     public static void Publish(GH_Document? document, ProjectLayout layout)
         => RenderReturnContract.WriteCapabilities(layout, Get(document));
 
+    /// <summary>Re-publishes the document's current folder list when it belongs to a saved project.</summary>
+    public static void RefreshPublished(GH_Document? document)
+    {
+        if (SliderFamilyCanvasService.TryGetLayout(document, out ProjectLayout layout)) Publish(document, layout);
+    }
+
     public static void AddMenu(ToolStripDropDown menu, GH_Component owner)
     {
         var authorize = new ToolStripMenuItem("Authorize image output folder for this session");
@@ -47,7 +53,6 @@ internal static class RenderReturnSourceRegistry
             {
                 Description =
                     "Select the image tool's SOURCE output folder, NOT the project's rendering/results destination. The agent should name the exact source folder.",
-                UseDescriptionForTitle = true,
                 ShowNewFolderButton = false
             };
             if (dialog.ShowDialog() != DialogResult.OK)

@@ -47,9 +47,9 @@ public static class AgentMailboxRequestStatus
 
 public enum AiStationAction
 {
-    VoiceToVision,
-    VoiceToPolishedVision,
-    VoiceToCode,
+    RawVision,
+    PolishVision,
+    GenerateCode,
     VisionToCode,
     DebugCode,
 }
