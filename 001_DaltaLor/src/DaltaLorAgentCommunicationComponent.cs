@@ -518,6 +518,221 @@ public sealed partial class DaltaLorAgentCommunicationComponent : GH_Component, 
         }
     }
 
+    private void TrySend(
+        ProjectWorkspaceBootstrapResult? prepared,
+        string prompt,
+        string optionalContext,
+        string adapter,
+        bool includeInstruction,
+        string projectInstruction,
+        string responseType,
+        string stationId,
+        string modelChannel,
+        string exactModel)
+    {
+        if (prepared is null)
+        {
+            Fail("Save the Grasshopper document first; no mailbox request was written.");
+            return;
+        }
+
+        bool busy;
+        OllamaChatTurn[] turns;
+        string[] localModels;
+        lock (_sync)
+        {
+            busy = _busy;
+            turns = _conversation.Turns.ToArray();
+            localModels = _localModels.Select(model => model.Name).ToArray();
+        }
+
+        if (busy)
+        {
+            Fail("A mailbox request is still pending. Wait for its response or press Cancel.");
+            return;
+        }
+
+        try
+        {
+            string transport = AgentMailboxTransport.ParseExact(adapter);
+            string history = BuildHistory(turns);
+            string effectiveContext = AgentCommunicationPromptBuilder.BuildEffectiveContext(
+                prepared.Layout,
+                history,
+                optionalContext,
+                includeInstruction,
+                projectInstruction);
+            // The exact ACP channel, model and executables are resolved before anything is
+            // written, so a missing adapter or model leaves no request behind.
+            RestrictedAcpRunnerOptions? acp = transport == AgentMailboxTransport.Acp
+                ? DaltaLorRestrictedAcpRuntime.ResolveOptions(
+                    TimeSpan.FromMinutes(10),
+                    modelChannel,
+                    exactModel,
+                    localModels,
+                    BuildSelectedProjectContexts(includeInstruction, optionalContext, history))
+                : null;
+            AgentMailboxCreateResult created = AgentMailboxStore.Create(prepared.AgentMailbox, new AgentMailboxCreateRequest(
+                prepared.Manifest.ProjectId,
+                (stationId ?? string.Empty).Trim(),
+                "GL Agent Communication",
+                "agent_communication",
+                prompt,
+                effectiveContext,
+                (responseType ?? string.Empty).Trim(),
+                transport,
+                TimeSpan.FromDays(1))
+            {
+                ModelChannel = acp?.ModelSelection.Channel ?? string.Empty,
+                Model = acp?.ModelSelection.Model ?? string.Empty
+            });
+            string requestId = created.Request.Document.RequestId;
+            CancellationTokenSource? cancellation = null;
+            lock (_sync)
+            {
+                _requestId = requestId;
+                _busy = true;
+                _effectivePrompt = AgentCommunicationPromptBuilder.BuildPreview(effectiveContext, prompt);
+                _agentTrace = "Request written to " + Path.GetRelativePath(prepared.AgentMailbox.RootDirectory, created.RequestPath).Replace('\\', '/');
+                _status = acp is null
+                    ? $"Request {requestId} waits in agent/mailbox/inbox for one correlated response from a file-capable agent."
+                    : $"Request {requestId} was handed to restricted ACP ({acp.ModelSelection.DisplayChannel} / {acp.ModelSelection.Model}); waiting for its one correlated response.";
+                if (acp is not null)
+                {
+                    _acpCancellation?.Dispose();
+                    _acpCancellation = cancellation = new CancellationTokenSource();
+                }
+            }
+
+            if (acp is null || cancellation is null)
+            {
+                return;
+            }
+
+            // The ACP turn writes the response into the outbox; the monitor accepts it like any
+            // manual response. A failed turn ends the request so no late answer is accepted.
+            AgentMailboxWorkspace mailbox = prepared.AgentMailbox;
+            GH_Document? document = OnPingDocument();
+            _ = Task.Run(async () =>
+            {
+                RestrictedAcpDispatchResult dispatch;
+                try
+                {
+                    dispatch = await new RestrictedAcpRunner().RunAsync(created, mailbox, acp, cancellation.Token).ConfigureAwait(false);
+                }
+                catch (AgentMailboxException exception)
+                {
+                    dispatch = new RestrictedAcpDispatchResult(RestrictedAcpDispatchState.Failed, "Restricted ACP failed closed: " + exception.Message, "No provider or agent fallback was started.");
+                }
+
+                if (dispatch.State is RestrictedAcpDispatchState.Failed or RestrictedAcpDispatchState.TimedOut)
+                {
+                    try { AgentMailboxStore.Cancel(mailbox, Guid.Parse(requestId), dispatch.Status); } catch (AgentMailboxException) { }
+                }
+
+                lock (_sync)
+                {
+                    if (!_requestId.Equals(requestId, StringComparison.OrdinalIgnoreCase)) return;
+                    _agentTrace += "\n\n" + dispatch.Trace;
+                    if (dispatch.State != RestrictedAcpDispatchState.Completed)
+                    {
+                        _busy = false;
+                        _status = dispatch.Status;
+                    }
+                }
+
+                ScheduleRefresh(document);
+            });
+        }
+        catch (AgentMailboxException exception)
+        {
+            Fail($"Send failed closed: {exception.Message}");
+        }
+    }
+
+    private void HandleMailboxResult(AgentMailboxAcceptResult result)
+    {
+        // A duplicate delivery of an already accepted response changes nothing.
+        if (_removed || result.Duplicate)
+        {
+            return;
+        }
+
+        AgentMailboxWorkspace? workspace;
+        lock (_sync) workspace = _mailbox;
+        // The accepted turn pairs the answer with the exact prompt of its immutable request.
+        string prompt = string.Empty;
+        if (result.Accepted && workspace is not null)
+        {
+            try
+            {
+                prompt = AgentMailboxStore.LoadRequest(Path.Combine(workspace.RootDirectory, result.Session.RequestPath.Replace('/', Path.DirectorySeparatorChar))).UserPrompt;
+            }
+            catch (AgentMailboxException)
+            {
+            }
+        }
+
+        lock (_sync)
+        {
+            if (!result.Accepted || result.Response is null)
+            {
+                _status = $"Agent response rejected: {result.Message}";
+                _agentTrace += "\n\nRejected: " + result.Message;
+            }
+            else
+            {
+                AgentMailboxResponseDocument response = result.Response.Document;
+                _busy = false;
+                _agentTrace += $"\n\nAccepted {response.Status} response from {response.AgentName}: {Path.GetFileName(result.SourcePath)}";
+                if (!response.Status.Equals(AgentMailboxResponseStatus.Completed, StringComparison.OrdinalIgnoreCase))
+                {
+                    _status = $"Request {response.RequestId} ended with status {response.Status}; no answer was accepted.";
+                }
+                else
+                {
+                    _answer = result.Response.Content;
+                    if (!string.IsNullOrWhiteSpace(prompt))
+                    {
+                        _conversation.AddSuccessfulTurn(prompt, result.Response.Content, string.IsNullOrWhiteSpace(response.AgentName) ? "agent" : response.AgentName);
+                    }
+
+                    // Candidates are only shown; nothing here writes project or Station files.
+                    if (!response.ResponseType.Equals(AgentMailboxExpectedResponseType.Markdown, StringComparison.OrdinalIgnoreCase))
+                    {
+                        _candidate = $"{response.ResponseType} (inactive until all DaltaLor gates pass):\n{result.Response.Content}";
+                    }
+
+                    _status = $"Accepted the agent response for request {response.RequestId}.";
+                }
+            }
+        }
+
+        ScheduleRefresh(OnPingDocument());
+    }
+
+    private async Task RefreshLocalModelCatalogAsync(GH_Document document)
+    {
+        try
+        {
+            using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(7));
+            IReadOnlyList<OllamaModelInfo> models = await SharedOllamaClient.ListModelsAsync(timeout.Token).ConfigureAwait(false);
+            lock (_sync) _localModels = models;
+        }
+        catch (Exception exception) when (exception is OllamaException or OperationCanceledException)
+        {
+            // No reachable local catalog leaves the list empty, so Exact Model stays empty
+            // instead of naming a model.
+            lock (_sync) _localModels = Array.Empty<OllamaModelInfo>();
+        }
+        finally
+        {
+            lock (_sync) _catalogRefreshRunning = false;
+        }
+
+        ScheduleSelectorRefresh(document);
+    }
+
     private void UpdateEffectivePromptPreview(
         ProjectLayout? layout,
         string prompt,

@@ -308,8 +308,11 @@ public sealed class DaltaLorSaveRhinoViewportComponent : GH_Component, IDaltaLor
                 }
                 catch (Exception error) when (error is InvalidDataException or UnauthorizedAccessException or System.Text.Json.JsonException)
                 {
+                    // A "CODE: text" message (for example SOURCE_NOT_AUTHORIZED) gives the reason code.
+                    string code = error.Message.Split(':')[0];
+                    if (!code.All(character => char.IsUpper(character) || character == '_')) code = "IMPORT_REJECTED";
                     _status = "Import rejected: " + error.Message;
-                    ReportImportFailure(workspace, requestPath, error.GetType().Name, error.Message, false);
+                    ReportImportFailure(workspace, requestPath, code, error.Message, false);
                 }
                 finally
                 {

@@ -217,6 +217,58 @@ public sealed partial class DaltaLorWhisperTranscriptionComponent : GH_Component
         menu.Items.Add(DaltaLorGuidance.CreateLanguageMenu(this));
     }
 
+    private void BeginRecording(int deviceId)
+    {
+        WhisperWorkerProcess worker;
+        lock (_stateSync)
+        {
+            // A worker still starting, or one already recording or transcribing, takes no new
+            // record command; a worker that reported an error may record again.
+            if (_worker is null || _recordCommandSent || _phase is WhisperPhase.Starting or WhisperPhase.Recording or WhisperPhase.Transcribing)
+            {
+                _status = "Local Whisper is not ready for a new recording yet.";
+                return;
+            }
+
+            worker = _worker;
+            _recordCommandSent = true;
+            _success = false;
+        }
+
+        SendWorkerCommand(worker, new { command = "record", ownerId = InstanceGuid.ToString("D"), audioPath = BuildAudioPath(), deviceId });
+    }
+
+    private void EndRecording(string model, string language)
+    {
+        WhisperWorkerProcess worker;
+        lock (_stateSync)
+        {
+            // Only a release that follows this component's own record command stops the microphone.
+            if (_worker is null || !_recordCommandSent) return;
+            worker = _worker;
+            _recordCommandSent = false;
+        }
+
+        SendWorkerCommand(worker, new { command = "stop", ownerId = InstanceGuid.ToString("D"), model = (model ?? string.Empty).Trim(), language = (language ?? string.Empty).Trim() });
+    }
+
+    private void SendWorkerCommand(WhisperWorkerProcess worker, object command)
+    {
+        try
+        {
+            worker.Send(JsonSerializer.Serialize(command));
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or IOException)
+        {
+            lock (_stateSync)
+            {
+                _phase = WhisperPhase.Error;
+                _status = "Local Whisper command failed: " + exception.Message;
+                _recordCommandSent = false;
+            }
+        }
+    }
+
     private void RestartWorker(GH_Document document, string status)
     {
         // The old worker is detached first, so its remaining messages fail the reference check in

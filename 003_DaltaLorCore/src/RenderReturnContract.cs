@@ -116,9 +116,9 @@ public static class RenderReturnContract
         ValidateHostWritePath(path);
         StationDocumentStore.WriteAtomically(path, JsonSerializer.Serialize(new
         {
-            schema = StatusSchema, state, code, retryable, message,
+            schema = StatusSchema, state, reasonCode = code, retryable, message,
             resultPath = result?.ResultPath, receiptPath = result?.ReceiptPath, sha256 = result?.Sha256, alreadyImported = result?.AlreadyImported,
-            openRequested, updatedAtUtc = DateTimeOffset.UtcNow.ToString("O")
+            opened = openRequested, updatedAtUtc = DateTimeOffset.UtcNow.ToString("O")
         }, JsonOptions));
     }
 
