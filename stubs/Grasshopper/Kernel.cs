@@ -52,6 +52,7 @@ namespace Grasshopper.Kernel
         void DocumentContextChanged(GH_Document document, GH_DocumentContext context);
         bool AppendMenuItems(ToolStripDropDown menu);
         void RecordUndoEvent(string name);
+        void OnObjectChanged(GH_ObjectEventType type);
         event Action<IGH_DocumentObject, GH_ObjectChangedEventArgs> ObjectChanged;
         event Action<IGH_DocumentObject, GH_SolutionExpiredEventArgs> SolutionExpired;
     }
@@ -87,6 +88,7 @@ namespace Grasshopper.Kernel
         void RemoveSource(IGH_Param source);
         void RemoveSource(Guid sourceId);
         void RemoveAllSources();
+        void ClearProxySources();
         GH_ParamAccess Access { get; set; }
         bool Optional { get; set; }
         GH_ParamKind Kind { get; }
@@ -101,7 +103,7 @@ namespace Grasshopper.Kernel
         int VolatileDataCount { get; }
         bool AddVolatileData(GH_Path path, int index, object data);
         void AddVolatileDataList(GH_Path path, IEnumerable<object> list);
-        void AddVolatileDataTree(IGH_Structure tree);
+        bool AddVolatileDataTree(IGH_Structure tree);
     }
 
     public interface IGH_Component : IGH_ActiveObject
@@ -128,6 +130,7 @@ namespace Grasshopper.Kernel
         Guid LibraryGuid { get; }
         bool Obsolete { get; }
         Bitmap Icon { get; }
+        string Location { get; }
         IGH_DocumentObject CreateInstance();
     }
 
