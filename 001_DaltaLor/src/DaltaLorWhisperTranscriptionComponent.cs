@@ -217,6 +217,58 @@ public sealed partial class DaltaLorWhisperTranscriptionComponent : GH_Component
         menu.Items.Add(DaltaLorGuidance.CreateLanguageMenu(this));
     }
 
+    private void BeginRecording(int deviceId)
+    {
+        WhisperWorkerProcess worker;
+        lock (_stateSync)
+        {
+            // A worker still starting, or one already recording or transcribing, takes no new
+            // record command; a worker that reported an error may record again.
+            if (_worker is null || _recordCommandSent || _phase is WhisperPhase.Starting or WhisperPhase.Recording or WhisperPhase.Transcribing)
+            {
+                _status = "Local Whisper is not ready for a new recording yet.";
+                return;
+            }
+
+            worker = _worker;
+            _recordCommandSent = true;
+            _success = false;
+        }
+
+        SendWorkerCommand(worker, new { command = "record", ownerId = InstanceGuid.ToString("D"), audioPath = BuildAudioPath(), deviceId });
+    }
+
+    private void EndRecording(string model, string language)
+    {
+        WhisperWorkerProcess worker;
+        lock (_stateSync)
+        {
+            // Only a release that follows this component's own record command stops the microphone.
+            if (_worker is null || !_recordCommandSent) return;
+            worker = _worker;
+            _recordCommandSent = false;
+        }
+
+        SendWorkerCommand(worker, new { command = "stop", ownerId = InstanceGuid.ToString("D"), model = (model ?? string.Empty).Trim(), language = (language ?? string.Empty).Trim() });
+    }
+
+    private void SendWorkerCommand(WhisperWorkerProcess worker, object command)
+    {
+        try
+        {
+            worker.Send(JsonSerializer.Serialize(command));
+        }
+        catch (Exception exception) when (exception is InvalidOperationException or IOException)
+        {
+            lock (_stateSync)
+            {
+                _phase = WhisperPhase.Error;
+                _status = "Local Whisper command failed: " + exception.Message;
+                _recordCommandSent = false;
+            }
+        }
+    }
+
     private void RestartWorker(GH_Document document, string status)
     {
         // The old worker is detached first, so its remaining messages fail the reference check in
@@ -587,9 +639,9 @@ public sealed partial class DaltaLorWhisperTranscriptionComponent : GH_Component
         panel.Attributes.Pivot = DaltaLorCanvasLayout.BuildOutputPivot(
             this,
             0,
-            columns: 2,
-            fallbackPaletteOffsetX: 90f,
-            fallbackOrbitRadiusX: 200f);
+            laneCount: 2,
+            horizontalGap: 90f,
+            verticalSpacing: 200f);
         panel.Attributes.Bounds = new System.Drawing.RectangleF(
             panel.Attributes.Pivot.X,
             panel.Attributes.Pivot.Y,
@@ -713,7 +765,7 @@ public sealed partial class DaltaLorWhisperTranscriptionComponent : GH_Component
 
             NEXT: Select microphone, model and language if needed. Then hold, speak and release.
             """,
-            alemannic: $"""
+            swissGerman: $"""
             HALLO DU! Ich bi dis lokale Ohr uf em Canvas. De Button drückt halte, rede, loslah – denn macht dis lokale Whisper Text drus. Ich lade nüt usem Internet und e normali Grasshopper-Solution nimmt nie vo sälber uf.
 
             JETZT: {german}
