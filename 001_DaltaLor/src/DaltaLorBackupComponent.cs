@@ -30,7 +30,7 @@ public sealed class DaltaLorBackupComponent : GH_Component
         document.ScheduleSolution(1, scheduled =>
         {
             EnsureCompanions(scheduled);
-            DaltaLorGuidance.EnsurePanel(this, scheduled, 4, "DaltaLor Erklärung & Status", 0, 1, width: 360f, height: 160f);
+            DaltaLorGuidance.EnsurePanel(this, scheduled, 4, "DaltaLor Erklärung & Status", 0, 1, 360f, 160f);
         });
     }
 
@@ -113,7 +113,7 @@ public sealed class DaltaLorBackupComponent : GH_Component
                 int items;
                 if (save)
                 {
-                    _backupPath = UnifiedBackupStore.Save(layout, scope, name, "Comparable human backup");
+                    _backupPath = UnifiedBackupStore.Save(layout, scope, name, SliderFamilyCanvasService.GetActiveFilePaths(scheduled, layout)).DirectoryPath;
                     // Counts the existing backups plus one rather than the files or controls just
                     // written.
                     items = UnifiedBackupStore.List(layout).Count + 1;
@@ -123,13 +123,13 @@ public sealed class DaltaLorBackupComponent : GH_Component
                 {
                     // The selected value may be a backup path or a backup ID; Verify covers an
                     // entry that List does not return, and the match on ID ignores case.
-                    UnifiedBackupEntry entry = UnifiedBackupStore.List(layout, null).Concat([UnifiedBackupStore.Verify(layout, backupId)]).FirstOrDefault(item => item.BackupPath == backupId || string.Equals(item.Manifest.BackupId, backupId, StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidOperationException("The selected Backup is no longer available.");
+                    UnifiedBackupEntry entry = UnifiedBackupStore.List(layout, null).Concat([UnifiedBackupStore.Select(layout, backupId, scope)]).FirstOrDefault(item => item.DirectoryPath == backupId || string.Equals(item.Manifest.BackupId, backupId, StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidOperationException("The selected Backup is no longer available.");
                     // The restore source is rebuilt from the manifest ID rather than taken from
                     // the entry's own path.
                     _backupPath = Path.Combine(layout.RootDirectory, "DaltaLor", "backups", entry.Manifest.BackupId);
-                    if (scope == UnifiedBackupScope.Full)
+                    if (scope == UnifiedBackupScope.FullProject)
                     {
-                        ProjectBackupService.Restore(layout, _backupPath);
+                        _backupPath = ProjectBackupService.Restore(layout, _backupPath);
                         items = UnifiedBackupStore.List(layout).Count;
                         report = "Full Project Backup restored into a separate recovered project folder. The current project directory was not modified.";
                     }
@@ -156,7 +156,7 @@ public sealed class DaltaLorBackupComponent : GH_Component
     private static int RestorePartial(GH_Document document, ProjectLayout layout, UnifiedBackupEntry entry, UnifiedBackupScope scope)
     {
         IReadOnlyList<(UnifiedBackupFile File, byte[] Bytes)> restored = UnifiedBackupStore.ReadSubset(entry, scope);
-        (UnifiedBackupFile File, byte[] Bytes)[] stations = restored.Where(pair => pair.File.Content.HasFlag(UnifiedBackupContent.Stations)).ToArray();
+        (UnifiedBackupFile File, byte[] Bytes)[] stations = restored.Where(pair => pair.File.Content.HasFlag(UnifiedBackupContent.StationMarkdown)).ToArray();
         (UnifiedBackupFile File, byte[] Bytes)[] controls = restored.Where(pair => pair.File.Content.HasFlag(UnifiedBackupContent.Controls)).ToArray();
         // Keys compare case-insensitively so two entries differing only in case collapse into one
         // write and one rollback snapshot.
@@ -233,7 +233,7 @@ public sealed class DaltaLorBackupComponent : GH_Component
         EnsureButton(document, 2, "Save Backup");
         // The Backup list is built after a delay since it depends on the saved project layout; the
         // initial scope matches the default "Controls + Station .md".
-        ScheduleSelector(document, UnifiedBackupScope.All);
+        ScheduleSelector(document, UnifiedBackupScope.ControlsAndStationMarkdown);
         EnsureButton(document, 4, "Restore Backup");
     }
 
@@ -332,23 +332,23 @@ public sealed class DaltaLorBackupComponent : GH_Component
     private static UnifiedBackupScope ParseScope(string value) => value.Trim() switch
     {
         "Controls" => UnifiedBackupScope.Controls,
-        "Station .md" => UnifiedBackupScope.Stations,
-        "Full Project" => UnifiedBackupScope.Full,
-        _ => UnifiedBackupScope.All
+        "Station .md" => UnifiedBackupScope.StationMarkdown,
+        "Full Project" => UnifiedBackupScope.FullProject,
+        _ => UnifiedBackupScope.ControlsAndStationMarkdown
     };
     private static string ScopeLabel(UnifiedBackupScope scope) => scope switch
     {
         UnifiedBackupScope.Controls => "Controls",
-        UnifiedBackupScope.Stations => "Station .md",
-        UnifiedBackupScope.All => "Controls + Station .md",
+        UnifiedBackupScope.StationMarkdown => "Station .md",
+        UnifiedBackupScope.ControlsAndStationMarkdown => "Controls + Station .md",
         _ => "Full Project"
     };
     private static string ContentLabel(UnifiedBackupContent content)
     {
         // Full is tested first because a Full backup's flags may also include Controls or
         // Stations.
-        if (content.HasFlag(UnifiedBackupContent.Full)) return "Full Project";
-        if (content == UnifiedBackupContent.Both) return "Controls + Station .md";
+        if (content.HasFlag(UnifiedBackupContent.FullProject)) return "Full Project";
+        if (content == (UnifiedBackupContent.Controls | UnifiedBackupContent.StationMarkdown)) return "Controls + Station .md";
         // Content that is neither Both nor Controls is labelled as Station files.
         return content.HasFlag(UnifiedBackupContent.Controls) ? "Controls" : "Station .md";
     }

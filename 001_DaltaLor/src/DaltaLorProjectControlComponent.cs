@@ -245,7 +245,7 @@ public sealed class DaltaLorProjectControlComponent : GH_Component
 
         try
         {
-            var layout = ProjectLayout.FromDocument(document.FilePath);
+            var layout = ProjectLayout.FromDocument(document.FilePath, Guid.Empty);
             // Bootstrap runs before the manifest check, and the manifest can still be missing
             // afterwards, which leads to the fallback below.
             DaltaLorProjectBootstrap.Ensure(layout);
@@ -354,7 +354,7 @@ public sealed class DaltaLorProjectControlComponent : GH_Component
 
         try
         {
-            var layout = ProjectLayout.FromDocument(document.FilePath);
+            var layout = ProjectLayout.FromDocument(document.FilePath, Guid.Empty);
             DaltaLorProjectBootstrap.Ensure(layout);
             if (!File.Exists(layout.ProjectManifestFilePath))
             {
@@ -422,7 +422,7 @@ public sealed class DaltaLorProjectControlComponent : GH_Component
         EnsureCompanionOutputPanel(document, 9, 1, 2, "Agent Start Prompt", "Agent Start Prompt",
             horizontalGap: 760f);
         DaltaLorGuidance.EnsurePanel(
-            this, document, 7, "DaltaLor Erklärung & Status", 4, 5, horizontalGap: 360f);
+            this, document, 7, "DaltaLor Erklärung & Status", 4, 5, 360f);
     }
 
     private void EnsureCompanionSource(
@@ -494,7 +494,7 @@ public sealed class DaltaLorProjectControlComponent : GH_Component
         // The lane index and count split the area beside the outputs into separate slots. The two
         // agent panels use a wider gap so they sit apart from the four status panels.
         panel.Attributes.Pivot = DaltaLorCanvasLayout.BuildOutputPivot(
-            this, laneIndex, laneCount, horizontalGap: horizontalGap);
+            this, laneIndex, laneCount, horizontalGap: horizontalGap, verticalSpacing: 180f);
         document.AddObject(panel, false, int.MaxValue);
         panel.AddSource(output);
     }

@@ -200,7 +200,7 @@ public sealed class DaltaLorProjectSnapshotComponent : GH_Component
             _snapshotScheduled = false;
             try
             {
-                var layout = ProjectLayout.FromDocument(scheduledDocument.FilePath);
+                var layout = ProjectLayout.FromDocument(scheduledDocument.FilePath, Guid.Empty);
                 DaltaLorProjectBootstrap.Ensure(layout);
                 var result = SnapshotStore.Create(layout, request);
                 _lastSnapshotDirectory = result.SnapshotDirectory;

@@ -348,7 +348,7 @@ public sealed class DaltaLorProjectSnapshotRestoreComponent : GH_Component
         // The restore runs inside a scheduled solution callback rather than during SolveInstance,
         // so file copying and state changes never happen mid-solution; the flag is cleared first
         // so a later request can be queued even if Restore throws.
-        _ = document.ScheduleSolution(1, _ =>
+        document.ScheduleSolution(1, _ =>
 
         {
 
@@ -429,7 +429,7 @@ public sealed class DaltaLorProjectSnapshotRestoreComponent : GH_Component
         // Companion objects are added from a scheduled callback because AddedToDocument runs while
         // the document may still be adding this component; the flag keeps repeated additions from
         // queuing duplicate work.
-        _ = document.ScheduleSolution(1, scheduledDocument =>
+        document.ScheduleSolution(1, scheduledDocument =>
 
         {
 
@@ -451,7 +451,7 @@ public sealed class DaltaLorProjectSnapshotRestoreComponent : GH_Component
 
         // Layout is refreshed first so the input and output grip positions used for placing
         // companions are current.
-        _ = (Attributes?.PerformLayout());
+        Attributes?.PerformLayout();
 
         EnsureCompanionSource(document, 0, CreateRestoreButton);
 
@@ -492,7 +492,7 @@ public sealed class DaltaLorProjectSnapshotRestoreComponent : GH_Component
 
         _ = document.AddObject(source, false);
 
-        _ = input.AddSource(source);
+        input.AddSource(source);
 
         // Positioning is deferred to the layout helper so the newly attached sources are arranged
         // after they exist on the canvas.
@@ -622,7 +622,7 @@ public sealed class DaltaLorProjectSnapshotRestoreComponent : GH_Component
 
         _ = document.AddObject(panel, false);
 
-        _ = panel.AddSource(output);
+        panel.AddSource(output);
 
     }
 

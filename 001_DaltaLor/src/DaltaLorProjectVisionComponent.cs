@@ -298,9 +298,9 @@ public sealed class DaltaLorProjectVisionComponent : GH_Component, IDaltaLorAtta
         // value is left out of all three counts.
         var current = workspace.SummaryStatuses.Count(status => status.State == ProjectVisionSummaryState.Current);
         var missing = workspace.SummaryStatuses.Count(status =>
-            status.State is ProjectVisionSummaryState.Missing or ProjectVisionSummaryState.ProjectVisionChanged);
+            status.State is ProjectVisionSummaryState.MissingStationVision or ProjectVisionSummaryState.NeedsAgentSummary);
         var unreadable = workspace.SummaryStatuses.Count(status =>
-            status.State is ProjectVisionSummaryState.Stale or ProjectVisionSummaryState.VisionUnavailable);
+            status.State is ProjectVisionSummaryState.Stale or ProjectVisionSummaryState.Invalid);
         return german
             ? $"Agenten-Kurzfassungen: {current} aktuell, {missing} brauchen Inhalt, {unreadable} veraltet/ungültig."
             : $"Agent summaries: {current} current, {missing} need content, {unreadable} stale/invalid.";
@@ -603,7 +603,7 @@ public sealed class DaltaLorProjectVisionComponent : GH_Component, IDaltaLorAtta
             Description = $"{AgentStartUiMarkerPrefix}{InstanceGuid:D}:{outputIndex}"
         };
         panel.CreateAttributes();
-        panel.Attributes.Pivot = DaltaLorCanvasLayout.BuildOutputPivot(this, laneIndex, 2);
+        panel.Attributes.Pivot = DaltaLorCanvasLayout.BuildOutputPivot(this, laneIndex, 2, 90f, 220f);
         // The Start Here panel, output 9, is taller (220) than the prompt panel (180). Both share
         // the companion width of 680.
         panel.Attributes.Bounds = new System.Drawing.RectangleF(panel.Attributes.Pivot.X, panel.Attributes.Pivot.Y, CompanionPanelWidth, outputIndex == 9 ? 220f : 180f);

@@ -62,7 +62,7 @@ namespace DaltaLor
                 EnsureBackupSelector(scheduledDocument);
                 DaltaLorGuidance.EnsurePanel(
                     this, scheduledDocument, 5, "DaltaLor Erklärung & Status",
-                    outputIndex: 0, column: 1, width: 360.0F, height: 160.0F);
+                    0, 1, 360.0F, 160.0F);
             });
         }
 

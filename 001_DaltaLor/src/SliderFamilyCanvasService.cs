@@ -15,7 +15,7 @@ internal static class SliderFamilyCanvasService
     {
         layout = null!;
         if (document == null || !document.IsFilePathDefined || string.IsNullOrWhiteSpace(document.FilePath)) return false;
-        layout = ProjectLayout.FromDocument(document.FilePath);
+        layout = ProjectLayout.FromDocument(document.FilePath, Guid.Empty);
         DaltaLorProjectBootstrap.Ensure(layout);
         return true;
     }
