@@ -568,6 +568,39 @@ internal sealed partial class DaltaLorAgentOperationCoordinator : IDisposable
             results));
     }
 
+    private static readonly JsonSerializerOptions DiagnosticJson = new() { PropertyNamingPolicy = JsonNamingPolicy.CamelCase, WriteIndented = true };
+
+    /// <summary>
+    /// Records the reconciliation outcome of one import under imports/reconciliation; Rejected and
+    /// Retryable outcomes also become the import status the agent reads first. An unchanged
+    /// outcome for the same file is not written again.
+    /// </summary>
+    private void WriteImportDiagnostic(ViewportRenderWorkspace workspace, string importPath, string resultFileName, string outcome, string reasonCode, bool retryable, string message, double durationMs)
+    {
+        var signature = outcome + "|" + reasonCode + "|" + message;
+        if (_lastImportDiagnostics.TryGetValue(importPath, out var last) && last == signature)
+        {
+            return;
+        }
+        try
+        {
+            var path = Path.Combine(workspace.ReconciliationDiagnosticsDirectory, Path.GetFileName(importPath));
+            RenderReturnContract.ValidateHostWritePath(path);
+            StationDocumentStore.WriteAtomically(path, JsonSerializer.Serialize(new ViewportRenderReconciliationDiagnostic(
+                ViewportRenderReconciliationPolicy.DiagnosticSchema, Path.GetFileName(importPath), resultFileName, outcome, reasonCode,
+                retryable, message, DateTimeOffset.UtcNow.ToString("O"), durationMs), DiagnosticJson));
+            if (outcome is "Rejected" or "Retryable")
+            {
+                RenderReturnContract.WriteStatus(workspace, importPath, outcome, reasonCode, retryable, message);
+            }
+            _lastImportDiagnostics[importPath] = signature;
+        }
+        catch (Exception exception) when (exception is IOException or InvalidDataException or UnauthorizedAccessException)
+        {
+            _owner.ReportCanvasIntegrationError("Rendering import diagnostic could not be written: " + exception.Message);
+        }
+    }
+
     private void DisposeWatcher()
     {
         if (_watcher is null)

@@ -135,7 +135,7 @@ namespace DaltaLor
                 // take effect without rebuilding them.
                 if (_canvasIntegration == null) _canvasIntegration = new DaltaLorCanvasIntegrationCoordinator(this);
                 _canvasIntegration.Configure(
-                    document, layout, ParseScope(canvasScopeText), ParseUpdateMode(contextModeText), renderPreview: false);
+                    document, layout, ParseScope(canvasScopeText), ParseUpdateMode(contextModeText), forceRefresh: false);
                 if (_sliderMirror == null) _sliderMirror = new SliderFamilyMirrorCoordinator(this);
                 _sliderMirror.Configure(document, layout, AgentParameterScope.AllControls);
                 if (_operations == null) _operations = new DaltaLorAgentOperationCoordinator(this);

@@ -110,7 +110,7 @@ public sealed class DaltaLorAgentStartV3Component : Grasshopper.Kernel.GH_Compon
         // Coordinators are created once and reconfigured on every solve, so later solves pick up
         // layout or settings changes.
         try{DaltaLorProjectBootstrap.Ensure(layout);RenderReturnSourceRegistry.Publish(doc, layout);_canvasIntegration ??= new DaltaLorCanvasIntegrationCoordinator(this);
-            _canvasIntegration.Configure(doc, layout, _settings.CanvasScope, _settings.ContextMode);
+            _canvasIntegration.Configure(doc, layout, _settings.CanvasScope, _settings.ContextMode, generate);
             _sliderMirror ??= new SliderFamilyMirrorCoordinator(this);
             _sliderMirror.Configure(doc, layout, _settings.ParameterScope);
             _operations ??= new DaltaLorAgentOperationCoordinator(this);
@@ -192,10 +192,10 @@ public sealed class DaltaLorAgentStartV3Component : Grasshopper.Kernel.GH_Compon
         root.DropDownItems.Add(new System.Windows.Forms.ToolStripMenuItem("Code reading comments (display only)",null,(_,_)=>ChangeStationDefaults(Presentation with{CodeComments=!Presentation.CodeComments})){Checked=Presentation.CodeComments});
         root.DropDownItems.Add(new System.Windows.Forms.ToolStripMenuItem("Hide local value wires (tidier numeric endpoints)",null,(_,_)=>ChangeStationDefaults(Presentation with{HideLocalValueWires=!Presentation.HideLocalValueWires})){Checked=Presentation.HideLocalValueWires});
         root.DropDownItems.Add("Full explanatory layout (default)").Click+=(_,_)=>ChangeStationDefaults(StationPresentationOptions.Default);
-        root.DropDownItems.Add("Compact layout").Click+=(_,_)=>ChangeStationDefaults(new(StationControlLayoutMode.Fixed,default,false,false,true,false,default,640,false,false,true,false));
+        root.DropDownItems.Add("Compact layout").Click+=(_,_)=>ChangeStationDefaults(new(StationControlLayoutMode.AboveStation,default,false,false,true,false,default,640,false,false,true,false));
         var controls=new System.Windows.Forms.ToolStripMenuItem("Input slider groups");
         // Every enum value that has no explicit case here is labelled "Below Station".
-        foreach(StationControlLayoutMode mode in Enum.GetValues<StationControlLayoutMode>())controls.DropDownItems.Add(new System.Windows.Forms.ToolStripMenuItem(mode switch{StationControlLayoutMode.Fold=>"At file start — separate groups",StationControlLayoutMode.Fixed=>"Above Station",StationControlLayoutMode.MirrorAndHide=>"Main controls at start + linked views at Stations",_=>"Below Station"},null,(_,_)=>ChangeStationDefaults(Presentation with{Controls=mode})){Checked=Presentation.Controls==mode});
+        foreach(StationControlLayoutMode mode in Enum.GetValues<StationControlLayoutMode>())controls.DropDownItems.Add(new System.Windows.Forms.ToolStripMenuItem(mode switch{StationControlLayoutMode.FileStart=>"At file start — separate groups",StationControlLayoutMode.AboveStation=>"Above Station",StationControlLayoutMode.MainAndStation=>"Main controls at start + linked views at Stations",_=>"Below Station"},null,(_,_)=>ChangeStationDefaults(Presentation with{Controls=mode})){Checked=Presentation.Controls==mode});
         root.DropDownItems.Add(controls);
         var panels=new System.Windows.Forms.ToolStripMenuItem("Guide / code panel position");foreach(StationPanelPosition position in Enum.GetValues<StationPanelPosition>())panels.DropDownItems.Add(new System.Windows.Forms.ToolStripMenuItem(position.ToString(),null,(_,_)=>ChangeStationDefaults(Presentation with{Panels=position})){Checked=Presentation.Panels==position});
         root.DropDownItems.Add(panels);

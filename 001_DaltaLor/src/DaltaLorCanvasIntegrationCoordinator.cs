@@ -90,15 +90,15 @@ internal sealed partial class DaltaLorCanvasIntegrationCoordinator : IDisposable
     }
 
     private void CanvasChanged(object? sender, GH_DocObjectEventArgs args) {
-        if (_updateMode == CanvasMirrorUpdateMode.LiveCommittedState) Schedule(true, false, 180);
+        if (_updateMode == CanvasMirrorUpdateMode.Automatic) Schedule(true, false, 180);
     }
     private void UndoStateChanged(object sender, GH_DocUndoEventArgs args) {
-        if (_updateMode == CanvasMirrorUpdateMode.LiveCommittedState) Schedule(true, false, 180);
+        if (_updateMode == CanvasMirrorUpdateMode.Automatic) Schedule(true, false, 180);
     }
     private void SolutionEnd(object sender, GH_SolutionEventArgs args) {
         // The mirror comparison and pending-plan probe are throttled to retain live mirror
         // revisions without monopolising the UI.
-        if (_updateMode != CanvasMirrorUpdateMode.LiveCommittedState) return;
+        if (_updateMode != CanvasMirrorUpdateMode.Automatic) return;
         // At most one probe every 2 seconds, since SolutionEnd can fire on every recompute.
         if (DateTimeOffset.UtcNow - _lastSolutionProbeUtc >= TimeSpan.FromSeconds(2)) {
             _lastSolutionProbeUtc = DateTimeOffset.UtcNow;
@@ -107,7 +107,7 @@ internal sealed partial class DaltaLorCanvasIntegrationCoordinator : IDisposable
     }
 
     private void ModifiedChanged(object sender, GH_DocModifiedEventArgs args) {
-        if (_updateMode == CanvasMirrorUpdateMode.LiveCommittedState) Schedule(true, false, 250);
+        if (_updateMode == CanvasMirrorUpdateMode.Automatic) Schedule(true, false, 250);
     }
     private void FilePathChanged(object sender, GH_DocFilePathEventArgs args) {
         // Runs in every update mode, because a new file path can change where the project and its
@@ -272,6 +272,25 @@ internal sealed partial class DaltaLorCanvasIntegrationCoordinator : IDisposable
             // Requests that arrived while the lease was held were coalesced into the pending
             // flags, so fire again at once instead of waiting for another event.
             if ((_pendingMirror || _pendingPlans) && !_disposed) _debounce?.Change(1, System.Threading.Timeout.Infinite);
+        }
+    }
+
+    private void ExecutePending(long generation) {
+        bool mirror, plans;
+        lock (_gate) {
+            // A callback from an abandoned lease leaves the pending flags to the newer dispatch.
+            if (_disposed || generation != _activeScheduleGeneration) return;
+            mirror = _pendingMirror;
+            plans = _pendingPlans;
+            _pendingMirror = _pendingPlans = false;
+        }
+        try {
+            if (mirror) RefreshMirror();
+            if (plans) ProcessPendingPlansOnce();
+        } catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or InvalidOperationException) {
+            _owner.ReportCanvasIntegrationError(exception.Message);
+        } finally {
+            CompleteSchedule(generation);
         }
     }
 

@@ -106,7 +106,7 @@ public sealed class DaltaLorSettingsComponent : GH_Component, IDaltaLorAttachedL
                 // force: true makes every agent node take the snapshot even when it already
                 // matches, which is what a manual refresh is for.
                 foreach (var agent in document.Objects.OfType<DaltaLorAgentStartV3Component>())
-                    agent.ApplySettings(settings, force: true);
+                    agent.ApplySettings(settings, forceRefresh: true);
                 // The button companion may still report true on the next solution; the scheduled
                 // reset clears the remembered edge so the next press is seen as new.
                 ResetRefresh(document);

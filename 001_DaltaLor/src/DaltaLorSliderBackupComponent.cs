@@ -273,9 +273,9 @@ namespace DaltaLor
                                 var result = SliderFamilyCanvasService.StreamFilesToCanvas(
                                     scheduledDocument,
                                     currentLayout,
-                                    files: null,
-                                    sliderMode: "files",
-                                    globalReconcile: true,
+                                    sourcePaths: null,
+                                    origin: "files",
+                                    recordUndo: true,
                                     scope: AgentParameterScope.AllControls);
                                 // After a stream, the controls are counted by a fresh scan instead
                                 // of from the stream result. The result reports updated and

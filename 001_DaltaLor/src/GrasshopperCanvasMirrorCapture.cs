@@ -117,8 +117,8 @@ internal static class GrasshopperCanvasMirrorCapture
                 (documentObject as IGH_PreviewObject)?.Hidden,
                 (documentObject as DaltaLorAgentStartV3Component)?.Presentation
                     ?? (documentObject as DaltaLorStationComponent)?.Presentation,
-                documentObject is ILinkedControlView view ? view.Link.Station.ToString("D") : StationModuleLayout.Identity(documentObject).Station,
-                documentObject is ILinkedControlView ? "linked-control-view" : StationModuleLayout.Identity(documentObject).ModuleInstanceId,
+                documentObject is ILinkedControlView view ? view.Link.Station.ToString("D") : StationModuleLayout.Identity(documentObject).Id,
+                documentObject is ILinkedControlView ? "linked-control-view" : StationModuleLayout.Identity(documentObject).Role,
                 (documentObject as ILinkedControlView) is { } linkedView
                     && document.FindObject(linkedView.Link.Source, false) is { } source
                         ? SliderFamilyCanvasControl.FromObject(source).Id

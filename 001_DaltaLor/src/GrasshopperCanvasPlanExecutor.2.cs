@@ -40,13 +40,13 @@ internal static partial class GrasshopperCanvasPlanExecutor
         var before = CanvasHostState.Capture(document);
         Guid undoId = Guid.Empty;
         // Single() throws if more than one object reports a slider layout preference. With none,
-        // the Family layout is assumed.
+        // the Main and Station layout is assumed.
         var effects = new CanvasExecutionEffects
         {
             Progressive = plan.WorkflowStep is not null,
             SliderLayout = document.Objects.OfType<IStationControlLayoutPreference>()
                 .Select(static start => start.InputSliderLayout)
-                .DefaultIfEmpty(StationControlLayoutMode.Family)
+                .DefaultIfEmpty(StationControlLayoutMode.MainAndStation)
                 .Single()
         };
         // The previous value is restored in finally, so nested or re-entrant executions see their
@@ -69,7 +69,7 @@ internal static partial class GrasshopperCanvasPlanExecutor
                 .ToHashSet(StringComparer.OrdinalIgnoreCase);
             // Reference equality keeps distinct objects apart even if they compare equal.
             var unplacedGroupMembers = new HashSet<IGH_DocumentObject>(ReferenceEqualityComparer.Instance);
-            if (effects.SliderLayout is StationControlLayoutMode.Family or StationControlLayoutMode.Ours)
+            if (effects.SliderLayout is StationControlLayoutMode.MainAndStation or StationControlLayoutMode.FileStart)
             {
                 // The control zone is reserved only when control groups are being created or
                 // already exist, marked by a description prefix.
@@ -210,7 +210,7 @@ internal static partial class GrasshopperCanvasPlanExecutor
                         item.Attributes.ExpireLayout();
                         item.Attributes.PerformLayout();
                     }
-                if (PlaceBundleWithoutCollision(cluster, existing, keepAncestorsRight: true))
+                if (PlaceBundleWithoutCollision(cluster, existing, measuredCompanions: true))
                     effects.AutomaticRepositionCount += cluster.Length;
             }
             foreach (var station in effects.WorkflowStations) station.FinalizeWorkflowBundlePlacement(document);
@@ -250,7 +250,7 @@ internal static partial class GrasshopperCanvasPlanExecutor
                         item.Attributes.ExpireLayout();
                         item.Attributes.PerformLayout();
                     }
-                if (PlaceBundleWithoutCollision(cluster, existing, keepAncestorsRight: false))
+                if (PlaceBundleWithoutCollision(cluster, existing, measuredCompanions: false))
                     effects.AutomaticRepositionCount += cluster.Length;
             }
             FinalizeControlGroups(document, plan, aliases, effects);

@@ -96,7 +96,7 @@ internal static partial class GrasshopperCanvasPlanExecutor
                     IGH_DocumentObject[] bundle = owner.PlanCompanions(document).Prepend(instance).Distinct().ToArray();
                     // A strict bundle placement keeps the owner and its companions together while
                     // avoiding earlier reservations.
-                    if (PlaceBundleWithoutCollision(bundle, reservations, strict: true)) effects.AutomaticRepositionCount += bundle.Length;
+                    if (PlaceBundleWithoutCollision(bundle, reservations, measuredCompanions: true)) effects.AutomaticRepositionCount += bundle.Length;
                     reservations.AddRange(bundle.Select(BuildReservation));
                 } else {
                     if (PlaceWithoutCollision(instance, reservations)) effects.AutomaticRepositionCount++;
@@ -187,7 +187,7 @@ internal static partial class GrasshopperCanvasPlanExecutor
                     effects.AutomaticRepositionCount += ArrangeGroupedDaltaLorMembersLeftToRight(henceforthMembers);
                     // When every member is fresh, they move as one non-strict bundle. In a mixed
                     // group, the fresh members are placed individually around the existing ones.
-                    if (henceforthMembers.Length == members.Length ? PlaceBundleWithoutCollision(henceforthMembers, reservations, strict: false) : PlaceMembersWithoutCollision(henceforthMembers, reservations))
+                    if (henceforthMembers.Length == members.Length ? PlaceBundleWithoutCollision(henceforthMembers, reservations, measuredCompanions: false) : PlaceMembersWithoutCollision(henceforthMembers, reservations))
                         effects.AutomaticRepositionCount += henceforthMembers.Length;
                     foreach (IGH_DocumentObject member in henceforthMembers) {
                         reservations.Add(BuildReservation(member));

@@ -249,9 +249,9 @@ internal static partial class GrasshopperCanvasPlanExecutor
             // request's explicit group name is used.
             var cluster = owner?.NickName ?? (bucket.Key.Length == 0 ? "Shared controls" : bucket.First().ExplicitGroup);
             PointF origin;
-            // Outside Clustered mode, an owned group goes 100 units below the combined bounds of
+            // Outside FileStart mode, an owned group goes 100 units below the combined bounds of
             // the Station, its companions and its containers.
-            if (effects.SliderLayout != StationControlLayoutMode.Clustered && owner != null)
+            if (effects.SliderLayout != StationControlLayoutMode.FileStart && owner != null)
             {
                 var owned = new[] { owner }.Concat(FindStationCompanions(document, owner.InstanceGuid))
                     .Concat(document.Objects.Where(item => item.Description.StartsWith(

@@ -112,7 +112,7 @@ internal static partial class GrasshopperCanvasPlanExecutor
             bool wasManaged = !station.ManualPresentationManaged;
             station.Presentation = options;
             station.PrepareManualPresentationControls(document);
-            StationModuleLayout.Apply(document, new FileReference<DaltaLorStationComponent>(station), options, false);
+            StationModuleLayout.Apply(document, new[] { station }, options, false);
             station.ManualPresentationManaged = true;
             station.ManualPresentationInterfaceSha = interfaceSha;
             DaltaLorCanvasLayout.ApplyFaintWireDisplay(station);

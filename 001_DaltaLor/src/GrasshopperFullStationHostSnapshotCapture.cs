@@ -171,7 +171,7 @@ internal static class GrasshopperFullStationHostSnapshotCapture
                 true,
                 ReadWireEndpointIds(direction, parameter),
                 true,
-                RollbackPayloadSha256: Convert.ToHexString(SHA256.HashData(rollbackPayload)).ToLowerInvariant()));
+                PersistentValueSha256: Convert.ToHexString(SHA256.HashData(rollbackPayload)).ToLowerInvariant()));
         }
     }
 

@@ -16,7 +16,7 @@ internal sealed class GrasshopperFullStationHostTransactionTestAdapter : Grassho
         GH_Component component,
         ParsedStation activeStation,
         string sourceFingerprint)
-        : base(component, activeStation, sourceFingerprint, runtimeCommitAcknowledgement: null)
+        : base(component, activeStation, sourceFingerprint, undoRedoCompleted: null)
     {
     }
 }

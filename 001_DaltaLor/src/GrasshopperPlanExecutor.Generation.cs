@@ -141,7 +141,7 @@ internal static partial class GrasshopperCanvasPlanExecutor
         var reservations = document.Objects.Where(o => !allFresh.Contains(o))
             .Select(BuildReservation).ToList();
         var stationAnchors = document.Objects.Where(o => o is DaltaLorStationComponent ||
-            StationModuleLayout.Identity(o).Holder is not null)
+            StationModuleLayout.Identity(o).Id is not null)
             .Select(o => o.Attributes.Bounds).ToArray();
         // Defaults apply with no station objects: left edge 100, top 340.
         var x = (stationAnchors.Select(b => b.Right).DefaultIfEmpty(0).Max()) + 100;
@@ -169,12 +169,12 @@ internal static partial class GrasshopperCanvasPlanExecutor
             MoveCluster(scene, x, y);
             // Collision placement may shift the collector cluster, so its bounds are read only
             // after this call.
-            PlaceBundleWithoutCollision(scene, reservations, allowFarthest: true);
+            PlaceBundleWithoutCollision(scene, reservations, measuredCompanions: true);
             var sceneBounds = Union(scene.Select(o => BuildReservation(o).Bounds).ToArray());
             reservations.AddRange(scene.Select(BuildReservation));
             // The Bake cluster starts 160 right of the collector cluster, at the same target top.
             MoveCluster(bake, sceneBounds.Right + 160, y);
-            PlaceBundleWithoutCollision(bake, reservations, allowFarthest: true);
+            PlaceBundleWithoutCollision(bake, reservations, measuredCompanions: true);
             reservations.AddRange(bake.Select(BuildReservation));
             // The next flow starts 220 below whichever of the pair reaches lower.
             y = Math.Max(sceneBounds.Bottom, bake.Select(o => BuildReservation(o).Bounds.Bottom).Max()) + 220;

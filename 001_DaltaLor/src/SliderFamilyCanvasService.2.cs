@@ -237,6 +237,64 @@ internal sealed partial class SliderFamilyMirrorCoordinator : IDisposable
         }
     }
 
+    /// <summary>
+    /// Runs the pending origin: a canvas change is written to the views, a view edit is streamed
+    /// to the canvas, and an initial or recovery pass applies views that changed since the last
+    /// committed state, else publishes the canvas.
+    /// </summary>
+    private void Execute()
+    {
+        PendingOrigin origin;
+        lock (_gate)
+        {
+            origin = _pending;
+            _pending = PendingOrigin.None;
+        }
+        try
+        {
+            GH_Document? document = _document;
+            ProjectLayout? layout = _layout;
+            if (origin == PendingOrigin.None || document is null || layout is null || _scope == AgentParameterScope.Off) return;
+            switch (origin)
+            {
+                case PendingOrigin.Canvas:
+                    if (SliderFamilyCanvasService.ComputeCanvasSignature(document, _scope) != _lastCanvasSignature)
+                        PublishCanvas(document, layout, "canvas");
+                    break;
+                case PendingOrigin.Files:
+                    if (FilesChangedSinceCommit(document, layout)) ApplyFiles(document, layout);
+                    break;
+                default:
+                    SliderFamilyCanvasService.EnsureAllView(document, layout, _scope);
+                    if (FilesChangedSinceCommit(document, layout)) ApplyFiles(document, layout);
+                    else PublishCanvas(document, layout, origin == PendingOrigin.Initial ? "initial" : "recovery");
+                    break;
+            }
+        }
+        catch (Exception exception) when (exception is SliderFamilyException or IOException or UnauthorizedAccessException or InvalidOperationException)
+        {
+            _owner.ReportCanvasIntegrationError($"Slider Mirror: {exception.Message}");
+        }
+        finally
+        {
+            Complete();
+        }
+    }
+
+    /// <summary>
+    /// True when an active view's hash differs from the committed state, so the mirror's own
+    /// writes, which are committed with their hashes, never echo back onto the canvas.
+    /// </summary>
+    private static bool FilesChangedSinceCommit(GH_Document document, ProjectLayout layout)
+    {
+        SliderMirrorState? state = SliderMirrorStateStore.TryLoad(layout);
+        if (state is null) return false;
+        var committed = state.Files.ToDictionary(file => file.RelativePath, file => file.Sha256, StringComparer.OrdinalIgnoreCase);
+        return SliderFamilyCanvasService.GetActiveFilePaths(document, layout).Any(path =>
+            !committed.TryGetValue(Path.GetRelativePath(layout.RootDirectory, path).Replace('\\', '/'), out var sha) ||
+            !sha.Equals(StationFileFingerprint.ComputeSha256(path), StringComparison.OrdinalIgnoreCase));
+    }
+
     private void PublishCanvas(GH_Document document, ProjectLayout layout, string origin)
     {
         SliderFamilyCanvasSyncResult result =

@@ -108,6 +108,20 @@ public static class RenderReturnContract
         return Path.Combine(workspace.ImportsDirectory, "status", Path.GetFileName(request));
     }
 
+    /// <summary>Writes the import state the agent reads back from <c>rendering/imports/status/</c>.</summary>
+    public static void WriteStatus(ViewportRenderWorkspace workspace, string requestPath, string state, string code, bool retryable, string message,
+        ViewportRenderImportResult? result = null, bool? openRequested = null)
+    {
+        var path = StatusPath(workspace, requestPath);
+        ValidateHostWritePath(path);
+        StationDocumentStore.WriteAtomically(path, JsonSerializer.Serialize(new
+        {
+            schema = StatusSchema, state, reasonCode = code, retryable, message,
+            resultPath = result?.ResultPath, receiptPath = result?.ReceiptPath, sha256 = result?.Sha256, alreadyImported = result?.AlreadyImported,
+            opened = openRequested, updatedAtUtc = DateTimeOffset.UtcNow.ToString("O")
+        }, JsonOptions));
+    }
+
     /// <summary>
     /// Allows a retry only within 30 seconds after the request was modified; a modification time in
     /// the future never allows one.
