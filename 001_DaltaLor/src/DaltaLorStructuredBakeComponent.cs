@@ -328,7 +328,7 @@ namespace DaltaLor
             var bytes = System.Security.Cryptography.SHA256.HashData(System.Text.Encoding.UTF8.GetBytes(channel.ToString("D") + "\n" + name.ToUpperInvariant()));
             // A Guid is built from exactly 16 bytes, so only the first half of the 32-byte hash is
             // used.
-            return new(bytes.AsSpan(0, 16));
+            return new(bytes.AsSpan(0, 16).ToArray());
         }
         private void EnsureVariantCompanions(GH_Document document)
         {
