@@ -66,7 +66,7 @@ public partial class DaltaLorStationComponent
                 ProjectManifestStore.UpsertStation(_layout, candidate.Definition, InstanceGuid,
                     clock: null, notice.Fingerprint);
             },
-            rollbackCommit: () => StationDocumentStore.WriteAtomically(manifestPath, manifestBefore));
+            rollbackExternalState: () => StationDocumentStore.WriteAtomically(manifestPath, manifestBefore));
         if (execution.State != FullStationHostExecutionState.Committed)
         { nextCompiled.Dispose(); throw new InvalidOperationException("Confirmed structural host transaction did not commit: " + string.Join(" ", execution.Messages)); }
 
@@ -267,7 +267,7 @@ public partial class DaltaLorStationComponent
     private void EnsureCanonicalRegisteredStationPath(ProjectLayout layout)
     {
         ProjectManifest manifest = ProjectManifestStore.Load(layout.ProjectManifestFilePath);
-        ProjectStationManifestEntry[] matches = manifest.Stations.Where(IsThisStationEntry).ToArray();
+        ProjectStationManifestEntry[] matches = manifest.Stations.Where(IsOwnStationEntry).ToArray();
         // Zero or several matches both fail, because an ambiguous entry cannot be reconciled
         // automatically.
         if (matches.Length != 1) throw new InvalidOperationException($"Expected exactly one manifest entry for this Station, found {matches.Length}.");
