@@ -62,7 +62,7 @@ namespace DaltaLor
                 EnsureBackupSelector(scheduledDocument);
                 DaltaLorGuidance.EnsurePanel(
                     this, scheduledDocument, 5, "DaltaLor Erklärung & Status",
-                    outputIndex: 0, column: 1, width: 360.0F, height: 160.0F);
+                    0, 1, 360.0F, 160.0F);
             });
         }
 
@@ -273,9 +273,9 @@ namespace DaltaLor
                                 var result = SliderFamilyCanvasService.StreamFilesToCanvas(
                                     scheduledDocument,
                                     currentLayout,
-                                    files: null,
-                                    sliderMode: "files",
-                                    globalReconcile: true,
+                                    sourcePaths: null,
+                                    origin: "files",
+                                    recordUndo: true,
                                     scope: AgentParameterScope.AllControls);
                                 // After a stream, the controls are counted by a fresh scan instead
                                 // of from the stream result. The result reports updated and
