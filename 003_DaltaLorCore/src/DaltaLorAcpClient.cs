@@ -254,7 +254,7 @@ public sealed class DaltaLorAcpClient : IDaltaLorAcpTurnClient
             RedirectStandardOutput = true,
             RedirectStandardError = true,
 #if NET
-            StandardInputEncoding = Encoding.UTF8,
+            StandardInputEncoding = new UTF8Encoding(false),
 #endif
             StandardOutputEncoding = Encoding.UTF8,
             StandardErrorEncoding = Encoding.UTF8

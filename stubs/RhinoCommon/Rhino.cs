@@ -37,6 +37,13 @@ namespace Rhino
         {
             if (echo) WriteLine(script);
             CommandHistory.Add(script);
+            Commands.Command.Running++;
+            try { return RunCommand(script); }
+            finally { Commands.Command.Running--; }
+        }
+
+        private static bool RunCommand(string script)
+        {
             var doc = RhinoDoc.ActiveDoc;
             var view = doc?.Views.ActiveView;
             if (view == null || string.IsNullOrWhiteSpace(script)) return false;
@@ -104,6 +111,14 @@ namespace Rhino
 namespace Rhino.Commands
 {
     public enum Result { Success, Cancel, Nothing, Failure }
+
+    public static class Command
+    {
+        internal static int Running;
+
+        /// <summary>True while a script command runs (RhinoApp.RunScript).</summary>
+        public static bool InCommand() => Running > 0;
+    }
 }
 
 namespace Rhino.Runtime
