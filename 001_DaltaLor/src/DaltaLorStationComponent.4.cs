@@ -111,13 +111,14 @@ public partial class DaltaLorStationComponent
         {
             if (ParameterIdentity.TryReadId(output.Description, out string? id) &&
                 active.Definition.Outputs.Any(p => p.Id == id) &&
-                output.Recipients.Count > 0) return false;
+                output.Recipients.Any(r => !StationContainerLayout.IsContainer(r) || r.Recipients.Count > 0)) return false;
         }
         foreach (IGH_Param input in Params.Input)
         {
             if (!ParameterIdentity.TryReadId(input.Description, out string? id) || !active.Definition.Inputs.Any(p => p.Id == id)) continue;
             if (!HasOnlyTemplatePersistentValue(input, id)) return false;
-            foreach (IGH_Param source in input.Sources)
+            // The Station's own input container passes on the auto-created UI behind it.
+            foreach (IGH_Param source in input.Sources.Select(s => StationContainerLayout.IsContainer(s) && s.Sources.Count == 1 ? s.Sources[0] : s))
             {
                 // Each input source must be the auto-created UI for this id, fed by nothing and
                 // feeding only this input; anything else means the user has built on the template.
