@@ -85,7 +85,7 @@ namespace DaltaLor
                 return;
             }
             StartLocalWorker(document, snapshot);
-            AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, "Asynchronous " + profile.DisplayName + " run started.");
+            AddRuntimeMessage(GH_RuntimeMessageLevel.Remark, profile.DisplayName + " run started.");
             SetCanvasStatus("Worker running");
         }
 

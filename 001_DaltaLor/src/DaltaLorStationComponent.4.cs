@@ -14,7 +14,9 @@ public partial class DaltaLorStationComponent
             _layout.StationFilePath, loadedFingerprint, candidate, notice.Fingerprint);
         // A missing grant is tolerated only while the component still shows the pristine template,
         // in which case the candidate activates as the first definition without confirmation.
-        bool firstExecution = acquired.State == StationStructuralEditGrantAcquireState.Missing && CanInitializeFirstDefinition(loadedStation);
+        // A blocked (security-sensitive) first definition needs no receipt kind and is left for review.
+        bool firstExecution = acquired.State == StationStructuralEditGrantAcquireState.Missing && CanInitializeFirstDefinition(loadedStation)
+            && FullStationCandidateAcceptancePolicy.Evaluate(diff!).RequiredConfirmation != FullStationConfirmationKind.None;
         if (acquired.State == StationStructuralEditGrantAcquireState.Missing && !firstExecution) return false;
         // Any grant state other than NoGrant must be an acquired grant; a rejected or stale grant
         // is an error, not a silent skip.
