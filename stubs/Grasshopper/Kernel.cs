@@ -258,6 +258,7 @@ namespace Grasshopper.Kernel
         public virtual bool Read(GH_IReader reader)
         {
             if (reader.ItemExists("InstanceGuid")) _instanceGuid = reader.GetGuid("InstanceGuid");
+            if (reader.ItemExists("Name")) Name = reader.GetString("Name");
             if (reader.ItemExists("NickName")) _nickName = reader.GetString("NickName");
             if (reader.ItemExists("Description")) Description = reader.GetString("Description");
             var a = reader.FindChunk("Attributes");

@@ -133,6 +133,7 @@ internal static class Program
         Instances.DocumentServer.AddDocument(doc);
         if (opened) doc.SetContext(GH_DocumentContext.Open);
         doc.SetContext(GH_DocumentContext.Loaded);
+        Pump(0); // Grasshopper's message loop runs the new document's first scheduled solution before a person can drop anything.
     }
 
     private static void Place(string rest)
