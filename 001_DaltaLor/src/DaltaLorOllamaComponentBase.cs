@@ -282,6 +282,8 @@ public abstract class DaltaLorOllamaComponentBase : GH_Component
                 }
 
                 acceptSuccessfulResult(result);
+                _lastAnswer = result.Content;
+                _lastModel = result.Model;
                 _isBusy = false;
                 _lastStatus = BuildCompletedStatus(result);
                 _requestCancellation?.Dispose();
