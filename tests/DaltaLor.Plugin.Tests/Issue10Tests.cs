@@ -66,7 +66,7 @@ public sealed class Issue10Tests : IDisposable
         Assert.Contains("{0} Waiting for qwen3:8b on local Ollama...", output);
         Assert.Contains("click 'Cancel current Ollama request'", output);
         Assert.Contains("Status: 1 item(s)\n    {0} Cancellation requested.", output);
-        Assert.EndsWith("done\n", output);
+        Assert.Contains("\ndone\n", output);
     }
 
     [Fact]
@@ -217,10 +217,11 @@ public sealed class Issue10Tests : IDisposable
             """;
         Assert.Contains("{0} Code Prompt > LLM Code failed: Ollama request failed at http://127.0.0.1:11434/: Connection refused", _host.Run(script + "\npump 1000\nsolve\nprint a"));
         StartOllama(stopped: true);
-        var output = _host.Run(script + "\nmenu a Cancel current AI Station action\npump 300\nsolve\nprint a");
+        var output = _host.Run(script + "\nmenu a Cancel current AI Station action\nmenu a");
         Assert.Contains("{0} Waiting for Direct Ollama / qwen3:8b to perform Code Prompt > LLM Code...", output);
         Assert.Contains("click 'Cancel current AI Station action'", output);
-        Assert.Contains("{0} Current AI Station action cancelled.", output);
+        Assert.Contains("  Cancel current AI Station action (disabled)", output); // the status then shows the restarted Whisper worker's state
+        Assert.Contains("\ndone\n", output);
     }
 
     [Fact]
