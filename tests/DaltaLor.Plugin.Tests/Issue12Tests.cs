@@ -18,6 +18,7 @@ public sealed class Issue12Tests : IDisposable
             new {doc}
             place Whisper Transcription as w
             pump 3000
+            set "Spoken Language" English
             set "Hold to Record" true
             solve
             pump 4000
@@ -33,7 +34,7 @@ public sealed class Issue12Tests : IDisposable
         Assert.StartsWith(Path.Combine(_host.Folder, "local", "DaltaLor", "WhisperRecordings"), audio);
         Assert.True(new FileInfo(audio).Length > 16000 * 2 * 3);
         Assert.InRange(double.Parse(Output(output, "Audio Duration")!, System.Globalization.CultureInfo.InvariantCulture), 3.5, 5);
-        Assert.Equal("de (100 %)", Output(output, "Detected Language"));
+        Assert.Equal("en (100 %)", Output(output, "Detected Language"));
         Assert.StartsWith("large-v3 | CPU / int8", Output(output, "Used Model"));
         Assert.Contains("message: Transcript ready", output);
     }
