@@ -118,15 +118,14 @@ public sealed class DaltaLorBackupComponent : GH_Component
                     // written.
                     items = UnifiedBackupStore.List(layout).Count + 1;
                     report = "Backup saved. It remains for four-scope selective restore.";
+                    RefreshSelectors(scheduled, layout, scope, string.Empty);
                 }
                 else
                 {
-                    // The selected value may be a backup path or a backup ID; Verify covers an
-                    // entry that List does not return, and the match on ID ignores case.
-                    UnifiedBackupEntry entry = UnifiedBackupStore.List(layout, null).Concat([UnifiedBackupStore.Select(layout, backupId, scope)]).FirstOrDefault(item => item.DirectoryPath == backupId || string.Equals(item.Manifest.BackupId, backupId, StringComparison.OrdinalIgnoreCase)) ?? throw new InvalidOperationException("The selected Backup is no longer available.");
-                    // The restore source is rebuilt from the manifest ID rather than taken from
-                    // the entry's own path.
-                    _backupPath = Path.Combine(layout.RootDirectory, "DaltaLor", "backups", entry.Manifest.BackupId);
+                    // The selected value may be a backup path or a backup ID (ignoring case); an
+                    // empty or unknown one goes to Select: the latest compatible, or "not found".
+                    UnifiedBackupEntry entry = UnifiedBackupStore.List(layout, null).FirstOrDefault(item => item.DirectoryPath == backupId || string.Equals(item.Manifest.BackupId, backupId, StringComparison.OrdinalIgnoreCase)) ?? UnifiedBackupStore.Select(layout, backupId, scope);
+                    _backupPath = entry.DirectoryPath;
                     if (scope == UnifiedBackupScope.FullProject)
                     {
                         _backupPath = ProjectBackupService.Restore(layout, _backupPath);

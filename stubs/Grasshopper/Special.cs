@@ -108,7 +108,7 @@ namespace Grasshopper.Kernel.Special
 
     public class GH_ValueList : GH_ControlParam<IGH_Goo>
     {
-        public GH_ValueList() : base("Value List", "List", "Provides a list of preset values to choose from") { }
+        public GH_ValueList() : base("Value List", "List", "Provides a list of preset values to choose from") { foreach (var (n, e) in new[] { ("One", "1"), ("Two", "2"), ("Three", "3"), ("Four", "4") }) ListItems.Add(new GH_ValueListItem(n, e) { Selected = e == "1" }); }
         public override Guid ComponentGuid => new Guid("00027467-0d24-4fa7-b178-8dc0ac5f42ec");
         public List<GH_ValueListItem> ListItems { get; } = new List<GH_ValueListItem>();
         public GH_ValueListMode ListMode { get; set; } = GH_ValueListMode.DropDown;
