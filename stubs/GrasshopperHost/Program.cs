@@ -188,7 +188,7 @@ internal static class Program
         else if (o is GH_BooleanToggle t) t.Value = bool.Parse(value);
         else if (o is GH_Panel panel) panel.SetUserText(value);
         else if (o is GH_ButtonObject button) button.ButtonDown = bool.Parse(value);
-        else if (o is GH_ValueList list) list.SelectItem(list.ListItems.FindIndex(i => i.Name == value) is var at and >= 0 ? at : throw new ArgumentException($"{list.NickName} has no item '{value}'; it has: {string.Join(" / ", list.ListItems.Select(i => i.Name))}"));
+        else if (o is GH_ValueList list) list.SelectItem((list.ListItems.FindIndex(i => i.Name == value) is var at and >= 0 ? at : list.ListItems.FindIndex(i => i.Name.StartsWith(value))) is var hit and >= 0 ? hit : throw new ArgumentException($"{list.NickName} has no item '{value}'; it has: {string.Join(" / ", list.ListItems.Select(i => i.Name))}"));
         else
         {
             var p = Param(o, part, true);
