@@ -188,6 +188,20 @@ namespace Grasshopper.Kernel.Special
         public GH_NoteAttributes(T owner) : base(owner) { }
     }
 
+    /// <summary>A group's box is the box around its objects, with a margin.</summary>
+    public sealed class GH_GroupAttributes : GH_Attributes<GH_Group>
+    {
+        public GH_GroupAttributes(GH_Group owner) : base(owner) { }
+        protected override void Layout()
+        {
+            var boxes = Owner.OnPingDocument()?.Objects.Where(o => Owner.ObjectIDs.Contains(o.InstanceGuid) && o.Attributes != null).Select(o => o.Attributes.Bounds).ToList();
+            if (boxes == null || boxes.Count == 0) { base.Layout(); return; }
+            var box = boxes.Aggregate(RectangleF.Union);
+            box.Inflate(6, 6);
+            Bounds = box;
+        }
+    }
+
     /// <summary>A coloured frame around a set of objects (by instance id).</summary>
     public class GH_Group : GH_DocumentObject
     {
@@ -198,7 +212,7 @@ namespace Grasshopper.Kernel.Special
         public int Border { get; set; }
         public void AddObject(Guid id) { if (!ObjectIDs.Contains(id)) ObjectIDs.Add(id); }
         public void RemoveObject(Guid id) => ObjectIDs.Remove(id);
-        public override void CreateAttributes() => m_attributes = new GH_NoteAttributes<GH_Group>(this);
+        public override void CreateAttributes() => m_attributes = new GH_GroupAttributes(this);
         public override bool Write(GH_IWriter writer)
         {
             writer.SetInt32("Colour", Colour.ToArgb());
