@@ -3,7 +3,7 @@
 // Prints the plug-in's GH_AssemblyInfo and its registered components, then runs one command a line (# starts a comment):
 //   new [path.gh]  open <path.gh>  save [path.gh]    objects    solve [all]    print <obj>    pump [ms]
 //   place <Name or NickName> [as <alias>] [at x y]   (runs the object's own AddedToDocument work)
-//   set <obj>.<input> <value>   numbers, true/false, text; set <slider> <v>, set <slider>.min|max|digits <v>; toggle, panel, button true|false, value list <item name>
+//   set <obj>.<input> <value>   numbers, true/false, text (or sets the control wired into that input); set <slider> <v>, set <slider>.min|max|digits <v>; toggle, panel, button true|false, value list <item name>
 //   wire <obj>.<output> <obj>.<input>   (a floating param or slider is named without .<param>)
 //   menu <obj> [<item text>[ > <submenu item>]]   builds the object's own context menu; clicks the item, or lists the menu
 //   answer yes|no|ok|cancel|<text>   queued for the next modal dialog (text goes into its text box, or is the folder chosen, then OK)
@@ -174,6 +174,8 @@ internal static class Program
     private static void Set(string spec, string value)
     {
         var (o, part) = Split(spec);
+        if (o is IGH_Component && part.Length > 0 && Param(o, part, true).Sources.FirstOrDefault() is GH_NumberSlider or GH_BooleanToggle or GH_Panel or GH_ButtonObject or GH_ValueList)
+            (o, part) = (Param(o, part, true).Sources[0], ""); // the control wired into that input
         if (o is GH_NumberSlider s)
         {
             var d = decimal.Parse(value, Inv);
