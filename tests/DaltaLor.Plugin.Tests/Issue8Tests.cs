@@ -10,12 +10,13 @@ public sealed class Issue8Tests : IDisposable
     public void Dispose() => _host.Dispose();
 
     /// <summary>Presses a companion button: down, solve, up, solve, then runs the scheduled work.</summary>
+    // Steps that rely on the Agent Start's Slider Mirror writing the canvas to the project files pump for 1.5 s.
     private static string Press(string button) => $"set \"{button}\" true\nsolve\nset \"{button}\" false\nsolve\npump\n";
 
     /// <summary>Chooses a Backup scope and lets the Backup list refill with the backups compatible with it.</summary>
     private static string Scope(string scope) => $"set \"Backup Scope\" \"{scope}\"\nsolve\npump\n";
 
-    private static string Start(string placements) => "new {doc}\nsave\nplace Geometry Station as g\npump\n" + placements
+    private static string Start(string placements, bool station = true) => "new {doc}\nsave\n" + (station ? "place Geometry Station as g\npump\n" : "") + placements
         + "place Boolean Toggle as t\nplace Value List as v\nsolve\npump 800\n";
 
     private string StationMarkdown() => File.ReadAllText(Directory.GetFiles(Path.Combine(_host.Project, "active/stations"), "station.md", SearchOption.AllDirectories).Single());
@@ -24,10 +25,10 @@ public sealed class Issue8Tests : IDisposable
     public void BackupSavesEachScopeAndRestoresStationsControlsAndTheFullProject()
     {
         var output = _host.Run(Start("place Backup as b\npump\n")
-            + $"set {Radius} 7\nset t true\nset v Three\nsolve\npump 800\n"
+            + $"set {Radius} 7\nset t true\nset v Three\nsolve\npump 1500\n"
             + "set \"Backup Scope\" \"Controls + Station .md\"\nset \"Backup Name\" Both\n" + Press("Save Backup")
             + "set \"Backup Scope\" \"Full Project\"\nset \"Backup Name\" Full\n" + Press("Save Backup") + "print b\n"
-            + "menu g Sync current\npump\nset t false\nset v Two\nsolve\npump 800\n"
+            + "menu g Sync current\npump\nset t false\nset v Two\nsolve\npump 1500\n"
             + Scope("Station .md") + "set b.Backup Both\n" + Press("Restore Backup") + "print b\n"
             + Scope("Controls") + "set b.Backup Both\n" + Press("Restore Backup") + "print b\nprint t\nprint v\n"
             + Scope("Full Project") + Press("Restore Backup") + "print b\n");
@@ -66,8 +67,8 @@ public sealed class Issue8Tests : IDisposable
     {
         var output = _host.Run(Start("place Slider Group as sg\npump\n")
             + "wire t sg.Controls\nwire v sg.Controls\nset Name G1\nsolve\npump 800\n"
-            + "set t true\nset v Three\nsolve\npump 800\nset \"Variant Name\" Wide\n" + Press("Save Variant")
-            + "set t false\nset v Two\nsolve\npump 800\n" + Press("Restore Variant") + "print sg\nprint t\nprint v\n");
+            + "set t true\nset v Three\nsolve\npump 1500\nset \"Variant Name\" Wide\n" + Press("Save Variant")
+            + "set t false\nset v Two\nsolve\npump 1500\n" + Press("Restore Variant") + "print sg\nprint t\nprint v\n");
         var view = _host.ReadProjectFile("project/slider_groups/G1.md");
         Assert.Contains("| Toggle | toggle |", view);
         Assert.Contains("| List | value_list |", view);
@@ -80,7 +81,7 @@ public sealed class Issue8Tests : IDisposable
     [Fact]
     public void SliderBackupV1SyncsStreamsSavesAndRestores()
     {
-        var output = _host.Run(Start("place GL Slider Backup as sb\npump\n")
+        var output = _host.Run(Start("place GL Slider Backup as sb\npump\n", station: false)
             + "set t true\nset v Three\nsolve\n" + Press("Sync to Files")
             + "set \"Backup Name\" Wide\n" + Press("Save Backup")
             + "set t false\nset v Two\nsolve\n" + Press("Restore Backup") + "print sb\nprint t\nprint v\n");
@@ -93,7 +94,7 @@ public sealed class Issue8Tests : IDisposable
     [Fact]
     public void SliderBackupV2SavesAndRestoresANamedVariant()
     {
-        var output = _host.Run(Start("place Slider Backup as sb\npump\n")
+        var output = _host.Run(Start("place Slider Backup as sb\npump\n", station: false)
             + "set t true\nset v Three\nset \"Variant Name\" Wide\n" + Press("Save Variant")
             + "set t false\nset v Two\nsolve\n" + Press("Restore Variant") + "print sb\nprint t\nprint v\n");
         Assert.Contains("Restored variant 'Wide'", output);
