@@ -2,7 +2,7 @@
 // Usage: xvfb-run -a mono GrasshopperHost.exe <plugin.dll> [script.txt | -]   (no script or "-": commands from stdin)
 // Prints the plug-in's GH_AssemblyInfo and its registered components, then runs one command a line (# starts a comment):
 //   new [path.gh]  open <path.gh>  save [path.gh]    objects    solve [all]    print <obj>    pump [ms]
-//   place <Name or NickName> [as <alias>] [at x y]   (runs the object's own AddedToDocument work)
+//   place <Name, NickName or component Guid> [as <alias>] [at x y]   (runs the object's own AddedToDocument work)
 //   set <obj>.<input> <value>   numbers, true/false, text; set <slider> <v>, set <slider>.min|max|digits <v>; toggle, panel
 //   wire <obj>.<output> <obj>.<input>   (a floating param or slider is named without .<param>)
 //   menu <obj> [<item text>[ > <submenu item>]]   builds the object's own context menu; clicks the item, or lists the menu
@@ -141,7 +141,8 @@ internal static class Program
         int As = words.IndexOf("as"), At = words.IndexOf("at");
         var end = new[] { As, At, words.Count }.Where(i => i >= 0).Min();
         var name = string.Join(" ", words.Take(end));
-        var proxy = Instances.ComponentServer.FindObjectByName(name, true, false) ?? throw new ArgumentException("no component named " + name);
+        var proxy = (Guid.TryParse(name, out var id) ? Instances.ComponentServer.FindObjects(id).FirstOrDefault() : Instances.ComponentServer.ObjectProxies.FirstOrDefault(p => p.Exposure != GH_Exposure.hidden && string.Equals(p.Desc.Name, name, StringComparison.OrdinalIgnoreCase)))
+            ?? Instances.ComponentServer.FindObjectByName(name, true, false) ?? throw new ArgumentException("no component named " + name);
         var obj = proxy.CreateInstance();
         obj.CreateAttributes();
         obj.Attributes.Pivot = At >= 0 ? new PointF(float.Parse(words[At + 1], Inv), float.Parse(words[At + 2], Inv)) : new PointF(200 * Doc.ObjectCount, 0);
