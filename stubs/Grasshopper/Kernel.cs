@@ -251,6 +251,8 @@ namespace Grasshopper.Kernel
                 a.SetDouble("PivotY", m_attributes.Pivot.Y);
                 a.SetDouble("Width", m_attributes.Bounds.Width);
                 a.SetDouble("Height", m_attributes.Bounds.Height);
+                a.SetDouble("X", m_attributes.Bounds.X);
+                a.SetDouble("Y", m_attributes.Bounds.Y);
             }
             return true;
         }
@@ -265,7 +267,7 @@ namespace Grasshopper.Kernel
             {
                 if (m_attributes == null) CreateAttributes();
                 m_attributes.Pivot = new PointF((float)a.GetDouble("PivotX"), (float)a.GetDouble("PivotY"));
-                if (a.ItemExists("Width")) m_attributes.Bounds = new RectangleF(m_attributes.Pivot, new SizeF((float)a.GetDouble("Width"), (float)a.GetDouble("Height")));
+                if (a.ItemExists("Width")) m_attributes.Bounds = new RectangleF(a.ItemExists("X") ? new PointF((float)a.GetDouble("X"), (float)a.GetDouble("Y")) : m_attributes.Pivot, new SizeF((float)a.GetDouble("Width"), (float)a.GetDouble("Height")));
             }
             return true;
         }

@@ -6,6 +6,7 @@
 //   set <obj>.<input> <value>   numbers, true/false, text; set <slider> <v>, set <slider>.min|max|digits <v>; toggle, panel
 //   wire <obj>.<output> <obj>.<input>   (a floating param or slider is named without .<param>)
 //   menu <obj> [<item text>[ > <submenu item>]]   builds the object's own context menu; clicks the item, or lists the menu
+//   undo   lists the undo records (latest first) and undoes the latest
 //   answer yes|no|ok|cancel|<text>   queued for the next modal dialog (text goes into its text box, or is the folder chosen, then OK)
 // <obj> is an alias, a nickname, a name or an index from `objects`. Solutions run on `solve` (and when the plug-in asks).
 using System.Drawing;
@@ -107,6 +108,7 @@ internal static class Program
             case "menu": var target = Obj(Next(ref rest)); Menu(target, rest); break;
             case "pump": Pump(rest.Length > 0 ? int.Parse(rest, Inv) : 0); break;
             case "answer": Answers.Enqueue(rest); break;
+            case "undo": Console.WriteLine("undo records: " + string.Join(" | ", Doc.UndoServer.UndoNames)); Doc.UndoServer.Undo(); break;
             default: throw new ArgumentException("unknown command: " + command);
         }
     }
