@@ -188,6 +188,21 @@ namespace Grasshopper.Kernel.Special
         public GH_NoteAttributes(T owner) : base(owner) { }
     }
 
+    /// <summary>A group's frame: its members' bounds with a margin.</summary>
+    public sealed class GH_GroupAttributes : GH_Attributes<GH_Group>
+    {
+        public GH_GroupAttributes(GH_Group owner) : base(owner) { }
+        protected override void Layout()
+        {
+            var doc = Owner.OnPingDocument();
+            var boxes = Owner.ObjectIDs.Select(id => doc?.FindObject(id, true)?.Attributes).Where(a => a != null).Select(a => a.Bounds).ToList();
+            if (boxes.Count == 0) { base.Layout(); return; }
+            var frame = boxes.Aggregate(RectangleF.Union);
+            frame.Inflate(6, 6);
+            Bounds = frame;
+        }
+    }
+
     /// <summary>A coloured frame around a set of objects (by instance id).</summary>
     public class GH_Group : GH_DocumentObject
     {
@@ -198,7 +213,7 @@ namespace Grasshopper.Kernel.Special
         public int Border { get; set; }
         public void AddObject(Guid id) { if (!ObjectIDs.Contains(id)) ObjectIDs.Add(id); }
         public void RemoveObject(Guid id) => ObjectIDs.Remove(id);
-        public override void CreateAttributes() => m_attributes = new GH_NoteAttributes<GH_Group>(this);
+        public override void CreateAttributes() => m_attributes = new GH_GroupAttributes(this);
         public override bool Write(GH_IWriter writer)
         {
             writer.SetInt32("Colour", Colour.ToArgb());
