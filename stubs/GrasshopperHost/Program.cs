@@ -3,7 +3,7 @@
 // Prints the plug-in's GH_AssemblyInfo and its registered components, then runs one command a line (# starts a comment):
 //   new [path.gh]  open <path.gh>  save [path.gh]    objects    solve [all]    print <obj>    pump [ms]
 //   place <Name, NickName or component Guid> [as <alias>] [at x y]   (runs the object's own AddedToDocument work)
-//   set <obj>.<input> <value>   numbers, true/false, text; set <slider> <v>, set <slider>.min|max|digits <v>; toggle, panel
+//   set <obj>.<input> <value>   numbers, true/false, text; set <slider> <v>, set <slider>.min|max|digits <v>; toggle, panel, value list (item name)
 //   wire <obj>.<output> <obj>.<input>   (a floating param or slider is named without .<param>)
 //   menu <obj> [<item text>[ > <submenu item>]]   builds the object's own context menu; clicks the item, or lists the menu
 //   undo   lists the undo records (latest first) and undoes the latest
@@ -191,6 +191,7 @@ internal static class Program
         }
         else if (o is GH_BooleanToggle t) t.Value = bool.Parse(value);
         else if (o is GH_Panel panel) panel.SetUserText(value);
+        else if (o is GH_ValueList list) list.SelectItem(list.ListItems.FindIndex(i => i.Name == value || i.Expression == value));
         else
         {
             var p = Param(o, part, true);
