@@ -2,10 +2,11 @@
 // Usage: xvfb-run -a mono GrasshopperHost.exe <plugin.dll> [script.txt | -]   (no script or "-": commands from stdin)
 // Prints the plug-in's GH_AssemblyInfo and its registered components, then runs one command a line (# starts a comment):
 //   new [path.gh]  open <path.gh>  save [path.gh]    objects    solve [all]    print <obj>    pump [ms]
-//   place <Name or NickName> [as <alias>] [at x y]   (runs the object's own AddedToDocument work)
+//   place <Name, NickName or component Guid> [as <alias>] [at x y]   (runs the object's own AddedToDocument work)
 //   set <obj>.<input> <value>   numbers, true/false, text (or sets the control wired into that input); set <slider> <v>, set <slider>.min|max|digits <v>; toggle, panel, button true|false, value list <item name>
 //   wire <obj>.<output> <obj>.<input>   (a floating param or slider is named without .<param>)
 //   menu <obj> [<item text>[ > <submenu item>]]   builds the object's own context menu; clicks the item, or lists the menu
+//   undo   lists the undo records (latest first) and undoes the latest
 //   answer yes|no|ok|cancel|<text>   queued for the next modal dialog (text goes into its text box, or is the folder chosen, then OK)
 // <obj> is an alias, a nickname, a name or an index from `objects`. Solutions run on `solve` (and when the plug-in asks).
 using System.Drawing;
@@ -107,6 +108,7 @@ internal static class Program
             case "menu": var target = Obj(Next(ref rest)); Menu(target, rest); break;
             case "pump": Pump(rest.Length > 0 ? int.Parse(rest, Inv) : 0); break;
             case "answer": Answers.Enqueue(rest); break;
+            case "undo": Console.WriteLine("undo records: " + string.Join(" | ", Doc.UndoServer.UndoNames)); Doc.UndoServer.Undo(); break;
             default: throw new ArgumentException("unknown command: " + command);
         }
     }
@@ -142,7 +144,8 @@ internal static class Program
         int As = words.IndexOf("as"), At = words.IndexOf("at");
         var end = new[] { As, At, words.Count }.Where(i => i >= 0).Min();
         var name = string.Join(" ", words.Take(end));
-        var proxy = Instances.ComponentServer.FindObjectByName(name, true, false) ?? throw new ArgumentException("no component named " + name);
+        var proxy = (Guid.TryParse(name, out var id) ? Instances.ComponentServer.FindObjects(id).FirstOrDefault() : Instances.ComponentServer.ObjectProxies.FirstOrDefault(p => p.Exposure != GH_Exposure.hidden && string.Equals(p.Desc.Name, name, StringComparison.OrdinalIgnoreCase)))
+            ?? Instances.ComponentServer.FindObjectByName(name, true, false) ?? throw new ArgumentException("no component named " + name);
         var obj = proxy.CreateInstance();
         obj.CreateAttributes();
         obj.Attributes.Pivot = At >= 0 ? new PointF(float.Parse(words[At + 1], Inv), float.Parse(words[At + 2], Inv)) : new PointF(200 * Doc.ObjectCount, 0);
