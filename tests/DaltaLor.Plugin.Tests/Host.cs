@@ -39,7 +39,8 @@ internal sealed class Host : IDisposable
         var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
-        return output + error.Result;
+        // Xlib's locale warning under Xvfb is noise, not the program's output.
+        return error.Result.Replace("Could not set X locale modifiers\n", "") + output;
     }
 
     public string ReadProjectFile(string relativePath) => File.ReadAllText(Path.Combine(Project, relativePath));
