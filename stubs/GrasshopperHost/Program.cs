@@ -2,10 +2,11 @@
 // Usage: xvfb-run -a mono GrasshopperHost.exe <plugin.dll> [script.txt | -]   (no script or "-": commands from stdin)
 // Prints the plug-in's GH_AssemblyInfo and its registered components, then runs one command a line (# starts a comment):
 //   new [path.gh]  open <path.gh>  save [path.gh]    objects    solve [all]    print <obj>    pump [ms]
-//   place <Name or NickName> [as <alias>] [at x y]   (runs the object's own AddedToDocument work)
-//   set <obj>.<input> <value>   numbers, true/false, text; set <slider> <v>, set <slider>.min|max|digits <v>; toggle, panel
+//   place <Name, NickName or component Guid> [as <alias>] [at x y]   (runs the object's own AddedToDocument work)
+//   set <obj>.<input> <value>   numbers, true/false, text (or sets the control wired into that input); set <slider> <v>, set <slider>.min|max|digits <v>; toggle, panel, button true|false, value list <item name>
 //   wire <obj>.<output> <obj>.<input>   (a floating param or slider is named without .<param>)
 //   menu <obj> [<item text>[ > <submenu item>]]   builds the object's own context menu; clicks the item, or lists the menu
+//   undo   lists the undo records (latest first) and undoes the latest
 //   answer yes|no|ok|cancel|<text>   queued for the next modal dialog (text goes into its text box, or is the folder chosen, then OK)
 // <obj> is an alias, a nickname, a name or an index from `objects`. Solutions run on `solve` (and when the plug-in asks).
 using System.Drawing;
@@ -107,6 +108,7 @@ internal static class Program
             case "menu": var target = Obj(Next(ref rest)); Menu(target, rest); break;
             case "pump": Pump(rest.Length > 0 ? int.Parse(rest, Inv) : 0); break;
             case "answer": Answers.Enqueue(rest); break;
+            case "undo": Console.WriteLine("undo records: " + string.Join(" | ", Doc.UndoServer.UndoNames)); Doc.UndoServer.Undo(); break;
             default: throw new ArgumentException("unknown command: " + command);
         }
     }
@@ -142,7 +144,8 @@ internal static class Program
         int As = words.IndexOf("as"), At = words.IndexOf("at");
         var end = new[] { As, At, words.Count }.Where(i => i >= 0).Min();
         var name = string.Join(" ", words.Take(end));
-        var proxy = Instances.ComponentServer.FindObjectByName(name, true, false) ?? throw new ArgumentException("no component named " + name);
+        var proxy = (Guid.TryParse(name, out var id) ? Instances.ComponentServer.FindObjects(id).FirstOrDefault() : Instances.ComponentServer.ObjectProxies.FirstOrDefault(p => p.Exposure != GH_Exposure.hidden && string.Equals(p.Desc.Name, name, StringComparison.OrdinalIgnoreCase)))
+            ?? Instances.ComponentServer.FindObjectByName(name, true, false) ?? throw new ArgumentException("no component named " + name);
         var obj = proxy.CreateInstance();
         obj.CreateAttributes();
         obj.Attributes.Pivot = At >= 0 ? new PointF(float.Parse(words[At + 1], Inv), float.Parse(words[At + 2], Inv)) : new PointF(200 * Doc.ObjectCount, 0);
@@ -174,6 +177,8 @@ internal static class Program
     private static void Set(string spec, string value)
     {
         var (o, part) = Split(spec);
+        if (o is IGH_Component && part.Length > 0 && Param(o, part, true).Sources.FirstOrDefault() is GH_NumberSlider or GH_BooleanToggle or GH_Panel or GH_ButtonObject or GH_ValueList)
+            (o, part) = (Param(o, part, true).Sources[0], ""); // the control wired into that input
         if (o is GH_NumberSlider s)
         {
             var d = decimal.Parse(value, Inv);
@@ -187,7 +192,9 @@ internal static class Program
             s.Slider.FixDomain(); s.Slider.FixValue();
         }
         else if (o is GH_BooleanToggle t) t.Value = bool.Parse(value);
-        else if (o is GH_Panel panel) panel.SetUserText(value);
+        else if (o is GH_Panel panel) panel.SetUserText(value.Replace("\\n", "\n")); // \n in the text is a line break
+        else if (o is GH_ButtonObject button) button.ButtonDown = bool.Parse(value);
+        else if (o is GH_ValueList list) list.SelectItem((list.ListItems.FindIndex(i => i.Name == value) is var at and >= 0 ? at : list.ListItems.FindIndex(i => i.Name.StartsWith(value))) is var hit and >= 0 ? hit : throw new ArgumentException($"{list.NickName} has no item '{value}'; it has: {string.Join(" / ", list.ListItems.Select(i => i.Name))}"));
         else
         {
             var p = Param(o, part, true);
