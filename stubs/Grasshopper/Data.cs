@@ -206,6 +206,14 @@ namespace Grasshopper.Kernel.Types
         public GH_Point(Point3d value) : base(value) { }
         public override string TypeName => "Point";
         public override BoundingBox Boundingbox => new BoundingBox(Value, Value);
+        public override bool CastFrom(object source)
+        {
+            if (base.CastFrom(source)) return true;
+            var xyz = ((source as IGH_Goo)?.ScriptVariable() ?? source) is string text ? text.Trim('{', '}', ' ').Split(',') : new string[0];
+            if (xyz.Length != 3 || !xyz.All(c => double.TryParse(c, NumberStyles.Float, CultureInfo.InvariantCulture, out _))) return false;
+            Value = new Point3d(double.Parse(xyz[0], CultureInfo.InvariantCulture), double.Parse(xyz[1], CultureInfo.InvariantCulture), double.Parse(xyz[2], CultureInfo.InvariantCulture));
+            return true;
+        }
     }
 
     public sealed class GH_Vector : GH_Goo<Vector3d>

@@ -3,10 +3,13 @@
 // Prints the plug-in's GH_AssemblyInfo and its registered components, then runs one command a line (# starts a comment):
 //   new [path.gh]  open <path.gh>  save [path.gh]    objects    solve [all]    print <obj>    pump [ms]
 //   place <Name or NickName> [as <alias>] [at x y]   (runs the object's own AddedToDocument work)
-//   set <obj>.<input> <value>   numbers, true/false, text; set <slider> <v>, set <slider>.min|max|digits <v>; toggle, panel
+//   set <obj>.<input> <value>   numbers, true/false, text; set <slider> <v>, set <slider>.min|max|digits <v>; toggle, button (down), panel
 //   wire <obj>.<output> <obj>.<input>   (a floating param or slider is named without .<param>)
 //   menu <obj> [<item text>[ > <submenu item>]]   builds the object's own context menu; clicks the item, or lists the menu
 //   answer yes|no|ok|cancel|<text>   queued for the next modal dialog (text goes into its text box, or is the folder chosen, then OK)
+//   input add <obj> [<nickname>] | input remove <obj>.<input> | input rename <obj>.<input> <nickname>   (zoomed-in +/-, rename)
+//   rhino   lists the Rhino document: layers, materials, objects, undo records, the active view and the commands run
+//   rhino busy <command>   runs one of these commands while Rhino is inside a command (Command.InCommand() is true)
 // <obj> is an alias, a nickname, a name or an index from `objects`. Solutions run on `solve` (and when the plug-in asks).
 using System.Drawing;
 using System.Globalization;
@@ -107,6 +110,13 @@ internal static class Program
             case "menu": var target = Obj(Next(ref rest)); Menu(target, rest); break;
             case "pump": Pump(rest.Length > 0 ? int.Parse(rest, Inv) : 0); break;
             case "answer": Answers.Enqueue(rest); break;
+            case "rhino" when rest.StartsWith("busy "):
+                var running = typeof(Rhino.Commands.Command).GetField("Running", BindingFlags.NonPublic | BindingFlags.Static);
+                running.SetValue(null, (int)running.GetValue(null) + 1); // as inside RhinoApp.RunScript: Command.InCommand() is true
+                try { Next(ref rest); Run(rest); } finally { running.SetValue(null, (int)running.GetValue(null) - 1); }
+                break;
+            case "rhino": PrintRhino(); break;
+            case "input": Input(Next(ref rest).ToLowerInvariant(), Next(ref rest), rest); break;
             default: throw new ArgumentException("unknown command: " + command);
         }
     }
@@ -186,6 +196,7 @@ internal static class Program
             s.Slider.FixDomain(); s.Slider.FixValue();
         }
         else if (o is GH_BooleanToggle t) t.Value = bool.Parse(value);
+        else if (o is GH_ButtonObject button) button.ButtonDown = bool.Parse(value);
         else if (o is GH_Panel panel) panel.SetUserText(value);
         else
         {
@@ -212,6 +223,39 @@ internal static class Program
         foreach (var a in new[] { o }.Concat(ps).OfType<IGH_ActiveObject>())
             foreach (var level in new[] { GH_RuntimeMessageLevel.Error, GH_RuntimeMessageLevel.Warning, GH_RuntimeMessageLevel.Remark })
                 foreach (var m in a.RuntimeMessages(level)) Console.WriteLine($"  {level}{(a == o ? "" : " (" + a.Name + ")")}: {m}");
+    }
+
+    /// <summary>The zoomed-in +/- of a variable-parameter component, and renaming an input (its nickname), as on the canvas.</summary>
+    private static void Input(string action, string spec, string name)
+    {
+        var (o, part) = Split(spec);
+        if (o is not GH_Component c) throw new ArgumentException(spec + " is no component");
+        var variable = c as IGH_VariableParameterComponent;
+        var index = action == "add" ? c.Params.Input.Count : c.Params.Input.IndexOf(Param(c, part, true));
+        if (action == "rename") c.Params.Input[index].NickName = name;
+        else if (variable == null || !(action == "add" ? variable.CanInsertParameter(GH_ParameterSide.Input, index) : action == "remove" && variable.CanRemoveParameter(GH_ParameterSide.Input, index)))
+            throw new ArgumentException($"{c.NickName} cannot {action} input {index}");
+        else if (action == "add")
+        {
+            c.Params.RegisterInputParam(variable.CreateParameter(GH_ParameterSide.Input, index), index);
+            if (name.Length > 0) c.Params.Input[index].NickName = name;
+        }
+        else if (variable.DestroyParameter(GH_ParameterSide.Input, index)) c.Params.UnregisterInputParameter(c.Params.Input[index], true);
+        variable?.VariableParameterMaintenance();
+        c.Params.OnParametersChanged();
+        c.ExpireSolution(false);
+        Console.WriteLine($"{c.NickName} inputs: {string.Join(", ", c.Params.Input.Select(p => p.NickName))}");
+    }
+
+    /// <summary>Lists the Rhino stand-in document: layers, materials, objects, undo records, view and commands run.</summary>
+    private static void PrintRhino()
+    {
+        var doc = RhinoDoc.ActiveDoc;
+        foreach (var l in doc.Layers) Console.WriteLine($"layer {l.FullPath} color {ColorTranslator.ToHtml(l.Color)} material {l.RenderMaterialIndex}");
+        foreach (var m in doc.Materials) Console.WriteLine($"material {m.Index} {m.Name} color {ColorTranslator.ToHtml(m.DiffuseColor)}{(m.BitmapTexture != null ? " texture " + m.BitmapTexture : "")}");
+        foreach (var o in doc.Objects) Console.WriteLine($"object {o.Id} {o.Geometry.GetType().Name} on {doc.Layers[o.Attributes.LayerIndex].FullPath} at {o.Geometry.GetBoundingBox(true).Center} '{o.Attributes.Name}'{(o.Geometry is Rhino.Geometry.TextEntity t ? " text " + t.PlainText : "")}");
+        var undo = ((System.Collections.IList)typeof(RhinoDoc).GetField("_undo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(doc)).Cast<object>().Select(r => r.GetType().GetField("Item2").GetValue(r));
+        Console.WriteLine($"undo records: {string.Join(" | ", undo)}; view {doc.Views.ActiveView.ActiveViewport.Name} camera {doc.Views.ActiveView.ActiveViewport.CameraLocation}; redraws {doc.Views.RedrawCount}; commands: {string.Join(" | ", RhinoApp.CommandHistory)}");
     }
 
     private static void Objects()
