@@ -252,8 +252,9 @@ public sealed class DaltaLorSaveRhinoViewportComponent : GH_Component, IDaltaLor
         // on the Rhino UI thread.
         Rhino.RhinoApp.InvokeOnUiThread(() =>
         {
-            try { _resultPath = e.FullPath; OpenResultOnce(e.FullPath); ExpireSolution(true); }
+            try { _resultPath = e.FullPath; OpenResultOnce(e.FullPath); }
             catch (Exception ex) { _status = "Result arrived but could not be opened: " + ex.Message; }
+            ExpireSolution(true);
         });
     }
     private void OnImportRequested(object? sender, FileSystemEventArgs e)
