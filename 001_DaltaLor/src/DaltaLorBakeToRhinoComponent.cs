@@ -159,7 +159,7 @@ public sealed class DaltaLorBakeToRhinoComponent : GH_Component, IDaltaLorAttach
             }
             if (edge)
             {
-                try { written = Bake(layout, geometry, resolvedLayer, resolvedMaterial, color, texture, replace); }
+                try { written = resolvedLayer.Length > 0 && Bake(layout, geometry, resolvedLayer, resolvedMaterial, color, texture, replace); }
                 catch (Exception ex) when (ex is InvalidDataException or InvalidOperationException or IOException or UnauthorizedAccessException)
                 {
                     _status = $"Bake rejected: {ex.Message}";
