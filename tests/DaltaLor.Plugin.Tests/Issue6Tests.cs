@@ -172,6 +172,122 @@ public sealed class Issue6Tests : IDisposable
         Assert.Contains("Active Agent Soul: Custom; agent language: English; revision: 2.", output);
     }
 
+    [Fact]
+    public void AgentStartMenuRefreshesPausedContextProcessesPlansShowsHelpAndSwitchesLanguage()
+    {
+        using var run = Start();
+        run.Send("place DaltaLor Settings as s at 0 -600", "pump 300", "solve", "set \"Context Updates\" Paused", "solve", "pump 500");
+        run.Send($"place {Slider} as probe at 0 900", "pump 500");
+        var paused = run.Graph().GetProperty("nodes").GetArrayLength();
+        run.Send("menu a Update Agent Context now", "pump 500");
+        var refreshed = run.Graph().GetProperty("nodes").GetArrayLength();
+        var plan = run.Plan("rename the slider to Probe", null, """{"op":"nickname","target":"{Slider}","nickName":"Probe"}""", pump: "menu a Process pending workflow now");
+        Assert.Contains("\"status\": \"Activated\"", run.Receipt(plan).ToString());
+        run.Send("answer ok", "menu a More start help / model choice", "menu a Sprache > English", "solve", "print a");
+        var output = run.Finish();
+        Assert.Equal(paused + 1, refreshed);
+        Assert.Contains("dialog 'DaltaLor': EXTERNEN AGENTEN STARTEN", output);
+        Assert.Contains("# 1. Save the Grasshopper file", output);
+    }
+
+    [Fact]
+    public void ImageOutputFolderIsAuthorisedOnlyAfterConfirmationAndRevoked()
+    {
+        var source = Directory.CreateDirectory(Path.Combine(_host.Folder, "image-tool")).FullName;
+        var contract = Path.Combine(_host.Project, "agent/runtime/render_return.json");
+        using var run = Start();
+        run.Send($"answer {source}", "answer no", "menu a Authorize image output folder for this session", "pump 300");
+        run.Sync();
+        var declined = File.ReadAllText(contract);
+        run.Send($"answer {source}", "answer yes", "menu a Authorize image output folder for this session", "pump 300");
+        run.Sync();
+        var approved = File.ReadAllText(contract);
+        run.Send("menu a Revoke session image output folders");
+        run.Sync();
+        var revoked = File.ReadAllText(contract);
+        var output = run.Finish();
+        Assert.Contains("dialog 'DaltaLor image return': Allow requested PNG/JPEG imports", output);
+        Assert.DoesNotContain(source, declined);
+        Assert.Contains(source, approved);
+        Assert.DoesNotContain(source, revoked);
+    }
+
+    [Fact]
+    public void StationLayoutDefaultsApplyToManagedStationsFromMenuAndPlans()
+    {
+        using var run = Start();
+        SubmitTemplateBundle(run, null);
+        run.Send("menu a Station layout — defaults for NEW Stations > Compact layout", "menu a Apply current layout to existing managed Stations… > All managed Stations (up to 32)", "objects");
+        run.Send("menu a Apply current layout to existing managed Stations… > Selected Stations", "print a");
+        var defaults = run.Plan("show the guide again for new stations", null, """{"op":"set_station_layout","target":"{Agent Start}","presentation":{"guide":true,"code":false}}""");
+        var relayout = run.Plan("lay out the cube station", null, """{"op":"layout_stations","members":["{Cube}"]}""");
+        run.Send("objects");
+        Assert.Contains("\"status\": \"Activated\"", run.Receipt(defaults).ToString());
+        Assert.Contains("\"status\": \"Activated\"", run.Receipt(relayout).ToString());
+        var output = run.Finish();
+        var compact = output[output.IndexOf("> objects", StringComparison.Ordinal)..output.LastIndexOf("> objects", StringComparison.Ordinal)];
+        Assert.DoesNotContain("Guide — Cube", compact);
+        Assert.Contains("Warning: layout_stations operation needs members.", compact);
+        Assert.Contains("Guide — Cube", output[output.LastIndexOf("> objects", StringComparison.Ordinal)..]);
+        Assert.DoesNotContain("Running station.md / code — Cube", output[output.LastIndexOf("> objects", StringComparison.Ordinal)..]);
+    }
+
+    [Fact]
+    public void SceneLayersPlanNamesTheChannelsOfTheNewNode()
+    {
+        using var run = Start();
+        var plan = run.Plan("add scene layers for hull and glass", null, """
+            {"op":"create_native","ref":"scene","componentGuid":"acbc2903-9f65-4e0c-9865-0f5e09194afb","x":0,"y":900,"nickName":"Scene"},
+            {"op":"configure_scene_layers","target":"scene","channelNames":["Hull","Glass"]}
+            """, schema: "daltalor-workflow-bundle/v1");
+        var existing = run.Plan("rename the existing scene layers", null, """{"op":"configure_scene_layers","target":"{Scene}","channelNames":["X"]}""");
+        Assert.Contains("\"status\": \"Activated\"", run.Receipt(plan).ToString());
+        Assert.Contains("\"status\": \"Rejected\"", run.Receipt(existing).ToString());
+        var scene = run.Graph().GetProperty("nodes").EnumerateArray().Single(n => n.GetProperty("nickName").GetString() == "Scene");
+        Assert.Equal(["Hull", "Glass"], scene.GetProperty("inputs").EnumerateArray().Select(i => i.GetProperty("name").GetString()));
+    }
+
+    [Fact]
+    public void ProgressiveWorkflowStepIsJournalledAndItsStationBakesIntoRhino()
+    {
+        using var run = Start();
+        var workflow = Guid.NewGuid().ToString("D");
+        var step = SubmitTemplateBundle(run, $$"""{"workflowId":"{{workflow}}","index":1,"count":2}""");
+        Assert.Contains("\"status\": \"Activated\"", run.Receipt(step).ToString());
+        var bake = run.Operation($$"""{"kind":"bake_scene","channels":[{"channelId":"{{Guid.NewGuid()}}","stationId":"30000000-0000-4000-8000-000000000001","outputId":"geometry","layerPath":"Tower","materialName":"Concrete","materialColor":"#808080","replacePrevious":true}]}""");
+        var baked = run.Receipt(bake, "operations");
+        run.Finish();
+        Assert.Contains(step, _host.ReadProjectFile($"canvas/workflows/{workflow}.json"));
+        Assert.Contains("Baked 1 object(s) through 1 controlled channel(s).", baked.ToString());
+    }
+
+    [Fact]
+    public void SliderFamilyMirrorsCanvasToMarkdownAndBack()
+    {
+        using var run = Start();
+        run.Send("set Transparenz 0.25", "solve", "pump 1500");
+        run.Sync();
+        var sliders = Path.Combine(_host.Project, "project/all_sliders.md");
+        var toFile = File.ReadAllText(sliders);
+        File.WriteAllText(sliders, Regex.Replace(toFile, @"\| Transparenz \| number_slider \| [^|]+\|", "| Transparenz | number_slider | 0.75 |"));
+        run.Send("pump 2500", "print Transparenz");
+        var output = run.Finish();
+        Assert.Contains("| Transparenz | number_slider | 0.25 |", toFile);
+        Assert.Contains("0.75", output[output.LastIndexOf("> print Transparenz", StringComparison.Ordinal)..]);
+    }
+
+    private string SubmitTemplateBundle(Run run, string? workflowStep)
+    {
+        var id = Guid.NewGuid().ToString("D");
+        var bundle = File.ReadAllText(Path.Combine(_host.Project, "agent/knowledge/WORKFLOW_BUNDLE_TEMPLATE.json"))
+            .Replace("10000000-0000-4000-8000-000000000001", id).Replace("REPLACE WITH THE EXACT CURRENT HUMAN REQUEST", "build a parametric cube");
+        if (workflowStep is not null) bundle = bundle.Replace("\"saveDocument\": false,", $"\"saveDocument\": false, \"workflowStep\": {workflowStep},");
+        run.Write("canvas/requests/pending/" + id + ".json", bundle);
+        run.Send("pump 2500", "solve");
+        run.Sync();
+        return id;
+    }
+
     private Run Start()
     {
         var run = new Run(_host);
@@ -225,16 +341,16 @@ public sealed class Issue6Tests : IDisposable
         }
 
         /// <summary>Writes a canvas plan against the current mirror; {NickName} in the operations becomes that object's id.</summary>
-        public string Plan(string task, string? confirmation, string operations, string? sha = null)
+        public string Plan(string task, string? confirmation, string operations, string? sha = null, string pump = "pump 2000", string schema = "daltalor-canvas-plan/v1")
         {
             var graph = Graph();
             var id = Guid.NewGuid().ToString("D");
             var ops = Regex.Replace(operations, @"\{([^{}""]+)\}", m => graph.GetProperty("nodes").EnumerateArray()
                 .First(n => n.GetProperty("nickName").GetString() == m.Groups[1].Value).GetProperty("objectId").GetString()!);
             Write($"canvas/requests/pending/{id}.json", $$"""
-                {"schema":"daltalor-canvas-plan/v1","planId":"{{id}}","sourceGraphSha256":"{{sha ?? graph.GetProperty("graphSha256").GetString()}}","humanTask":"{{task}}","confirmationExcerpt":{{(confirmation is null ? "null" : "\"" + confirmation + "\"")}},"createdAtUtc":"{{DateTimeOffset.UtcNow:O}}","recompute":true,"saveDocument":false,"operations":[{{ops}}]}
+                {"schema":"{{schema}}","planId":"{{id}}","sourceGraphSha256":"{{sha ?? graph.GetProperty("graphSha256").GetString()}}","humanTask":"{{task}}","confirmationExcerpt":{{(confirmation is null ? "null" : "\"" + confirmation + "\"")}},"createdAtUtc":"{{DateTimeOffset.UtcNow:O}}","recompute":true,"saveDocument":false,"operations":[{{ops}}]}
                 """);
-            Send("pump 2000");
+            Send(pump, "pump 300");
             return id;
         }
 
@@ -267,7 +383,7 @@ public sealed class Issue6Tests : IDisposable
             _process.Dispose();
         }
 
-        private JsonElement Graph()
+        public JsonElement Graph()
         {
             Sync();
             return JsonDocument.Parse(File.ReadAllText(Path.Combine(_host.Project, "canvas/graph.full.json"))).RootElement;
