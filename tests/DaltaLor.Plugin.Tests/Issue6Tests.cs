@@ -276,6 +276,78 @@ public sealed class Issue6Tests : IDisposable
         Assert.Contains("0.75", output[output.LastIndexOf("> print Transparenz", StringComparison.Ordinal)..]);
     }
 
+    [Fact]
+    public void ProjectControlPlansAndReloadsChangedStationsWithTheirDependents()
+    {
+        using var run = new Run(_host);
+        run.Send($"new {_host.Document}", "place Geometry Station as g1", "place Geometry Station as g2 at 0 2000", "pump 500", "save",
+            "place DaltaLor Project Control as pc at 0 -1500", "pump 500", "solve");
+        run.Sync();
+        var files = Directory.GetFiles(Path.Combine(_host.Project, "active/stations"), "station.md", SearchOption.AllDirectories);
+        var upstream = Regex.Match(File.ReadAllText(files[0]), "\"stationId\": \"([^\"]+)\"").Groups[1].Value;
+        var dependent = File.ReadAllText(files[1]);
+        var radius = dependent.IndexOf("\"dependsOn\": []", dependent.IndexOf("\"id\": \"radius\"", StringComparison.Ordinal), StringComparison.Ordinal);
+        File.WriteAllText(files[1], dependent[..radius] + $"\"dependsOn\": [\"{upstream}::radius\"]" + dependent[(radius + 15)..]);
+        run.Send("pump 1000", "menu pc Reload all stations in dependency order now", "pump 1000", "solve");
+        run.Sync();
+        File.WriteAllText(files[0], File.ReadAllText(files[0]).Replace("Sphere radius.", "Sphere radius in model units."));
+        run.Send("pump 1000", "set pc.Search radius", "solve", "print pc", "menu pc Reload changed stations and dependents now", "pump 1000", "solve", "print pc");
+        var output = run.Finish();
+        Assert.Contains("Reloaded 2/2 station(s) in dependency order; 0 dependency-triggered", output);
+        Assert.Matches(@"01 \| CHANGED \| Sphere \[\w{8}\] \| 02 \| DEPENDENCY \| Sphere \[\w{8}\] \| after: Sphere", output);
+        Assert.Contains($"dependsOn: {upstream}::radius", output);
+        Assert.Contains("Reloaded 2/2 station(s) in dependency order; 1 dependency-triggered, 0 failed", output);
+    }
+
+    [Fact]
+    public void ProjectVisionSavesAppendsAndRestoresItsStates()
+    {
+        var output = _host.Run("""
+            new {doc}
+            place Geometry Station as g1
+            pump 500
+            save
+            place DaltaLor Project Vision as pv at 0 -1500
+            pump 500
+            set pv.Vision "A tower of stacked spheres."
+            set pv.Append false
+            set pv.Save true
+            solve
+            set pv.Save false
+            solve
+            set pv.Vision "Each floor rotates."
+            set pv.Append true
+            set pv.Save true
+            solve
+            set pv.Save false
+            solve
+            set "pv.State Name" first
+            set "pv.Save Project Vision State" true
+            solve
+            set "pv.Save Project Vision State" false
+            solve
+            set pv.Vision "Replaced."
+            set pv.Append false
+            set pv.Save true
+            solve
+            set pv.Save false
+            solve
+            set "pv.Restore Project Vision State" true
+            solve
+            set "pv.Restore Project Vision State" false
+            menu pv Refresh project context now
+            pump 300
+            print pv
+            """);
+        Assert.Matches(@"A tower of stacked spheres\.\s+---\s+Each floor rotates\.\s*$", _host.ReadProjectFile("project/vision/PROJECT_VISION.md"));
+        Assert.Contains(Directory.GetFiles(Path.Combine(_host.Project, "project/vision/history"), "PROJECT_VISION_*.md").Select(File.ReadAllText), text => text.Contains("Replaced.") is false && text.Contains("Each floor rotates."));
+        Assert.Contains("project/vision/stations/", output);
+        Assert.Contains("Sphere Station (", output);
+        Assert.Contains("MissingStationVision", output);
+        Assert.Contains("first", output[output.LastIndexOf("Project Vision States:", StringComparison.Ordinal)..]);
+        Assert.EndsWith("done", output.TrimEnd());
+    }
+
     private string SubmitTemplateBundle(Run run, string? workflowStep)
     {
         var id = Guid.NewGuid().ToString("D");
