@@ -387,7 +387,8 @@ public sealed class DaltaLorProjectVisionComponent : GH_Component, IDaltaLorAtta
         if (_workspace is null || !Directory.Exists(_workspace.DirectoryPath)) return;
         // UseShellExecute is required for a directory to open in the system file browser, because
         // .NET defaults it to false.
-        Process.Start(new ProcessStartInfo { FileName = _workspace.DirectoryPath, UseShellExecute = true });
+        try { Process.Start(new ProcessStartInfo { FileName = _workspace.DirectoryPath, UseShellExecute = true }); }
+        catch (Exception exception) { AddRuntimeMessage(GH_RuntimeMessageLevel.Warning, "Could not open project vision folder: " + exception.Message); }
     }
 
 

@@ -337,6 +337,7 @@ public sealed class Issue6Tests : IDisposable
             set "pv.Restore Project Vision State" false
             menu pv Refresh project context now
             pump 300
+            menu pv Open project vision folder
             print pv
             """);
         Assert.Matches(@"A tower of stacked spheres\.\s+---\s+Each floor rotates\.\s*$", _host.ReadProjectFile("project/vision/PROJECT_VISION.md"));
@@ -345,15 +346,85 @@ public sealed class Issue6Tests : IDisposable
         Assert.Contains("Sphere Station (", output);
         Assert.Contains("MissingStationVision", output);
         Assert.Contains("first", output[output.LastIndexOf("Project Vision States:", StringComparison.Ordinal)..]);
+        // Mono finds no shell opener here: the click is reported on the component instead of failing in the host.
+        Assert.Contains("Warning: Could not open project vision folder", output[output.LastIndexOf("> print pv", StringComparison.Ordinal)..]);
         Assert.EndsWith("done", output.TrimEnd());
     }
 
-    private string SubmitTemplateBundle(Run run, string? workflowStep)
+    [Fact]
+    public void ScriptCodePlanWritesTheCodeOfItsNewScriptNodesAsOneUndoRecord()
+    {
+        using var run = Start();
+        var plan = run.Plan("add a C# script that doubles x and a python twin", "C# script", """
+            {"op":"create_native","ref":"cs","componentGuid":"a9a8ebd2-fff5-4c44-a8f5-739736d129ba","x":0,"y":900,"nickName":"Doubler"},
+            {"op":"set_script_code","target":"cs","scriptLanguage":"csharp","scriptCode":"a = x * 2;"},
+            {"op":"create_native","ref":"py","componentGuid":"410755b1-224a-4c1e-a407-bf32fb45ea7e","x":400,"y":900,"nickName":"Twin"},
+            {"op":"set_script_code","target":"py","scriptLanguage":"python","scriptCode":"import Rhino.Geometry as rg\na = rg.Point3d(x, 0, 0)"}
+            """, schema: "daltalor-workflow-bundle/v1");
+        Assert.Contains("\"status\": \"Activated\"", run.Receipt(plan).ToString());
+        run.Send("save", "undo", "objects");
+        var output = run.Finish();
+        var saved = File.ReadAllText(_host.Document);
+        Assert.Contains("<item name=\"Code\">a = x * 2;</item>", saved);
+        Assert.Contains("a = rg.Point3d(x, 0, 0)</item>", saved);
+        Assert.Contains("undo records: DaltaLor Canvas Plan\n", output);
+        Assert.DoesNotContain("(Doubler)", output[output.LastIndexOf("> objects", StringComparison.Ordinal)..]);
+    }
+
+    [Fact]
+    public void ScriptCodePlansAreRefusedUnconfirmedOnANonScriptNodeOrWithForbiddenCode()
+    {
+        using var run = Start();
+        var unconfirmed = run.Plan("add a C# script", null, """
+            {"op":"create_native","ref":"cs","componentGuid":"a9a8ebd2-fff5-4c44-a8f5-739736d129ba","x":0,"y":900},
+            {"op":"set_script_code","target":"cs","scriptLanguage":"csharp","scriptCode":"a = x;"}
+            """, schema: "daltalor-workflow-bundle/v1");
+        var scene = run.Plan("script the probe scene layers", "script the probe", """
+            {"op":"create_native","ref":"s","componentGuid":"acbc2903-9f65-4e0c-9865-0f5e09194afb","x":0,"y":900,"nickName":"Probe"},
+            {"op":"set_script_code","target":"s","scriptLanguage":"csharp","scriptCode":"a = x;"}
+            """, schema: "daltalor-workflow-bundle/v1");
+        var forbidden = run.Plan("add a C# script that reads a file", "C# script", """
+            {"op":"create_native","ref":"cs","componentGuid":"a9a8ebd2-fff5-4c44-a8f5-739736d129ba","x":0,"y":900},
+            {"op":"set_script_code","target":"cs","scriptLanguage":"csharp","scriptCode":"a = File.ReadAllText(x);"}
+            """, schema: "daltalor-workflow-bundle/v1");
+        Assert.Contains("confirmationExcerpt", run.Receipt(unconfirmed).ToString());
+        Assert.Contains("C# Script Node Lab targets only Rhino 8", run.Receipt(scene).ToString());
+        Assert.Contains("SCRIPT_LAB_CAPABILITY_BLOCKED", run.Receipt(forbidden).ToString());
+        run.Send("objects");
+        var output = run.Finish();
+        var canvas = output[output.LastIndexOf("> objects", StringComparison.Ordinal)..];
+        Assert.DoesNotContain("(Probe)", canvas);
+        Assert.DoesNotContain("C# Script", canvas);
+    }
+
+    [Fact]
+    public void ApprovingOneWorkflowRepairAdmitsOneMoreAttemptOnceTheRepairsRunOut()
+    {
+        using var run = Start();
+        var workflow = Guid.NewGuid().ToString("D");
+        var step = $$"""{"workflowId":"{{workflow}}","index":1,"count":2}""";
+        // A station that never writes its output fails preflight: the first attempt and its three automatic repairs.
+        for (var i = 0; i < 4; i++) SubmitTemplateBundle(run, step, broken: true);
+        var approve = $"menu a Approve one workflow repair > Step 1/2 · {workflow}";
+        run.Send("answer no", approve);
+        run.Sync();
+        var refused = SubmitTemplateBundle(run, step, broken: true);
+        run.Send("answer yes", approve);
+        run.Sync();
+        var admitted = SubmitTemplateBundle(run, step);
+        Assert.Contains("WORKFLOW_REPAIR_LIMIT", run.Receipt(refused).ToString());
+        Assert.Contains("\"status\": \"Activated\"", run.Receipt(admitted).ToString());
+        var output = run.Finish();
+        Assert.Equal(2, Regex.Matches(output, "dialog 'DaltaLor – einmalige Wiederaufnahme': Einen weiteren Reparaturversuch").Count);
+    }
+
+    private string SubmitTemplateBundle(Run run, string? workflowStep, bool broken = false)
     {
         var id = Guid.NewGuid().ToString("D");
         var bundle = File.ReadAllText(Path.Combine(_host.Project, "agent/knowledge/WORKFLOW_BUNDLE_TEMPLATE.json"))
             .Replace("10000000-0000-4000-8000-000000000001", id).Replace("REPLACE WITH THE EXACT CURRENT HUMAN REQUEST", "build a parametric cube");
         if (workflowStep is not null) bundle = bundle.Replace("\"saveDocument\": false,", $"\"saveDocument\": false, \"workflowStep\": {workflowStep},");
+        if (broken) bundle = bundle.Replace("context.Set(\\\"geometry\\\", cube);", "");
         run.Write("canvas/requests/pending/" + id + ".json", bundle);
         run.Send("pump 2500", "solve");
         run.Sync();
