@@ -3,7 +3,7 @@
 // Prints the plug-in's GH_AssemblyInfo and its registered components, then runs one command a line (# starts a comment):
 //   new [path.gh]  open <path.gh>  save [path.gh]    objects    solve [all]    print <obj>    pump [ms]
 //   place <Name or NickName> [as <alias>] [at x y]   (runs the object's own AddedToDocument work)
-//   set <obj>.<input> <value>   numbers, true/false, text; set <slider> <v>, set <slider>.min|max|digits <v>; toggle, panel
+//   set <obj>.<input> <value>   numbers, true/false, text; set <slider> <v>, set <slider>.min|max|digits <v>; toggle, button, panel
 //   wire <obj>.<output> <obj>.<input>   (a floating param or slider is named without .<param>)
 //   menu <obj> [<item text>[ > <submenu item>]]   builds the object's own context menu; clicks the item, or lists the menu
 //   answer yes|no|ok|cancel|<text>   queued for the next modal dialog (text goes into its text box, or is the folder chosen, then OK)
@@ -186,6 +186,7 @@ internal static class Program
             s.Slider.FixDomain(); s.Slider.FixValue();
         }
         else if (o is GH_BooleanToggle t) t.Value = bool.Parse(value);
+        else if (o is GH_ButtonObject button) button.ButtonDown = bool.Parse(value);
         else if (o is GH_Panel panel) panel.SetUserText(value);
         else
         {
