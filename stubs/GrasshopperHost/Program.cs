@@ -3,7 +3,7 @@
 // Prints the plug-in's GH_AssemblyInfo and its registered components, then runs one command a line (# starts a comment):
 //   new [path.gh]  open <path.gh>  save [path.gh]    objects    solve [all]    print <obj>    pump [ms]
 //   place <Name or NickName> [as <alias>] [at x y]   (runs the object's own AddedToDocument work)
-//   set <obj>.<input> <value>   numbers, true/false, text; set <slider> <v>, set <slider>.min|max|digits <v>; toggle, button, panel
+//   set <obj>.<input> <value>   numbers, true/false, text; set <slider> <v>, set <slider>.min|max|digits <v>; toggle, panel, button true|false, value list <item name>
 //   wire <obj>.<output> <obj>.<input>   (a floating param or slider is named without .<param>)
 //   menu <obj> [<item text>[ > <submenu item>]]   builds the object's own context menu; clicks the item, or lists the menu
 //   answer yes|no|ok|cancel|<text>   queued for the next modal dialog (text goes into its text box, or is the folder chosen, then OK)
@@ -187,6 +187,7 @@ internal static class Program
         }
         else if (o is GH_BooleanToggle t) t.Value = bool.Parse(value);
         else if (o is GH_ButtonObject button) button.ButtonDown = bool.Parse(value);
+        else if (o is GH_ValueList list) list.SelectItem((list.ListItems.FindIndex(i => i.Name == value) is var at and >= 0 ? at : list.ListItems.FindIndex(i => i.Name.StartsWith(value))) is var hit and >= 0 ? hit : throw new ArgumentException($"{list.NickName} has no item '{value}'; it has: {string.Join(" / ", list.ListItems.Select(i => i.Name))}"));
         else if (o is GH_Panel panel) panel.SetUserText(value);
         else
         {

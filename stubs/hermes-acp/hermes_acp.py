@@ -81,7 +81,7 @@ def turn(session, text):
     asks = [line.strip() for line in instruction.splitlines() if any(v in line.lower() for v in VERBS)]
     if asks:
         excerpt = asks[0][:500]
-        target = (re.findall(r"[\w./-]+\.(?:md|txt|json)\b", excerpt) or ["agent/acp/hermes-notes.md"])[0]
+        target = (re.findall(r"[\w./-]+\.(?:md|txt|json)\b", excerpt) or ["agent/hermes-notes.md"])[0]
         arguments = {"relativePath": target, "authorizationExcerpt": excerpt,
                      "content": "# Notes\n\n" + "\n".join(out[1:]) + "\n"}
         if target in files:
