@@ -137,7 +137,7 @@ public sealed class Issue11Tests : IDisposable
             print s
             set "Reject Agent Candidate" true
             solve
-            set "Agent Adapter" Restricted ACP
+            set "Agent Adapter" Restricted ACP (exact; no fallback)
             set "Send To Agent Mailbox" true
             solve
             set "Send To Agent Mailbox" false
@@ -171,7 +171,7 @@ public sealed class Issue11Tests : IDisposable
             set "Send to Agent" false
             solve
             print a
-            set "Model Channel" OpenAI OAuth
+            set "Model Channel" OpenAI OAuth (Hermes) - unavailable pending safety gates
             set "Send to Agent" true
             solve
             set "Send to Agent" false
