@@ -14,7 +14,9 @@ public partial class DaltaLorStationComponent
             _layout.StationFilePath, loadedFingerprint, candidate, notice.Fingerprint);
         // A missing grant is tolerated only while the component still shows the pristine template,
         // in which case the candidate activates as the first definition without confirmation.
-        bool firstExecution = acquired.State == StationStructuralEditGrantAcquireState.Missing && CanInitializeFirstDefinition(loadedStation);
+        // A blocked (security-sensitive) first definition needs no receipt kind and is left for review.
+        bool firstExecution = acquired.State == StationStructuralEditGrantAcquireState.Missing && CanInitializeFirstDefinition(loadedStation)
+            && FullStationCandidateAcceptancePolicy.Evaluate(diff!).RequiredConfirmation != FullStationConfirmationKind.None;
         if (acquired.State == StationStructuralEditGrantAcquireState.Missing && !firstExecution) return false;
         // Any grant state other than NoGrant must be an acquired grant; a rejected or stale grant
         // is an error, not a silent skip.
@@ -111,13 +113,14 @@ public partial class DaltaLorStationComponent
         {
             if (ParameterIdentity.TryReadId(output.Description, out string? id) &&
                 active.Definition.Outputs.Any(p => p.Id == id) &&
-                output.Recipients.Count > 0) return false;
+                output.Recipients.Any(r => !StationContainerLayout.IsContainer(r) || r.Recipients.Count > 0)) return false;
         }
         foreach (IGH_Param input in Params.Input)
         {
             if (!ParameterIdentity.TryReadId(input.Description, out string? id) || !active.Definition.Inputs.Any(p => p.Id == id)) continue;
             if (!HasOnlyTemplatePersistentValue(input, id)) return false;
-            foreach (IGH_Param source in input.Sources)
+            // The Station's own input container passes on the auto-created UI behind it.
+            foreach (IGH_Param source in input.Sources.Select(s => StationContainerLayout.IsContainer(s) && s.Sources.Count == 1 ? s.Sources[0] : s))
             {
                 // Each input source must be the auto-created UI for this id, fed by nothing and
                 // feeding only this input; anything else means the user has built on the template.
