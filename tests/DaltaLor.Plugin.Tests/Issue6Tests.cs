@@ -280,7 +280,7 @@ public sealed class Issue6Tests : IDisposable
     public void ProjectControlPlansAndReloadsChangedStationsWithTheirDependents()
     {
         using var run = new Run(_host);
-        run.Send($"new {_host.Document}", "place Geometry Station as g1", "place Geometry Station as g2 at 0 2000", "pump 500", "save",
+        run.Send($"new {_host.Document}", "place Geometry Station as g1", "place Geometry Station as g2 at 0 2000", "pump 500", "save", "set g1.Radius 2", "set g2.Radius 2", // edited, so no longer pristine templates (those take a new station.md at once)
             "place DaltaLor Project Control as pc at 0 -1500", "pump 500", "solve");
         run.Sync();
         var files = Directory.GetFiles(Path.Combine(_host.Project, "active/stations"), "station.md", SearchOption.AllDirectories);
@@ -488,8 +488,10 @@ public sealed class Issue6Tests : IDisposable
         {
             var graph = Graph();
             var id = Guid.NewGuid().ToString("D");
+            // Of several objects with one nickname (a Station and its companions), the one with the most inputs.
             var ops = Regex.Replace(operations, @"\{([^{}""]+)\}", m => graph.GetProperty("nodes").EnumerateArray()
-                .First(n => n.GetProperty("nickName").GetString() == m.Groups[1].Value).GetProperty("objectId").GetString()!);
+                .Where(n => n.GetProperty("nickName").GetString() == m.Groups[1].Value)
+                .MaxBy(n => n.TryGetProperty("inputs", out var inputs) ? inputs.GetArrayLength() : 0).GetProperty("objectId").GetString()!);
             Write($"canvas/requests/pending/{id}.json", $$"""
                 {"schema":"{{schema}}","planId":"{{id}}","sourceGraphSha256":"{{sha ?? graph.GetProperty("graphSha256").GetString()}}","humanTask":"{{task}}","confirmationExcerpt":{{(confirmation is null ? "null" : "\"" + confirmation + "\"")}},"createdAtUtc":"{{DateTimeOffset.UtcNow:O}}","recompute":true,"saveDocument":false,"operations":[{{ops}}]}
                 """);
@@ -526,10 +528,13 @@ public sealed class Issue6Tests : IDisposable
             _process.Dispose();
         }
 
+        /// <summary>The mirror once it has settled (unchanged over a short pump), so a plan is not written against a refresh still due.</summary>
         public JsonElement Graph()
         {
-            Sync();
-            return JsonDocument.Parse(File.ReadAllText(Path.Combine(_host.Project, "canvas/graph.full.json"))).RootElement;
+            string text, settled = "";
+            while ((text = Read()) != settled) { settled = text; Send("pump 300"); }
+            return JsonDocument.Parse(text).RootElement;
+            string Read() { Sync(); return File.ReadAllText(Path.Combine(_host.Project, "canvas/graph.full.json")); }
         }
 
         private string Text() { lock (_output) return _output.ToString(); }
