@@ -291,7 +291,8 @@ public sealed class Issue6Tests : IDisposable
         run.Send("pump 1000", "menu pc Reload all stations in dependency order now", "pump 1000", "solve");
         run.Sync();
         File.WriteAllText(files[0], File.ReadAllText(files[0]).Replace("Sphere radius.", "Sphere radius in model units."));
-        run.Send("pump 1000", "set pc.Search radius", "solve", "print pc", "menu pc Reload changed stations and dependents now", "pump 1000", "solve", "print pc");
+        // Asked at once: the station's own watcher would reload the edit within about a second.
+        run.Send("set pc.Search radius", "solve", "print pc", "menu pc Reload changed stations and dependents now", "pump 1000", "solve", "print pc");
         var output = run.Finish();
         Assert.Contains("Reloaded 2/2 station(s) in dependency order; 0 dependency-triggered", output);
         Assert.Matches(@"01 \| CHANGED \| Sphere \[\w{8}\] \| 02 \| DEPENDENCY \| Sphere \[\w{8}\] \| after: Sphere", output);
@@ -417,8 +418,10 @@ public sealed class Issue6Tests : IDisposable
         {
             var graph = Graph();
             var id = Guid.NewGuid().ToString("D");
+            // A station's title scribble carries its nickname too; the object itself has no managed role.
             var ops = Regex.Replace(operations, @"\{([^{}""]+)\}", m => graph.GetProperty("nodes").EnumerateArray()
-                .First(n => n.GetProperty("nickName").GetString() == m.Groups[1].Value).GetProperty("objectId").GetString()!);
+                .Where(n => n.GetProperty("nickName").GetString() == m.Groups[1].Value)
+                .OrderBy(n => n.GetProperty("managedRole").ValueKind == JsonValueKind.Null ? 0 : 1).First().GetProperty("objectId").GetString()!);
             Write($"canvas/requests/pending/{id}.json", $$"""
                 {"schema":"{{schema}}","planId":"{{id}}","sourceGraphSha256":"{{sha ?? graph.GetProperty("graphSha256").GetString()}}","humanTask":"{{task}}","confirmationExcerpt":{{(confirmation is null ? "null" : "\"" + confirmation + "\"")}},"createdAtUtc":"{{DateTimeOffset.UtcNow:O}}","recompute":true,"saveDocument":false,"operations":[{{ops}}]}
                 """);
