@@ -124,7 +124,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
         where T : class, IGH_Param
     {
         source = null;
-        if (targetParam.SourceCount != 1 || targetParam.Sources[0] is not T candidate)
+        if (targetParam.SourceCount != 1 || ThroughContainer(targetParam.Sources[0]) is not T candidate)
         {
             return false;
         }
@@ -216,7 +216,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
             return false;
         }
 
-        var candidate = targetParam.Sources[0];
+        var candidate = ThroughContainer(targetParam.Sources[0]);
         if (!MatchesCurrentAutoUiMarker(candidate.Description, input.Id))
         {
             return false;
@@ -455,8 +455,12 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
         var targetParam = FindInputParameter(input.Id);
         return targetParam is not null
             && targetParam.SourceCount > 0
-            && targetParam.Sources.All(source => !MatchesCurrentAutoUiMarker(source.Description, input.Id));
+            && targetParam.Sources.All(source => !MatchesCurrentAutoUiMarker(ThroughContainer(source).Description, input.Id));
     }
+
+    /// <summary>The Station's own input container passes on the auto-created UI behind it.</summary>
+    private static IGH_Param ThroughContainer(IGH_Param source) =>
+        StationContainerLayout.IsContainer(source) && source.Sources.Count == 1 ? source.Sources[0] : source;
 
     /// <summary>
     /// The return value is the input's boolean, while foundInput tells the caller whether the

@@ -182,7 +182,9 @@ internal static class SliderFamilyCanvasService
         SliderMirrorStateStore.Commit(layout, "initial", ComputeCanvasSignature(ScanControls(document, scope)), [path]);
     }
 
-    public static string ComputeCanvasSignature(GH_Document document, AgentParameterScope scope = AgentParameterScope.AllControls) => ComputeCanvasSignature(ScanControls(document, scope));
+    // Linked views count too: a value changed on a view must reach its source on the next probe.
+    public static string ComputeCanvasSignature(GH_Document document, AgentParameterScope scope = AgentParameterScope.AllControls) => ComputeCanvasSignature(ScanControls(document, scope)
+        .Concat(document.Objects.OfType<ILinkedControlView>().Select(view => SliderFamilyCanvasControl.FromObject((IGH_DocumentObject)view))));
     /// <summary>
     /// The signature covers id, type and raw JSON value text. A change in JSON formatting therefore
     /// counts as a change, even when the number is the same.
