@@ -459,7 +459,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
     }
 
     /// <summary>The Station's own input container passes on the auto-created UI behind it.</summary>
-    private static IGH_Param ThroughContainer(IGH_Param source) =>
+    internal static IGH_Param ThroughContainer(IGH_Param source) =>
         StationContainerLayout.IsContainer(source) && source.Sources.Count == 1 ? source.Sources[0] : source;
 
     /// <summary>

@@ -76,7 +76,7 @@ public sealed class DaltaLorStationSlidersComponent : GH_Component {
   /// A control feeding several station inputs is listed once, keyed by its instance id; other
   /// sources are dropped.
   /// </summary>
-  private static IEnumerable<Control> Controls(DaltaLorStationComponent s)=>s.Params.Input.SelectMany(p=>p.Sources).Select(x=>x.Attributes?.GetTopLevel?.DocObject).Select(o=>o is GH_NumberSlider a?Control.For(a):o is GH_BooleanToggle b?Control.For(b):o is GH_ValueList c?Control.For(c):null).OfType<Control>().DistinctBy(x=>x.Id);
+  private static IEnumerable<Control> Controls(DaltaLorStationComponent s)=>s.Params.Input.SelectMany(p=>p.Sources).Select(DaltaLorStationComponent.ThroughContainer).Select(x=>x.Attributes?.GetTopLevel?.DocObject).Select(o=>o is GH_NumberSlider a?Control.For(a):o is GH_BooleanToggle b?Control.For(b):o is GH_ValueList c?Control.For(c):null).OfType<Control>().DistinctBy(x=>x.Id);
   /// <summary>
   /// A station in a document never saved has no file path, so no layout exists; a valid layout also
   /// runs project bootstrap each time.

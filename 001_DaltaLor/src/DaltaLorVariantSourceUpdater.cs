@@ -60,7 +60,7 @@ internal static class DaltaLorVariantSourceUpdater
                 continue;
             }
 
-            var source = parameter.Sources[0];
+            var source = DaltaLorStationComponent.ThroughContainer(parameter.Sources[0]);
             // Controls carrying the auto-ui marker are skipped without a message and are not
             // counted as ambiguous.
             if (source.Description.StartsWith(AutoUiMarkerPrefix, StringComparison.Ordinal))

@@ -107,7 +107,7 @@ public sealed class Issue7Tests : IDisposable
     }
 
     [Fact]
-    public void SaveStationStateKeepsTheCurrentInputsAndRestoreBringsThemBack()
+    public void SaveStationStateKeepsTheCurrentInputsAndRestoreThroughTheInputsBringsThemBack()
     {
         var output = _host.Run("""
             new {doc}
@@ -118,17 +118,72 @@ public sealed class Issue7Tests : IDisposable
             solve
             menu g Save station state
             pump 500
-            menu g Restore latest station state
+            set "R (Copy)" 5
+            solve
+            pump 500
+            set "Restore State" true
+            solve
             pump 1000
             solve
+            print Num Radius
             print g
             """);
+        Assert.Contains("Num Radius: 1 item(s)\n    {0} 3\n", output);
         Assert.Contains("Geometry: 1 item(s)", output);
         var history = Directory.GetFiles(Path.Combine(Path.GetDirectoryName(StationFiles().Single())!, "history"), "*.station.md");
         Assert.Contains("\"default\": 3", File.ReadAllText(Assert.Single(history)));
         var log = File.ReadAllText(StationLog());
+        Assert.Contains("(1 auto UI, 0 manual live; 0 manual skipped)", log);
         Assert.Contains("Saved station state", log);
         Assert.Contains("Restored station state", log);
+    }
+
+    [Fact]
+    public void ALinkedFrontSliderAndTheStationsOwnSliderFollowEachOther()
+    {
+        var output = _host.Run("""
+            new {doc}
+            place Geometry Station as g
+            pump
+            solve
+            pump 1000
+            solve
+            set R 3
+            solve
+            pump 1000
+            solve
+            pump 500
+            print Num Radius
+            set "R (Copy)" 5
+            solve
+            pump 1000
+            solve
+            pump 500
+            print R
+            menu R Select linked Station
+            """);
+        Assert.Contains("Num Radius: 1 item(s)\n    {0} 3\n", output);
+        Assert.Contains("radius Input: 1 item(s)\n    {0} 5\n", output);
+        Assert.Contains("| R | number_slider | 5 |", _host.ReadProjectFile("project/all_sliders.md"));
+        Assert.EndsWith("done\n", output);
+    }
+
+    [Fact]
+    public void StationSlidersExportsTheStationsControlsAndAppliesTheFileBackAndAllSlidersKeepsItsFile()
+    {
+        using var session = new Session(_host);
+        var export = session.Send("new {doc}", "place Geometry Station as g", "pump", "solve", "place DaltaLor Station Sliders as sl",
+            "place DaltaLor All Sliders as all", "wire g.Geometry sl.Station", "set \"R (Copy)\" 2", "set sl.Export true", "solve", "pump 1000", "solve", "print sl", "print all");
+        Assert.Contains("Exported 2 control(s) for station 'Sphere'.", export);
+        Assert.Contains("Global file view is ready.", export);
+        Assert.True(File.Exists(Path.Combine(_host.Project, "project/all_sliders.md")));
+        var sliders = Path.Combine(Path.GetDirectoryName(StationFiles().Single())!, "sliders.md");
+        var text = File.ReadAllText(sliders);
+        Assert.Contains("| R (Copy) | number_slider | 2 |", text);
+        File.WriteAllText(sliders, text.Replace("| number_slider | 2 |", "| number_slider | 4 |"));
+        var apply = session.Send("set sl.Apply true", "solve", "pump 1000", "solve", "print sl", "print Num Radius");
+        Assert.Contains("station control value(s).", apply);
+        Assert.Contains("Num Radius: 1 item(s)\n    {0} 4\n", apply);
     }
 
     private string[] StationFiles() => Directory.GetFiles(Path.Combine(_host.Project, "active/stations"), "station.md", SearchOption.AllDirectories);
