@@ -112,8 +112,8 @@ namespace Grasshopper.Kernel
         }
 
         public override void CreateAttributes() => m_attributes = new GH_FloatingParamAttributes(this);
-        public virtual void DrawViewportWires(IGH_PreviewArgs args) { }
-        public virtual void DrawViewportMeshes(IGH_PreviewArgs args) { }
+        public virtual void DrawViewportWires(IGH_PreviewArgs args) { foreach (var b in m_data.AllData(true).OfType<GH_Brep>()) args.Display.DrawBrepWires(b.Value, args.WireColour, 1); }
+        public virtual void DrawViewportMeshes(IGH_PreviewArgs args) { foreach (var b in m_data.AllData(true).OfType<GH_Brep>()) args.Display.DrawBrepShaded(b.Value, args.ShadeMaterial); }
 
         public override bool Write(GH_IWriter writer)
         {

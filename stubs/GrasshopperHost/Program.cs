@@ -9,6 +9,7 @@
 //   undo   lists the undo records (latest first) and undoes the latest
 //   answer yes|no|ok|cancel|<text>   queued for the next modal dialog (text goes into its text box, or is the folder chosen, then OK)
 //   input add <obj> [<nickname>] | input remove <obj>.<input> | input rename <obj>.<input> <nickname>   (zoomed-in +/-, rename)
+//   draw   runs one viewport preview (draw calls counted) and canvas render of every object
 //   rhino   lists the Rhino document: layers, materials, objects, undo records, the active view and the commands run
 //   rhino busy <command>   runs one of these commands while Rhino is inside a command (Command.InCommand() is true)
 // <obj> is an alias, a nickname, a name or an index from `objects`. Solutions run on `solve` (and when the plug-in asks).
@@ -108,6 +109,7 @@ internal static class Program
             case "solve": Doc.NewSolution(rest == "all"); Console.WriteLine($"solution {Doc.SolutionCount} done"); break;
             case "print": Print(Obj(rest)); break;
             case "objects": Objects(); break;
+            case "draw": Draw(); break;
             case "menu": var target = Obj(Next(ref rest)); Menu(target, rest); break;
             case "pump": Pump(rest.Length > 0 ? int.Parse(rest, Inv) : 0); break;
             case "answer": Answers.Enqueue(rest); break;
@@ -263,6 +265,37 @@ internal static class Program
         foreach (var o in doc.Objects) Console.WriteLine($"object {o.Id} {o.Geometry.GetType().Name} on {doc.Layers[o.Attributes.LayerIndex].FullPath} at {o.Geometry.GetBoundingBox(true).Center} '{o.Attributes.Name}'{(o.Geometry is Rhino.Geometry.TextEntity t ? " text " + t.PlainText : "")}");
         var undo = ((System.Collections.IList)typeof(RhinoDoc).GetField("_undo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(doc)).Cast<object>().Select(r => r.GetType().GetField("Item2").GetValue(r));
         Console.WriteLine($"undo records: {string.Join(" | ", undo)}; view {doc.Views.ActiveView.ActiveViewport.Name} camera {doc.Views.ActiveView.ActiveViewport.CameraLocation}; redraws {doc.Views.RedrawCount}; commands: {string.Join(" | ", RhinoApp.CommandHistory)}");
+    }
+
+    /// <summary>One viewport preview and canvas render of every object; prints each preview's draw calls and last shade transparency.</summary>
+    private static void Draw()
+    {
+        foreach (var o in Doc.Objects.ToList())
+        {
+            if (o is IGH_PreviewObject { Hidden: false } p)
+            {
+                var args = new PreviewArgs(Doc);
+                p.DrawViewportMeshes(args);
+                p.DrawViewportWires(args);
+                if (args.Display.DrawCalls > 0) Console.WriteLine($"preview {o.NickName}: {args.Display.DrawCalls} draw call(s), transparency {args.Display.LastTransparency.ToString(Inv)}");
+            }
+            foreach (var channel in new[] { Grasshopper.GUI.Canvas.GH_CanvasChannel.Wires, Grasshopper.GUI.Canvas.GH_CanvasChannel.Objects })
+                o.Attributes?.GetType().GetMethod("RenderToCanvas")?.Invoke(o.Attributes, new object[] { Instances.ActiveCanvas, channel });
+        }
+    }
+
+    private sealed class PreviewArgs : IGH_PreviewArgs
+    {
+        public PreviewArgs(GH_Document document) => Document = document;
+        public GH_Document Document { get; }
+        public Rhino.Display.RhinoViewport Viewport { get; } = new Rhino.Display.RhinoViewport();
+        public Rhino.Display.DisplayPipeline Display { get; } = new Rhino.Display.DisplayPipeline();
+        public Color WireColour => Color.DarkRed;
+        public Color WireColour_Selected => Color.Green;
+        public Rhino.Display.DisplayMaterial ShadeMaterial { get; } = new Rhino.Display.DisplayMaterial(Color.DarkRed, 0);
+        public Rhino.Display.DisplayMaterial ShadeMaterial_Selected { get; } = new Rhino.Display.DisplayMaterial(Color.Green, 0);
+        public int DefaultCurveThickness => 2;
+        public Rhino.Geometry.MeshingParameters MeshingParameters { get; } = new Rhino.Geometry.MeshingParameters();
     }
 
     private static void Objects()

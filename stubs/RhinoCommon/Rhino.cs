@@ -422,10 +422,11 @@ namespace Rhino.Display
     public sealed class DisplayPipeline
     {
         public int DrawCalls { get; private set; }
-        public void DrawMeshShaded(Mesh mesh, DisplayMaterial material) => DrawCalls++;
-        public void DrawMeshShaded(Mesh mesh, DisplayMaterial material, int[] faceIndices) => DrawCalls++;
+        public double LastTransparency { get; private set; }
+        public void DrawMeshShaded(Mesh mesh, DisplayMaterial material) { DrawCalls++; LastTransparency = material.Transparency; }
+        public void DrawMeshShaded(Mesh mesh, DisplayMaterial material, int[] faceIndices) { DrawCalls++; LastTransparency = material.Transparency; }
         public void DrawMeshWires(Mesh mesh, Color color, int thickness) => DrawCalls++;
-        public void DrawBrepShaded(Brep brep, DisplayMaterial material) => DrawCalls++;
+        public void DrawBrepShaded(Brep brep, DisplayMaterial material) { DrawCalls++; LastTransparency = material.Transparency; }
         public void DrawBrepWires(Brep brep, Color color, int wireDensity) => DrawCalls++;
         public void DrawCurve(Curve curve, Color color, int thickness) => DrawCalls++;
         public void DrawPoint(Point3d point, Color color) => DrawCalls++;

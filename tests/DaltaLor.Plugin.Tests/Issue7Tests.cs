@@ -169,6 +169,27 @@ public sealed class Issue7Tests : IDisposable
     }
 
     [Fact]
+    public void TheStationPreviewDrawsAtTheGlobalOpacityAndNotAtZero()
+    {
+        var output = _host.Run("""
+            new {doc}
+            place Geometry Station as g
+            pump
+            solve
+            draw
+            set Transparenz 0.2
+            solve
+            draw
+            set Transparenz 0
+            solve
+            draw
+            """);
+        Assert.Contains("preview Sphere: 2 draw call(s), transparency 0.5\n", output);
+        Assert.Contains("preview Sphere: 2 draw call(s), transparency 0.8\n> set Transparenz 0", output);
+        Assert.EndsWith("> draw\ndone\n", output);
+    }
+
+    [Fact]
     public void StationSlidersExportsTheStationsControlsAndAppliesTheFileBackAndAllSlidersKeepsItsFile()
     {
         using var session = new Session(_host);
