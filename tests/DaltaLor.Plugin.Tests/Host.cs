@@ -23,24 +23,30 @@ internal sealed class Host : IDisposable
     {
         var scriptPath = Path.Combine(Folder, "script.txt");
         File.WriteAllText(scriptPath, script.Replace("{doc}", Document).Replace("{folder}", Folder));
-        var start = new ProcessStartInfo("mono")
-        {
-            RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false,
-            WorkingDirectory = Folder,
-        };
-        start.ArgumentList.Add(Path.Combine(Repository, "stubs/GrasshopperHost/bin/Debug/net48/GrasshopperHost.exe"));
-        start.ArgumentList.Add(Path.Combine(Repository, "001_DaltaLor/bin/Debug/net48/DaltaLor.dll"));
-        start.ArgumentList.Add(scriptPath);
-        start.Environment["HOME"] = Folder;
-        start.Environment["XDG_DATA_HOME"] = Path.Combine(Folder, "local");
-        foreach (var (name, value) in environment ?? new Dictionary<string, string>())
-            start.Environment[name] = value;
-        using var process = Process.Start(start)!;
+        using var process = Process.Start(Start(scriptPath, environment))!;
         var error = process.StandardError.ReadToEndAsync();
         var output = process.StandardOutput.ReadToEnd();
         process.WaitForExit();
         // Xlib's locale warning under Xvfb is noise, not the program's output.
         return error.Result.Replace("Could not set X locale modifiers\n", "") + output;
+    }
+
+    /// <summary>The host stand-in under Mono with this folder as HOME; script "-" reads commands from standard input.</summary>
+    public ProcessStartInfo Start(string script, IDictionary<string, string>? environment = null)
+    {
+        var start = new ProcessStartInfo("mono")
+        {
+            RedirectStandardInput = script == "-", RedirectStandardOutput = true, RedirectStandardError = true,
+            UseShellExecute = false, WorkingDirectory = Folder,
+        };
+        start.ArgumentList.Add(Path.Combine(Repository, "stubs/GrasshopperHost/bin/Debug/net48/GrasshopperHost.exe"));
+        start.ArgumentList.Add(Path.Combine(Repository, "001_DaltaLor/bin/Debug/net48/DaltaLor.dll"));
+        start.ArgumentList.Add(script);
+        start.Environment["HOME"] = Folder;
+        start.Environment["XDG_DATA_HOME"] = Path.Combine(Folder, "local");
+        foreach (var (name, value) in environment ?? new Dictionary<string, string>())
+            start.Environment[name] = value;
+        return start;
     }
 
     public string ReadProjectFile(string relativePath) => File.ReadAllText(Path.Combine(Project, relativePath));

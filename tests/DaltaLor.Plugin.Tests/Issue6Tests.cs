@@ -450,13 +450,7 @@ public sealed class Issue6Tests : IDisposable
         public Run(Host host)
         {
             _host = host;
-            var start = new ProcessStartInfo("mono") { RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true, UseShellExecute = false, WorkingDirectory = host.Folder };
-            start.ArgumentList.Add(Path.Combine(Host.Repository, "stubs/GrasshopperHost/bin/Debug/net48/GrasshopperHost.exe"));
-            start.ArgumentList.Add(Path.Combine(Host.Repository, "001_DaltaLor/bin/Debug/net48/DaltaLor.dll"));
-            start.ArgumentList.Add("-");
-            start.Environment["HOME"] = host.Folder;
-            start.Environment["XDG_DATA_HOME"] = Path.Combine(host.Folder, "local");
-            _process = Process.Start(start)!;
+            _process = Process.Start(host.Start("-"))!;
             _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
             _process.BeginOutputReadLine();

@@ -253,19 +253,7 @@ public sealed class Issue7Tests : IDisposable
         public Session(Host host, IDictionary<string, string>? environment = null)
         {
             _host = host;
-            var start = new ProcessStartInfo("mono")
-            {
-                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
-                UseShellExecute = false, WorkingDirectory = host.Folder,
-            };
-            start.ArgumentList.Add(Path.Combine(Host.Repository, "stubs/GrasshopperHost/bin/Debug/net48/GrasshopperHost.exe"));
-            start.ArgumentList.Add(Path.Combine(Host.Repository, "001_DaltaLor/bin/Debug/net48/DaltaLor.dll"));
-            start.ArgumentList.Add("-");
-            start.Environment["HOME"] = host.Folder;
-            start.Environment["XDG_DATA_HOME"] = Path.Combine(host.Folder, "local");
-            foreach (var (name, value) in environment ?? new Dictionary<string, string>())
-                start.Environment[name] = value;
-            _process = Process.Start(start)!;
+            _process = Process.Start(host.Start("-", environment))!;
             _process.OutputDataReceived += (_, e) => { lock (_output) _output.Append(e.Data).Append('\n'); };
             _process.ErrorDataReceived += (_, e) => { lock (_output) _output.Append(e.Data).Append('\n'); };
             _process.BeginOutputReadLine();
