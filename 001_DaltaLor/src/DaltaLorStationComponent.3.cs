@@ -910,7 +910,8 @@ namespace DaltaLor
                   ex is UnauthorizedAccessException ||
                   ex is InvalidOperationException ||
                   ex is JsonException ||
-                  ex is ProjectManifestException)
+                  ex is ProjectManifestException ||
+                  ex is AiStationWorkflowException)
             {
                 // Roll back only when a swap actually happened. A failure before the swap leaves
                 // previousCompiledStation null, and the active state was never touched.

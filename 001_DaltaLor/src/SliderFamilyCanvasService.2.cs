@@ -238,9 +238,9 @@ internal sealed partial class SliderFamilyMirrorCoordinator : IDisposable
     }
 
     /// <summary>
-    /// Runs the pending origin: a canvas change is written to the views, a view edit is streamed
-    /// to the canvas, and an initial or recovery pass applies views that changed since the last
-    /// committed state, else publishes the canvas.
+    /// Runs the pending origin: a view edit is streamed to the canvas, and every other pass applies
+    /// views that changed since the last committed state first (a canvas probe may have replaced a
+    /// pending file edit), else writes a canvas change (or, initially, the canvas) to the views.
     /// </summary>
     private void Execute()
     {
@@ -258,7 +258,8 @@ internal sealed partial class SliderFamilyMirrorCoordinator : IDisposable
             switch (origin)
             {
                 case PendingOrigin.Canvas:
-                    if (SliderFamilyCanvasService.ComputeCanvasSignature(document, _scope) != _lastCanvasSignature)
+                    if (FilesChangedSinceCommit(document, layout)) ApplyFiles(document, layout);
+                    else if (SliderFamilyCanvasService.ComputeCanvasSignature(document, _scope) != _lastCanvasSignature)
                         PublishCanvas(document, layout, "canvas");
                     break;
                 case PendingOrigin.Files:

@@ -158,7 +158,7 @@ public static class AgentMailboxStore
     }
 
     /// <summary>Checks one outbox file against its request and session and, when it is the first valid
-    /// terminal answer, records it in the session.</summary>
+    /// terminal answer, archives it once and records it in the session.</summary>
     internal static AgentMailboxAcceptResult Accept(AgentMailboxWorkspace workspace, string responsePath)
     {
         var name = Path.GetFileName(responsePath);
@@ -190,6 +190,8 @@ public static class AgentMailboxStore
                 SaveSession(workspace, Update(session, AgentMailboxSessionStatus.Expired, "The response arrived after the request expired."));
                 return Rejected($"Request '{requestId:D}' expired before this response arrived.", responsePath);
             }
+            var archived = Path.Combine(workspace.ArchiveDirectory, name);
+            if (!File.Exists(archived)) WriteAtomic(archived, text, overwrite: false);
             var accepted = SaveSession(workspace, Update(session, document.Status.Trim().ToLowerInvariant(), session.Error, null, Relative(workspace, responsePath), fileSha));
             return new AgentMailboxAcceptResult(true, false, $"Accepted {document.Status} response for '{requestId:D}'.", new AgentMailboxResponse(document, content), accepted, responsePath);
         }
@@ -278,6 +280,7 @@ public static class AgentMailboxStore
 - `inbox/<request-id>.request.md`: immutable requests written by DaltaLor.
 - `outbox/<request-id>.response.md`: at most one terminal response per request, written by the agent
   (temporary file, then atomic rename).
+- `archive/`: a copy of each accepted response, written once.
 - `sessions/`: DaltaLor-owned state. Do not edit it; see `../MAILBOX_PROTOCOL.md`.
 
 """;

@@ -131,16 +131,17 @@ namespace Grasshopper.Kernel
             return base.Read(reader);
         }
 
-        /// <summary>Params are matched by index; missing ones (variable components) are made from their saved type.</summary>
+        /// <summary>Params are matched by index; missing ones, or ones of another type (variable components), are made from their saved type.</summary>
         private void ReadParams(GH_IReader reader, string name, List<IGH_Param> list, bool input)
         {
             for (var i = 0; reader.FindChunk(name, i) is { } chunk; i++)
             {
-                if (i >= list.Count)
+                var type = Type.GetType(chunk.GetString("Type"));
+                if (i >= list.Count || (type != null && list[i].GetType() != type))
                 {
-                    var type = Type.GetType(chunk.GetString("Type"));
                     if (type == null || Activator.CreateInstance(type) is not IGH_Param created) return;
-                    if (input) Params.RegisterInputParam(created); else Params.RegisterOutputParam(created);
+                    if (i < list.Count) list.RemoveAt(i);
+                    if (input) Params.RegisterInputParam(created, i); else Params.RegisterOutputParam(created, i);
                 }
                 if (chunk.ItemExists("ParamName")) list[i].Name = chunk.GetString("ParamName");
                 list[i].Read(chunk);

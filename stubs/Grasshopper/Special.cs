@@ -249,6 +249,8 @@ namespace Grasshopper.Kernel.Special
         public GH_JumpObject() : base("Jump", "Jump", "Jump to another place on the canvas", "Params", "Util") { }
         public override Guid ComponentGuid => new Guid("e2a1a2b3-6d1c-4a7e-9f3c-7f0b5c2d8e41");
         public Guid JumpGroup { get; set; }
+        public override bool Write(GH_IWriter writer) { writer.SetGuid("JumpGroup", JumpGroup); return base.Write(writer); }
+        public override bool Read(GH_IReader reader) { if (reader.ItemExists("JumpGroup")) JumpGroup = reader.GetGuid("JumpGroup"); return base.Read(reader); }
         public override void CreateAttributes() => m_attributes = new GH_NoteAttributes<GH_JumpObject>(this);
     }
 }
