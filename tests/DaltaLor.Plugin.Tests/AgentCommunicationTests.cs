@@ -6,7 +6,7 @@ namespace DaltaLor.Plugin.Tests;
 
 /// <summary>Agent Communication and the AI Station's agent mailbox: manual files, and the restricted ACP run with the
 /// Hermes stand-in and the bridge. ACP runs get their own network namespace, with the Ollama stand-in on its fixed port.</summary>
-public sealed class Issue11Tests : IDisposable
+public sealed class AgentCommunicationTests : IDisposable
 {
     private const string Model = "qwen2.5-coder:7b";
     private readonly Host _host = new();

@@ -1,7 +1,7 @@
 namespace DaltaLor.Plugin.Tests;
 
 /// <summary>Saving and restoring project state: Backup, File Backup/Restore, Slider Group, Slider Backup V1/V2, Project Variants.</summary>
-public sealed class Issue8Tests : IDisposable
+public sealed class BackupTests : IDisposable
 {
     // The station's own radius slider; its front twin on the main inputs is "R".
     private const string Radius = "\"R (Copy)\"";

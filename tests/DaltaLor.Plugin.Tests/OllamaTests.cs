@@ -11,7 +11,7 @@ namespace DaltaLor.Plugin.Tests;
 public sealed class OllamaPortCollection;
 
 [Collection("Ollama on 11434")]
-public sealed class Issue10Tests : IDisposable
+public sealed class OllamaTests : IDisposable
 {
     // tiny:1b sorts first; the preference lists pick qwen3:8b for conversation and qwen3-coder:30b for code.
     private const string Models = "tiny:1b,qwen3:8b,qwen3-coder:30b";

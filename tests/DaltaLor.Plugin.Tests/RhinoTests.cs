@@ -5,7 +5,7 @@ using System.Text.RegularExpressions;
 namespace DaltaLor.Plugin.Tests;
 
 /// <summary>Bake to Rhino, Scene Layers, Structured Bake, Save Rhino Viewport and Rhino Actions, from the host start.</summary>
-public sealed class Issue9Tests : IDisposable
+public sealed class RhinoTests : IDisposable
 {
     private static readonly byte[] Png = [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, 4, 0, 0, 0, 4];
     private readonly Host _host = new();

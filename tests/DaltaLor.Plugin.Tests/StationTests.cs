@@ -6,12 +6,12 @@ using System.Text.Json.Nodes;
 namespace DaltaLor.Plugin.Tests;
 
 /// <summary>These runs wait on file watchers and timers, so they run alone rather than beside other host runs.</summary>
-[CollectionDefinition(nameof(Issue7Tests), DisableParallelization = true)]
-public sealed class Issue7Collection;
+[CollectionDefinition(nameof(StationTests), DisableParallelization = true)]
+public sealed class StationCollection;
 
 /// <summary>Geometry Station: station.md compiled and run, reload review, execution profiles, Local Compute, station state.</summary>
-[Collection(nameof(Issue7Tests))]
-public sealed class Issue7Tests : IDisposable
+[Collection(nameof(StationTests))]
+public sealed class StationTests : IDisposable
 {
     private readonly Host _host = new();
 

@@ -2,13 +2,32 @@ using System.Text.RegularExpressions;
 
 namespace DaltaLor.Plugin.Tests;
 
-/// <summary>The plug-in's start in the host: loading, the auto-placed Agent Start, the language menu, save and reopen.</summary>
-public sealed class Issue5Tests : IDisposable
+/// <summary>The plug-in's start in the host: loading and a first solve, the auto-placed Agent Start, the language menu, save and reopen.</summary>
+public sealed class PlugInStartTests : IDisposable
 {
     private const string AgentStart = "DaltaLor.DaltaLorAgentStartV3Component";
     private readonly Host _host = new();
 
     public void Dispose() => _host.Dispose();
+
+    [Fact]
+    public void LoadsThePlugInAndSolvesAPlacedStation()
+    {
+        var output = _host.Run("""
+            new {doc}
+            place Geometry Station as g
+            pump
+            solve
+            print g
+            save
+            """);
+        Assert.Contains("plug-in: DaltaLor 2.40.2", output);
+        Assert.Contains("component: Geometry Station (Geometry Station) DaltaLor/1 Start", output);
+        Assert.Contains("Geometry Station (Sphere) message", output);
+        var station = Directory.GetFiles(Path.Combine(_host.Project, "active/stations"), "station.md", SearchOption.AllDirectories);
+        Assert.Single(station);
+        Assert.True(File.Exists(_host.Document));
+    }
 
     [Fact]
     public void LoadingPlacesOneAgentStartBesideTheFirstDroppedComponent()

@@ -7,7 +7,7 @@ namespace DaltaLor.Plugin.Tests;
 
 /// <summary>Agent Start's project workspace and the coordinators it starts (canvas mirror, canvas plans, workflow bundles,
 /// typed agent operations), Settings and Soul, run from the host start.</summary>
-public sealed class Issue6Tests : IDisposable
+public sealed class AgentStartTests : IDisposable
 {
     private const string Slider = "57da07bd-ecab-415d-9d86-af36d7073abc";
     private readonly Host _host = new();

@@ -4,7 +4,7 @@ using System.Text.RegularExpressions;
 namespace DaltaLor.Plugin.Tests;
 
 /// <summary>Whisper Transcription and the AI Station's voice input through the Python worker, with the stubs/whisper stand-ins and a spoken WAV.</summary>
-public sealed class Issue12Tests : IDisposable
+public sealed class WhisperTests : IDisposable
 {
     private const string Words = "one two three four five six seven eight nine ten";
     private readonly Host _host = new();
