@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Text;
 using System.Text.Json;
 using System.Text.RegularExpressions;
 
@@ -197,13 +195,10 @@ public sealed class AgentStartTests : IDisposable
         var contract = Path.Combine(_host.Project, "agent/runtime/render_return.json");
         using var run = Start();
         run.Send($"answer {source}", "answer no", "menu a Authorize image output folder for this session", "pump 300");
-        run.Sync();
         var declined = File.ReadAllText(contract);
         run.Send($"answer {source}", "answer yes", "menu a Authorize image output folder for this session", "pump 300");
-        run.Sync();
         var approved = File.ReadAllText(contract);
         run.Send("menu a Revoke session image output folders");
-        run.Sync();
         var revoked = File.ReadAllText(contract);
         var output = run.Finish();
         Assert.Contains("dialog 'DaltaLor image return': Allow requested PNG/JPEG imports", output);
@@ -266,7 +261,6 @@ public sealed class AgentStartTests : IDisposable
     {
         using var run = Start();
         run.Send("set Transparenz 0.25", "solve", "pump 1500");
-        run.Sync();
         var sliders = Path.Combine(_host.Project, "project/all_sliders.md");
         var toFile = File.ReadAllText(sliders);
         File.WriteAllText(sliders, Regex.Replace(toFile, @"\| Transparenz \| number_slider \| [^|]+\|", "| Transparenz | number_slider | 0.75 |"));
@@ -280,16 +274,14 @@ public sealed class AgentStartTests : IDisposable
     public void ProjectControlPlansAndReloadsChangedStationsWithTheirDependents()
     {
         using var run = new Run(_host);
-        run.Send($"new {_host.Document}", "place Geometry Station as g1", "place Geometry Station as g2 at 0 2000", "pump 500", "save", "set g1.Radius 2", "set g2.Radius 2", // edited, so no longer pristine templates (those take a new station.md at once)
+        run.Send("new {doc}", "place Geometry Station as g1", "place Geometry Station as g2 at 0 2000", "pump 500", "save", "set g1.Radius 2", "set g2.Radius 2", // edited, so no longer pristine templates (those take a new station.md at once)
             "place DaltaLor Project Control as pc at 0 -1500", "pump 500", "solve");
-        run.Sync();
         var files = Directory.GetFiles(Path.Combine(_host.Project, "active/stations"), "station.md", SearchOption.AllDirectories);
         var upstream = Regex.Match(File.ReadAllText(files[0]), "\"stationId\": \"([^\"]+)\"").Groups[1].Value;
         var dependent = File.ReadAllText(files[1]);
         var radius = dependent.IndexOf("\"dependsOn\": []", dependent.IndexOf("\"id\": \"radius\"", StringComparison.Ordinal), StringComparison.Ordinal);
         File.WriteAllText(files[1], dependent[..radius] + $"\"dependsOn\": [\"{upstream}::radius\"]" + dependent[(radius + 15)..]);
         run.Send("pump 1000", "menu pc Reload all stations in dependency order now", "pump 1000", "solve");
-        run.Sync();
         File.WriteAllText(files[0], File.ReadAllText(files[0]).Replace("Sphere radius.", "Sphere radius in model units."));
         // Asked at once: the station's own watcher would reload the edit within about a second.
         run.Send("set pc.Search radius", "solve", "print pc", "menu pc Reload changed stations and dependents now", "pump 1000", "solve", "print pc");
@@ -408,10 +400,8 @@ public sealed class AgentStartTests : IDisposable
         for (var i = 0; i < 4; i++) SubmitTemplateBundle(run, step, broken: true);
         var approve = $"menu a Approve one workflow repair > Step 1/2 · {workflow}";
         run.Send("answer no", approve);
-        run.Sync();
         var refused = SubmitTemplateBundle(run, step, broken: true);
         run.Send("answer yes", approve);
-        run.Sync();
         var admitted = SubmitTemplateBundle(run, step);
         Assert.Contains("WORKFLOW_REPAIR_LIMIT", run.Receipt(refused).ToString());
         Assert.Contains("\"status\": \"Activated\"", run.Receipt(admitted).ToString());
@@ -428,52 +418,22 @@ public sealed class AgentStartTests : IDisposable
         if (broken) bundle = bundle.Replace("context.Set(\\\"geometry\\\", cube);", "");
         run.Write("canvas/requests/pending/" + id + ".json", bundle);
         run.Send("pump 2500", "solve");
-        run.Sync();
         return id;
     }
 
     private Run Start()
     {
         var run = new Run(_host);
-        run.Send($"new {_host.Document}", "place Agent Start as a", "pump 300", "solve", "save");
-        run.Sync();
+        run.Send("new {doc}", "place Agent Start as a", "pump 300", "solve", "save");
         return run;
     }
 
     /// <summary>The host fed line by line on standard input, so plans can be written against the mirror of the running canvas.</summary>
-    private sealed class Run : IDisposable
+    private sealed class Run(Host host) : LiveHost(host)
     {
-        private readonly Host _host;
-        private readonly Process _process;
-        private readonly StringBuilder _output = new();
-
-        public Run(Host host)
-        {
-            _host = host;
-            _process = Process.Start(host.Start("-"))!;
-            _process.OutputDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _process.ErrorDataReceived += (_, e) => { lock (_output) _output.AppendLine(e.Data); };
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
-        }
-
-        public void Send(params string[] lines)
-        {
-            foreach (var line in lines) _process.StandardInput.WriteLine(line);
-            _process.StandardInput.Flush();
-        }
-
-        /// <summary>Waits until the host has run everything sent so far (its echo of a marker command).</summary>
-        public void Sync()
-        {
-            var count = Regex.Matches(Text(), "> pump 0\n").Count;
-            Send("pump 0");
-            for (var i = 0; i < 600 && Regex.Matches(Text(), "> pump 0\n").Count == count; i++) Thread.Sleep(50);
-        }
-
         public void Write(string relativePath, string text)
         {
-            var path = Path.Combine(_host.Project, relativePath);
+            var path = Path.Combine(Host.Project, relativePath);
             Directory.CreateDirectory(Path.GetDirectoryName(path)!);
             File.WriteAllText(path, text);
         }
@@ -506,21 +466,8 @@ public sealed class AgentStartTests : IDisposable
 
         public JsonElement Receipt(string id, string area = "canvas")
         {
-            Sync();
-            return JsonDocument.Parse(File.ReadAllText(Path.Combine(_host.Project, area, "receipts/current", id + ".json"))).RootElement;
-        }
-
-        public string Finish()
-        {
-            _process.StandardInput.Close();
-            _process.WaitForExit();
-            return Text();
-        }
-
-        public void Dispose()
-        {
-            if (!_process.HasExited) _process.Kill();
-            _process.Dispose();
+            Send();
+            return JsonDocument.Parse(File.ReadAllText(Path.Combine(Host.Project, area, "receipts/current", id + ".json"))).RootElement;
         }
 
         /// <summary>The mirror once it has settled (unchanged over a short pump), so a plan is not written against a refresh still due.</summary>
@@ -529,9 +476,7 @@ public sealed class AgentStartTests : IDisposable
             string text, settled = "";
             while ((text = Read()) != settled) { settled = text; Send("pump 300"); }
             return JsonDocument.Parse(text).RootElement;
-            string Read() { Sync(); return File.ReadAllText(Path.Combine(_host.Project, "canvas/graph.full.json")); }
+            string Read() { Send(); return File.ReadAllText(Path.Combine(Host.Project, "canvas/graph.full.json")); }
         }
-
-        private string Text() { lock (_output) return _output.ToString(); }
     }
 }

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Text;
 
 namespace DaltaLor.Plugin.Tests;
 
@@ -62,5 +63,63 @@ internal sealed class Host : IDisposable
         while (!File.Exists(Path.Combine(directory!.FullName, "DaltaLor.sln")))
             directory = directory.Parent;
         return directory.FullName;
+    }
+}
+
+/// <summary>The host stand-in reading commands from standard input, so a test can act (write files, start servers) between them.</summary>
+internal class LiveHost : IDisposable
+{
+    private readonly Process _process;
+    private readonly StringBuilder _output = new();
+    private int _marks;
+
+    protected Host Host { get; }
+
+    public LiveHost(Host host, IDictionary<string, string>? environment = null)
+    {
+        Host = host;
+        _process = Process.Start(host.Start("-", environment))!;
+        _process.OutputDataReceived += (_, e) => { lock (_output) _output.Append(e.Data).Append('\n'); };
+        _process.ErrorDataReceived += (_, e) => { lock (_output) _output.Append(e.Data).Append('\n'); };
+        _process.BeginOutputReadLine();
+        _process.BeginErrorReadLine();
+    }
+
+    /// <summary>Runs the commands ({doc} is the document), then a marker "pump N" of its own, and returns what they printed;
+    /// with no commands, waits until everything sent before has run.</summary>
+    public string Send(params string[] commands)
+    {
+        int from;
+        lock (_output) from = _output.Length;
+        var lines = string.Join('\n', commands).Split('\n');
+        do _marks++; while (lines.Contains($"pump {_marks}"));
+        foreach (var command in commands.Append($"pump {_marks}"))
+            _process.StandardInput.WriteLine(command.Replace("{doc}", Host.Document));
+        _process.StandardInput.Flush();
+        var clock = Stopwatch.StartNew();
+        while (true)
+        {
+            lock (_output)
+            {
+                var text = _output.ToString(from, _output.Length - from);
+                if (text.Contains($"> pump {_marks}\n")) return text;
+                if (clock.Elapsed > TimeSpan.FromSeconds(60) || _process.HasExited) throw new TimeoutException("host did not finish: " + text);
+            }
+            Thread.Sleep(50);
+        }
+    }
+
+    /// <summary>Closes standard input and returns all the host printed once it has exited.</summary>
+    public string Finish()
+    {
+        _process.StandardInput.Close();
+        _process.WaitForExit();
+        lock (_output) return _output.ToString();
+    }
+
+    public void Dispose()
+    {
+        try { _process.StandardInput.Close(); if (!_process.WaitForExit(20000)) _process.Kill(true); }
+        finally { _process.Dispose(); }
     }
 }

@@ -74,7 +74,7 @@ public sealed class OllamaTests : IDisposable
     {
         using var live = new LiveHost(_host);
         var before = live.Send($$"""
-            new {_host.Document}
+            new {doc}
             place Ollama Prompt as p
             pump 500
             set p.Model qwen3:8b
@@ -228,7 +228,7 @@ public sealed class OllamaTests : IDisposable
     public void AiStationAgentCandidateIsRejectedOrAcceptedThroughItsInputs()
     {
         using var live = new LiveHost(_host);
-        live.Send($"new {_host.Document}\nsave\nplace DaltaLor AI Station as a\npump 1500\nsolve\nset Prompt Make it bigger");
+        live.Send("new {doc}\nsave\nplace DaltaLor AI Station as a\npump 1500\nsolve\nset Prompt Make it bigger");
         Answer(live.Send(string.Format(Press, "Send To Agent Mailbox") + "print a"), "context.Set(\"geometry\", new Sphere(Point3d.Origin, 5.0).ToBrep());");
         var rejected = live.Send("pump 1500\nsolve\nprint a\n" + string.Format(Press, "Reject Agent Candidate") + "print a");
         Assert.Contains("Review it, then press Accept Agent Candidate or Reject Agent Candidate.", rejected);
@@ -276,48 +276,4 @@ public sealed class OllamaTests : IDisposable
     }
 
     private void Signal(string name) => Process.Start("kill", $"-{name} {_ollama!.Id}")!.WaitForExit();
-
-    /// <summary>The host stand-in reading commands from its standard input, for steps that must wait on something outside it.</summary>
-    private sealed class LiveHost : IDisposable
-    {
-        private readonly Process _process;
-        private readonly StringBuilder _output = new();
-        private int _sent;
-
-        public LiveHost(Host host)
-        {
-            _process = Process.Start(host.Start("-"))!;
-            _process.OutputDataReceived += (_, e) => { lock (_output) _output.Append(e.Data).Append('\n'); };
-            _process.ErrorDataReceived += (_, e) => { lock (_output) _output.Append(e.Data).Append('\n'); };
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
-        }
-
-        /// <summary>Sends commands and returns what they printed (a trailing "pump 0" marks their end).</summary>
-        public string Send(string commands)
-        {
-            int from;
-            lock (_output) from = _output.Length;
-            _process.StandardInput.Write(commands.Replace("\r", "") + "\npump 0\n");
-            _process.StandardInput.Flush();
-            _sent++;
-            var deadline = DateTime.UtcNow.AddSeconds(60);
-            while (DateTime.UtcNow < deadline)
-            {
-                lock (_output)
-                    if (Regex.Matches(_output.ToString(), "^> pump 0$", RegexOptions.Multiline).Count >= _sent)
-                        return _output.ToString(from, _output.Length - from);
-                Thread.Sleep(50);
-            }
-
-            throw new TimeoutException("host did not finish: " + _output);
-        }
-
-        public void Dispose()
-        {
-            _process.StandardInput.Close();
-            if (!_process.WaitForExit(20000)) _process.Kill();
-            _process.Dispose();
-        }
-    }
 }

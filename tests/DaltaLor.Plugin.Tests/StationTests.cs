@@ -1,5 +1,3 @@
-using System.Diagnostics;
-using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 
@@ -20,14 +18,14 @@ public sealed class StationTests : IDisposable
     [Fact]
     public void PlacedStationsCompileAndRunTheirStationMdWithTheirOwnInputs()
     {
-        using var session = new Session(_host);
+        using var session = new LiveHost(_host);
         var first = session.Send("new {doc}", "place Geometry Station as g", "pump", "solve", "print g");
         Assert.Contains("Geometry: 1 item(s)", first);
         Assert.Contains("Remark: Sphere created successfully.", first);
         Assert.DoesNotContain("Reload outcome unknown", first);
         session.Send("place Geometry Station as b", "pump", "solve");
         // Editing the untouched template activates as the first definition, with no review.
-        var stationMd = StationFiles().Single(f => File.ReadAllText(f).Contains(session.Guid("b")));
+        var stationMd = StationFiles().Single(f => File.ReadAllText(f).Contains(InstanceId(session, "b")));
         File.WriteAllText(stationMd, BoxStation(stationMd));
         var box = session.Send("pump 3000", "solve", "pump 500", "solve", "print b", "print g");
         Assert.Contains("Area: 1 item(s)\n    {0} 6", box);
@@ -39,7 +37,7 @@ public sealed class StationTests : IDisposable
     [Fact]
     public void AChangedStationMdIsCheckedAndAStructuralChangeWaitsForReview()
     {
-        using var session = new Session(_host);
+        using var session = new LiveHost(_host);
         session.Send("new {doc}", "place Geometry Station as g", "pump", "solve");
         var path = StationFiles().Single();
         File.WriteAllText(path, BoxStation(path));
@@ -65,7 +63,7 @@ public sealed class StationTests : IDisposable
     [Fact]
     public void TheLocalWorkerRunsAsynchronouslyAndCanBeCancelledAndRetried()
     {
-        using var session = new Session(_host);
+        using var session = new LiveHost(_host);
         session.Send("new {doc}", "place Geometry Station as g", "pump", "solve",
             "menu g Execution > Execution target > Local Rhino worker", "pump 1000", "solve", "pump 1000");
         var path = StationFiles().Single();
@@ -86,7 +84,7 @@ public sealed class StationTests : IDisposable
     public void LocalRhinoComputeStartsTheServiceAndReturnsTheSphereAndTheMenuStopsIt()
     {
         var compute = Path.Combine(Host.Repository, "stubs/RhinoCompute/rhino.compute");
-        using var session = new Session(_host, new Dictionary<string, string> { ["DALTALOR_RHINO_COMPUTE_EXE"] = compute });
+        using var session = new LiveHost(_host, new Dictionary<string, string> { ["DALTALOR_RHINO_COMPUTE_EXE"] = compute });
         session.Send("new {doc}", "place Geometry Station as g", "pump", "solve");
         var path = StationFiles().Single();
         var station = Frontmatter(path);
@@ -192,7 +190,7 @@ public sealed class StationTests : IDisposable
     [Fact]
     public void StationSlidersExportsTheStationsControlsAndAppliesTheFileBackAndAllSlidersKeepsItsFile()
     {
-        using var session = new Session(_host);
+        using var session = new LiveHost(_host);
         var export = session.Send("new {doc}", "place Geometry Station as g", "pump", "solve", "place DaltaLor Station Sliders as sl",
             "place DaltaLor All Sliders as all", "wire g.Geometry sl.Station", "set \"R (Copy)\" 2", "set sl.Export true", "solve", "pump 1000", "solve", "print sl", "print all");
         Assert.Contains("Exported 2 control(s) for station 'Sphere'.", export);
@@ -206,6 +204,10 @@ public sealed class StationTests : IDisposable
         Assert.Contains("station control value(s).", apply);
         Assert.Contains("Num Radius: 1 item(s)\n    {0} 4\n", apply);
     }
+
+    /// <summary>The instance id of an alias, as `objects` prints it.</summary>
+    private static string InstanceId(LiveHost session, string alias) =>
+        Guid.Parse(session.Send("objects").Split('\n').First(l => l.StartsWith('#') && l.Split(' ')[1] == alias).Split(' ').Last()).ToString("D");
 
     private string[] StationFiles() => Directory.GetFiles(Path.Combine(_host.Project, "active/stations"), "station.md", SearchOption.AllDirectories);
 
@@ -240,59 +242,5 @@ public sealed class StationTests : IDisposable
             context.Set("area", {{area}});
             context.Set("summary", context.Get<string>("label", "") + "=" + (w * h).ToString(System.Globalization.CultureInfo.InvariantCulture));
             """);
-    }
-
-    /// <summary>The host reading commands from standard input, so files can be changed between commands.</summary>
-    private sealed class Session : IDisposable
-    {
-        private readonly Process _process;
-        private readonly StringBuilder _output = new();
-        private readonly Host _host;
-        private int _marks;
-
-        public Session(Host host, IDictionary<string, string>? environment = null)
-        {
-            _host = host;
-            _process = Process.Start(host.Start("-", environment))!;
-            _process.OutputDataReceived += (_, e) => { lock (_output) _output.Append(e.Data).Append('\n'); };
-            _process.ErrorDataReceived += (_, e) => { lock (_output) _output.Append(e.Data).Append('\n'); };
-            _process.BeginOutputReadLine();
-            _process.BeginErrorReadLine();
-        }
-
-        /// <summary>Runs the commands and returns what they printed.</summary>
-        public string Send(params string[] commands)
-        {
-            int from;
-            lock (_output) from = _output.Length;
-            var mark = $"> pump {++_marks}\n";
-            foreach (var command in commands.Append($"pump {_marks}"))
-                _process.StandardInput.WriteLine(command.Replace("{doc}", _host.Document));
-            _process.StandardInput.Flush();
-            for (var waited = 0; ; waited += 50)
-            {
-                lock (_output)
-                {
-                    var text = _output.ToString(from, _output.Length - from);
-                    if (text.Contains(mark)) return text;
-                    if (waited > 60000 || _process.HasExited) throw new TimeoutException("host did not finish: " + text);
-                }
-                Thread.Sleep(50);
-            }
-        }
-
-        /// <summary>The instance id of an alias, as `objects` prints it.</summary>
-        public string Guid(string alias)
-        {
-            var line = Send("objects").Split('\n').First(l => l.StartsWith("#") && l.Split(' ')[1] == alias);
-            var id = System.Guid.Parse(line.Split(' ').Last());
-            return id.ToString("D");
-        }
-
-        public void Dispose()
-        {
-            try { _process.StandardInput.Close(); if (!_process.WaitForExit(20000)) _process.Kill(true); }
-            finally { _process.Dispose(); }
-        }
     }
 }
