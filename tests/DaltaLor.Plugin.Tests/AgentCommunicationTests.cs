@@ -57,6 +57,7 @@ public sealed class AgentCommunicationTests : IDisposable
         Assert.Contains("Turns: 1 item(s)\n    {0} 0", cleared);
         Assert.Contains("Displayed agent results cleared. Mailbox audit files were not deleted.", cleared);
         Assert.True(File.Exists(Path.Combine(Mailbox, "inbox", request + ".request.md")));
+        Assert.Equal(File.ReadAllText(Path.Combine(Mailbox, "outbox", request + ".response.md")), File.ReadAllText(Path.Combine(Mailbox, "archive", request + ".response.md")));
     }
 
     [Fact]

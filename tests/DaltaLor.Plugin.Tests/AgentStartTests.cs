@@ -263,11 +263,13 @@ public sealed class AgentStartTests : IDisposable
         run.Send("set Transparenz 0.25", "solve", "pump 1500");
         var sliders = Path.Combine(_host.Project, "project/all_sliders.md");
         var toFile = File.ReadAllText(sliders);
-        File.WriteAllText(sliders, Regex.Replace(toFile, @"\| Transparenz \| number_slider \| [^|]+\|", "| Transparenz | number_slider | 0.75 |"));
-        run.Send("pump 2500", "print Transparenz");
-        var output = run.Finish();
         Assert.Contains("| Transparenz | number_slider | 0.25 |", toFile);
-        Assert.Contains("0.75", output[output.LastIndexOf("> print Transparenz", StringComparison.Ordinal)..]);
+        // Every edit of a run reaches the slider, though canvas probes follow each solution.
+        foreach (var value in new[] { "0.75", "0.6", "0.45", "0.3", "0.9" })
+        {
+            File.WriteAllText(sliders, Regex.Replace(File.ReadAllText(sliders), @"\| Transparenz \| number_slider \| [^|]+\|", $"| Transparenz | number_slider | {value} |"));
+            Assert.Contains("{0} " + value, run.Send("pump 2500", "print Transparenz"));
+        }
     }
 
     [Fact]

@@ -52,12 +52,34 @@ public sealed class StationTests : IDisposable
         var contract = session.Send("pump 3000", "solve", "print g");
         Assert.Contains("Output contract mismatch for 'area'", File.ReadAllText(StationLog()));
         Assert.Contains("{0} 60", contract);
+        var header = Frontmatter(path);
+        header["description"] = "Box area";
+        File.WriteAllText(path, WithFrontmatter(path, header, "context.Set(\"volume\", 1.0);"));
+        var undeclared = session.Send("pump 3000", "solve", "print g");
+        Assert.Contains("undeclared output ID(s): volume", File.ReadAllText(StationLog()));
+        Assert.Contains("{0} 60", undeclared);
         File.WriteAllText(path, BoxStation(path, "w * h * context.Get<double>(\"depth\", 1.0)", depth: true));
         var review = session.Send("pump 3000", "solve", "print g");
         Assert.Contains("Review & Reload station.md", review);
         Assert.Contains("{0} 60", review);
         var reloaded = session.Send("menu g Review & Reload", "pump 1000", "solve", "pump 500", "print g");
         Assert.Contains("{0} 24", reloaded);
+    }
+
+    [Fact]
+    public void AReopenedDocumentKeepsTheStationsWiresAndJumpTargets()
+    {
+        using var session = new LiveHost(_host);
+        session.Send("new {doc}", "place Geometry Station as g", "pump", "solve");
+        var path = StationFiles().Single();
+        File.WriteAllText(path, BoxStation(path));
+        session.Send("pump 3000", "solve", "pump 500", "solve", "place Panel as p at 600 0", "wire g.Area p", "solve", "save", "open {doc}", "pump 1000", "solve");
+        // A new input re-runs the Station's layout, which checks its jumps.
+        File.WriteAllText(path, BoxStation(path, "w * h * context.Get<double>(\"depth\", 1.0)", depth: true));
+        var reloaded = session.Send("pump 3000", "solve", "menu Sphere Review & Reload", "pump 1000", "solve", "pump 1000", "solve", "print Sphere", "print Panel");
+        Assert.DoesNotContain("cable connections could not be preserved", reloaded);
+        Assert.DoesNotContain("JUMP_OWNERSHIP", reloaded);
+        Assert.Contains("Panel: 1 item(s)\n    {0} 24", reloaded);
     }
 
     [Fact]
