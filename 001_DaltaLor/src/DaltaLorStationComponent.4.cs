@@ -119,8 +119,7 @@ public partial class DaltaLorStationComponent
         {
             if (!ParameterIdentity.TryReadId(input.Description, out string? id) || !active.Definition.Inputs.Any(p => p.Id == id)) continue;
             if (!HasOnlyTemplatePersistentValue(input, id)) return false;
-            // The Station's own input container passes on the auto-created UI behind it.
-            foreach (IGH_Param source in input.Sources.Select(s => StationContainerLayout.IsContainer(s) && s.Sources.Count == 1 ? s.Sources[0] : s))
+            foreach (IGH_Param source in input.Sources.Select(ThroughContainer))
             {
                 // Each input source must be the auto-created UI for this id, fed by nothing and
                 // feeding only this input; anything else means the user has built on the template.
