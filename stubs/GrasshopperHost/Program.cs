@@ -199,7 +199,7 @@ internal static class Program
                 case "min": s.Slider.Minimum = d; break;
                 case "max": s.Slider.Maximum = d; break;
                 case "digits": s.Slider.DecimalPlaces = (int)d; break;
-                default: s.SetSliderValue(d); break;
+                default: s.RecordUndoEvent("Slider change"); s.SetSliderValue(d); break; // a user's slider change is an undo record
             }
             s.Slider.FixDomain(); s.Slider.FixValue();
         }
