@@ -15,6 +15,7 @@ internal sealed partial class DaltaLorAgentOperationCoordinator : IDisposable
     private readonly HashSet<string> _processedImports = new(StringComparer.OrdinalIgnoreCase);
     private readonly HashSet<string> _openedResults = new(StringComparer.OrdinalIgnoreCase);
     private readonly Dictionary<string, string> _lastImportDiagnostics = new(StringComparer.OrdinalIgnoreCase);
+    private readonly HashSet<string> _handledRequests = new(StringComparer.OrdinalIgnoreCase);
     private GH_Document? _document;
     private ProjectLayout? _layout;
     private AgentOperationWorkspace? _workspace;
@@ -122,9 +123,10 @@ internal sealed partial class DaltaLorAgentOperationCoordinator : IDisposable
             {
                 return;
             }
-            // Files are taken oldest first, at most 16 per pass. Any remaining files are picked up
-            // by the next watcher event or the 1500 ms reconciliation tick.
-            foreach (var path in Directory.EnumerateFiles(_workspace.PendingRequestsDirectory, "*.json", SearchOption.TopDirectoryOnly).OrderBy(File.GetLastWriteTimeUtc).Take(16))
+            // Files are taken oldest first, at most 16 per pass, skipping files already read in an
+            // earlier pass. Any remaining files are picked up by the next watcher event or the
+            // 1500 ms reconciliation tick.
+            foreach (var path in Directory.EnumerateFiles(_workspace.PendingRequestsDirectory, "*.json", SearchOption.TopDirectoryOnly).OrderBy(File.GetLastWriteTimeUtc).Where(candidate => !_handledRequests.Contains(RequestKey(candidate))).Take(16))
             {
                 ProcessOne(path);
             }
@@ -139,14 +141,22 @@ internal sealed partial class DaltaLorAgentOperationCoordinator : IDisposable
         }
     }
 
+    private static string RequestKey(string path)
+    {
+        var info = new FileInfo(path);
+        return $"{info.FullName}|{info.Length}|{info.LastWriteTimeUtc.Ticks}";
+    }
+
     private void ProcessOne(string path)
     {
+        var requestKey = RequestKey(path);
         // The file name must be the planId as a dashed GUID (format "D"). Any other name gives
         // Guid.Empty, which is rejected below once the plan parses.
         Guid requestedId = Guid.TryParseExact(Path.GetFileNameWithoutExtension(path), "D", out var parsedId) ? parsedId : Guid.Empty;
         string requestText;
         try { requestText = File.ReadAllText(path); }
         catch (IOException) { return; }
+        _handledRequests.Add(requestKey);
         string requestSha = AgentOperationContract.ComputeSha256(requestText);
         AgentOperationPlan plan;
         try
