@@ -263,12 +263,16 @@ public sealed class DaltaLorBackupComponent : GH_Component
         source.ExpireSolution(false);
     }
 
-    /// <summary>Repopulates the Backup list of every Backup component in the document.</summary>
+    /// <summary>Repopulates the Backup list of every Backup component in the document and expires
+    /// it, so the list sends the new selection rather than the one before the refresh.</summary>
     private static void RefreshSelectors(GH_Document document, ProjectLayout layout, UnifiedBackupScope scope, string selected)
     {
         foreach (DaltaLorBackupComponent? component in document.Objects.OfType<DaltaLorBackupComponent>())
             if (component.Params.Input[3].Sources.OfType<GH_ValueList>().FirstOrDefault() is GH_ValueList list)
+            {
                 PopulateSelector(list, layout, scope, selected);
+                list.ExpireSolution(false);
+            }
     }
 
     private static void PopulateSelector(GH_ValueList list, ProjectLayout layout, UnifiedBackupScope scope, string selected)
