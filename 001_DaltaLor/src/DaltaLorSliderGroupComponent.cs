@@ -20,6 +20,8 @@ public sealed class DaltaLorSliderGroupComponent : GH_Component
     /// clears its flag first so the next request can schedule again.
     /// </summary>
     private bool _creationScheduled;
+    /// <summary>Set by a failed creation callback and cleared by the solve that it expires.</summary>
+    private bool _creationFailed;
     private string _lastPath = string.Empty;
     private string _lastReport = "Connect controls and provide a group name.";
     private bool _lastSuccess;
@@ -182,14 +184,16 @@ public sealed class DaltaLorSliderGroupComponent : GH_Component
                 _lastSuccess = File.Exists(_lastPath);
                 _lastReport = _lastSuccess
                     ? $"Group file view is ready. {_variantReport}"
-                    : "Creating group file view from the current Canvas.";
-                // A missing group file triggers one deferred creation. The report above already
-                // describes the pending creation, and the scheduled callback later overwrites it
-                // with the outcome.
-                if (!_lastSuccess && document is not null)
+                    : _creationFailed ? _lastReport : "Creating group file view from the current Canvas.";
+                // A missing group file triggers one deferred creation. The report above describes
+                // the pending creation, and the scheduled callback later overwrites it with the
+                // outcome. The solve that a failed creation expires keeps that outcome and schedules
+                // nothing, so a failure does not repeat in a loop; a later solve tries again.
+                if (!_lastSuccess && document is not null && !_creationFailed)
                 {
                     ScheduleViewCreation(document);
                 }
+                _creationFailed = false;
             }
             catch (ArgumentException exception)
             {
@@ -298,6 +302,7 @@ public sealed class DaltaLorSliderGroupComponent : GH_Component
 
             // Expiring this component makes SolveInstance run again and re-read the file state and
             // report. Passing false avoids starting a new solution from inside the callback.
+            _creationFailed = !_lastSuccess;
             ExpireSolution(false);
         });
     }
@@ -525,7 +530,7 @@ public sealed class DaltaLorSliderGroupComponent : GH_Component
                 }
             }
             catch (Exception exception) when (
-                exception is IOException or InvalidOperationException or SliderFamilyException)
+                exception is IOException or InvalidOperationException or SliderFamilyException or ArgumentException)
             {
                 _variantReport = "Group variant failed: " + exception.Message;
                 AddRuntimeMessage(GH_RuntimeMessageLevel.Error, _variantReport);
