@@ -101,9 +101,9 @@ internal sealed class DaltaLorStationTextPanelAttributes : GH_PanelAttributes
         var previousScroll = Owner.ScrollRatio;
         try { base.Render(canvas, graphics, channel); }
         finally { graphics.Restore(graphicsState); Owner.ScrollRatio = previousScroll; }
-        // The custom text is drawn once per frame, in the Wires channel only, after the base
+        // The custom text is drawn once per frame, in the Objects channel only, after the base
         // panel.
-        if (channel != GH_CanvasChannel.Wires) return;
+        if (channel != GH_CanvasChannel.Objects) return;
 
         var owner = (DaltaLorStationTextPanel)Owner;
         var area = Bounds;
