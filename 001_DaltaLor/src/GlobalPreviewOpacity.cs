@@ -29,7 +29,13 @@ namespace DaltaLor
         internal static void Ensure(GH_Document document)
         {
             // Calling this again never adds a duplicate slider.
-            if (Find(document) != null) return;
+            var existing = Find(document);
+            if (existing != null)
+            {
+                existing.SolutionExpired -= OnSliderExpired;
+                existing.SolutionExpired += OnSliderExpired;
+                return;
+            }
             var origin = StationModuleLayout.FileStartOrigin(document);
             var slider = new GH_NumberSlider
             {
@@ -47,7 +53,12 @@ namespace DaltaLor
             slider.Attributes.Bounds = new RectangleF(origin.X, origin.Y - 90, 640, 24);
             document.AddObject(slider, false, int.MaxValue);
             // Viewport previews only pick up a new slider value after a redraw.
-            slider.SolutionExpired += (_, _) => RhinoDoc.ActiveDoc?.Views.Redraw();
+            slider.SolutionExpired += OnSliderExpired;
+        }
+
+        private static void OnSliderExpired(IGH_DocumentObject sender, GH_SolutionExpiredEventArgs e)
+        {
+            RhinoDoc.ActiveDoc?.Views.Redraw();
         }
 
         /// <summary>
