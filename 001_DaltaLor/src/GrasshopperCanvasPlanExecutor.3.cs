@@ -287,6 +287,9 @@ internal static partial class GrasshopperCanvasPlanExecutor
                 RequireMutableTarget(targetObject);
                 IGH_Param source = ResolveOutput(sourceObject, operation);
                 IGH_Param target = ResolveInput(targetObject, operation);
+                // A wire that connect moved onto the Station's public output container is the
+                // requested wire too; a direct wire from the output itself is taken first.
+                if (!target.Sources.Contains(source)) source = StationContainerLayout.PublicOutput(document, sourceObject, source, false);
                 // Disconnecting a wire that does not exist is an error, not a silent no-op.
                 if (!target.Sources.Contains(source)) throw new InvalidOperationException("Requested Canvas wire does not exist.");
                 target.RemoveSource(source);
