@@ -151,7 +151,7 @@ internal static partial class GrasshopperCanvasPlanExecutor
                     path + "#" + string.Join(",",
                         port.VolatileData.get_Branch(path).Cast<IGH_Goo>().Select(item =>
                             item is null ? "null" : item.TypeName + "=" +
-                                                    (item.ScriptVariable() as IFormattable)?.ToString(null, CultureInfo.InvariantCulture)))))));
+                                                    Convert.ToString(item.ScriptVariable(), CultureInfo.InvariantCulture)))))));
 
     /// <summary>
     /// Records whether the component reached the Computed phase, its error and warning messages,
