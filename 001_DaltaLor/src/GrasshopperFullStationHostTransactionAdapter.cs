@@ -119,6 +119,7 @@ internal class GrasshopperFullStationHostTransactionAdapter
 
         _transactionName = transactionName;
         _transactionOpen = true;
+        _reloadDefinitionsApplied = false;
     }
 
     public void UpdateExisting(
