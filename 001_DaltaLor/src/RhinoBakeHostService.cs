@@ -318,6 +318,9 @@ internal static class RhinoBakeHostService
             {
                 throw new InvalidOperationException($"Material '{name}' already exists but is not owned by DaltaLor.");
             }
+            // Without a texture the owned material is rebuilt, so no bitmap from an earlier bake
+            // stays on it.
+            if (texture is null) material = new Material { Name = name };
         }
         else
         {
