@@ -114,7 +114,7 @@ internal sealed class SliderFamilyCanvasControl
     }
 
     /// <summary>
-    /// Apply assumes this check has passed: it calls GetDecimal, GetBoolean and Single, which throw
+    /// Apply assumes this check has passed: it calls GetDecimal, GetBoolean and First, which throw
     /// on a wrong kind or an unknown expression.
     /// </summary>
     public bool CanApply(SliderFamilyEntry entry, out string reason)
@@ -269,7 +269,7 @@ internal sealed class SliderFamilyCanvasControl
         if (_valueList is not null)
         {
             var expression = value.GetString() ?? string.Empty;
-            var match = _valueList.ListItems.Single(item => item.Expression.Equals(expression, StringComparison.Ordinal));
+            var match = _valueList.ListItems.First(item => item.Expression.Equals(expression, StringComparison.Ordinal));
             // The list counts as unchanged only when the match is the sole selected item; a match
             // that is selected alongside others is still reapplied so that it alone stays
             // selected.
