@@ -225,6 +225,7 @@ internal sealed partial class SliderFamilyMirrorCoordinator : IDisposable
                 catch (InvalidOperationException exception)
                 {
                     _owner.ReportCanvasIntegrationError($"Slider Mirror: {exception.Message}");
+                    lock (_gate) _pending = PendingOrigin.None;
                     Complete();
                 }
             });
