@@ -203,7 +203,15 @@ internal static class StationModuleLayout
                         StationModuleLayoutPlanner.DisplayTitle(station.NickName) + " Parameter"));
                     else foreach (var input in primary) existing.AddObject(input.InstanceGuid);
                 }
-                if (history.Length != 0) groups[station].Add(MakeStateGroup(document, station, history));
+                if (history.Length != 0)
+                {
+                    // New State controls join the existing State group. Only when none exists is
+                    // a new one made.
+                    var stateGroup = groups[station].FirstOrDefault(group => group.Description.StartsWith(
+                        StateGroupMarker, StringComparison.Ordinal));
+                    if (stateGroup is null) groups[station].Add(MakeStateGroup(document, station, history));
+                    else foreach (var input in history) stateGroup.AddObject(input.InstanceGuid);
+                }
             }
         }
         foreach (var station in stationOrder)
