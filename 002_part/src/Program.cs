@@ -68,7 +68,7 @@ internal class Program
                 JsonElement request = document.RootElement;
                 // Messages without a string method, such as responses from the peer, are dropped
                 // without a reply.
-                if (!request.TryGetProperty("method", out JsonElement methodElement) ||
+                if (request.ValueKind != JsonValueKind.Object || !request.TryGetProperty("method", out JsonElement methodElement) ||
                     methodElement.ValueKind != JsonValueKind.String) {
                     // Parsing stays line-based: each request must fit on one line, and no state
                     // carries between lines.
@@ -238,7 +238,7 @@ internal class Program
     internal static object CallTool(HermesProjectFileAccess access, JsonElement parameters, string root, bool projectMode)
     {
         Stopwatch total = Stopwatch.StartNew();
-        if (!parameters.TryGetProperty("name", out JsonElement nameElement) || nameElement.ValueKind != JsonValueKind.String)
+        if (parameters.ValueKind != JsonValueKind.Object || !parameters.TryGetProperty("name", out JsonElement nameElement) || nameElement.ValueKind != JsonValueKind.String)
             throw new HermesProjectFileAccessException("MCP tools/call requires a tool name.");
 
         string name = nameElement.GetString() ?? string.Empty;
