@@ -11,7 +11,7 @@ namespace DaltaLor.Core;
 [JsonDerivedType(typeof(AgentBakeSceneOperation), "bake_scene")]
 [JsonDerivedType(typeof(AgentCaptureViewportOperation), "capture_viewport")]
 public abstract record AgentOperation(
-    [property: JsonPropertyName("kind")] string Kind);
+    [property: JsonIgnore] string Kind);
 
 /// <summary>
 /// Channels are listed in plan order. An empty list is accepted by the type.
