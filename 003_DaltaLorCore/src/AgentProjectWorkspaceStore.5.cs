@@ -74,7 +74,7 @@ Candidate-SHA receipt, not model memory, decide technical correctness.
     {
         return BuildLegacyKnowledgeMapV11()
             .Replace("progressive-knowledge-map/v11", "progressive-knowledge-map/v10", StringComparison.Ordinal)
-            .Replace("| Bake confirmed geometry into Rhino | `RHINO_BAKE_WORKFLOW.md` | One receipt-backed Bake component batch per layer/material is complete. |\n", string.Empty, StringComparison.Ordinal);
+            .Replace("| Manually configure a visible Bake component | `RHINO_BAKE_WORKFLOW.md` | One receipt-backed Bake component batch per layer/material is complete. |\n", string.Empty, StringComparison.Ordinal);
     }
 
     private static string BuildLegacyKnowledgeMapV9()
