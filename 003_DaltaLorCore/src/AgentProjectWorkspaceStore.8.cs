@@ -454,7 +454,7 @@ public static partial class AgentProjectWorkspaceStore
     private static string BuildLegacyRenderingWorkflowV8()
     {
         // The first two steps match text that exists only in v9's output. The agent-capture line
-        // is matched with two-space indentation after the line break, so it must keep the same
+        // is matched with five-space indentation after the line break, so it must keep the same
         // indentation as the text produced by the earlier builders.
         return BuildLegacyRenderingWorkflowV9()
             .Replace("rendering-workflow/v9", "rendering-workflow/v8", StringComparison.Ordinal)
@@ -463,7 +463,7 @@ public static partial class AgentProjectWorkspaceStore
                 "2. For the fast route ask: `Moechtest",
                 StringComparison.Ordinal)
             .Replace(
-                "- Agent capture: say briefly that automatic capture can be more\n  cumbersome, then read",
+                "- Agent capture: say briefly that automatic capture can be more\n     cumbersome, then read",
                 "- Agent capture: read",
                 StringComparison.Ordinal)
             .Replace(
