@@ -195,7 +195,7 @@ public static class FullStationStructuralReviewWorkflow
         var confirmed = review with {
             State = FullStationStructuralReviewState.ConfirmedForFreshHostPreflight,
             ConfirmationGrant = grant,
-            StructuralApplyEnabled = true,
+            StructuralApplyEnabled = false,
             Reasons = Append(review.Reasons, "Exact bounded confirmation recorded. A fresh host snapshot and preflight are still required.")
         };
 
