@@ -155,6 +155,9 @@ public sealed partial class HermesNormalClient : IHermesProjectModelClient
             // capped and throws once its cap is passed.
             Task<string> stdoutTask = ReadBoundedAsync(process.StandardOutput, MaximumResponseCharacters, cancellationToken);
             Task<string> stderrTask = ReadBoundedAsync(process.StandardError, MaximumQueryCharacters, cancellationToken);
+            // A failed read stops draining its pipe, so the process tree is killed to end the wait.
+            _ = stdoutTask.ContinueWith(t => TryKill(process), CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
+            _ = stderrTask.ContinueWith(t => TryKill(process), CancellationToken.None, TaskContinuationOptions.OnlyOnFaulted, TaskScheduler.Default);
             await process.StandardInput.WriteAsync(query.AsMemory(), cancellationToken).ConfigureAwait(false);
             // Closing stdin marks the end of the query for the --stdin-query entrypoint.
             process.StandardInput.Close();
