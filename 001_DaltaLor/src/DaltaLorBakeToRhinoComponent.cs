@@ -289,6 +289,9 @@ public sealed class DaltaLorBakeToRhinoComponent : GH_Component, IDaltaLorAttach
             // instead of being overwritten.
             if (!string.Equals(material.GetUserString(MaterialMarker), "1", StringComparison.Ordinal))
                 throw new InvalidOperationException($"Material '{materialName}' already exists but is not owned by DaltaLor.");
+            // Without a texture the owned material is rebuilt, so no bitmap from an earlier bake
+            // stays on it.
+            if (texture is null) material = new Material { Name = materialName };
         }
         else
         {
