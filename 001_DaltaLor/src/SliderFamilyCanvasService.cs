@@ -253,10 +253,11 @@ internal static class SliderFamilyCanvasService
 
     /// <summary>
     /// Components that share a group name, ignoring case, are merged into one group, and their
-    /// connected control ids are combined without duplicates.
+    /// connected control ids are combined without duplicates. A name without a letter or digit
+    /// has no group file, so it is left out.
     /// </summary>
     private static IReadOnlyList<ActiveSliderGroup> GetActiveGroups(GH_Document document) =>
-        [.. document.Objects.OfType<DaltaLorSliderGroupComponent>().Where(group => !string.IsNullOrWhiteSpace(group.CurrentGroupName))
+        [.. document.Objects.OfType<DaltaLorSliderGroupComponent>().Where(group => group.CurrentGroupName.Any(char.IsLetterOrDigit))
             .GroupBy(group => group.CurrentGroupName, StringComparer.OrdinalIgnoreCase)
             .Select(group => new ActiveSliderGroup(group.Key, [.. group.SelectMany(component => component.ConnectedControlIds).Distinct(StringComparer.OrdinalIgnoreCase)]))];
 
