@@ -245,9 +245,10 @@ public sealed class DaltaLorAgentStartV3Component : Grasshopper.Kernel.GH_Compon
             // Workflows with an attempt still "Started", or whose last attempt is not "Rejected",
             // are skipped because only a stalled, rejected run can take a repair approval.
             string id=System.IO.Path.GetFileNameWithoutExtension(path);var state=ProgressiveWorkflowStore.Load(layout.RootDirectory,id);if(state is null||state.Attempts.Any(a=>a.State=="Started")||state.Attempts.LastOrDefault() is not{State:"Rejected"}last)continue;
-            // A workflow is offered only once its repair count has reached 3 plus the number of
-            // human grants, and only if no grant exists yet for the last rejected plan. With 2
-            // grants, for example, it takes 5 repairs before the item appears.
+            // A workflow is offered once its repair count has reached 3 plus the number of human
+            // grants, or when the last rejected plan already has a grant, so that a grant that
+            // went stale can be renewed. With 2 grants, for example, it takes 5 repairs before the
+            // item appears.
             var grants=state.HumanRepairGrants??[];if(ProgressiveWorkflowStore.CountRepairs(layout.RootDirectory,state)<3+grants.Count&&!grants.Any(g=>g.AfterPlanId==last.PlanId))continue;
             var item=new System.Windows.Forms.ToolStripMenuItem($"Step {last.Index}/{state.StepCount} · {id}");item.Click+=(_,_)=>{if(System.Windows.Forms.MessageBox.Show("Einen weiteren Reparaturversuch für diesen unterbrochenen Ablauf freigeben? Fertige Stationen bleiben erhalten. Der Agent muss einen frischen Plan einreichen; hier wird nichts ausgeführt.","DaltaLor – einmalige Wiederaufnahme",System.Windows.Forms.MessageBoxButtons.YesNo,System.Windows.Forms.MessageBoxIcon.Question)!=System.Windows.Forms.DialogResult.Yes)return;try{ProgressiveWorkflowStore.ApproveOneRepair(layout.RootDirectory,id,last.PlanId,GrasshopperCanvasMirrorCapture.Capture(document));_canvasIntegration?.RequestMirrorRefresh();ReportCanvasIntegrationStatus($"One repair approved | Step {last.Index}/{state.StepCount} | ask agent to refresh and continue");}catch(Exception ex) when(ex is CanvasPlanException or System.IO.IOException or UnauthorizedAccessException or InvalidOperationException or ArgumentException or System.Text.Json.JsonException){System.Windows.Forms.MessageBox.Show(ex.Message,"DaltaLor – Freigabe nicht erteilt");}};
             repair.DropDownItems.Add(item);
