@@ -31,6 +31,9 @@ public sealed class BridgeTests : IDisposable
         var tools = bridge.Request("tools/list")["result"]!["tools"]!.AsArray().Select(tool => (string)tool!["name"]!).ToArray();
         Assert.Equal(8, tools.Length);
         Assert.Contains("daltalor_write_text", tools);
+        // A message that is not an object, or a call whose params are not an object, leaves the bridge running.
+        bridge.Send("[1,2]");
+        Assert.Contains("requires a tool name", (string)bridge.Request("tools/call", 5)["error"]!["message"]!);
         Assert.Empty(bridge.Request("ping")["result"]!.AsObject());
         Assert.Contains("Unsupported DaltaLor MCP method 'resources/list'", (string)bridge.Request("resources/list")["error"]!["message"]!);
     }

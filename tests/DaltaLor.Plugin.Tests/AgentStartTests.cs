@@ -133,6 +133,9 @@ public sealed class AgentStartTests : IDisposable
     {
         using var run = Start();
         run.Send("place DaltaLor Settings as s at 0 -600", "pump 300", "solve");
+        // Request files stay in pending, so sixteen older ones must not hold back the requests written after them.
+        for (var i = 0; i < 16; i++) run.Write($"operations/requests/pending/{Guid.NewGuid():D}.json", "{}");
+        run.Send("pump 2000");
         var save = run.Operation("""{"kind":"save_camera","slot":1}""");
         var capture = run.Operation("""{"kind":"restore_camera","slot":1},{"kind":"capture_viewport","fileName":"preview","width":320,"height":240,"hideGrasshopperPreview":false,"autoOpenResult":false,"openCaptureFolder":false,"openCapturedImage":false}""");
         run.Send("set \"Componentless Actions\" Off", "set \"Canvas Scope\" \"DaltaLor Only\"", "solve", "pump 1500");
@@ -228,6 +231,25 @@ public sealed class AgentStartTests : IDisposable
     }
 
     [Fact]
+    public void StationPlansDisconnectAWireTheyConnectedAndAddStateRelaysToTheStateGroup()
+    {
+        using var run = Start();
+        run.Plan("plain panels for new stations", null, """{"op":"set_station_layout","target":"{Agent Start}","presentation":{"guide":true,"code":false,"richPanels":false}}""");
+        SubmitTemplateBundle(run, null);
+        var wire = run.Plan("show the cube output", null, """
+            {"op":"create","ref":"p","componentGuid":"59e0b89a-e487-49f8-bab8-b5bab16be14c","x":0,"y":3000,"nickName":"Shown"},
+            {"op":"connect","source":"{Cube}","sourceOutput":0,"destination":"p","destinationInput":0,"replaceExisting":false}
+            """);
+        var cut = run.Plan("disconnect the cube output", "disconnect the cube output", """
+            {"op":"disconnect","source":"{Cube}","sourceOutput":0,"destination":"{Shown}","destinationInput":0}
+            """);
+        var relayout = run.Plan("lay out the cube station", null, """{"op":"layout_stations","members":["{Cube}"],"presentation":{"guide":true,"code":false,"richPanels":true}}""");
+        Assert.Contains("\"status\": \"Activated\"", run.Receipt(wire).ToString());
+        Assert.Contains("\"status\": \"Activated\"", run.Receipt(cut).ToString());
+        Assert.Contains("\"status\": \"Activated\"", run.Receipt(relayout).ToString());
+    }
+
+    [Fact]
     public void SceneLayersPlanNamesTheChannelsOfTheNewNode()
     {
         using var run = Start();
@@ -249,11 +271,17 @@ public sealed class AgentStartTests : IDisposable
         var workflow = Guid.NewGuid().ToString("D");
         var step = SubmitTemplateBundle(run, $$"""{"workflowId":"{{workflow}}","index":1,"count":2}""");
         Assert.Contains("\"status\": \"Activated\"", run.Receipt(step).ToString());
-        var bake = run.Operation($$"""{"kind":"bake_scene","channels":[{"channelId":"{{Guid.NewGuid()}}","stationId":"30000000-0000-4000-8000-000000000001","outputId":"geometry","layerPath":"Tower","materialName":"Concrete","materialColor":"#808080","replacePrevious":true}]}""");
-        var baked = run.Receipt(bake, "operations");
-        run.Finish();
+        string Bake(string texture) => run.Operation($$"""{"kind":"bake_scene","channels":[{"channelId":"{{Guid.NewGuid()}}","stationId":"30000000-0000-4000-8000-000000000001","outputId":"geometry","layerPath":"Tower","materialName":"Concrete","materialColor":"#808080","replacePrevious":true{{texture}}}]}""");
+        run.Write("rendering/textures/wood.png", "");
+        File.WriteAllBytes(Path.Combine(_host.Project, "rendering/textures/wood.png"), [0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A, 0, 0, 0, 13, 0x49, 0x48, 0x44, 0x52, 0, 0, 0, 4, 0, 0, 0, 4]);
+        Assert.Contains("\"status\": \"Executed\"", run.Receipt(Bake(",\"textureFileName\":\"wood.png\""), "operations").ToString());
+        var baked = run.Receipt(Bake(""), "operations");
+        run.Send("rhino");
+        var output = run.Finish();
         Assert.Contains(step, _host.ReadProjectFile($"canvas/workflows/{workflow}.json"));
         Assert.Contains("Baked 1 object(s) through 1 controlled channel(s).", baked.ToString());
+        // A bake without a texture leaves no bitmap of the earlier bake on the material.
+        Assert.DoesNotContain(" texture ", output[output.LastIndexOf("> rhino", StringComparison.Ordinal)..]);
     }
 
     [Fact]

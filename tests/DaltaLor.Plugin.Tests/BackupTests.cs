@@ -63,6 +63,15 @@ public sealed class BackupTests : IDisposable
     }
 
     [Fact]
+    public void BackupRestoresTheLatestBackupRightAfterANewOneIsSaved()
+    {
+        var output = _host.Run(Start("place Backup as b\npump\n")
+            + Scope("Controls") + "set \"Backup Name\" Knobs\n" + Press("Save Backup") + "set b.Backup Knobs\nsolve\n"
+            + "set \"Backup Name\" Other\n" + Press("Save Backup") + Press("Restore Backup") + "print b\n");
+        Assert.Matches(@"backups/unified/\w+_Other_", output);
+    }
+
+    [Fact]
     public void SliderGroupWritesItsViewAndRestoresANamedVariant()
     {
         var output = _host.Run(Start("place Slider Group as sg\npump\n")
@@ -76,6 +85,18 @@ public sealed class BackupTests : IDisposable
         Assert.Contains("Restored 2 value(s) from this group variant.", output);
         Assert.Contains("Boolean Toggle: 1 item(s)\n    {0} True", output);
         Assert.Contains("Value List: 1 item(s)\n    {0} 3", output);
+    }
+
+    [Fact]
+    public void SliderGroupReportsAViewItCannotWriteAndANameWithoutLettersOrDigits()
+    {
+        // A folder in the view's place makes its creation fail; the stdin loop times out should the failure repeat forever.
+        Directory.CreateDirectory(Path.Combine(_host.Project, "project/slider_groups/G1.md"));
+        using var live = new LiveHost(_host);
+        var output = live.Send(Start("place Slider Group as sg\npump\n") + "wire t sg.Controls\nset Name G1\nsolve\npump 800\nprint sg\n"
+            + "set Name \"!!!\"\nsolve\npump 800\n" + Press("Save Variant") + "print sg\n");
+        Assert.Contains("Slider Group view failed:", output);
+        Assert.DoesNotContain("error:", output);
     }
 
     [Fact]
