@@ -62,21 +62,19 @@ public static class FullStationCandidateHostPlanner
 
         // Only removals and replacements destroy wiring; moves and additions keep every existing
         // object, so they never need the separate confirmation.
-        var requiresDestructive = actions.Any(action =>
+        var hasIntentionalWireRemoval = actions.Any(action =>
             action.Kind is StationHostParameterActionKind.RemoveAfterSnapshot
                 or StationHostParameterActionKind.ReplaceAfterSnapshot);
-        // Structural apply stays off here regardless of the plan's content.
-        var structuralApplyEnabled = false;
         return new FullStationHostPlan(
-            "daltalor-full-station-host-plan/v1",
+            FullStationHostPlan.CurrentContractVersion,
             IsComparable: true,
             IsMechanicallyComplete: blockers.Count == 0,
             RequiresTransactionalRollback: actions.Any(action =>
                 action.RequiresWireSnapshot || action.Kind
                     is StationHostParameterActionKind.Add
                     or StationHostParameterActionKind.ReorderPreservingInstance),
-            requiresDestructive,
-            structuralApplyEnabled,
+            hasIntentionalWireRemoval,
+            HasUnresolvedWireRisk: false,
             blockers.Count == 0 && acceptance.StructuralApplyEnabled,
             actions,
             blockers);
@@ -91,7 +89,7 @@ public static class FullStationCandidateHostPlanner
         var messages = reasons?.ToArray()
             ?? diff.Changes.Select(change => change.Message).ToArray();
         return new FullStationHostPlan(
-            "daltalor-full-station-host-plan/v1",
+            FullStationHostPlan.CurrentContractVersion,
             diff.IsComparable,
             IsMechanicallyComplete: false,
             RequiresTransactionalRollback: false,
