@@ -199,12 +199,12 @@ public static class AgentOperationContract
         // Width and height have different lower bounds: at least 320 by 240, at most 8192 each.
         if (width is < 320 or > 8192 || height is < 240 or > 8192)
             throw new AgentOperationPlanException("Viewport dimensions must be within 320..8192 by 240..8192 pixels.");
-        var hideHelpers = RequireBoolean(operation, "hideGrasshopperPreview");
+        var hideGrasshopperPreview = RequireBoolean(operation, "hideGrasshopperPreview");
         var autoOpenResult = RequireBoolean(operation, "autoOpenResult");
         // These two flags are optional and default to false, unlike the required booleans above.
         var openCaptureFolder = OptionalBoolean(operation, "openCaptureFolder", defaultValue: false);
         var openCapturedImage = OptionalBoolean(operation, "openCapturedImage", defaultValue: false);
-        return new AgentCaptureViewportOperation(viewportId, width, height, hideHelpers, autoOpenResult, openCaptureFolder, openCapturedImage);
+        return new AgentCaptureViewportOperation(viewportId, width, height, hideGrasshopperPreview, autoOpenResult, openCaptureFolder, openCapturedImage);
     }
 
     private static AgentOperation ParseCamera(JsonElement operation, bool save)

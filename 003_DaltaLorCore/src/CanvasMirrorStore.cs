@@ -23,7 +23,7 @@ public static class CanvasMirrorStore
         // The full snapshot is always labelled FullDefinition before hashing, so its hash does not
         // depend on the scope label the caller passed in.
         var full = CanvasGraphContract.NormalizeAndHash(fullSnapshot with { Scope = "FullDefinition" });
-        var grass = CanvasGraphContract.BuildDaltaLorView(full);
+        var daltaLorGraph = CanvasGraphContract.BuildDaltaLorView(full);
         // A catalog that already has the v1 schema and a well-formed SHA-256 is reused as is; any
         // other catalog is normalized and hashed again before it is written or compared.
         var normalizedCatalog = catalog.Schema.Equals(
@@ -38,8 +38,8 @@ public static class CanvasMirrorStore
         // changes, so it still reports an Off status.
         var fullWritten = scope == CanvasMirrorScope.FullDefinition &&
             WriteGraphIfChanged(workspace.FullGraphFilePath, full);
-        var grassWritten = scope != CanvasMirrorScope.Off &&
-            WriteGraphIfChanged(workspace.DaltaLorGraphFilePath, grass);
+        var daltaLorGraphWritten = scope != CanvasMirrorScope.Off &&
+            WriteGraphIfChanged(workspace.DaltaLorGraphFilePath, daltaLorGraph);
         var catalogWritten = false;
         if (scope != CanvasMirrorScope.Off)
         {
@@ -49,20 +49,20 @@ public static class CanvasMirrorStore
             catalogWritten = WriteCatalogIfChanged(workspace.QuickComponentCatalogFilePath, quickCatalog) ||
                 catalogWritten;
         }
-        var overview = BuildOverview(full, grass, normalizedCatalog, scope, updateMode);
+        var overview = BuildOverview(full, daltaLorGraph, normalizedCatalog, scope, updateMode);
         var overviewWritten = WriteIfChanged(workspace.OverviewFilePath, overview);
         return new CanvasMirrorWriteResult(
             full,
-            grass,
+            daltaLorGraph,
             fullWritten,
-            grassWritten,
+            daltaLorGraphWritten,
             overviewWritten,
             catalogWritten);
     }
 
     public static string BuildOverview(
         CanvasGraphSnapshot full,
-        CanvasGraphSnapshot grass,
+        CanvasGraphSnapshot daltaLorGraph,
         CanvasComponentCatalog catalog,
         CanvasMirrorScope scope,
         CanvasMirrorUpdateMode updateMode)
@@ -84,13 +84,13 @@ public static class CanvasMirrorStore
             CanvasMirrorScope.FullDefinition => "`canvas/graph.full.json`",
             _ => "none (mirror disabled)",
         };
-        var stationIds = grass.Nodes
+        var stationIds = daltaLorGraph.Nodes
             .Where(node => node.ComponentGuid.Equals(
                 StandardStationComponentGuid,
                 StringComparison.OrdinalIgnoreCase))
             .Select(node => node.ObjectId)
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        var stationEdgeCount = grass.Edges.Count(edge =>
+        var stationEdgeCount = daltaLorGraph.Edges.Count(edge =>
             stationIds.Contains(edge.SourceNodeId) &&
             stationIds.Contains(edge.TargetNodeId));
         var architectureReview = BuildArchitectureReview(stationIds.Count, stationEdgeCount);
@@ -117,14 +117,14 @@ public static class CanvasMirrorStore
 - Working objects: **{workingNodeCount}**
 - All mirrored objects: **{full.Nodes.Count}**
 - Connections: **{full.Edges.Count}**
-- DaltaLor objects: **{grass.Nodes.Count}**
-- Direct DaltaLor connections: **{grass.Edges.Count}**
+- DaltaLor objects: **{daltaLorGraph.Nodes.Count}**
+- Direct DaltaLor connections: **{daltaLorGraph.Edges.Count}**
 - Station-to-Station connections: **{stationEdgeCount}**
 - Container-mediated Station dependencies: **{containerDependencyCount}**
-- DaltaLor boundary connections: **{grass.BoundaryConnections.Count}**
+- DaltaLor boundary connections: **{daltaLorGraph.BoundaryConnections.Count}**
 - Architecture review: **{architectureReview}**
 - Current full-graph SHA-256: `{full.GraphSha256}`
-- Current DaltaLor-view SHA-256: `{grass.GraphSha256}`
+- Current DaltaLor-view SHA-256: `{daltaLorGraph.GraphSha256}`
 - Active detailed graph: {detailedFile}
 
 The overview is the startup context. Read a detailed graph only when

@@ -172,7 +172,7 @@ public static class ControlGroupPlanPolicy
 {
     public static void Validate(CanvasPlan plan)
     {
-        var fresh = new HashSet<string>(StringComparer.OrdinalIgnoreCase); var assigned = new HashSet<string>(StringComparer.OrdinalIgnoreCase); var sealed_ = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+        var fresh = new HashSet<string>(StringComparer.OrdinalIgnoreCase); var assigned = new HashSet<string>(StringComparer.OrdinalIgnoreCase); var groupedRefs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
         foreach (var operation in plan.Operations)
         {
             if (operation.Op == "create_native") fresh.Add(operation.Ref);
@@ -183,9 +183,9 @@ public static class ControlGroupPlanPolicy
                 if (plan.Schema != "daltalor-workflow-bundle/v1" || string.IsNullOrWhiteSpace(operation.NickName) || operation.NickName.Length > 80 || operation.NickName.Any(char.IsControl) || operation.Members is null || operation.Members.Count is < 1 or > 32 || operation.Members.Any(m => !fresh.Contains(m) || !assigned.Add(m))) throw new CanvasPlanException("CONTROL_GROUP_SCOPE: name up to 80 characters and 1..32 unique new native controls created earlier in this bundle only.");
                 // Once grouped, the members and the group itself may not be targeted, used as a
                 // destination or listed as members by any later operation.
-                sealed_.UnionWith(operation.Members); sealed_.Add(operation.Ref);
+                groupedRefs.UnionWith(operation.Members); groupedRefs.Add(operation.Ref);
             }
-            else if ((operation.Target is not null && sealed_.Contains(operation.Target)) || (operation.Destination is not null && sealed_.Contains(operation.Destination)) || (operation.Members?.Any(sealed_.Contains) ?? false)) throw new CanvasPlanException("CONTROL_GROUP_ORDER: finish control values and names before grouping; grouped controls cannot be moved, regrouped or changed later in the plan.");
+            else if ((operation.Target is not null && groupedRefs.Contains(operation.Target)) || (operation.Destination is not null && groupedRefs.Contains(operation.Destination)) || (operation.Members?.Any(groupedRefs.Contains) ?? false)) throw new CanvasPlanException("CONTROL_GROUP_ORDER: finish control values and names before grouping; grouped controls cannot be moved, regrouped or changed later in the plan.");
         }
     }
 }

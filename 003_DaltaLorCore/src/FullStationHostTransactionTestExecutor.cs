@@ -323,7 +323,7 @@ public static class FullStationHostTransactionTestExecutor
 
         foreach (var planned in plannedSignatures)
         {
-            var key = Key(planned.Direction, planned.Item2.Id);
+            var key = Key(planned.Direction, planned.definition.Id);
             if (!afterByKey.TryGetValue(key, out var postParameter))
             {
                 throw new InvalidOperationException($"Post-state is missing '{key}'.");

@@ -47,16 +47,16 @@ public static class StationReloadProofWaiter
         {
             // An unreadable receipt is ignored: it can be mid-write. The candidate and station
             // must both match so an older receipt is never returned for this candidate.
-            if (StationReloadReceiptStore.TryReadProof(latest, out var write) &&
-                write is not null &&
-                write.CandidateSha256.Equals(candidate, StringComparison.OrdinalIgnoreCase) &&
-                write.StationId.Equals(stationId, StringComparison.OrdinalIgnoreCase))
+            if (StationReloadReceiptStore.TryReadProof(latest, out var proof) &&
+                proof is not null &&
+                proof.CandidateSha256.Equals(candidate, StringComparison.OrdinalIgnoreCase) &&
+                proof.StationId.Equals(stationId, StringComparison.OrdinalIgnoreCase))
             {
                 // A matching PendingExecution receipt keeps the loop polling until the deadline,
                 // and is then returned as it stands instead of a timeout. Any other matching
                 // status returns at once.
-                if (write.Status != StationReloadReceiptStatus.PendingExecution || started.Elapsed >= timeout)
-                    return FromProof(write) with { WaitMilliseconds = started.Elapsed.TotalMilliseconds };
+                if (proof.Status != StationReloadReceiptStatus.PendingExecution || started.Elapsed >= timeout)
+                    return FromProof(proof) with { WaitMilliseconds = started.Elapsed.TotalMilliseconds };
             }
             // This header check runs on every poll, so an unsupported format is reported within
             // one poll interval instead of after the full timeout.
