@@ -55,7 +55,7 @@ public sealed class DaltaLorAcpClient : IDaltaLorAcpTurnClient
         try
         {
             // An explicit capability-free initialization is part of the ACP contract.
-            var initialized = await RequestAsync("initialize",
+            _ = await RequestAsync("initialize",
                 new
                 {
                     protocolVersion = 1,
@@ -64,7 +64,6 @@ public sealed class DaltaLorAcpClient : IDaltaLorAcpTurnClient
                 }, cancellationToken).ConfigureAwait(false);
             // The initialize result is only awaited for success or error; none of its content is
             // checked.
-            _ = initialized;
             trace.Append(" ACP initialization accepted.");
             await SendNotificationAsync("notifications/initialized", new { },
                 cancellationToken).ConfigureAwait(false);
@@ -119,12 +118,11 @@ public sealed class DaltaLorAcpClient : IDaltaLorAcpTurnClient
             string? response = answers.ToString().Trim();
             if (response.Length == 0)
                 throw new AgentMailboxException("Hermes ACP completed without an agent answer.");
-            const int maximumAnswerCharacters = 500_000;
             // Chunks stop being appended once the builder reaches 500,000 characters, but the last
             // chunk may push it past that, so the text is cut to 500,000 here and a marker is
             // added.
-            if (response.Length > maximumAnswerCharacters)
-                response = response[..maximumAnswerCharacters] + "\n[truncated by DaltaLor ACP response limit]";
+            if (response.Length > MaximumAnswerCharacters)
+                response = response[..MaximumAnswerCharacters] + "\n[truncated by DaltaLor ACP response limit]";
             return new DaltaLorAcpRunResult(response, trace.ToString());
         }
         catch (OperationCanceledException) when (cancellationToken.IsCancellationRequested)

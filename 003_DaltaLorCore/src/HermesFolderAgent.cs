@@ -97,9 +97,7 @@ Propose only one action. Do not simulate its result. Every action pauses for a f
             {
                 session.IsComplete = true;
                 session.TraceItems.Add($"Stopped after {MaximumSteps} bounded action steps.");
-                // The literal 8 here mirrors MaximumSteps; changing the constant alone leaves this
-                // message stale.
-                return Snapshot(session, "Hermes Secure stopped after 8 bounded local actions. Ask for a narrower next step if more inspection or a write is needed.", _clock());
+                return Snapshot(session, $"Hermes Secure stopped after {MaximumSteps} bounded local actions. Ask for a narrower next step if more inspection or a write is needed.", _clock());
             }
 
             // Refreshes LatestEffectivePrompt and re-checks that nothing is pending or complete

@@ -104,7 +104,7 @@ public static class ProjectProofHints
             return new WorkflowJournalSummary(state.WorkflowId, state.StepCount, activated.Length,
                 projectRoot is null ? state.Attempts.GroupBy(a => a.Index).Sum(group => group.Count() - 1) : ProgressiveWorkflowStore.CountRepairs(projectRoot, state),
                 activated.LastOrDefault()?.PlanId, state.Attempts.LastOrDefault()?.State ?? "NotStarted",
-                $"Advisory, not fresh Canvas authority. Automatic code repairs: {3}; human one-attempt grants: {state.HumanRepairGrants?.Count ?? 0}. Verified stale receipts are excluded when project evidence is available. Missing/pre-write errors need actual evidence; never infer a host lock from this summary. Started means stop.");
+                $"Advisory, not fresh Canvas authority. Automatic code repairs: {ProgressiveWorkflowStore.MaximumRepairs}; human one-attempt grants: {state.HumanRepairGrants?.Count ?? 0}. Verified stale receipts are excluded when project evidence is available. Missing/pre-write errors need actual evidence; never infer a host lock from this summary. Started means stop.");
         }
         catch (System.Text.Json.JsonException) { return null; }
     }

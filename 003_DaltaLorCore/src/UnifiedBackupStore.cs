@@ -192,7 +192,7 @@ public static class UnifiedBackupStore
         {
             var files = Directory.Exists(layout.StationsDirectory)
                 ? Directory.EnumerateFiles(layout.StationsDirectory, "station.md", SearchOption.AllDirectories)
-                : (IEnumerable<string>)System.Array.Empty<string>();
+                : System.Array.Empty<string>();
             foreach (string file in files)
             {
                 string? id = null;
