@@ -22,9 +22,8 @@ public sealed class DaltaLorStationSlidersComponent : GH_Component {
       // counted as a change.
       if(s is not null&&x.ValueKind==JsonValueKind.Number&&x.TryGetDecimal(out var n)&&n>=s.Slider.Minimum&&n<=s.Slider.Maximum){ if(s.CurrentValue==n) return false; s.SetSliderValue(n); s.Slider.FixValue(); s.ExpireSolution(false); return true; }
       if(t is not null&&x.ValueKind is JsonValueKind.True or JsonValueKind.False){ var v=x.GetBoolean(); if(t.Value==v)return false; t.Value=v; t.ExpireSolution(false); return true; }
-      // The value-list match uses SingleOrDefault, so two items with the same expression throw and
-      // fail the whole apply.
-      if(v is not null&&x.ValueKind==JsonValueKind.String){ var item=v.ListItems.SingleOrDefault(i=>i.Expression==x.GetString()); if(item is null)return false; foreach(var i in v.ListItems)i.Selected=ReferenceEquals(i,item); v.ExpireSolution(false); return true; }
+      // Of two items with the same expression, the first is selected.
+      if(v is not null&&x.ValueKind==JsonValueKind.String){ var item=v.ListItems.FirstOrDefault(i=>i.Expression==x.GetString()); if(item is null)return false; foreach(var i in v.ListItems)i.Selected=ReferenceEquals(i,item); v.ExpireSolution(false); return true; }
       return false;
     }
     /// <summary>
