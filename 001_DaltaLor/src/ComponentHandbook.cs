@@ -90,7 +90,7 @@ namespace DaltaLor
         }
 
         /// <summary>
-        /// Appends a Markdown table for one port direction, with every cell passed through rn so
+        /// Appends a Markdown table for one port direction, with every cell passed through EscapeTableCell so
         /// the table layout stays intact.
         /// </summary>
         private static void AppendPorts(StringBuilder text, string heading, System.Collections.Generic.IList<IGH_Param> ports)
@@ -105,7 +105,7 @@ namespace DaltaLor
                 // At most the first eight persistent values are listed, so large defaults cannot
                 // bloat the page.
                 string current = persistent == null ? "—" : string.Join(", ", persistent.AllData(true).Take(8).Select(v => v?.ToString()));
-                text.AppendLine($"| {i} | {rn(p.Name)} | {rn(p.TypeName)} / {p.Access} | {p.Optional} | {rn(current)} | {rn(p.Description)} |");
+                text.AppendLine($"| {i} | {EscapeTableCell(p.Name)} | {EscapeTableCell(p.TypeName)} / {p.Access} | {p.Optional} | {EscapeTableCell(current)} | {EscapeTableCell(p.Description)} |");
             }
             // An empty direction gets a note rather than a bare header row.
             if (ports.Count == 0) text.AppendLine("\nNo fixed ports in this direction. Geometry Station ports are defined by its loaded station.md.");
@@ -150,6 +150,6 @@ namespace DaltaLor
         /// Escapes pipes and flattens line breaks so a value fits in a single table cell; null
         /// becomes empty, so "a|b\r\nc" turns into "a\|b c".
         /// </summary>
-        internal static string rn(string? s) => (s ?? "").Replace("|", "\\|").Replace("\r", "").Replace("\n", " ");
+        internal static string EscapeTableCell(string? s) => (s ?? "").Replace("|", "\\|").Replace("\r", "").Replace("\n", " ");
     }
 }

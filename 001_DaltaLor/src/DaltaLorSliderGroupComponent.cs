@@ -247,7 +247,7 @@ public sealed class DaltaLorSliderGroupComponent : GH_Component
             + "WARUM DAS GUET ISCH: Din Agent muess nöd hunderti Wärt durchsueche, sondern bechunnt genau die chli Gruppe für sini Ufgab.\n\n"
             + $"IM MOMÄNT: {controlCount} Controls sind verbunde. {(hasName ? "D'Gruppe heisst '" + _currentGroupName + "'." : "De Gruppenname fehlt no.")}\n\n"
             + "ALS NÄCHSTS: Controls verbinde, Name setze und bim GL Slider Backup synchronisiere.";
-        var athTxt = "MEI AUFGAB: Häng de ausgewählten Slider, Toggles, Value Lists oder Panels an Controls und gib der Gruppn an gscheidn Nam. I mach draus a eigenes Markdown-File, des trotzdem mitm ganzen Slider-System synchron bleibt.\n\n"
+        var bavarianTxt = "MEI AUFGAB: Häng de ausgewählten Slider, Toggles, Value Lists oder Panels an Controls und gib der Gruppn an gscheidn Nam. I mach draus a eigenes Markdown-File, des trotzdem mitm ganzen Slider-System synchron bleibt.\n\n"
             + "WARUM DES GUAD IS: Dei Agent muaß ned hunderte Werte durchsuchen, sondern kriagt genau de kloane Gruppn für sei Aufgab.\n\n"
             + $"GRAD EBEN: {controlCount} Controls san verbunden. {(hasName ? "D'Gruppn hoaßt '" + _currentGroupName + "'." : "A Gruppenname fehlt no.")}\n\n"
             + "OIS NÄCHSTS: Controls verbinden, Namen setzen und beim GL Slider Backup synchronisieren.";
@@ -257,11 +257,11 @@ public sealed class DaltaLorSliderGroupComponent : GH_Component
         var jaTxt = "私の役割：選んだスライダー、トグル、Value List、Panel を Controls 入力につなぎ、分かりやすいグループ名を付けてください。専用の Markdown ファイルを作り、Slider 全体との同期も保ちます。\n\n役立つ理由：大きなプロジェクトでも、エージェントは数百の値を探さず、この作業に必要な小さなファイルだけを扱えます。\n\n"
             + $"現在：{controlCount} 個のコントロールが接続されています。{(hasName ? "グループ名は「" + _currentGroupName + "」です。" : "グループ名が必要です。")}\n\n"
             + "次の操作：コントロールと名前を設定し、GL Slider Backup で同期してください。";
-        var nlTxt = "MOIN, ik bün de Afkörten! Häng de tohopenhören Slider, Toggles, Value Lists oder Panels an Controls un giff uns en goden Gruppennamen. Denn gifft dat en egen Markdown-Datei, man se blifft mit dat hele Slider-System synkron.\n\n"
+        var lowGermanTxt = "MOIN, ik bün de Afkörten! Häng de tohopenhören Slider, Toggles, Value Lists oder Panels an Controls un giff uns en goden Gruppennamen. Denn gifft dat en egen Markdown-Datei, man se blifft mit dat hele Slider-System synkron.\n\n"
             + "DAT IS PRAKTISCH: Dien Agent mutt nich hunnert Weerten söken, he kriggt en lütte Arbeitsmapp mit jüst de richtigen Weerten.\n\n"
             + $"NU JÜST: {controlCount} Controls sünd verbunnen. {(hasName ? "De Grupp heet '" + _currentGroupName + "'." : "En Gruppennamen fehlt noch.")}\n\n"
             + "DENN: Controls un Namen klarmaken un mit GL Slider Backup synkroniseren.";
-        return DaltaLorGuidance.Text(deTxt, enTxt, chTxt, athTxt, zhTxt, jaTxt, nlTxt);
+        return DaltaLorGuidance.Text(deTxt, enTxt, chTxt, bavarianTxt, zhTxt, jaTxt, lowGermanTxt);
     }
 
     private void ScheduleViewCreation(GH_Document document)

@@ -116,7 +116,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
                 (HasProjectInputBindings ? "\n\n## Shared controls\nCentral sliders drive this Station. After a change, press 'Refresh Canvas + Sliders' on GL Agent Start." : string.Empty));
         }
 
-        string ch = status.State switch
+        string swissGerman = status.State switch
         {
             "needs_save" => "Speicher zerscht dis Grasshopper-File. Nachher legt DaltaLor im gliiche Projektordner min eigene Bereich für Vision, Aschlüss und Code aa.",
             "needs_name" => "Gib mer zerscht en verständliche Name für mini Rolle – zum Biispiel Fassaderaster, Variantefilter oder Geometrieprüefig.",
@@ -129,7 +129,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
             "runtime_error" => "De gladen Code het bim Uusfüehre en Fähler gha. Prüef Inputs, Fählertext und Stationslog.",
             _ => "Ich bi parat und mach mini Ufgab. Du chasch mini Vision wiiterentwickle oder d'Uusfüehrig im Kontextmenü wähle."
         };
-        string de2 = status.State switch
+        string bavarian = status.State switch
         {
             "needs_save" => "Speicher zerscht dei Grasshopper-Datei. Danach legt DaltaLor im selben Projektordner meinen Bereich für Vision, Anschlüsse und Code an.",
             "needs_name" => "Gib ma zerscht an verständlichen Namen für mei Rolle – zum Beispiel Fassadenraster, Variantenfilter oder Geometrieprüfung.",
@@ -142,7 +142,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
             "runtime_error" => "Der geladene Code is bei der Ausführung auf an Fehler glaufen. Prüf Inputs, Fehlermeldung und Stationslog.",
             _ => "I bin bereit und mach mei Aufgab. Du kannst mei Vision weiterentwickeln oder die Ausführung im Kontextmenü wählen."
         };
-        string jp = status.State switch
+        string chinese = status.State switch
         {
             "needs_save" => "请先保存 Grasshopper 文件。之后 DaltaLor 会在同一项目目录中为我建立包含 Vision、接口和代码的独立区域。",
             "needs_name" => "请先给我一个能说明用途的名称，例如“立面网格”“方案过滤”或“几何检查”。这样人和智能代理都知道我的职责。",
@@ -155,7 +155,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
             "runtime_error" => "代码在运行时出错。请检查输入、错误信息和 Station 日志。",
             _ => "我已经准备好并正在执行任务。你可以继续使用我、完善 Vision，或在右键菜单中选择同步或本地异步执行。"
         };
-        string jp2 = status.State switch
+        string japanese = status.State switch
         {
             "needs_save" => "まず Grasshopper ファイルを保存してください。同じプロジェクトフォルダ内に、Vision、接続、コードを持つ私専用の領域が作られます。",
             "needs_name" => "まず役割が分かる名前を付けてください。例：ファサード格子、案のフィルター、形状チェック。人とエージェントの両方が私の担当を理解できます。",
@@ -168,7 +168,7 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
             "runtime_error" => "読み込まれたコードの実行中にエラーが発生しました。入力、エラー表示、Station ログを確認してください。",
             _ => "準備ができ、役割を実行しています。使用を続ける、Vision を改善する、または右クリックメニューで同期／ローカル非同期実行を選べます。"
         };
-        string nd = status.State switch
+        string lowGerman = status.State switch
         {
             "needs_save" => "Spieker eerst dien Grasshopper-Datei. Denn krieg ik blangenan mien egen Tohuus för Vision, Anschlüsse un Code.",
             "needs_name" => "Giff mi eerst en Namen, de seggt, wat ik warrn schall – ton Bispeel Fassadenraster, Variantenfilter oder Geometrieprööv.",
@@ -202,29 +202,29 @@ public partial class DaltaLorStationComponent : GH_Component, IGH_VariableParame
 
             "SALÜ DU! Ich bi e DaltaLor Station – e chliini Rolle uf dim Canvas, wo no fascht alles cha werde. Verzell em KI-Agent vo diner Wahl, was ich söll spiele: Geometrie brutzle, Date prüefe, Variante sortiere oder mit mine Stationsgspänli e ganzi Berächnigskette bilde.\n\n" +
             "Sobald dis Grasshopper-File gspeicheret isch, bechum ich grad näbedra min eigete Ordner. Mini station.md isch Drehbuech und Maschine zäme: det stönd Inputs, Outputs und de Code. Oder ihr mached's elegant und schribet zerscht e vision.md für mich und mini Gspänli. Du blibsch Regisseur uf em Canvas; din Agent schriibt hinder de Kulisse d'Textdateie.\n\n" +
-            "WAS JETZT DRAN ISCH: " + ch + "\n\n" +
+            "WAS JETZT DRAN ISCH: " + swissGerman + "\n\n" +
             "MINI DATEIE: Näbed dim gspeicherte Grasshopper-File findsch de Ordner DaltaLor. Under active/stations het jedi Station ihre eigete Ordner mit station.md und spöter vision.md.\n\n" +
             "Technische Zustand für Agenten: " + status.State,
 
             "SERVUS DU! I bin a DaltaLor Station – a kloane Rolle auf deim Canvas, aus der fast ois werden kann. Sag deim KI-Agenten, was i für di spuin soll: Geometrie zammbauen, Daten abklopfen, Varianten aussortieren oder mit meine Stationsspezln a ganze Berechnungskette stemmen.\n\n" +
             "Sobald dei Grasshopper-Datei gespeichert is, kriag i direkt danebn mei eigenes Platzerl. Mei station.md is Drehbuch und Maschin zamm: Inputs, Outputs und da Code stehn da drin. Oder ihr macht's gscheid und schreibt zerscht a vision.md für mi und meine Spezln. Du bleibst da Regisseur am Canvas; dei Agent werkelt hinter da Bühnen an de Textdateien.\n\n" +
-            "WAS JETZT DRAN IS: " + de2 + "\n\n" +
+            "WAS JETZT DRAN IS: " + bavarian + "\n\n" +
             "MEINE DATEIEN: Neben deiner gespeicherten Grasshopper-Datei liegt der Ordner DaltaLor. Unter active/stations hat jede Station ihren eigenen Ordner mit station.md und später vision.md.\n\n" +
             "Technischer Zustand für Agenten: " + status.State,
 
             "我是：一个可编程的 DaltaLor Station。我可以生成几何、检查数据、封装流程，也可以成为大型计算链中的一个环节。我的接口和逻辑以文本描述，因此你可以在 Grasshopper 中进行可视化工作，而智能代理可以通过文件理解并继续开发同一个 Station。\n\n" +
-            "现在要做什么：" + jp + "\n\n" +
+            "现在要做什么：" + chinese + "\n\n" +
             "文件位置：在已保存的 Grasshopper 文件旁边有 DaltaLor 文件夹。每个 Station 在 active/stations 下都有自己的命名目录，其中包含 station.md，以及创建后的 vision.md。\n\n" +
             "供智能代理读取的技术状态：" + status.State,
 
             "私は：プログラム可能な DaltaLor Station です。形状の生成、データ確認、処理のカプセル化、大きな計算チェーンの一部になることができます。接続とロジックはテキストで記述されるため、あなたは Grasshopper で視覚的に作業し、エージェントはファイルを通して同じ Station を理解・発展させられます。\n\n" +
-            "今すること：" + jp2 + "\n\n" +
+            "今すること：" + japanese + "\n\n" +
             "ファイルの場所：保存した Grasshopper ファイルの隣に DaltaLor フォルダがあります。active/stations の下に各 Station 専用の名前付きフォルダがあり、station.md と、作成後の vision.md が入ります。\n\n" +
             "エージェント用の技術状態：" + status.State,
 
             "MOIN DU! Ik bün en DaltaLor Station – en lütte Rull op dien Canvas, ut de meist allens warrn kann. Vertell dien KI-Agent, wat ik för di spelen schall: Geometrie maken, Daten pröven, Varianten sorteern oder mit mien Stationsfrünnen en hele Rekenkedden opstellen.\n\n" +
             "Wenn dien Grasshopper-Datei spiekert is, krieg ik glieks blangenan mien egen Tohuus. Mien station.md is Speelbook un Maschien in een: Dor staht Inputs, Outputs un de Code binnen. Oder ji maakt dat fein un schrifft eerst en vision.md för mi un mien Frünnen. Du bliffst de Regisseur op'n Canvas; dien Agent schrifft achtern Vörhang de Textdateien.\n\n" +
-            "WAT NU DRAN IS: " + nd + "\n\n" +
+            "WAT NU DRAN IS: " + lowGerman + "\n\n" +
             "MIEN DATEIEN: Blangen dien spiekerte Grasshopper-Datei liggt de Ordner DaltaLor. Ünner active/stations hett elke Station ehr egen Ordner mit station.md un later vision.md.\n\n" +
             "Technischen Tostand för Agenten: " + status.State);
 

@@ -119,11 +119,11 @@ namespace DaltaLor
                 {
                     _newManualPresentationPending = true;
                 }
-                string stationFingerprint0 = StationFileFingerprint.ComputeSha256(layout.StationFilePath);
-                stationFingerprint = stationFingerprint0;
+                string parsedFingerprint = StationFileFingerprint.ComputeSha256(layout.StationFilePath);
+                stationFingerprint = parsedFingerprint;
                 // On a first load, a source whose fingerprint is already verified against the
                 // manifest is used as is, and the parse and compile below are skipped.
-                if (!hadWorkingStation && LoadVerifiedRetainedSource(layout, stationFingerprint0, manifest)) return;
+                if (!hadWorkingStation && LoadVerifiedRetainedSource(layout, parsedFingerprint, manifest)) return;
                 var parsed = StationParser.ParseFile(layout.StationFilePath);
                 // The file must carry exactly this component's InstanceGuid; a file copied from
                 // another station is rejected without writing anything.
@@ -145,7 +145,7 @@ namespace DaltaLor
                 // When a working station exists and the file content changed for more than its
                 // readable name, synchronous profiles go through the verified-reload review path
                 // instead of compiling here.
-                if (hadWorkingStation && oldWorkingStation is not null && !stationFingerprint0.Equals(oldWorkingFingerprint, StringComparison.OrdinalIgnoreCase) && !IsOnlyReadableNameChange(oldWorkingStation, parsed))
+                if (hadWorkingStation && oldWorkingStation is not null && !parsedFingerprint.Equals(oldWorkingFingerprint, StringComparison.OrdinalIgnoreCase) && !IsOnlyReadableNameChange(oldWorkingStation, parsed))
                 {
                     if (profile.RunsInCurrentRhinoSynchronously || IsSynchronousLocalComputeProfile(profile))
                     {
@@ -153,7 +153,7 @@ namespace DaltaLor
                         // kind of change can be reviewed on its own.
                         if (definitionChanged || !StationReadableNameSynchronizer.AreEquivalent(oldWorkingStation.Definition.Nickname, parsed.Definition.Nickname))
                             throw new StationFormatException("Rename the Station separately before changing its code or interface.");
-                        BeginVerifiedReload(parsed, stationFingerprint0, "explicit manual Reload", FormatReloadDiff(workDiff));
+                        BeginVerifiedReload(parsed, parsedFingerprint, "explicit manual Reload", FormatReloadDiff(workDiff));
                         return;
                     }
                 }
@@ -170,14 +170,14 @@ namespace DaltaLor
                     // was parsed, the compiled code no longer matches what is on disk, so the
                     // reload stops.
                     string currentFingerprint = StationFileFingerprint.ComputeSha256(layout.StationFilePath);
-                    if (!stationFingerprint0.Equals(currentFingerprint, StringComparison.OrdinalIgnoreCase)) throw new IOException("station.md changed while it was being prepared; retry the reload.");
+                    if (!parsedFingerprint.Equals(currentFingerprint, StringComparison.OrdinalIgnoreCase)) throw new IOException("station.md changed while it was being prepared; retry the reload.");
                     if (definitionChanged)
                     {
                         StationDocumentStore.WriteAtomically(layout.StationFilePath, parsed.Markdown);
                         markdownWritten = true;
                         // The fingerprint is updated to the rewritten file, so the check after the
                         // directory move compares against what this reload wrote itself.
-                        stationFingerprint0 = StationFileFingerprint.ComputeSha256(layout.StationFilePath);
+                        parsedFingerprint = StationFileFingerprint.ComputeSha256(layout.StationFilePath);
                     }
                     directoryChanged = StationFolderLifecycle.AlignActiveDirectory(layout, candidateLayout);
                     candidateLayout.EnsureDirectories();
@@ -186,9 +186,9 @@ namespace DaltaLor
                     // The hash is taken from the new path; if it differs, the file was edited
                     // while the folder was being moved.
                     nextFingerprint = StationFileFingerprint.ComputeSha256(candidateLayout.StationFilePath);
-                    if (!string.Equals(stationFingerprint0, nextFingerprint, StringComparison.OrdinalIgnoreCase))
+                    if (!string.Equals(parsedFingerprint, nextFingerprint, StringComparison.OrdinalIgnoreCase))
                         throw new IOException("station.md changed while it was being reloaded; retry the reload.");
-                    ProjectManifestStore.UpsertStation(candidateLayout, parsed.Definition, InstanceGuid, stationContentSha256: stationFingerprint0);
+                    ProjectManifestStore.UpsertStation(candidateLayout, parsed.Definition, InstanceGuid, stationContentSha256: parsedFingerprint);
                 }
                 catch
                 {
@@ -216,8 +216,8 @@ namespace DaltaLor
                 _compiledStation?.Dispose();
                 _compiledStation = compiled;
                 _station = parsed;
-                _loadedStationContentSha256 = stationFingerprint0;
-                stationFingerprint = stationFingerprint0;
+                _loadedStationContentSha256 = parsedFingerprint;
+                stationFingerprint = parsedFingerprint;
                 ApplyReadableNameToComponent(naming.ReadableName);
                 ScheduleStationHistoryUi(document);
                 try
@@ -251,11 +251,11 @@ namespace DaltaLor
                 WriteStationLog(StationLogLevel.Information, $"{result} '{parsed.Definition.Name}' with {parsed.Definition.Inputs.Count} input(s) and {parsed.Definition.Outputs.Count} output(s).");
                 // Any accepted content change on a station that was already working is recorded as
                 // pending human review, and its first solution is tracked for that receipt.
-                if (hadWorkingStation && !stationFingerprint0.Equals(oldWorkingFingerprint, StringComparison.OrdinalIgnoreCase))
+                if (hadWorkingStation && !parsedFingerprint.Equals(oldWorkingFingerprint, StringComparison.OrdinalIgnoreCase))
                 {
-                    WriteReloadReceipt(StationReloadReceiptStatus.PendingExecution, stationFingerprint0, true, workDiff?.IsComparable == true, true, true, FormatReloadDiff(workDiff),
+                    WriteReloadReceipt(StationReloadReceiptStatus.PendingExecution, parsedFingerprint, true, workDiff?.IsComparable == true, true, true, FormatReloadDiff(workDiff),
                         "The user explicitly invoked Review & Reload station.md. Compilation completed before any Station name or folder mutation. Visual output and wires still require human verification.", "explicit manual Reload", oldWorkingFingerprint, string.Empty);
-                    _pendingExternalReloadExecution = new PendingExternalReloadExecution(stationFingerprint0, oldWorkingFingerprint, FormatReloadDiff(workDiff), null, null, "explicit manual Reload: first solution");
+                    _pendingExternalReloadExecution = new PendingExternalReloadExecution(parsedFingerprint, oldWorkingFingerprint, FormatReloadDiff(workDiff), null, null, "explicit manual Reload: first solution");
                 }
                 SetCanvasStatus("Ready");
                 ScheduleManualPresentationRefresh(document);

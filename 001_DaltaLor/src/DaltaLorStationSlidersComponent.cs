@@ -8,28 +8,28 @@ namespace DaltaLor;
 public sealed class DaltaLorStationSlidersComponent : GH_Component {
   private enum Action { Export, Apply }
   private sealed class Control {
-    private readonly GH_NumberSlider s;
-    private readonly GH_BooleanToggle t;
-    private readonly GH_ValueList v;
+    private readonly GH_NumberSlider _slider;
+    private readonly GH_BooleanToggle _toggle;
+    private readonly GH_ValueList _valueList;
     public string Id { get; }
-    private Control(System.Guid id, GH_NumberSlider a=null, GH_BooleanToggle b=null, GH_ValueList c=null){ Id=id.ToString("D"); s=a; t=b; v=c; }
+    private Control(System.Guid id, GH_NumberSlider slider=null, GH_BooleanToggle toggle=null, GH_ValueList valueList=null){ Id=id.ToString("D"); _slider=slider; _toggle=toggle; _valueList=valueList; }
     public static Control For(GH_NumberSlider x)=>new(x.InstanceGuid,x,null,null);
     public static Control For(GH_BooleanToggle x)=>new(x.InstanceGuid,null,x,null);
     public static Control For(GH_ValueList x)=>new(x.InstanceGuid,null,null,x);
-    public SliderFamilyEntry Entry(string at)=>new(Id,s?.NickName??t?.NickName??v.NickName,s is not null?"number_slider":t is not null?"toggle":"value_list",Value(),at);
-    public bool Apply(JsonElement x) {
+    public SliderFamilyEntry Entry(string updatedAtUtc)=>new(Id,_slider?.NickName??_toggle?.NickName??_valueList.NickName,_slider is not null?"number_slider":_toggle is not null?"toggle":"value_list",Value(),updatedAtUtc);
+    public bool Apply(JsonElement value) {
       // A number outside the slider's range, or equal to its current value, is skipped and not
       // counted as a change.
-      if(s is not null&&x.ValueKind==JsonValueKind.Number&&x.TryGetDecimal(out var n)&&n>=s.Slider.Minimum&&n<=s.Slider.Maximum){ if(s.CurrentValue==n) return false; s.SetSliderValue(n); s.Slider.FixValue(); s.ExpireSolution(false); return true; }
-      if(t is not null&&x.ValueKind is JsonValueKind.True or JsonValueKind.False){ var v=x.GetBoolean(); if(t.Value==v)return false; t.Value=v; t.ExpireSolution(false); return true; }
+      if(_slider is not null&&value.ValueKind==JsonValueKind.Number&&value.TryGetDecimal(out var n)&&n>=_slider.Slider.Minimum&&n<=_slider.Slider.Maximum){ if(_slider.CurrentValue==n) return false; _slider.SetSliderValue(n); _slider.Slider.FixValue(); _slider.ExpireSolution(false); return true; }
+      if(_toggle is not null&&value.ValueKind is JsonValueKind.True or JsonValueKind.False){ var requested=value.GetBoolean(); if(_toggle.Value==requested)return false; _toggle.Value=requested; _toggle.ExpireSolution(false); return true; }
       // Of two items with the same expression, the first is selected.
-      if(v is not null&&x.ValueKind==JsonValueKind.String){ var item=v.ListItems.FirstOrDefault(i=>i.Expression==x.GetString()); if(item is null)return false; foreach(var i in v.ListItems)i.Selected=ReferenceEquals(i,item); v.ExpireSolution(false); return true; }
+      if(_valueList is not null&&value.ValueKind==JsonValueKind.String){ var item=_valueList.ListItems.FirstOrDefault(i=>i.Expression==value.GetString()); if(item is null)return false; foreach(var i in _valueList.ListItems)i.Selected=ReferenceEquals(i,item); _valueList.ExpireSolution(false); return true; }
       return false;
     }
     /// <summary>
     /// A value list with nothing selected is saved as an empty string.
     /// </summary>
-    private JsonElement Value()=>s is not null?JsonSerializer.SerializeToElement(s.CurrentValue):t is not null?JsonSerializer.SerializeToElement(t.Value):JsonSerializer.SerializeToElement(v.ListItems.FirstOrDefault(i=>i.Selected)?.Expression??string.Empty);
+    private JsonElement Value()=>_slider is not null?JsonSerializer.SerializeToElement(_slider.CurrentValue):_toggle is not null?JsonSerializer.SerializeToElement(_toggle.Value):JsonSerializer.SerializeToElement(_valueList.ListItems.FirstOrDefault(i=>i.Selected)?.Expression??string.Empty);
   }
   private bool _previousExport, _previousApply, _scheduled, _success;
   private string _path = string.Empty;

@@ -182,14 +182,14 @@ internal static partial class GrasshopperCanvasPlanExecutor
                 };
                 // Only members still awaiting placement are arranged. Existing objects keep their
                 // positions and are simply added to the group.
-                IGH_DocumentObject[] henceforthMembers = members.Where(deferredPlacement.Contains).ToArray();
-                if (henceforthMembers.Length > 0) {
-                    effects.AutomaticRepositionCount += ArrangeGroupedDaltaLorMembersLeftToRight(henceforthMembers);
+                IGH_DocumentObject[] unplacedMembers = members.Where(deferredPlacement.Contains).ToArray();
+                if (unplacedMembers.Length > 0) {
+                    effects.AutomaticRepositionCount += ArrangeGroupedDaltaLorMembersLeftToRight(unplacedMembers);
                     // When every member is fresh, they move as one non-strict bundle. In a mixed
                     // group, the fresh members are placed individually around the existing ones.
-                    if (henceforthMembers.Length == members.Length ? PlaceBundleWithoutCollision(henceforthMembers, reservations, measuredCompanions: false) : PlaceMembersWithoutCollision(henceforthMembers, reservations))
-                        effects.AutomaticRepositionCount += henceforthMembers.Length;
-                    foreach (IGH_DocumentObject member in henceforthMembers) {
+                    if (unplacedMembers.Length == members.Length ? PlaceBundleWithoutCollision(unplacedMembers, reservations, measuredCompanions: false) : PlaceMembersWithoutCollision(unplacedMembers, reservations))
+                        effects.AutomaticRepositionCount += unplacedMembers.Length;
+                    foreach (IGH_DocumentObject member in unplacedMembers) {
                         reservations.Add(BuildReservation(member));
                         deferredPlacement.Remove(member);
                     }

@@ -68,7 +68,7 @@ namespace DaltaLor
                     // With no earlier output containers the new one is right-aligned 300 units
                     // past the station's right edge; otherwise it lines up with the rightmost
                     // existing container's right edge.
-                    var left = containers.Select(p => p.Attributes.Bounds.Right).DefaultIfEmpty(
+                    var right = containers.Select(p => p.Attributes.Bounds.Right).DefaultIfEmpty(
                         station.Attributes.Bounds.Right + 300f).Max();
                     // Each new output container sits 35 units below the lowest existing one, or 35
                     // units below the station's top when it is the first, so containers stack
@@ -76,7 +76,7 @@ namespace DaltaLor
                     var top = containers.Select(p => p.Attributes.Bounds.Bottom).DefaultIfEmpty(
                         station.Attributes.Bounds.Top) .Max() + 35f;
                     var requested = new RectangleF(
-                        left - created.Attributes.Bounds.Width,
+                        right - created.Attributes.Bounds.Width,
                         top,
                         created.Attributes.Bounds.Width,
                         created.Attributes.Bounds.Height);
@@ -122,9 +122,9 @@ namespace DaltaLor
                             station.InstanceGuid,
                             "output",
                             port.Id))) continue;
-                    var public_ = Find(station.Params.Output, port.Id);
+                    var stationOutput = Find(station.Params.Output, port.Id);
                     var render = Create(document, station, port, "output");
-                    render.AddSource(public_);
+                    render.AddSource(stationOutput);
                     render.WireDisplay = StationEndpointDisplay.LocalWire(
                         port.Type,
                         Options(station));
@@ -135,12 +135,12 @@ namespace DaltaLor
                 var station = pair.Component;
                 foreach (var input in pair.Definition.Inputs)
                 {
-                    var public_ = Find(station.Params.Input, input.Id);
-                    if (HasInputContainer(public_) ||
-                        !StationContainerPolicy.NeedsInput(input, public_.SourceCount)) continue;
+                    var stationInput = Find(station.Params.Input, input.Id);
+                    if (HasInputContainer(stationInput) ||
+                        !StationContainerPolicy.NeedsInput(input, stationInput.SourceCount)) continue;
                     // Sources are copied before the input is cleared, since RemoveAllSources below
                     // would otherwise empty the list being read.
-                    var upstream = public_.Sources.ToArray();
+                    var upstream = stationInput.Sources.ToArray();
                     var render = Create(document, station, input, "input");
                     foreach (var source in upstream)
                     {
@@ -160,9 +160,9 @@ namespace DaltaLor
                     render.WireDisplay = Wire(input.Type);
                     // The station input is rewired to read only from the new container, which now
                     // holds all former sources.
-                    public_.RemoveAllSources();
-                    public_.AddSource(render);
-                    public_.WireDisplay = StationEndpointDisplay.LocalWire(input.Type, Options(station));
+                    stationInput.RemoveAllSources();
+                    stationInput.AddSource(render);
+                    stationInput.WireDisplay = StationEndpointDisplay.LocalWire(input.Type, Options(station));
                 }
             }
         }
