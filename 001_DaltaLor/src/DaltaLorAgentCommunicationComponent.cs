@@ -1261,7 +1261,7 @@ public sealed partial class DaltaLorAgentCommunicationComponent : GH_Component, 
         IGH_DocumentObject[] owned = document.Objects
             .OfType<IGH_Param>()
             .Where(candidate => (candidate.Description ?? string.Empty).StartsWith(prefix, StringComparison.Ordinal))
-            .Where(candidate => candidate.Recipients.All(recipient => (object?)recipient.Attributes?.GetTopLevel?.DocObject == this))
+            .Where(candidate => candidate.Recipients.All(recipient => recipient.Attributes?.GetTopLevel?.DocObject == this))
             .Cast<IGH_DocumentObject>()
             .ToArray();
 

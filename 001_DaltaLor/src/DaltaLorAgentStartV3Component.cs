@@ -106,7 +106,7 @@ public sealed class DaltaLorAgentStartV3Component : Grasshopper.Kernel.GH_Compon
         bool generate=false;da.GetData(0,ref generate);da.SetData(0,ModernStartUi?DaltaLorGuidance.QuickStartInstructions():DaltaLorGuidance.AgentStartInstructions());var doc=OnPingDocument();
         // Without a saved file there is no project layout, so only the save hint is produced and
         // no coordinators are created.
-        if(!SliderFamilyCanvasService.TryGetLayout(doc,out var layout)){ const string unsaved="Save the Grasshopper File. Then click Generate Agent Start Prompt.";da.SetData(1,unsaved);Message="1 | Save document first";return;}
+        if(!SliderFamilyCanvasService.TryGetLayout(doc,out var layout)){ da.SetData(1,"Save the Grasshopper File. Then click Generate Agent Start Prompt.");Message="1 | Save document first";return;}
         // Coordinators are created once and reconfigured on every solve, so later solves pick up
         // layout or settings changes.
         try{DaltaLorProjectBootstrap.Ensure(layout);RenderReturnSourceRegistry.Publish(doc, layout);_canvasIntegration ??= new DaltaLorCanvasIntegrationCoordinator(this);
@@ -173,7 +173,7 @@ public sealed class DaltaLorAgentStartV3Component : Grasshopper.Kernel.GH_Compon
     {
         var panel=new DaltaLorStationTextPanel(DaltaLorStationTextKind.Guide,subtitle){Name=Params.Output[index].Name,NickName=title,Description=prefix+index,WireDisplay=GH_ParamWireDisplay.faint};
         panel.CreateAttributes();
-        panel.Attributes.Pivot=new(x,top);panel.Attributes.Bounds=new RectangleF(x,top,680f+80f,height);document.AddObject(panel,false,int.MaxValue);panel.AddSource(Params.Output[index]);
+        panel.Attributes.Pivot=new(x,top);panel.Attributes.Bounds=new RectangleF(x,top,PanelWidth+80f,height);document.AddObject(panel,false,int.MaxValue);panel.AddSource(Params.Output[index]);
         var scribble=new GH_Scribble{Text=title,NickName=title,Font=new Font(FontFamily.GenericSansSerif,25f,FontStyle.Bold),Description=prefix+"title:"+index};scribble.CreateAttributes();scribble.Attributes.PerformLayout();
         // The pivot is moved by the difference between the scribble's laid-out bounds and the
         // target position, so its left edge lands on x and its top sits 55 units above the panel.

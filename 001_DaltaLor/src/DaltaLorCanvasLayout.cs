@@ -443,11 +443,9 @@ internal static class DaltaLorCanvasLayout
     var anchorX = useRightEdge ? bounds.Right : bounds.Left;
     // Output pivots are raised by 45 units; left-edge pivots get no bias.
     var topBias = useRightEdge ? OutputTopBias : 0.0f;
-    var pivot = new PointF(
+    return new PointF(
       anchorX + horizontalOffset,
       startY + (clampedLaneIndex * verticalSpacing) + topBias
     );
-
-    return pivot;
   }
 }

@@ -189,7 +189,7 @@ internal static class DaltaLorGuidance
     /// </summary>
     private static string BuildMarker(GH_Component owner)
     {
-        return MarkerPrefix + ((GH_DocumentObject)owner).InstanceGuid.ToString("D");
+        return MarkerPrefix + owner.InstanceGuid.ToString("D");
     }
 
     /// <summary>

@@ -157,7 +157,7 @@ namespace DaltaLor
             };
             executionMenu.DropDownItems.Add(restartItem);
             executionMenu.DropDownItems.Add(new ToolStripSeparator());
-            executionMenu.DropDownItems.Add(new ToolStripMenuItem((string)$"Timeout: {executionProfile.TimeoutSeconds} seconds")
+            executionMenu.DropDownItems.Add(new ToolStripMenuItem($"Timeout: {executionProfile.TimeoutSeconds} seconds")
             {
                 Enabled = false
             });

@@ -547,12 +547,11 @@ namespace DaltaLor
         /// </summary>
         private static IGH_Param CreateStationControlParameter(StationControlDefinition control)
         {
-            IGH_Param parameter = control.ParameterType == typeof(Param_Boolean)
+            return control.ParameterType == typeof(Param_Boolean)
                 ? new Param_Boolean()
                 : control.ParameterType == typeof(Param_Integer)
                     ? new Param_Integer()
                     : new Param_String();
-            return parameter;
         }
 
         /// <summary>

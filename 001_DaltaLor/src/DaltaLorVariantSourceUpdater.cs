@@ -141,7 +141,7 @@ internal static class DaltaLorVariantSourceUpdater
         warning = string.Empty;
         try
         {
-            var result = candidate.Source switch
+            return candidate.Source switch
             {
                 GH_NumberSlider slider => ApplySlider(slider, candidate, out warning),
                 GH_BooleanToggle toggle => ApplyToggle(toggle, candidate, out warning),
@@ -163,8 +163,6 @@ internal static class DaltaLorVariantSourceUpdater
                     out warning),
                 _ => SourceUpdateOutcome.Skipped
             };
-
-            return result;
         }
         catch (Exception ex)
         {

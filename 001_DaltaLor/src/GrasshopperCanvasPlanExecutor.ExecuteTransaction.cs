@@ -239,7 +239,7 @@ internal static partial class GrasshopperCanvasPlanExecutor
                     .Select(BuildReservation).ToList();
                 var upstreamRight = cluster
                     .OfType<IGH_Param>().SelectMany(param => param.Sources)
-                    .Select(source => ((IGH_DocumentObject)source).Attributes.GetTopLevel.DocObject)
+                    .Select(source => source.Attributes.GetTopLevel.DocObject)
                     .Where(owner => !clusterSet.Contains(owner))
                     .Select(owner => owner.Attributes.Bounds.Right).DefaultIfEmpty(float.NegativeInfinity).Max();
                 var bounds = Union(cluster.Select(item => item.Attributes.Bounds).ToArray());

@@ -140,7 +140,7 @@ internal static class StationCadPreview
         // Wire alpha follows the opacity-aware arguments when present, otherwise stays fully
         // opaque.
         var drawing = selected ? args.WireColour_Selected : Color.FromArgb(args is OpacityPreviewArgs stylized ? stylized.WireColour.A : 255, ColorTranslator.FromHtml(style.EdgeColor));
-        switch (((IGH_Goo)goo).ScriptVariable())
+        switch (goo.ScriptVariable())
         {
             case Brep brep:
                 if (shaded)

@@ -205,7 +205,7 @@ namespace Grasshopper.Kernel
             obj.ClearData();
             obj.CollectData();
             obj.ComputeData();
-            if (obj is IGH_Component comp) foreach (var o in comp.Params.Output) ((IGH_ActiveObject)o).Phase = GH_SolutionPhase.Computed;
+            if (obj is IGH_Component comp) foreach (var o in comp.Params.Output) o.Phase = GH_SolutionPhase.Computed;
         }
 
         /// <summary>Queued on the host's UI pump (RhinoApp.RunPendingUiWork): callbacks first, then one solution.</summary>
