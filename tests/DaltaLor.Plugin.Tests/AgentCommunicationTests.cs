@@ -270,7 +270,7 @@ public sealed class AgentCommunicationTests : IDisposable
             "-rn", "sh", "-c",
             $"ip link set lo up; (sleep {ollamaDelaySeconds}; exec dotnet \"$3\" --models {Model} >/dev/null) & o=$!; mono \"$0\" \"$1\" \"$2\"; r=$?; kill $o 2>/dev/null; exit $r",
             Path.Combine(Host.Repository, "stubs/GrasshopperHost/bin/Debug/net48/GrasshopperHost.exe"),
-            Path.Combine(Host.Repository, "001_DaltaLor/bin/Debug/net48/DaltaLor.dll"), scriptPath,
+            Path.Combine(Host.Repository, "DaltaLor/bin/Debug/net48/DaltaLor.dll"), scriptPath,
             Path.Combine(Host.Repository, "stubs/ollama/bin/Debug/net10.0/OllamaStandIn.dll"),
         })
             start.ArgumentList.Add(argument);

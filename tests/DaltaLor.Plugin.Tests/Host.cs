@@ -41,7 +41,7 @@ internal sealed class Host : IDisposable
             UseShellExecute = false, WorkingDirectory = Folder,
         };
         start.ArgumentList.Add(Path.Combine(Repository, "stubs/GrasshopperHost/bin/Debug/net48/GrasshopperHost.exe"));
-        start.ArgumentList.Add(Path.Combine(Repository, "001_DaltaLor/bin/Debug/net48/DaltaLor.dll"));
+        start.ArgumentList.Add(Path.Combine(Repository, "DaltaLor/bin/Debug/net48/DaltaLor.dll"));
         start.ArgumentList.Add(script);
         start.Environment["HOME"] = Folder;
         start.Environment["XDG_DATA_HOME"] = Path.Combine(Folder, "local");
