@@ -31,20 +31,20 @@ public static class CanvasGraphDifference
     public static string Describe(CanvasGraphSnapshot before, CanvasGraphSnapshot after)
     {
         // ToDictionary throws if either snapshot repeats an ObjectId.
-        var b = before.Nodes.ToDictionary(n => n.ObjectId);
-        var a = after.Nodes.ToDictionary(n => n.ObjectId);
+        var beforeById = before.Nodes.ToDictionary(n => n.ObjectId);
+        var afterById = after.Nodes.ToDictionary(n => n.ObjectId);
         var parts = new List<string>();
         // Only the first three removed and three added ids are listed, to keep the summary short.
-        foreach (var id in b.Keys.Except(a.Keys).Take(3)) parts.Add("missing=" + id);
-        foreach (var id in a.Keys.Except(b.Keys).Take(3)) parts.Add("added=" + id);
-        foreach (var id in b.Keys.Intersect(a.Keys))
+        foreach (var id in beforeById.Keys.Except(afterById.Keys).Take(3)) parts.Add("missing=" + id);
+        foreach (var id in afterById.Keys.Except(beforeById.Keys).Take(3)) parts.Add("added=" + id);
+        foreach (var id in beforeById.Keys.Intersect(afterById.Keys))
         {
-            var x = System.Text.Json.JsonSerializer.SerializeToElement(b[id]);
-            var y = System.Text.Json.JsonSerializer.SerializeToElement(a[id]);
+            var beforeNode = System.Text.Json.JsonSerializer.SerializeToElement(beforeById[id]);
+            var afterNode = System.Text.Json.JsonSerializer.SerializeToElement(afterById[id]);
             // Only properties of the earlier node are checked, so a property present only in the
             // newer one is not reported.
-            var changed = x.EnumerateObject()
-                .Where(p => !y.TryGetProperty(p.Name, out var yv) || p.Value.GetRawText() != yv.GetRawText())
+            var changed = beforeNode.EnumerateObject()
+                .Where(p => !afterNode.TryGetProperty(p.Name, out var afterValue) || p.Value.GetRawText() != afterValue.GetRawText())
                 .Select(p => p.Name).Take(5).ToArray();
             if (changed.Length != 0) parts.Add("changed=" + id + "(" + string.Join(',', changed) + ")");
             // Once six entries exist the scan stops, and the edge note can add a seventh.

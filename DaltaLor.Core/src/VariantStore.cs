@@ -61,11 +61,11 @@ public static class VariantStore
         var stations = manifest.Stations.Where(station => File.Exists(station.StationFilePath)).Select(station => station.InstanceId).ToHashSet(StringComparer.OrdinalIgnoreCase);
         var entries = Select(variant, selection).Select(entry =>
         {
-            current.TryGetValue(Key(entry), out var now);
+            current.TryGetValue(Key(entry), out var currentEntry);
             var state = !stations.Contains(entry.InstanceId) ? VariantComparisonState.MissingStation
-                : now is null ? VariantComparisonState.MissingParameter
-                : ValuesEqual(now.Value, entry.Value) ? VariantComparisonState.Current : VariantComparisonState.Changed;
-            return new VariantComparisonEntry(entry.InstanceId, entry.StationName, entry.ParameterId, entry.ParameterName, state, Text(now?.Value), Text(entry.Value));
+                : currentEntry is null ? VariantComparisonState.MissingParameter
+                : ValuesEqual(currentEntry.Value, entry.Value) ? VariantComparisonState.Current : VariantComparisonState.Changed;
+            return new VariantComparisonEntry(entry.InstanceId, entry.StationName, entry.ParameterId, entry.ParameterName, state, Text(currentEntry?.Value), Text(entry.Value));
         }).ToArray();
         return new VariantComparisonResult(variant.VariantId, variant.VariantName, path, entries);
     }
@@ -78,13 +78,13 @@ public static class VariantStore
         var after = Select(selected, selection).ToDictionary(Key, StringComparer.OrdinalIgnoreCase);
         var entries = before.Keys.Concat(after.Keys.Where(key => !before.ContainsKey(key))).Select(key =>
         {
-            before.TryGetValue(key, out var b);
-            after.TryGetValue(key, out var s);
-            var any = s ?? b!;
-            var state = b is null ? VariantPairComparisonState.MissingInBaseline
-                : s is null ? VariantPairComparisonState.MissingInSelected
-                : ValuesEqual(b.Value, s.Value) ? VariantPairComparisonState.Same : VariantPairComparisonState.Changed;
-            return new VariantPairComparisonEntry(any.InstanceId, any.StationName, any.ParameterId, any.ParameterName, state, Text(b?.Value), Text(s?.Value));
+            before.TryGetValue(key, out var baselineEntry);
+            after.TryGetValue(key, out var selectedEntry);
+            var any = selectedEntry ?? baselineEntry!;
+            var state = baselineEntry is null ? VariantPairComparisonState.MissingInBaseline
+                : selectedEntry is null ? VariantPairComparisonState.MissingInSelected
+                : ValuesEqual(baselineEntry.Value, selectedEntry.Value) ? VariantPairComparisonState.Same : VariantPairComparisonState.Changed;
+            return new VariantPairComparisonEntry(any.InstanceId, any.StationName, any.ParameterId, any.ParameterName, state, Text(baselineEntry?.Value), Text(selectedEntry?.Value));
         }).ToArray();
         return new VariantPairComparisonResult(baseline.VariantId, baseline.VariantName, baselinePath, selected.VariantId, selected.VariantName, selectedPath, entries);
     }
