@@ -69,7 +69,7 @@ public static class FullStationCandidateDiffer
         var requiresExplicitMapping = !isComparable || changes.Any(change =>
             change.Impact is StationCandidateImpact.WireBreaking or StationCandidateImpact.Destructive or StationCandidateImpact.SecuritySensitive);
         return new FullStationCandidateDiffResult(
-            "daltalor-full-station-diff/v1",
+            FullStationCandidateDiffResult.CurrentContractVersion,
             isComparable,
             changes.Count > 0,
             wireBreaking,

@@ -186,7 +186,7 @@ public static class FullStationStructuralReviewWorkflow
         // reviewed ones.
         var receipt = FullStationConfirmationReceipt.Create(source, candidate, confirmationKind);
         var grant = new FullStationStructuralConfirmationGrant(
-            "daltalor-full-station-confirmation-grant/v1",
+            FullStationStructuralConfirmationGrant.CurrentContractVersion,
             review.ReviewId,
             receipt,
             nowUtc.ToUniversalTime(),
@@ -290,5 +290,5 @@ public static class FullStationStructuralReviewWorkflow
         => existing.Concat([message]).Distinct(StringComparer.Ordinal).ToArray();
 
     private static FullStationHostPreflightResult BlockedPreflight(string blocker)
-        => new("daltalor-full-station-host-preflight/v1", false, false, [blocker]);
+        => new(FullStationHostPreflightResult.CurrentContractVersion, false, false, [blocker]);
 }

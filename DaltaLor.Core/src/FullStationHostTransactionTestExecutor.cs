@@ -461,7 +461,7 @@ public static class FullStationHostTransactionTestExecutor
     /// </summary>
     private static FullStationHostPreflightResult EmptyPreflight(string blocker) =>
         new(
-            "daltalor-full-station-host-preflight/v1",
+            FullStationHostPreflightResult.CurrentContractVersion,
             false,
             false,
             [blocker]);
@@ -473,7 +473,7 @@ public static class FullStationHostTransactionTestExecutor
         FullStationHostPreflightResult preflight,
         IReadOnlyList<string> messages) =>
         new(
-            "daltalor-full-station-host-test-executor/v1",
+            FullStationHostTestExecutionResult.CurrentContractVersion,
             state,
             ProductionStructuralApplyEnabled: false,
             mutationAttempted,
