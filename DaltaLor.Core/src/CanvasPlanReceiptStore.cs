@@ -155,7 +155,7 @@ public static class ControlGroupLayoutPlanner
             {
                 // The second column starts 570 right, i.e. the 530 column width plus the 40 group
                 // gap.
-                var candidate = new System.Drawing.RectangleF(zoneOrigin.X + column * 570, top, size.Width, size.Height);
+                var candidate = new System.Drawing.RectangleF(zoneOrigin.X + column * (ColumnWidth + GroupGap), top, size.Width, size.Height);
                 if (!occupied.Any(block => Overlaps(candidate, block))) return candidate;
             }
         }

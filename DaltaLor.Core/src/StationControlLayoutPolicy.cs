@@ -44,8 +44,8 @@ public static class StationControlLayoutPolicy
         // refused before any placement.
         if (!float.IsFinite(origin.X) || !float.IsFinite(origin.Y) ||
             !float.IsFinite(size.Width) || !float.IsFinite(size.Height) ||
-            size.Width <= 0 || size.Width > 1_100 ||
-            size.Height <= 0 || size.Height > 6_000)
+            size.Width <= 0 || size.Width > ControlGroupLayoutPlanner.ZoneWidth ||
+            size.Height <= 0 || size.Height > ControlGroupLayoutPlanner.MaximumZoneHeight)
         {
             throw new InvalidOperationException("CONTROL_GROUP_SIZE: invalid measured group bounds.");
         }
@@ -56,14 +56,14 @@ public static class StationControlLayoutPolicy
             if (ControlGroupLayoutPlanner.Overlaps(
                     new RectangleF(origin.X, top, size.Width, size.Height), block))
             {
-                top = Math.Max(top, block.Bottom + 40);
+                top = Math.Max(top, block.Bottom + ControlGroupLayoutPlanner.GroupGap);
             }
         }
 
         var result = new RectangleF(origin.X, top, size.Width, size.Height);
         // Gives up instead of moving existing objects when the column would end more than 6,000
         // below origin or still overlaps after the pass.
-        if (result.Bottom > origin.Y + 6_000 ||
+        if (result.Bottom > origin.Y + ControlGroupLayoutPlanner.MaximumZoneHeight ||
             occupied.Any(block => ControlGroupLayoutPlanner.Overlaps(result, block)))
         {
             throw new InvalidOperationException("CONTROL_ZONE_FULL: preserve existing objects; request a layout decision.");
