@@ -153,17 +153,17 @@ internal static class Program
     private static void Place(string rest)
     {
         var words = rest.Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries).ToList();
-        int As = words.IndexOf("as"), At = words.IndexOf("at");
-        var end = new[] { As, At, words.Count }.Where(i => i >= 0).Min();
+        int asIndex = words.IndexOf("as"), atIndex = words.IndexOf("at");
+        var end = new[] { asIndex, atIndex, words.Count }.Where(i => i >= 0).Min();
         var name = string.Join(" ", words.Take(end));
         var proxy = (Guid.TryParse(name, out var id) ? Instances.ComponentServer.FindObjects(id).FirstOrDefault() : Instances.ComponentServer.ObjectProxies.FirstOrDefault(p => p.Exposure != GH_Exposure.hidden && string.Equals(p.Desc.Name, name, StringComparison.OrdinalIgnoreCase)))
             ?? Instances.ComponentServer.FindObjectByName(name, true, false) ?? throw new ArgumentException("no component named " + name);
         var obj = proxy.CreateInstance();
         obj.CreateAttributes();
-        obj.Attributes.Pivot = At >= 0 ? new PointF(float.Parse(words[At + 1], Inv), float.Parse(words[At + 2], Inv)) : new PointF(200 * Doc.ObjectCount, 0);
+        obj.Attributes.Pivot = atIndex >= 0 ? new PointF(float.Parse(words[atIndex + 1], Inv), float.Parse(words[atIndex + 2], Inv)) : new PointF(200 * Doc.ObjectCount, 0);
         Doc.AddObject(obj, false);
-        if (As >= 0) Aliases[words[As + 1]] = obj;
-        Console.WriteLine($"placed {obj.Name} ({obj.NickName}) as {(As >= 0 ? words[As + 1] : "#" + Doc.Objects.IndexOf(obj))}, now {Doc.ObjectCount} objects");
+        if (asIndex >= 0) Aliases[words[asIndex + 1]] = obj;
+        Console.WriteLine($"placed {obj.Name} ({obj.NickName}) as {(asIndex >= 0 ? words[asIndex + 1] : "#" + Doc.Objects.IndexOf(obj))}, now {Doc.ObjectCount} objects");
     }
 
     private static IGH_DocumentObject Obj(string name) =>
