@@ -140,7 +140,7 @@ internal static class SliderFamilyCanvasService
         var after = CaptureValues(document, scope);
         Guid undoId = document.UndoUtil.RecordEvent(
             "DaltaLor Slider Mirror",
-            new SliderMirrorUndoAction(document, layout, before, after) { Scope = scope });
+            new SliderMirrorUndoAction(document, layout, before, after, scope));
         // An empty id means no undo record exists. The values are rolled back and the files
         // resynced so that the change cannot stand unrecorded.
         if (undoId == Guid.Empty) {
@@ -297,18 +297,18 @@ internal static class SliderFamilyCanvasService
     {
         private readonly GH_Document _document; private readonly ProjectLayout _layout;
         private readonly IReadOnlyDictionary<string, SliderFamilyEntry> _before, _after;
-        internal AgentParameterScope Scope { get; init; } = AgentParameterScope.AllControls;
-        internal SliderMirrorUndoAction(GH_Document document, ProjectLayout layout, IReadOnlyDictionary<string, SliderFamilyEntry> before, IReadOnlyDictionary<string, SliderFamilyEntry> after)
-        => (_document, _layout, _before, _after) = (document, layout, before, after);
+        private readonly AgentParameterScope _scope;
+        internal SliderMirrorUndoAction(GH_Document document, ProjectLayout layout, IReadOnlyDictionary<string, SliderFamilyEntry> before, IReadOnlyDictionary<string, SliderFamilyEntry> after, AgentParameterScope scope)
+        => (_document, _layout, _before, _after, _scope) = (document, layout, before, after, scope);
         /// <summary>
         /// Undo and redo report that they expire the solution, so the canvas recomputes after
         /// values are restored.
         /// </summary>
         public override bool ExpiresSolution => true;
         protected override void Internal_Undo(GH_Document document)
-        { EnsureDocument(document); RestoreValues(document, _layout, _before, "undo", Scope); }
+        { EnsureDocument(document); RestoreValues(document, _layout, _before, "undo", _scope); }
         protected override void Internal_Redo(GH_Document document)
-        { EnsureDocument(document); RestoreValues(document, _layout, _after, "redo", Scope); }
+        { EnsureDocument(document); RestoreValues(document, _layout, _after, "redo", _scope); }
         /// <summary>
         /// The action holds a reference to its document and refuses to run against any other
         /// document.
