@@ -10,6 +10,8 @@ namespace DaltaLor;
 public sealed class DaltaLorAllSlidersComponent : GH_Component
 {
     private bool _creationScheduled;
+    /// <summary>Set by a failed creation callback and cleared by the solve that it expires.</summary>
+    private bool _creationFailed;
     private bool _lastSuccess;
     private string _lastPath = string.Empty;
     private string _lastReport = "Save the Grasshopper document to create all_sliders.md.";
@@ -77,13 +79,16 @@ public sealed class DaltaLorAllSlidersComponent : GH_Component
             _lastSuccess = File.Exists(_lastPath);
             _lastReport = _lastSuccess
                 ? "Global file view is ready. Use GL Slider Backup for all state actions."
-                : "Creating global file view from the current Canvas.";
+                : _creationFailed ? _lastReport : "Creating global file view from the current Canvas.";
             // Creation is deferred through ScheduleSolution rather than done inside SolveInstance,
-            // so the canvas is not changed while a solution is running.
-            if (!_lastSuccess && document is not null)
+            // so the canvas is not changed while a solution is running. The solve that a failed
+            // creation expires keeps that outcome and schedules nothing, so a failure does not
+            // repeat in a loop; a later solve tries again.
+            if (!_lastSuccess && document is not null && !_creationFailed)
             {
                 ScheduleViewCreation(document);
             }
+            _creationFailed = false;
         }
         else
         {
@@ -178,6 +183,7 @@ public sealed class DaltaLorAllSlidersComponent : GH_Component
             }
             // Expiring without recomputing at once lets the next solution pick up the new path,
             // status and message; it runs after both success and failure.
+            _creationFailed = !_lastSuccess;
             ExpireSolution(false);
         });
     }

@@ -227,6 +227,16 @@ public sealed class StationTests : IDisposable
         Assert.Contains("Num Radius: 1 item(s)\n    {0} 4\n", apply);
     }
 
+    [Fact]
+    public void AllSlidersReportsAViewItCannotWriteWithoutRetryingInALoop()
+    {
+        // A folder in the view's place makes its creation fail; the stdin loop times out should the failure repeat forever.
+        Directory.CreateDirectory(Path.Combine(_host.Project, "project/all_sliders.md"));
+        using var session = new LiveHost(_host);
+        var output = session.Send("new {doc}", "place Geometry Station as g", "pump", "place DaltaLor All Sliders as all", "pump 800", "print all");
+        Assert.Contains("All Sliders view failed:", output);
+    }
+
     /// <summary>The instance id of an alias, as `objects` prints it.</summary>
     private static string InstanceId(LiveHost session, string alias) =>
         Guid.Parse(session.Send("objects").Split('\n').First(l => l.StartsWith('#') && l.Split(' ')[1] == alias).Split(' ').Last()).ToString("D");
