@@ -209,71 +209,71 @@ reports all invalid Station documents together before mutating the Canvas.
             .Replace("canvas-workflow/v12", "canvas-workflow/v11", StringComparison.Ordinal)
             .Replace("""
 
-        For a pure additive bundle whose later operations reference only objects
-        created inside that same bundle, set `sourceGraphSha256` to `current` and
-        omit `createdAtUtc`; the trusted host binds its receive time and current
-        full graph. Any operation touching an existing Canvas object must still
-        carry the exact current full-graph SHA and a normal timestamp.
+For a pure additive bundle whose later operations reference only objects
+created inside that same bundle, set `sourceGraphSha256` to `current` and
+omit `createdAtUtc`; the trusted host binds its receive time and current
+full graph. Any operation touching an existing Canvas object must still
+carry the exact current full-graph SHA and a normal timestamp.
 
 """, string.Empty, StringComparison.Ordinal)
             .Replace("""
 
-        ## Preferred first-build transaction
+## Preferred first-build transaction
 
-        For a new multi-Station workflow, do not create empty Sphere Stations,
-        wait for several file watchers, reload them individually and connect them
-        afterward. Submit one `daltalor-workflow-bundle/v1` to the same pending
-        directory instead. It contains every complete first `station.md`, native
-        control or explicitly requested native/script node, stable-port connection
-        and final left-to-right placement. DaltaLor parses and compiles all
-        Station candidates before touching the Canvas, then commits one Undo action,
-        runs exactly one coordinated solution and returns one overall receipt with
-        per-Station output evidence. Set `recompute:true`.
+For a new multi-Station workflow, do not create empty Sphere Stations,
+wait for several file watchers, reload them individually and connect them
+afterward. Submit one `daltalor-workflow-bundle/v1` to the same pending
+directory instead. It contains every complete first `station.md`, native
+control or explicitly requested native/script node, stable-port connection
+and final left-to-right placement. DaltaLor parses and compiles all
+Station candidates before touching the Canvas, then commits one Undo action,
+runs exactly one coordinated solution and returns one overall receipt with
+per-Station output evidence. Set `recompute:true`.
 
-        Workflow-only operations are:
+Workflow-only operations are:
 
-        - `create_station`: unique `ref`, exact new `instanceGuid`, `x`, `y` and
-          complete `stationMarkdown`; the markdown Station ID must equal the GUID;
-        - `create_native`: unique `ref`, exact installed `componentGuid`, `x`, `y`;
-        - `set_script_code`: exact target, `scriptLanguage` (`csharp` or `python`)
-          and bounded `scriptCode`. This is an experimental opt-in laboratory path,
-          never the default Station route. It always needs `confirmationExcerpt`.
+- `create_station`: unique `ref`, exact new `instanceGuid`, `x`, `y` and
+  complete `stationMarkdown`; the markdown Station ID must equal the GUID;
+- `create_native`: unique `ref`, exact installed `componentGuid`, `x`, `y`;
+- `set_script_code`: exact target, `scriptLanguage` (`csharp` or `python`)
+  and bounded `scriptCode`. This is an experimental opt-in laboratory path,
+  never the default Station route. It always needs `confirmationExcerpt`.
 
-        In bundle connections, prefer `sourcePortId` and `destinationPortId` for
-        Station endpoints. Numeric indices remain available for native components.
-        The normal canonical architecture remains complete text-backed Geometry
-        Stations. Native Graph is optional for conventional component workflows;
-        Script Node Lab is used only when the human explicitly asks to test direct
-        C# or Python nodes. It grants no file, network, process, reflection, shell,
-        free Rhino-command or package-install capability.
+In bundle connections, prefer `sourcePortId` and `destinationPortId` for
+Station endpoints. Numeric indices remain available for native components.
+The normal canonical architecture remains complete text-backed Geometry
+Stations. Native Graph is optional for conventional component workflows;
+Script Node Lab is used only when the human explicitly asks to test direct
+C# or Python nodes. It grants no file, network, process, reflection, shell,
+free Rhino-command or package-install capability.
 
 """, string.Empty, StringComparison.Ordinal)
             .Replace("""
 For a new multi-Station workflow, create shared controls only once and put
-        the complete first build in one workflow bundle. Do not create a broad
-        workflow group by default. Use one dashboard, then bind global Station
-        inputs through exact `projectSource` IDs. Station-local controls remain
-        local. Existing Station edits continue through the task-bound Station edit
-        workflow; the bundle never bypasses review for existing/customized Stations.
-        Verify the bundle receipt and direct Station connections once.
+the complete first build in one workflow bundle. Do not create a broad
+workflow group by default. Use one dashboard, then bind global Station
+inputs through exact `projectSource` IDs. Station-local controls remain
+local. Existing Station edits continue through the task-bound Station edit
+workflow; the bundle never bypasses review for existing/customized Stations.
+Verify the bundle receipt and direct Station connections once.
 """, """
 For a multi-Station workflow, create shared controls only once. Do not
-        create a broad workflow group by default. Use one dashboard, then bind
-        global Station inputs through exact
-        `projectSource` IDs. Station-local controls remain local. After all
-        Station candidates are Activated, send one final plan containing every
-        true Station-to-Station connection. Refresh the DaltaLor graph once
-        and verify its direct Station connections.
+create a broad workflow group by default. Use one dashboard, then bind
+global Station inputs through exact
+`projectSource` IDs. Station-local controls remain local. After all
+Station candidates are Activated, send one final plan containing every
+true Station-to-Station connection. Refresh the DaltaLor graph once
+and verify its direct Station connections.
 """, StringComparison.Ordinal);
 
     private static string BuildLegacyCanvasWorkflowV10() =>
         BuildLegacyCanvasWorkflowV11()
             .Replace("canvas-workflow/v11", "canvas-workflow/v10", StringComparison.Ordinal)
             .Replace("""
-
 Consecutive `move` operations are also one bundle: move all
 related existing controls/components together in the same plan so their
 requested relative layout survives collision avoidance.
+
 """, string.Empty, StringComparison.Ordinal);
 
     private static string BuildLegacyCanvasWorkflowV9() =>
@@ -321,8 +321,8 @@ grouped dashboard, then bind global Station inputs through exact
             .Replace("canvas-workflow/v9", "canvas-workflow/v8", StringComparison.Ordinal)
             .Replace("""
 collision. New groups receive a quiet white fill. Scribble headings are
-        wrapped to at most three words per line. All DaltaLor-created wires
-        use faint display. Do not create groups or Scribbles merely as decoration.
+wrapped to at most three words per line. All DaltaLor-created wires
+use faint display. Do not create groups or Scribbles merely as decoration.
 """, """
 collision. New groups receive a visible pastel fill by default.
 """, StringComparison.Ordinal);
@@ -352,7 +352,7 @@ collision. New groups receive a visible pastel fill by default.
             .Replace("canvas-workflow/v7", "canvas-workflow/v6", StringComparison.Ordinal)
             .Replace("""
 may shift them to the nearest free row with a safe all-sided gutter,
-        enlarged by 30 percent after Test 86, including a conservative
+enlarged by 30 percent after Test 86, including a conservative
 """, """
 may shift them to the right with a safe gutter, including a conservative
 """, StringComparison.Ordinal)
@@ -366,6 +366,7 @@ true Station-to-Station connection. Refresh the DaltaLor graph once
 and verify its direct Station connections. A zero-edge multi-Station
 graph may be deliberately independent or projectSource-synchronized,
 but it must never be reported as a connected pipeline.
+
 """, string.Empty, StringComparison.Ordinal);
 
     private static string BuildLegacyCanvasWorkflowV5() =>
@@ -377,26 +378,26 @@ but it must never be reported as a connected pipeline.
             .Replace("canvas-workflow/v5", "canvas-workflow/v4", StringComparison.Ordinal)
             .Replace("""
 4. Read `canvas/component_catalog.quick.json` first. It contains the
-           visible DaltaLor V2 surface plus common native controls and
-           geometry building blocks. Only when the
+   visible DaltaLor V2 surface plus common native controls and
+   geometry building blocks. Only when the
 """, """
 4. Read `canvas/component_catalog.quick.json` first. It contains every
-           DaltaLor component plus common native controls. Only when the
+   DaltaLor component plus common native controls. Only when the
 """, StringComparison.Ordinal)
             .Replace("""
 active group views, then recomputes Stations with `projectSource`.
-        The mirror remains structural and intentionally does not duplicate these
-        volatile values. V2 Agent Start watches the slider views as well: an
-        exact valid file-side value edit is applied automatically as one Undo
-        action and advances `project/slider_mirror_state.json`. Preserve stable
-        IDs and types and wait for the revision instead of requesting a manual
-        Stream action. Legacy components remain readable in old definitions but
-        are not the normal V2 creation path.
+The mirror remains structural and intentionally does not duplicate these
+volatile values. V2 Agent Start watches the slider views as well: an
+exact valid file-side value edit is applied automatically as one Undo
+action and advances `project/slider_mirror_state.json`. Preserve stable
+IDs and types and wait for the revision instead of requesting a manual
+Stream action. Legacy components remain readable in old definitions but
+are not the normal V2 creation path.
 """, """
 active group views, then recomputes Stations with `projectSource`.
-        The mirror remains structural and intentionally does not duplicate these
-        volatile values. File-to-Canvas mutation still requires the explicit
-        `Stream to Sliders` action.
+The mirror remains structural and intentionally does not duplicate these
+volatile values. File-to-Canvas mutation still requires the explicit
+`Stream to Sliders` action.
 """, StringComparison.Ordinal);
 
     private static string BuildLegacyCanvasWorkflowV3() =>
@@ -410,6 +411,7 @@ string. Read the exact ID/name from `project/all_sliders.md` and use:
 It currently supports only item inputs of type number, integer, boolean
 or text. `controlId` is preferred; when ID and name are both supplied,
 both must resolve to the same Canvas control.
+
 """, string.Empty, StringComparison.Ordinal);
 
     private static string BuildLegacyCanvasWorkflowV2() =>

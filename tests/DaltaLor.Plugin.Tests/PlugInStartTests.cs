@@ -30,6 +30,17 @@ public sealed class PlugInStartTests : IDisposable
     }
 
     [Fact]
+    public void PlacingAStationUpgradesACanvasWorkflowThatAnOlderVersionWrote()
+    {
+        // canvas-workflow/v3 as an older DaltaLor wrote it: it is replaced after a backup, not kept as an edit beside a companion.
+        var knowledge = Directory.CreateDirectory(Path.Combine(_host.Project, "agent/knowledge")).FullName;
+        File.Copy(Path.Combine(Host.Repository, "tests/DaltaLor.Plugin.Tests/Data/CANVAS_WORKFLOW.v3.md"), Path.Combine(knowledge, "CANVAS_WORKFLOW.md"));
+        _host.Run("new {doc}\nplace Geometry Station as g\npump\n");
+        Assert.False(File.Exists(Path.Combine(knowledge, "CANVAS_WORKFLOW.generated.md")));
+        Assert.Single(Directory.GetFiles(Path.Combine(_host.Project, "agent/backups/guidance-migrations"), "CANVAS_WORKFLOW.before-*"));
+    }
+
+    [Fact]
     public void LoadingPlacesOneAgentStartBesideTheFirstDroppedComponent()
     {
         var output = _host.Run("""
